@@ -1,0 +1,410 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Threading;
+using System.Net;
+using IxriLin.Comet;
+
+namespace Comet
+{
+    internal class CometListener : Networking2.SocketListenerBase, IDisposable
+    {
+        internal z.BackgroundTask Dispatcher;
+        internal Callbacks.ContextAction ConnectedHandler;
+        internal Callbacks.ContextAction ReceivedHandler;
+        internal Callbacks.ContextAction ClosedHandler;
+        internal Callbacks.ContextAction ErrorHandler;
+        internal Callbacks.ContextAction TimeoutHandler;
+        internal System.TimeSpan IdleTimeout;
+        private string contextRoot;
+        private string contextName;
+        private static readonly int shardCount;
+        private static Queue<int> freeSlots;
+        internal static List<Thread> WorkerThreads;
+        internal static List<List<Models.WebSocketConnection>> ClientSlots;
+        internal static long RequestCounter;
+        internal static Dictionary<int, System.Threading.Semaphore> SlotLocks;
+
+        internal CometListener(int c = 0, IPAddress o = null) : base(c, o)
+        {
+            Bootstrap.InliningGuard.Prime();
+            #region Instance Constructor
+            // No-op defaults let the handlers be invoked without null checks.
+            this.ConnectedHandler = context => { };
+            this.ReceivedHandler = context => { };
+            this.ClosedHandler = context => { };
+            this.ErrorHandler = context => { };
+            this.TimeoutHandler = context => { };
+            this.IdleTimeout = TimeSpan.FromMinutes(1.0);
+            this.contextRoot = string.Empty;
+            this.contextName = string.Empty;
+            #endregion
+        }
+
+        internal string ContextName
+        {
+            get
+            {
+                return this.contextName;
+            }
+            set
+            {
+                // Setting the name also updates the origin the connection handler expects.
+                this.contextName = value;
+                Handlers2.ConnectionHandler.SetExpectedOrigin(value);
+            }
+        }
+        internal string ContextRoot
+        {
+            get
+            {
+                return this.contextRoot;
+            }
+            set
+            {
+                // Setting the root also updates the key the connection handler expects.
+                this.contextRoot = value;
+                Handlers2.ConnectionHandler.SetExpectedKey(value);
+            }
+        }
+        internal override void Stop()
+        {
+            base.Stop();
+            // The dispatcher is stopped once and cleared, so a second Stop skips it.
+            bool hasDispatcher = this.Dispatcher != null;
+            if (hasDispatcher)
+            {
+                this.Dispatcher.Stop();
+                this.Dispatcher = null;
+            }
+        }
+        static CometListener()
+        {
+            Bootstrap.InliningGuard.Prime();
+            #region Static Constructor
+            CometListener.WorkerThreads = new List<Thread>();
+            CometListener.ClientSlots = new List<List<Models.WebSocketConnection>>();
+            CometListener.RequestCounter = 0L;
+            CometListener.SlotLocks = new Dictionary<int, System.Threading.Semaphore>();
+            // The slot count comes from GetScaledShardCount, but the worker count comes from
+            // GetShardCount, so they can differ.
+            CometListener.shardCount = Caching.Engine.CacheManager.GetScaledShardCount();
+            CometListener.freeSlots = new Queue<int>();
+            for (int i = 0; i < Caching.Engine.CacheManager.GetScaledShardCount(); i++)
+			{
+				CometListener.freeSlots.Enqueue(i);
+				CometListener.ClientSlots.Add(new List<Models.WebSocketConnection>());
+                CometListener.SlotLocks.Add(i, new System.Threading.Semaphore(1, 1));
+			}
+			for (int j = 0; j < Caching.Engine.CacheManager.GetShardCount(); j++)
+			{
+				CometListener.WorkerThreads.Add(new Thread(new ParameterizedThreadStart(CometListener.PollLoop)));
+				CometListener.WorkerThreads[j].IsBackground = true;
+				CometListener.WorkerThreads[j].Start(j);
+			}
+            #endregion
+        }
+        internal override void AddContext(System.Net.Sockets.TcpClient c)
+        {
+            long count = Interlocked.Increment(ref CometListener.RequestCounter);
+            // Resets the counter at 100000 so it stays small. Between the increment and the reset,
+            // another thread may also have incremented, and that increment is lost; this only
+            // shifts the round-robin position.
+            bool overflow = count >= 100000L;
+            if (overflow)
+            {
+                count = 0L;
+                Interlocked.Exchange(ref CometListener.RequestCounter, 0L);
+            }
+            // Maps the running counter onto a slot, so connections spread round-robin. With 4
+            // shards, counts 1, 2, 3, 4 go to slots 1, 2, 3, 0.
+            int slot = (int)count % CometListener.shardCount;
+            Models.WebSocketConnection connection = new Models.WebSocketConnection(this, c);
+            connection.SocketState.tb = connection.tcpClient.Client.RemoteEndPoint;
+            connection.SocketState.tx(this.ConnectedHandler);
+            connection.SocketState.ty(this.ReceivedHandler);
+            connection.SocketState.tz(this.ClosedHandler);
+            connection.SocketState.ua(this.TimeoutHandler);
+            connection.SocketState.ub(this.ErrorHandler);
+            connection.lastActivity = DateTime.Now;
+            connection.SocketState.ts();
+            List<Models.WebSocketConnection> slotList = CometListener.ClientSlots[slot];
+            try
+            {
+                System.Threading.Monitor.Enter(slotList);
+                CometListener.ClientSlots[slot].Add(connection);
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(slotList);
+            }
+        }
+        internal static void PollLoop(object c)
+        {
+            // The idle limit sits 20 seconds under ListenerTimeout. If that leaves less than 20
+            // seconds, it is 5 seconds under instead. Example: 60000 gives 40000, and 30000 gives
+            // 25000.
+            int timeout = IxriLin.Comet.CometSettings.ListenerTimeout - 20000;
+            bool tooShort = timeout < 20000;
+            if (tooShort)
+            {
+                timeout = IxriLin.Comet.CometSettings.ListenerTimeout - 5000;
+            }
+            while (!Scripting.ClientScriptSender.IsSuspended)
+            {
+                int slot = 0;
+                // Each worker takes a slot off the shared queue and puts it back after one pass,
+                // so no two workers scan the same slot at the same time. Dequeue throws if the
+                // queue is empty, which happens when there are more worker threads than queued
+                // slots.
+                Queue<int> slotQueue = CometListener.freeSlots;
+                try
+                {
+                    System.Threading.Monitor.Enter(slotQueue);
+                    slot = CometListener.freeSlots.Dequeue();
+                }
+                finally
+                {
+                    System.Threading.Monitor.Exit(slotQueue);
+                }
+                Models.WebSocketConnection[] array;
+                List<Models.WebSocketConnection> slotList = CometListener.ClientSlots[slot];
+                try
+                {
+                    System.Threading.Monitor.Enter(slotList);
+                    // Copies the slot under its lock, so AddContext can append while the scan runs
+                    // without the lock being held.
+                    array = CometListener.ClientSlots[slot].ToArray();
+                }
+                finally
+                {
+                    System.Threading.Monitor.Exit(slotList);
+                }
+                int removed = 0;
+                int i = 0;
+                while (i < array.Length)
+                {
+                    bool suspended = Scripting.ClientScriptSender.IsSuspended;
+                    if (suspended)
+                    {
+                        return;
+                    }
+                    Models.WebSocketConnection connection = array[i];
+                    bool drop = false;
+                    bool active = connection.isActive;
+                    if (active)
+                    {
+                        bool hasData = connection.tcpClient.Available >= 1;
+                        if (hasData)
+                        {
+                            try
+                            {
+                                // Records the slot number on the connection so OnReceiveComplete
+                                // can release the matching entry in SlotLocks.
+                                connection.retryCount = slot;
+                                // Holds this slot's semaphore across the asynchronous read;
+                                // OnReceiveComplete releases it, so a slot never has two reads in
+                                // flight. If the wait gives up after 5 seconds, a Release is
+                                // attempted and its exception ignored, and the read is started
+                                // anyway.
+                                bool timedOut = !CometListener.SlotLocks[slot].WaitOne(5000);
+                                if (timedOut)
+                                {
+                                    try
+                                    {
+                                        CometListener.SlotLocks[slot].Release();
+                                    }
+                                    catch
+                                    {
+                                    }
+                                }
+                                connection.tcpClient.Client.BeginReceive(connection.receiveBuffer, 0, connection.receiveBuffer.Length, System.Net.Sockets.SocketFlags.None, new AsyncCallback(connection.server.OnReceiveComplete), connection);
+                            }
+                            catch (SocketException)
+                            {
+                                drop = true;
+                            }
+                        }
+                    }
+                    else
+                    {
+                        drop = true;
+                    }
+                    bool stopping = Scripting.ClientScriptSender.IsSuspended;
+                    if (stopping)
+                    {
+                        break;
+                    }
+                    try
+                    {
+                        bool keep = !drop;
+                        if (keep)
+                        {
+                            TimeSpan timeSpan = DateTime.Now - connection.lastActivity;
+                            bool idle = timeSpan.TotalMilliseconds > (double)timeout;
+                            if (idle)
+                            {
+                                bool hasRequest = connection.httpRequest != null;
+                                if (hasRequest)
+                                {
+                                    connection.SocketState.ud(Licensing2.NativeHelper.DecryptString(5386), false, false);
+                                    // A connection with a request path is kept after the idle
+                                    // message only if its client is still known. A connection
+                                    // without a request falls through to the else branch, and its
+                                    // activity time is refreshed.
+                                    drop = !CometListener.ShouldDisconnect(connection.httpRequest.acf);
+                                }
+                                bool close = drop;
+                                if (close)
+                                {
+                                    bool connected = connection.tcpClient != null && connection.tcpClient.Connected;
+                                    if (connected)
+                                    {
+                                        connection.tcpClient.Close();
+                                    }
+                                }
+                                else
+                                {
+                                    // Refreshing the time delays the next idle check by one full
+                                    // timeout.
+                                    connection.lastActivity = DateTime.Now;
+                                }
+                            }
+                        }
+                    }
+                    catch
+                    {
+                    }
+                    bool remove = drop;
+                    if (remove)
+                    {
+                        connection.Dispose();
+                        List<Models.WebSocketConnection> removeList = CometListener.ClientSlots[slot];
+                        try
+                        {
+                            System.Threading.Monitor.Enter(removeList);
+                            // Removal goes by index into the live list, while the loop walks a
+                            // snapshot; i - removed shifts the index left by the entries already
+                            // removed in this pass. Example: with entries 0 and 2 dropped, entry 2
+                            // is at live index 1 when removed. This holds only while nothing else
+                            // removes from this slot during the pass.
+                            CometListener.ClientSlots[slot].RemoveAt(i - removed);
+                        }
+                        finally
+                        {
+                            System.Threading.Monitor.Exit(removeList);
+                        }
+                        removed++;
+                    }
+                    i++;
+                }
+                bool halted = Scripting.ClientScriptSender.IsSuspended;
+                if (halted)
+                {
+                    break;
+                }
+                Queue<int> returnQueue = CometListener.freeSlots;
+                try
+                {
+                    System.Threading.Monitor.Enter(returnQueue);
+                    CometListener.freeSlots.Enqueue(slot);
+                }
+                finally
+                {
+                    System.Threading.Monitor.Exit(returnQueue);
+                }
+                // The short sleep keeps a worker from spinning when its slots are empty.
+                System.Threading.Thread.Sleep(5);
+            }
+        }
+        internal static bool ShouldDisconnect(string c)
+        {
+            // A missing path, fewer than three '/'-separated parts, or an empty name all count as
+            // keep rather than disconnect. Only a name and id that TouchClientStatus rejects
+            // disconnect the client.
+            bool empty = string.IsNullOrEmpty(c);
+            if (empty)
+            {
+                return false;
+            }
+            string[] array = c.Split(new char[]
+            {
+                '/'
+            });
+            bool tooFewParts = array.Length < 3;
+            if (tooFewParts)
+            {
+                return false;
+            }
+            bool noName = array[1] == "";
+            if (noName)
+            {
+                return false;
+            }
+            bool unknown = !Comet.Runtime.CometRuntime.TouchClientStatus(array[1], array[2]);
+            if (unknown)
+            {
+                return true;
+            }
+            return false;
+        }
+        /// <summary>
+        /// Completion of the read started in PollLoop. Any failure, missing client or missing
+        /// socket is treated as zero bytes, and the connection is then marked inactive, so the next
+        /// scan drops it.
+        /// </summary>
+        internal void OnReceiveComplete(System.IAsyncResult c)
+        {
+            Models.WebSocketConnection connection = (Models.WebSocketConnection)c.AsyncState;
+            connection.ResetPending();
+            try
+            {
+                bool hasClient = connection.tcpClient != null;
+                if (hasClient)
+                {
+                    bool hasSocket = connection.tcpClient.Client != null;
+                    if (hasSocket)
+                    {
+                        connection.pendingCount = connection.tcpClient.Client.EndReceive(c);
+                    }
+                    else
+                    {
+                        connection.pendingCount = 0;
+                    }
+                }
+                else
+                {
+                    connection.pendingCount = 0;
+                }
+            }
+            catch
+            {
+                connection.pendingCount = 0;
+            }
+            try
+            {
+                bool received = connection.pendingCount > 0;
+                if (received)
+                {
+                    connection.protocolOptions.yz(connection);
+                }
+                else
+                {
+                    connection.MarkInactive();
+                }
+            }
+            catch
+            {
+            }
+            try
+            {
+                // The semaphore is released on every path, so the slot's next read is not held up.
+                // A release error is ignored.
+                CometListener.SlotLocks[connection.retryCount].Release();
+            }
+            catch
+            {
+            }
+        }
+    }
+}

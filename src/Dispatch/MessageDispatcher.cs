@@ -1,0 +1,196 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace Dispatch
+{
+    /// <summary>
+    /// Runs one non-background worker thread per cache shard; each worker drains two listener
+    /// queues.
+    /// </summary>
+    internal class MessageDispatcher
+    {
+        internal static List<Thread> Workers;
+
+        static MessageDispatcher()
+        {
+            Workers = new List<Thread>();
+            for (int i = 0; i < Caching.Engine.CacheManager.GetShardCount(); i++)
+            {
+                Thread iThread = new Thread(RunWorkerLoop);
+                // Foreground threads keep the process alive until every worker returns, which
+                // happens only once sending is suspended.
+                iThread.IsBackground = false;
+                Workers.Add(iThread);
+                iThread.Start(i);
+            }
+        }
+
+        /// <summary>
+        /// Runs the script only for a client id found in FlagsByName, and sends nothing when the
+        /// script cache returns an empty result.
+        /// </summary>
+        internal static void DispatchScript(ref string a_client_id, ref string a_data, string a_url)
+        {
+            bool enter;
+            string result;
+            // FlagsByName is shared with other threads, so the lookup happens under its lock and
+            // the lock is released before the script runs.
+            lock (Runtime.ServerState.FlagsByName)
+            {
+                enter = Runtime.ServerState.FlagsByName.ContainsKey(a_client_id);
+            }
+            if (enter)
+            {
+                result = az.ScriptCache.acm(a_data);
+                if (result != string.Empty)
+                {
+                    if (IxriLin.Comet.CometSettings.LogClientScripts)
+                    {
+                        CacheLogging.CacheLogger.AppendLog(a_client_id, a_url, Licensing2.NativeHelper.DecryptString(16248) + result);
+                    }
+                    if (result == Licensing2.NativeHelper.DecryptString(16276))
+                    {
+                        Comet.Runtime.CometRuntime.TryRegisterClient(a_client_id, a_url);
+                    }
+                    string script_method_string = IxriLin.JSON.Method(Licensing2.NativeHelper.DecryptString(16312), result);
+                    Scripting.ClientScriptSender.SendThrottledScript(ref a_client_id, ref script_method_string);
+                }
+            }
+        }
+
+        internal static void RunWorkerLoop(Object a_thread_id)
+        {
+            // Worker n owns queues 2n and 2n+1; worker 1, for example, alternates between queues 2
+            // and 3.
+            int variableblock = (int)a_thread_id * 2;
+            int variablefb = variableblock;
+            while (true)
+            {
+                if (Scripting.ClientScriptSender.IsSuspended)
+                {
+                    return;
+                }
+
+                // Moving to the other queue first means both owned queues are visited on alternate
+                // passes.
+                variablefb++;
+                if (variablefb >= (variableblock + 2))
+                {
+                    variablefb = variableblock;
+                }
+
+                aa.AsyncPokeRequest[] var_outputs = null;
+                try
+                {
+                    // The queue is copied and cleared in one locked step, so requests added by
+                    // EnqueueMessage during processing wait for the next pass rather than being
+                    // lost.
+                    lock (Runtime.ServerState.ListenersByIndex[variablefb])
+                    {
+                        var_outputs = Runtime.ServerState.ListenersByIndex[variablefb].ToArray();
+                        Runtime.ServerState.ListenersByIndex[variablefb].Clear();
+                    }
+                }
+                catch { }
+
+                if (var_outputs != null)
+                {
+                    for (int output_index = 0; output_index < var_outputs.Length; output_index++)
+                    {
+                        if (Scripting.ClientScriptSender.IsSuspended)
+                        {
+                            break;
+                        }
+
+                        aa.AsyncPokeRequest openedfull_CS_object = var_outputs[output_index];
+                        // An empty rc marks a connection request; anything else is treated as a
+                        // batch of messages.
+                        if (openedfull_CS_object.rc == string.Empty)
+                        {
+                            if (openedfull_CS_object.re != null || openedfull_CS_object.rg != null)
+                            {
+                                Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16356)), openedfull_CS_object.Session);
+                                Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16374)), openedfull_CS_object.rv);
+
+                                Comet.Runtime.CometRuntime.ProcessConnectionRequest(openedfull_CS_object.rb, ref openedfull_CS_object);
+                                string sockId = openedfull_CS_object.sg();
+                                if (EventRouting.EventRouter.hasHandlers && openedfull_CS_object.qz != "")
+                                {
+                                    EventRouting.EventRouter.RaiseClientCreated(ref sockId, ref openedfull_CS_object.qz);
+                                }
+                                else if (IxriLin.Comet.CometWorker.ni != null)
+                                {
+                                    IxriLin.Comet.CometWorker.ni.Invoke(openedfull_CS_object.sg());
+                                }
+                            }
+                            openedfull_CS_object.sl();
+                        }
+                        else
+                        {
+                            // Messages are separated by double quotes, and only the newest
+                            // SenderQueueSize of them are kept; with 10 parts and a size of 4,
+                            // processing starts at index 6.
+                            var messages = openedfull_CS_object.rc.Split('\"');
+                            int messageIdx = 0;
+                            if (messages.Length > IxriLin.Comet.CometSettings.SenderQueueSize)
+                            {
+                                messageIdx = messages.Length - IxriLin.Comet.CometSettings.SenderQueueSize;
+                            }
+                            while (messageIdx < messages.Length)
+                            {
+                                string var_message = messages[messageIdx];
+                                // Suspension ends the worker at once, even partway through a
+                                // batch.
+                                if (Scripting.ClientScriptSender.IsSuspended)
+                                {
+                                    return;
+                                }
+                                if (var_message.IndexOf(openedfull_CS_object.sg() + Licensing2.NativeHelper.DecryptString(16396)) >= 0)
+                                {
+                                    Comet.Runtime.CometRuntime.TryRegisterClient(openedfull_CS_object.sg(), openedfull_CS_object.rz);
+                                }
+                                else
+                                {
+                                    string var_data = ac.ScriptBuilder.sy(openedfull_CS_object.rz, var_message, true);
+                                    Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16414)), openedfull_CS_object.Session);
+                                    Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16432)), openedfull_CS_object.rv);
+                                    string sockId = openedfull_CS_object.sg(); 
+                                    DispatchScript(ref sockId, ref var_data, openedfull_CS_object.rz);
+                                }
+                                messageIdx++;
+                            }
+                            // The request is flagged only after every kept message in the batch
+                            // has been handled.
+                            openedfull_CS_object.sb = true;
+                        }
+                    }
+                }
+                // The short sleep stops a worker from spinning a core while its queues are empty.
+                Thread.Sleep(1);
+            }
+        }
+
+        /// <summary>
+        /// A request with rq of -1 is given a new client id when it has none, and rq is read again
+        /// afterwards so the request lands in the queue picked for that id.
+        /// </summary>
+        internal static void EnqueueMessage(ref aa.AsyncPokeRequest openedfull_CS_object)
+        {
+            int cid = openedfull_CS_object.rq;
+            if (cid == -1)
+            {
+                if (string.IsNullOrEmpty(openedfull_CS_object.sg()))
+                {
+                    openedfull_CS_object.sf(Comet.Runtime.CometRuntime.GenerateClientId(openedfull_CS_object.rz));
+                }
+                cid = openedfull_CS_object.rq;
+            }
+
+            lock (Runtime.ServerState.ListenersByIndex[cid])
+            {
+                Runtime.ServerState.ListenersByIndex[cid].Add(openedfull_CS_object);
+            }
+        }
+    }
+}

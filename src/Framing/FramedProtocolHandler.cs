@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+
+namespace Framing
+{
+    internal class FramedProtocolHandler : Handlers3.ProtocolHandler
+    {
+        internal override void HandleRequest(Models.WebSocketConnection context)
+        {
+            if (context.isOpen)
+            {
+                // The frame is read before the size check, so an oversized message is dropped only
+                // after its header has been parsed.
+                context.SocketState.tc.ReadFrame(context.receiveBuffer, true);
+                if (context.SocketState.tc.uo() > context.maxMessageSize)
+                {
+                    context.MarkInactive();
+                    return;
+                }
+
+                switch (context.SocketState.tc.up())
+                {
+                    case ae.Heartbeat.ConnectionState.Text:
+                        context.SocketState.tw();
+                        break;
+                    case ae.Heartbeat.ConnectionState.Close:
+                        try
+                        {
+                            context.MarkInactive();
+                        }
+                        catch
+                        {
+                            context.MarkInactive();
+                        }
+                        break;
+                    case ae.Heartbeat.ConnectionState.Binary:
+                        //do nothing
+                        break;
+                    case ae.Heartbeat.ConnectionState.Ping:
+                        // The incoming frame is reset to Text before it is cloned, so later frames
+                        // on this connection are not treated as Ping.
+                        context.SocketState.tc.uq(ae.Heartbeat.ConnectionState.Text);
+                        ae.Heartbeat response = context.SocketState.tc.Clone();
+                        response.uq(ae.Heartbeat.ConnectionState.Pong);
+
+                        // The pong carries the ping's payload back to the client.
+                        List<ArraySegment<byte>> random_data = context.SocketState.tc.UnwrapFrame();
+                        foreach (var data in random_data)
+                        {
+                            response.ReadFrame(data.Array, false);
+                        }
+                        context.SocketState.uc(response, false, false);
+                        break;
+                    case ae.Heartbeat.ConnectionState.Pong:
+                        context.SocketState.tc.uq(ae.Heartbeat.ConnectionState.Text);
+                        break;
+                    default:
+                        break;
+                }
+                
+                return;
+            }
+
+
+            // Connections that are not open go on to the next handler in the chain.
+            this.NextHandler.Handle(context);
+        }
+    }
+}

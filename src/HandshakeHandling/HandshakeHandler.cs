@@ -1,0 +1,109 @@
+using Handlers3;
+using HandshakeHandling;
+
+namespace HandshakeHandling
+{
+    internal class HandshakeHandler : Handlers2.ConnectionHandler
+    {
+        protected override bool ValidateRequest(Models.WebSocketConnection context)
+        {
+            // Requests of 8 bytes or fewer are rejected without being parsed.
+            if (context.pendingCount > 8) //request bigger than 8 bytes
+            {
+                //convert context request to http status
+                WebSockets.HandshakeRequest status = new WebSockets.HandshakeRequest(context.httpRequest);
+                //check if this status was valid
+                if (status.IsValid())
+                {
+                    // When a license key is set, the expected origin is replaced by a fixed value
+                    // before the checks below.
+                    if (string.IsNullOrEmpty(Comet.Runtime.CometRuntime.LicenseKey) == false)
+                    {
+                        Handlers2.ConnectionHandler.SetExpectedOrigin(Licensing2.NativeHelper.DecryptString(16606));
+                    }
+
+                    //check if server has checking options
+                    if (string.IsNullOrEmpty(Handlers2.ConnectionHandler.GetExpectedOrigin()) == false)
+                    {
+                        if (Handlers2.ConnectionHandler.GetExpectedOrigin() == Licensing2.NativeHelper.DecryptString(16628))
+                        {
+                            if (!status.Protocol.StartsWith(Licensing2.NativeHelper.DecryptString(16650)) && status.Protocol != Licensing2.NativeHelper.DecryptString(16688))
+                            {
+                                IxriLin.Comet.CometWorker.AddLog(Licensing2.NativeHelper.DecryptString(16724));
+                                return false;
+                            }
+                        }
+                        else if (status.Protocol != Licensing2.NativeHelper.DecryptString(16862) + Handlers2.ConnectionHandler.GetExpectedOrigin())
+                        {
+                            return false;
+                        }
+                    }
+
+
+                    //check if server ask for certain origin
+                    if (string.IsNullOrEmpty(Handlers2.ConnectionHandler.GetExpectedKey()) == false)
+                    {
+                        // The Host header must match the expected key plus a separator plus the
+                        // server's port exactly.
+                        if (status.Host != Handlers2.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(16880) + context.server.lp().ToString())
+                        {
+                            return false;
+                        }
+                    }
+
+                    HandshakeResponses.HandshakeResponse headshake = CreateResponse(status);
+                    // The subprotocol is set from the request after the response is built,
+                    // overwriting what CreateResponse left in it.
+                    headshake.SetSubprotocol(status.GetKey());
+                    SendResponse(headshake, context);
+
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        #region Server accept shakehands request
+
+        private static HandshakeResponses.HandshakeResponse CreateResponse(WebSockets.HandshakeRequest status)
+        {
+            HandshakeResponses.HandshakeResponse response = new HandshakeResponses.HandshakeResponse();
+            // The accept key is computed from the request's Origin value, which here holds the
+            // client key.
+            response.SetAcceptKey(ComputeAcceptKey(status.Origin));
+            response.Location = Licensing2.NativeHelper.DecryptString(16886) + status.Host + status.Path;
+            response.Origin = status.Protocol;
+
+            return response;
+        }
+
+        private static void SendResponse(HandshakeResponses.HandshakeResponse response, Models.WebSocketConnection context)
+        {
+            string response_text = response.ToString();
+            byte[] buffer = System.Text.Encoding.UTF8.GetBytes(response_text);
+            context.SocketState.ue(buffer, true, false);
+        }
+        #endregion
+
+        #region Client
+
+        internal static string ComputeAcceptKey(string key12)
+        {
+            // A missing key gives an empty accept key rather than an exception.
+            if (!string.IsNullOrEmpty(key12))
+            {
+                string key12_ = key12 + Licensing2.NativeHelper.DecryptString(16900);
+                System.Security.Cryptography.SHA1 crypto = System.Security.Cryptography.SHA1.Create();
+                // The accept key is the Base64 of the SHA-1 hash of the client key joined to a
+                // fixed suffix.
+                return System.Convert.ToBase64String(crypto.ComputeHash(System.Text.Encoding.UTF8.GetBytes(key12_)));
+            }
+            else
+            {
+                return string.Empty;
+            }
+        }
+
+        #endregion
+    }
+}

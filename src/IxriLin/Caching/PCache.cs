@@ -1,0 +1,680 @@
+using Caching.Engine;
+using Comet.Runtime;
+using Licensing2;
+using Scripting;
+using Serialization2;
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Web.Caching;
+
+namespace IxriLin.Caching
+{
+    public class PCache : IDisposable
+    {
+        public static readonly TimeSpan NoSlidingExpiration;
+        public static readonly DateTime NoAbsoluteExpiration;
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public void Dispose()
+        {
+            if (cacheId == null)
+            {
+                return;
+            }
+            Dictionary<string, PCache> dictionary;
+            Monitor.Enter(dictionary = partitions[partitionIndex]);
+            try
+            {
+                partitions[partitionIndex].Remove(cacheId);
+                if (partitions.Count == 0)
+                {
+                    CometRuntime.CleanupTimer.Dispose();
+                    timerStarted = false;
+                }
+            }
+            finally
+            {
+                Monitor.Exit(dictionary);
+            }
+        }
+        public static int TimerInterval
+        {
+            [MethodImplAttribute(MethodImplOptions.NoInlining)]
+            get
+            {
+                return timerPeriod;
+            }
+            [MethodImplAttribute(MethodImplOptions.NoInlining)]
+            set
+            {
+                if (value < 6000)
+                {
+                    return;
+                }
+                timerPeriod = value;
+            }
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        private static void OnDomainUnload(object sender, EventArgs e)
+        {
+            try
+            {
+                ClientScriptSender.IsSuspended = true;
+                List<Dictionary<string, PCache>> list;
+                Monitor.Enter(list = partitions);
+                try
+                {
+                    timerStarted = false;
+                    try
+                    {
+                        CometRuntime.CleanupTimer.Dispose();
+                    }
+                    catch
+                    {
+                    }
+                }
+                finally
+                {
+                    Monitor.Exit(list);
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public PCache()
+        {
+            items = new Dictionary<string, PBox>();
+            partitionIndex = (int)(Interlocked.Add(ref partitionCounter, 1L) % (long)CacheManager.GetScaledShardCount());
+            List<Dictionary<string, PCache>> list;
+            Monitor.Enter(list = partitions);
+            try
+            {
+                if (partitions.Count == 0)
+                {
+                    for (int i = 0; i < CacheManager.GetScaledShardCount(); i++)
+                    {
+                        partitions.Add(new Dictionary<string, PCache>());
+                    }
+                }
+            }
+            finally
+            {
+                Monitor.Exit(list);
+            }
+            Dictionary<string, PCache> dictionary;
+            Monitor.Enter(dictionary = partitions[partitionIndex]);
+            try
+            {
+                cacheId = Guid.NewGuid() + NativeHelper.DecryptString(29396) + partitionIndex.ToString();
+                partitions[partitionIndex].Add(cacheId, this);
+            }
+            finally
+            {
+                Monitor.Exit(dictionary);
+            }
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        static PCache()
+        {
+            NoSlidingExpiration = Cache.NoSlidingExpiration;
+            NoAbsoluteExpiration = Cache.NoAbsoluteExpiration;
+            partitions = new List<Dictionary<string, PCache>>();
+            timerStarted = false;
+            timerPeriod = 7000;
+            partitionCounter = 0L;
+            AppDomain.CurrentDomain.DomainUnload += new EventHandler(OnDomainUnload);
+            if (!timerStarted)
+            {
+                timerStarted = true;
+                CometRuntime.CleanupTimer = new Timer(new TimerCallback(TimerTick), null, timerPeriod, -1);
+            }
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        internal static void TimerTick(object state)
+        {
+            Thread.Sleep(1);
+            for (int i = 0; i < CacheManager.GetScaledShardCount(); i++)
+            {
+                string[] array;
+                Dictionary<string, PCache> dictionary;
+                Monitor.Enter(dictionary = partitions[i]);
+                try
+                {
+                    array = new string[partitions[i].Keys.Count];
+                    partitions[i].Keys.CopyTo(array, 0);
+                }
+                finally
+                {
+                    Monitor.Exit(dictionary);
+                }
+                for (int j = 0; j < array.Length; j++)
+                {
+                    if (ClientScriptSender.IsSuspended)
+                    {
+                        try
+                        {
+                            CometRuntime.CleanupTimer.Dispose();
+                        }
+                        catch
+                        {
+                        }
+                        return;
+                    }
+                    PCache pCache;
+                    Dictionary<string, PCache> dictionary2;
+                    Monitor.Enter(dictionary2 = partitions[i]);
+                    try
+                    {
+                        partitions[i].TryGetValue(array[j], out pCache);
+                    }
+                    finally
+                    {
+                        Monitor.Exit(dictionary2);
+                    }
+                    if (pCache != null)
+                    {
+                        string[] keys = pCache.GetKeys();
+                        for (int k = 0; k < keys.Length; k++)
+                        {
+                            string key = keys[k];
+                            if (ClientScriptSender.IsSuspended)
+                            {
+                                try
+                                {
+                                    CometRuntime.CleanupTimer.Dispose();
+                                }
+                                catch
+                                {
+                                }
+                                return;
+                            }
+                            PBox pBox;
+                            Dictionary<string, PBox> dictionary3;
+                            Monitor.Enter(dictionary3 = pCache.items);
+                            try
+                            {
+                                pCache.items.TryGetValue(key, out pBox);
+                            }
+                            finally
+                            {
+                                Monitor.Exit(dictionary3);
+                            }
+                            if (pBox != null && pCache.ExpireItem(key, ref pBox, false))
+                            {
+                                Thread.Sleep(1);
+                            }
+                        }
+                    }
+                }
+            }
+            CometRuntime.CleanupTimer.Change(timerPeriod, -1);
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        internal bool ExpireItem(string key, ref PBox box, bool refresh)
+        {
+            bool flag = false;
+            object obj = null;
+            PBox pBox;
+            Monitor.Enter(pBox = box);
+            try
+            {
+                if (box.AbsoluteExpiration != PCache.NoAbsoluteExpiration && box.AbsoluteExpiration <= DateTime.Now)
+                {
+                    obj = box.StoredObject;
+                    flag = true;
+                }
+                if (refresh && box.SlidingExpiration != PCache.NoSlidingExpiration)
+                {
+                    box.AbsoluteExpiration = DateTime.Now.Add(box.SlidingExpiration);
+                }
+            }
+            finally
+            {
+                Monitor.Exit(pBox);
+            }
+            if (!flag)
+            {
+                return false;
+            }
+            Dictionary<string, PBox> dictionary;
+            Monitor.Enter(dictionary = items);
+            try
+            {
+                items.Remove(key);
+            }
+            finally
+            {
+                Monitor.Exit(dictionary);
+            }
+            if (OnItemRemoved != null)
+            {
+                OnItemRemoved.BeginInvoke(key, obj, CachedItemRemovedReason.Expired, null, null);
+            }
+            return true;
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public object Remove(string key)
+        {
+            PBox pBox;
+            object obj = null;
+            Dictionary<string, PBox> dictionary;
+            Monitor.Enter(dictionary = items);
+            try
+            {
+                items.TryGetValue(key, out pBox);
+                if (pBox != null)
+                {
+                    obj = pBox.StoredObject;
+                    items.Remove(key);
+                }
+            }
+            finally
+            {
+                Monitor.Exit(dictionary);
+            }
+            if (obj == null)
+            {
+                return null;
+            }
+            if (OnItemRemoved != null)
+            {
+                OnItemRemoved.BeginInvoke(key, pBox.StoredObject, CachedItemRemovedReason.Removed, null, null);
+            }
+            return obj;
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public void RemoveNoEvent(string key, out object value)
+        {
+            PBox pBox;
+            Dictionary<string, PBox> dictionary;
+            Monitor.Enter(dictionary = items);
+            try
+            {
+                items.TryGetValue(key, out pBox);
+                if (pBox != null)
+                {
+                    value = pBox.StoredObject;
+                    items.Remove(key);
+                }
+                else
+                {
+                    value = null;
+                }
+            }
+            finally
+            {
+                Monitor.Exit(dictionary);
+            }
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public void Insert(string key, object value)
+        {
+            Insert(key, value, PCache.NoAbsoluteExpiration, PCache.NoSlidingExpiration);
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public void Insert(string key, object value, TimeSpan slidingExpiration)
+        {
+            Insert(key, value, PCache.NoAbsoluteExpiration, slidingExpiration);
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public void Insert(string key, object value, DateTime absoluteExpiration)
+        {
+            Insert(key, value, absoluteExpiration, PCache.NoSlidingExpiration);
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public void Insert(string key, object value, DateTime absoluteExpiration, TimeSpan slidingExpiration)
+        {
+            if (key.Contains(NativeHelper.DecryptString(29402)))
+            {
+                throw new Exception(NativeHelper.DecryptString(29408));
+            }
+            PBox pBox;
+            Dictionary<string, PBox> dictionary;
+            Monitor.Enter(dictionary = items);
+            try
+            {
+                if (items.ContainsKey(key))
+                {
+                    throw new Exception(NativeHelper.DecryptString(29506));
+                }
+                PBox pBox2 = new PBox();
+                pBox2.SlidingExpiration = slidingExpiration;
+                pBox2.AbsoluteExpiration = absoluteExpiration;
+                pBox = pBox2;
+                if (slidingExpiration != PCache.NoSlidingExpiration)
+                {
+                    pBox.AbsoluteExpiration = DateTime.Now.Add(slidingExpiration);
+                }
+                pBox.StoredObject = value;
+                items.Add(key, pBox);
+            }
+            finally
+            {
+                Monitor.Exit(dictionary);
+            }
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public void BackupCache(out byte[] backupData, bool encrypted)
+        {
+            Backup backup = new Backup();
+            foreach (string text in GetKeys())
+            {
+                object obj = Get(text);
+                if (obj == null)
+                {
+                    continue;
+                }
+                PBox.PType = obj.GetType();
+                PBox obj2 = new PBox(obj, items[text]);
+                byte[] array;
+                BinarySerializer.Serialize(out array, obj2);
+                backup.Caches.Add(text + NativeHelper.DecryptString(29588) + PBox.PType.AssemblyQualifiedName, array);
+            }
+            long num;
+            backup.Caches.Add((num = DateTime.Now.ToFileTimeUtc()).ToString(), new byte[num % 40L + 2L]);
+            PBox<Backup> obj3 = new PBox<Backup>(backup);
+            BinarySerializer.Serialize(out backupData, obj3);
+            if (encrypted)
+            {
+                int num2 = backupData.Length % 5;
+                for (int i = 12; i < backupData.Length; i++)
+                {
+                    backupData[i] = (byte)((int)backupData[i] ^ i % 10 + num2);
+                }
+            }
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public void RestoreCache(byte[] backupData, bool isEncrypted)
+        {
+            byte[] array;
+            if (isEncrypted)
+            {
+                array = new byte[backupData.Length];
+                int num = array.Length % 5;
+                for (int i = 0; i < backupData.Length; i++)
+                {
+                    if (i >= 12)
+                    {
+                        array[i] = (byte)((int)backupData[i] ^ i % 10 + num);
+                    }
+                    else
+                    {
+                        array[i] = backupData[i];
+                    }
+                }
+            }
+            else
+            {
+                array = backupData;
+            }
+            object obj = BinarySerializer.Deserialize(ref array);
+            PBox<Backup> obj2 = (PBox<Backup>)obj;
+            Backup backup = (Backup)obj2.StoredObject;
+            foreach (string text in backup.Caches.Keys)
+            {
+                string[] array2 = text.Split(new char[]
+                {
+                    '+'
+                });
+                if (array2.Length > 1)
+                {
+                    PBox.PType = Type.GetType(array2[1]);
+                    array = backup.Caches[text];
+                    obj = BinarySerializer.Deserialize(ref array);
+                    PBox pBox;
+                    Dictionary<string, PBox> dictionary;
+                    Monitor.Enter(dictionary = items);
+                    try
+                    {
+                        items.TryGetValue(array2[0], out pBox);
+                    }
+                    finally
+                    {
+                        Monitor.Exit(dictionary);
+                    }
+                    if (pBox == null)
+                    {
+                        Insert(array2[0], ((PBox)obj).StoredObject, ((PBox)obj).AbsoluteExpiration, ((PBox)obj).SlidingExpiration);
+                    }
+                    else
+                    {
+                        PBox pBox2;
+                        Monitor.Enter(pBox2 = pBox);
+                        try
+                        {
+                            pBox.StoredObject = ((PBox)obj).StoredObject;
+                        }
+                        finally
+                        {
+                            Monitor.Exit(pBox2);
+                        }
+                    }
+                }
+            }
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public object Get(string key)
+        {
+            PBox pBox;
+            Dictionary<string, PBox> dictionary;
+            Monitor.Enter(dictionary = items);
+            try
+            {
+                items.TryGetValue(key, out pBox);
+            }
+            finally
+            {
+                Monitor.Exit(dictionary);
+            }
+            if (pBox == null)
+            {
+                return null;
+            }
+            if (ExpireItem(key, ref pBox, true))
+            {
+                return null;
+            }
+            return pBox.StoredObject;
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        internal void RefreshSliding(string key)
+        {
+            PBox pBox;
+            Dictionary<string, PBox> dictionary;
+            Monitor.Enter(dictionary = items);
+            try
+            {
+                items.TryGetValue(key, out pBox);
+            }
+            finally
+            {
+                Monitor.Exit(dictionary);
+            }
+            if (pBox == null)
+            {
+                return;
+            }
+            PBox pBox2;
+            Monitor.Enter(pBox2 = pBox);
+            try
+            {
+                if (pBox.SlidingExpiration != PCache.NoSlidingExpiration)
+                {
+                    pBox.AbsoluteExpiration = DateTime.Now.Add(pBox.SlidingExpiration);
+                }
+            }
+            finally
+            {
+                Monitor.Exit(pBox2);
+            }
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public bool ContainsKey(string key)
+        {
+            Dictionary<string, PBox> dictionary;
+            Monitor.Enter(dictionary = items);
+            bool result;
+            try
+            {
+                result = items.ContainsKey(key);
+            }
+            finally
+            {
+                Monitor.Exit(dictionary);
+            }
+            return result;
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public object GetNoRefresh(string key)
+        {
+            PBox pBox;
+            Dictionary<string, PBox> dictionary;
+            Monitor.Enter(dictionary = items);
+            try
+            {
+                items.TryGetValue(key, out pBox);
+            }
+            finally
+            {
+                Monitor.Exit(dictionary);
+            }
+            if (pBox == null)
+            {
+                return null;
+            }
+            if (ExpireItem(key, ref pBox, false))
+            {
+                return null;
+            }
+            return pBox.StoredObject;
+        }
+        public object this[string key]
+        {
+            [MethodImplAttribute(MethodImplOptions.NoInlining)]
+            get
+            {
+                return Get(key);
+            }
+            [MethodImplAttribute(MethodImplOptions.NoInlining)]
+            set
+            {
+                PBox pBox;
+                Dictionary<string, PBox> dictionary;
+                Monitor.Enter(dictionary = items);
+                try
+                {
+                    items.TryGetValue(key, out pBox);
+                }
+                finally
+                {
+                    Monitor.Exit(dictionary);
+                }
+                if (pBox == null)
+                {
+                    Insert(key, value);
+                    return;
+                }
+                PBox pBox2;
+                Monitor.Enter(pBox2 = pBox);
+                try
+                {
+                    pBox.StoredObject = value;
+                    if (pBox.SlidingExpiration != PCache.NoSlidingExpiration)
+                    {
+                        pBox.AbsoluteExpiration = DateTime.Now.Add(pBox.SlidingExpiration);
+                    }
+                }
+                finally
+                {
+                    Monitor.Exit(pBox2);
+                }
+            }
+        }
+        public int Count
+        {
+            [MethodImplAttribute(MethodImplOptions.NoInlining)]
+            get
+            {
+                Dictionary<string, PBox> dictionary;
+                Monitor.Enter(dictionary = items);
+                int count;
+                try
+                {
+                    count = items.Count;
+                }
+                finally
+                {
+                    Monitor.Exit(dictionary);
+                }
+                return count;
+            }
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        public string[] GetKeys()
+        {
+            Dictionary<string, PBox> dictionary;
+            Monitor.Enter(dictionary = items);
+            string[] result;
+            try
+            {
+                result = new string[items.Keys.Count];
+                items.Keys.CopyTo(result, 0);
+            }
+            finally
+            {
+                Monitor.Exit(dictionary);
+            }
+            return result;
+        }
+
+        [Serializable]
+        public class Backup
+        {
+            [MethodImplAttribute(MethodImplOptions.NoInlining)]
+            public Backup()
+            {
+                Caches = new Dictionary<string, byte[]>();
+            }
+
+            public Dictionary<string, byte[]> Caches;
+        }
+
+        internal string cacheId;
+
+        internal int partitionIndex;
+
+        internal static List<Dictionary<string, PCache>> partitions;
+
+        internal static bool timerStarted;
+
+        internal static int timerPeriod;
+
+        internal Dictionary<string, PBox> items;
+
+        internal static long partitionCounter;
+
+        public CachedItemRemovedCallback OnItemRemoved;
+    }
+}

@@ -1,0 +1,59 @@
+using System;
+using System.Web;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using aa;
+using Comet.Runtime;
+
+namespace IxriLin.Comet
+{
+    public class IxriLinHandlerNoSession : IHttpAsyncHandler
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public IAsyncResult BeginProcessRequest(HttpContext context, AsyncCallback cb, object extraData)
+        {
+            AsyncPokeRequest result = new AsyncPokeRequest(context, cb, extraData);
+            result.url = context.Request.Url.OriginalString;
+            result.isFromPkIn = true;
+            if (CometRuntime.TryServeHandlerPage(result))
+            {
+                result.SetAsCompleted();
+                return result;
+            }
+            string strSay;
+            strSay = result.GetParam(Strings.Say);
+            if (strSay != Strings.Welcome && strSay != null)
+            {
+                result.clientId = strSay;
+            }
+            else
+            {
+                Interlocked.Increment(ref CometRuntime.PendingTicks);
+                long usrIndex = Interlocked.Read(ref CometRuntime.PendingTicks);
+                if (usrIndex > 99) Interlocked.Exchange(ref CometRuntime.PendingTicks, 0);
+                result.clientId = usrIndex.ToString();
+            }
+            // process it
+            CometRuntime.HandleIncomingRequest(ref result);
+            // return result to finish process
+            return result;
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void EndProcessRequest(IAsyncResult result)
+        {
+        }
+
+        public bool IsReusable
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return true; }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ProcessRequest(HttpContext context)
+        {
+            throw new InvalidOperationException(Exceptions.BeginProcessRequestExpected);
+        }
+
+    }
+}

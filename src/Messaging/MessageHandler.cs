@@ -1,0 +1,191 @@
+using System;
+using System.Threading;
+using System.Web;
+using aa;
+using ClientConnection;
+using Comet.Runtime;
+using IxriLin.Comet;
+using IxriLin.Cube;
+using Runtime;
+using Scripting;
+using Server;
+using Workers;
+
+namespace Messaging
+{
+    /// <summary>
+    /// Cube client message handler
+    /// </summary>
+    internal class MessageHandler
+    {
+        /// <summary>
+        /// Handles the incoming cube messages
+        /// and executes the actions related to message
+        /// </summary>
+        /// <param name="message">The incoming message object</param>
+        public void HandleMessage(Message message)
+        {
+            // Messages that carry this node's own encoded address are skipped, so a node never
+            // replays its own broadcasts.
+            if (message.serverId != CometRuntime.GetEncodedIpAddress())
+            {
+                ExecuteMessage(ref message);
+            }
+        }
+        /// <summary>
+        /// Handles the cube messages that require to stay in order...
+        /// </summary>
+        /// <param name="serverId">The server that sent the message</param>
+        /// <param name="messages">The array of messages to execute</param>
+        public void HandleMessages(string serverId, Message[] messages)
+        {
+            // The whole batch is skipped when it came from this node; otherwise each message runs
+            // in array order.
+            if (serverId != CometRuntime.GetEncodedIpAddress())
+            {
+                foreach (Message item in messages)
+                {
+                    // A copy is needed because a foreach variable cannot be passed by ref.
+                    Message message = item;
+                    ExecuteMessage(ref message);
+                }
+            }
+        }
+        /// <summary>
+        /// Executes the action related to an incoming cube message
+        /// </summary>
+        /// <param name="message">The incoming message object</param>
+        private static void ExecuteMessage(ref Message message)
+        {
+            PollingWorker.Log("SIOn executing task:" + ((Tasks)message.task).ToString());
+            switch ((Tasks)message.task)
+            {
+                case Tasks.SendToAll:
+                    // Broadcast is passed false so it is not sent back out to other nodes.
+                    string msg = message.parameters[0].ToString();
+                    ClientScriptSender.BroadcastScript(ref msg, false);
+                    break;
+                case Tasks.SendToGroup:
+                    // Group id and message; false again keeps the send local to this node.
+                    CometWorker.Groups.Send(message.parameters[0].ToString(), message.parameters[1].ToString(), false);
+                    break;
+                case Tasks.SendMessage:
+                    string id = message.parameters[0].ToString();
+                    string arg = message.parameters[1].ToString();
+                    string groupId = message.parameters[2].ToString();
+                    string cback = "";
+                    // The callback parameter may be null; an empty string is used in that case.
+                    if (message.parameters[3] != null)
+                    {
+                        cback = message.parameters[3].ToString();
+                    }
+                    AsyncPokeRequest listener = new AsyncPokeRequest();
+                    listener.sf(id);
+                    listener.rz = arg;
+                    listener.rv = cback;
+                    ClientScriptSender.FinishContext(ref listener, ref groupId);
+                    break;
+                case Tasks.Tick:
+                    // A Tick from the relay sets the heartbeat that the monitor thread compares to
+                    // detect a stale link; the parameter must box a long or the cast throws.
+                    ConnectionManager.HeartbeatCounter = (long)message.parameters[0];
+                    break;
+                case Tasks.SendToClient:
+                    string uniqueId = message.parameters[0].ToString();
+                    string statement = message.parameters[1].ToString();
+                    ClientScriptSender.SendThrottledScript(ref uniqueId, ref statement);
+                    break;
+                case Tasks.SendMessageOrigin:
+                    // Parameter 0 is the shard index into PendingEntries; it must be below the
+                    // scaled shard count.
+                    int thread = Convert.ToInt32(message.parameters[0]);
+                    string id3 = message.parameters[1].ToString();
+                    string arg3 = message.parameters[2].ToString();
+                    string msg3 = message.parameters[3].ToString();
+                    string owner3 = message.parameters[4].ToString();
+                    CometRuntime.ResponseMode mode = (CometRuntime.ResponseMode)Convert.ToInt16(message.parameters[5]);
+                    // The shard's pending dictionary is locked because polling threads read and
+                    // clear it concurrently.
+                    Monitor.Enter(ServerState.PendingEntries[thread]); // enter the locked area
+                    try
+                    {
+                        // A pending entry keyed by id plus argument means a listener is still
+                        // waiting here, so the message is appended to it; otherwise it is sent on
+                        // directly.
+                        if (ServerState.PendingEntries[thread].ContainsKey(id3 + arg3))
+                        {
+                            ServerState.PendingEntries[thread][id3 + arg3].Content += msg3;
+                            // The latest message's mode wins for the combined content.
+                            ServerState.PendingEntries[thread][id3 + arg3].Channel = mode;
+                        }
+                        else
+                        {
+                            ClientOperations.SendCubeMessage(owner3, id3, msg3);
+                        }
+                    }
+                    finally
+                    {
+                        Monitor.Exit(ServerState.PendingEntries[thread]); // exit the locked area
+                    }
+                    break;
+                case Tasks.Listener:
+                    AsyncPokeRequest request = new AsyncPokeRequest();
+                    request.sf(message.parameters[0].ToString());
+                    request.ra = Convert.ToBoolean(message.parameters[1]);
+                    request.rz = message.parameters[2].ToString();
+                    request.rs = Convert.ToBoolean(message.parameters[3]);
+                    request.rv = message.parameters[4].ToString();
+                    request.rx = message.parameters[5].ToString();
+                    // Parameter 6 is optional; when null, sa keeps its default.
+                    if (message.parameters[6] != null)
+                    {
+                        request.sa = message.parameters[6].ToString();
+                    }
+                    request.si(true);
+                    bool isInvalidUserId = false;
+                    // Any exception while checking the status leaves isInvalidUserId false, so the
+                    // request is still queued.
+                    try
+                    {
+                        Monitor.Enter(ServerState.ClientStatuses[request.rq]);// enter the lock of the client statuses
+                        try
+                        {
+                            // The request is valid only if both the client code and its unique id
+                            // are known on this shard.
+                            if (!ServerState.ClientStatuses[request.rq].ContainsKey(request.sg()))
+                            {
+                                isInvalidUserId = true;
+                            }
+                            else if (!ServerState.ClientStatuses[request.rq][request.sg()].uniqueIds.ContainsKey(request.rz))
+                            {
+                                isInvalidUserId = true;
+                            }
+                            else
+                            {
+                                // Refreshing lastOperation keeps the client from being treated as
+                                // idle.
+                                ServerState.ClientStatuses[request.rq][request.sg()].uniqueIds[request.rz].lastOperation = DateTime.Now;
+                            }
+                        }
+                        finally
+                        {
+                            Monitor.Exit(ServerState.ClientStatuses[request.rq]); // exit the lock.
+                        }
+                    }
+                    catch { }
+                    if (!isInvalidUserId)
+                    {
+                        CometRuntime.TryQueueRequest(ref request, true, true);
+                    }
+                    else
+                    {
+                        // Invalid requests get a NewMessage reply with the status text instead of
+                        // being queued.
+                        request.ru = CometRuntime.ResponseMode.NewMessage;
+                        ClientOperations.SendClientStatus(ref request, "Invalid status or uniqueId");
+                    }
+                    break;
+            }
+        }
+    }
+}

@@ -1,0 +1,42 @@
+using Framing;
+using Handlers3;
+using HandshakeHandling;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+namespace Services
+{
+    internal sealed class ServiceSingleton : FramedProtocolHandler
+    {
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        private ServiceSingleton()
+        {
+            NextHandler = new HandshakeHandler();
+        }
+
+        [MethodImplAttribute(MethodImplOptions.NoInlining)]
+        internal static ServiceSingleton GetInstance()
+        {
+            if (instance != null)
+            {
+                return instance;
+            }
+            object instanceLock;
+            Monitor.Enter(instanceLock = ProtocolHandler.InstanceLock);
+            try
+            {
+                if (instance == null)
+                {
+                    instance = new ServiceSingleton();
+                }
+            }
+            finally
+            {
+                Monitor.Exit(instanceLock);
+            }
+            return instance;
+        }
+
+        private static ServiceSingleton instance;
+    }
+}

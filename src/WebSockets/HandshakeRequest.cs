@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using IxriLin.Comet;
+using System.Runtime.CompilerServices;
+
+namespace WebSockets
+{
+    internal class HandshakeRequest
+    {
+        private const string HandshakeFormat = "GET {0} HTTP/1.1\r\nHost: {2}\r\nOrigin: {1}\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: {4}\r\nSec-WebSocket-Protocol: {3}\r\nSec-WebSocket-Version: 8\r\n{5}";
+        internal string Host;
+        internal string Origin;
+        internal string Protocol;
+        internal string Path;
+        private System.Web.HttpCookieCollection cookies;
+        private string key;
+        private string version;
+        private Dictionary<string, string> headers;
+
+        // [IxriLin Version 2.2.0.5]
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal HandshakeRequest()
+        {
+            // [IxriLin Version 2.2.0.5]
+            // Initialize following fields.
+            this.Host = string.Empty;
+            this.Origin = string.Empty;
+            this.Protocol = string.Empty;
+            this.Path = string.Empty;
+        }
+
+        // [IxriLin Version 2.2.0.5]
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal HandshakeRequest(ay.HttpRequest2 r)
+        {
+            // [IxriLin Version 2.2.0.5]
+            // Initialize following fields.
+            this.Host = string.Empty;
+            this.Origin = string.Empty;
+            this.Protocol = string.Empty;
+            this.Path = string.Empty;
+
+            this.Path = r.acf;
+            this.Origin = r.ach("Origin");
+            this.SetKey(r.ach("Sec-WebSocket-Version"));
+            this.Protocol = r.ach("Sec-WebSocket-Protocol");
+            if (string.IsNullOrEmpty(this.Protocol))
+            {
+                this.Protocol = r.ach("WebSocket-Protocol");
+            }
+            this.Host = r.ach("Sec-WebSocket-Key");
+            this.SetVersion(r.ach("Cookie"));
+            this.SetCookies(r.aca);
+        }
+
+        // [IxriLin Version 2.2.0.5]
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal System.Web.HttpCookieCollection GetCookies()
+        {
+            return this.cookies;
+        }
+
+        // [IxriLin Version 2.2.0.5]
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal void SetCookies(System.Web.HttpCookieCollection c)
+        {
+            this.cookies = c;
+        }
+
+        // [IxriLin Version 2.2.0.5]
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal string GetKey()
+        {
+            return this.key;
+        }
+
+        // [IxriLin Version 2.2.0.5]
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal void SetKey(string value)
+        {
+            this.key = value;
+        }
+
+        // [IxriLin Version 2.2.0.5]
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal string GetVersion()
+        {
+            return this.version;
+        }
+
+        // [IxriLin Version 2.2.0.5]
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal void SetVersion(string value)
+        {
+            this.version = value;
+        }
+
+        // [IxriLin Version 2.2.0.5]
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal Dictionary<string, string> GetHeaders()
+        {
+            return this.headers;
+        }
+
+        // [IxriLin Version 2.2.0.5]
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal void SetHeaders(Dictionary<string, string> value)
+        {
+            this.headers = value;
+        }
+
+        // [IxriLin Version 2.2.0.5]
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal bool IsValid()
+        {
+            return this.Host != null && this.Origin != null && !(int.Parse(this.GetVersion()) < 8);
+        }
+
+        // [IxriLin Version 2.2.0.5]
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override string ToString()
+        {
+            string c = string.Empty;
+            if (this.GetCookies() != null)
+            {
+                c += "Set-Cookie: " + this.GetCookies().ToString() + "\r\n";
+            }
+            c += "\r\n";
+            return string.Format("GET {0} HTTP/1.1\r\nHost: {2}\r\nOrigin: {1}\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: {4}\r\nSec-WebSocket-Protocol: {3}\r\nSec-WebSocket-Version: 8\r\n{5}", new object[]
+				{
+					this.Path,
+					this.Protocol,
+					this.Host,
+					this.GetKey(),
+					this.Origin,
+					c
+				});
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using Handlers3;
+using Framing;
+
+namespace WebSockets2
+{
+    sealed internal class WebSocketHandler : FramedProtocolHandler
+    {
+        static WebSocketHandler instance;
+
+        /// <summary>
+        /// The chain continues with a handler of the same name in the global namespace.
+        /// </summary>
+        private WebSocketHandler()
+        {
+            this.NextHandler = new global::WebSocket.WebSocketHandler();
+        }
+
+        internal static WebSocketHandler GetInstance()
+        {
+            // As in ProtocolHandler, the null check sits outside the lock, so a race can create
+            // two instances.
+            if (instance == null)
+            {
+                lock (ProtocolHandler.InstanceLock)
+                {
+                    instance = new WebSocketHandler();
+                }
+            }
+            return instance;
+        }
+    }
+}

@@ -1,0 +1,364 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Threading;
+
+namespace Workers
+{
+	/// <summary>
+	/// Background worker that round-robins over cache shards: for each shard it drops idle clients,
+	/// drains the shard's message queue and hands the text to waiting listeners.
+	/// </summary>
+	class PollingWorker
+	{
+		internal static List<Thread> Threads = new List<Thread>();
+		/// <summary>
+		/// One cleanup timestamp per shard, indexed by shard number; entries start at
+		/// DateTime.MinValue, so every shard is cleaned on its first visit.
+		/// </summary>
+		private static DateTime[] lastCleanup = new DateTime[Caching.Engine.CacheManager.GetScaledShardCount()];
+		private static Queue<int> shardQueue = new Queue<int>();
+
+		static PollingWorker()
+		{
+			Bootstrap.InliningGuard.Prime();
+			// Every shard index is queued once; workers dequeue a shard, process it and re-enqueue
+			// it, so two threads never process the same shard at the same time.
+			lock (shardQueue)
+			{
+				for (int i = 0; i < Caching.Engine.CacheManager.GetScaledShardCount(); i++)
+					shardQueue.Enqueue(i);
+			}
+		}
+
+		internal static void Log(string message)
+		{
+		}
+
+		/// <summary>
+		/// Runs until ClientScriptSender.IsSuspended is set; leaving the loop any other way throws.
+		/// </summary>
+		internal static void RunLoop(object state)
+		{
+			while (true)
+			{
+				if (Scripting.ClientScriptSender.IsSuspended)
+					break;
+				int shard;
+				lock (shardQueue)
+					shard = shardQueue.Dequeue();
+
+				Dictionary<string, List<aa.AsyncPokeRequest>> listeners;
+				lock (Runtime.ServerState.ListenersByKey)
+					Runtime.ServerState.ListenersByKey.TryGetValue(shard, out listeners);
+
+				TimeSpan elapsed = DateTime.Now - lastCleanup[shard];
+				// Idle-client sweeps run at most once per 7.5 seconds per shard.
+				if (elapsed.TotalMilliseconds > 7500)
+				{
+					Dictionary<string, string> expired = new Dictionary<string, string>();
+					// A unique id counts as expired when its last operation is older than
+					// ConnectionLostTimeout plus ListenerTimeout, in milliseconds. For example,
+					// 20000 + 10000 means 30 seconds of silence.
+					DateTime threshold = DateTime.Now.AddMilliseconds(-1 *
+						(IxriLin.Comet.CometSettings.ConnectionLostTimeout + IxriLin.Comet.CometSettings.ListenerTimeout));
+					Dictionary<string, IxriLin.Comet.ClientCodeStatus> statuses = Runtime.ServerState.ClientStatuses[shard];
+					// Expired ids are collected under the lock and unregistered after it is
+					// released, so the statuses dictionary is not changed while it is being
+					// enumerated.
+					lock (statuses)
+					{
+						foreach (string clientId in statuses.Keys)
+						{
+							IxriLin.Comet.ClientCodeStatus status = statuses[clientId];
+							foreach (string uniqueId in status.uniqueIds.Keys)
+							{
+								if (status.uniqueIds[uniqueId].lastOperation < threshold)
+									expired[uniqueId] = clientId;
+							}
+						}
+					}
+					foreach (string uniqueId in expired.Keys)
+					{
+						string clientId = expired[uniqueId];
+						Log(Licensing2.NativeHelper.DecryptString(300) + clientId + Licensing2.NativeHelper.DecryptString(318));
+						Comet.Runtime.CometRuntime.UnregisterClient(clientId, uniqueId);
+					}
+					lastCleanup[shard] = DateTime.Now;
+					expired.Clear();
+				}
+
+				string received = string.Empty;
+				lock (Runtime.ServerState.QueuesByIndex[shard])
+				{
+					// With no listener table for the shard, queued messages have nobody to go to
+					// and are discarded.
+					if (listeners == null)
+						Runtime.ServerState.QueuesByIndex[shard].Clear();
+					else
+					{
+						StringBuilder buffer = new StringBuilder();
+						// All queued messages are concatenated into one payload, so every listener
+						// on the shard receives the same batch in this pass.
+						while (Runtime.ServerState.QueuesByIndex[shard].Count > 0)
+							buffer.Append(Runtime.ServerState.QueuesByIndex[shard].Dequeue());
+						if (buffer.Length > 0)
+							received = buffer.ToString();
+					}
+				}
+				if (listeners != null)
+				{
+					List<string> removedKeys = new List<string>();
+					lock (listeners)
+					{
+						foreach (string key in listeners.Keys)
+						{
+							if (Scripting.ClientScriptSender.IsSuspended)
+								break;
+							int count = listeners[key].Count, active = 0;
+							// First pass: count requests that still have a live response and a
+							// mode other than None. The count is decremented per delivery below.
+							for (int i = count - 1; i >= 0; i--)
+							{
+								aa.AsyncPokeRequest request = listeners[key][i];
+								if (request.re != null && request.ru != Comet.Runtime.CometRuntime.ResponseMode.None)
+									active++;
+							}
+							// Walks backwards so RemoveAt(i) does not shift the indices still to
+							// be visited.
+							for (int i = count - 1; i >= 0; i--)
+							{
+								aa.AsyncPokeRequest request = listeners[key][i];
+								if (Scripting.ClientScriptSender.IsSuspended)
+									return;
+								// Mode None marks a finished request: it is removed and released,
+								// and a status is sent back.
+								if (request.ru == Comet.Runtime.CometRuntime.ResponseMode.None)
+								{
+									listeners[key].RemoveAt(i);
+									request.sl();
+									Server.ClientOperations.SendClientStatus(ref request, Licensing2.NativeHelper.DecryptString(360));
+									Log(Licensing2.NativeHelper.DecryptString(496) + key + Licensing2.NativeHelper.DecryptString(514));
+									continue;
+								}
+
+								if (request.re != null || request.rx != null)
+								{
+									Comet.Runtime.CometRuntime.ResponseMode mode = Comet.Runtime.CometRuntime.ResponseMode.Faulted;
+									if (request.rw == null)
+									{
+										String content = received;
+										// Text buffered on this request is appended after the
+										// shared batch, and the buffer is emptied so it is not
+										// sent twice.
+										if (request.ry.Length > 0)
+										{
+											content = content + request.ry;
+											request.ry.Remove(0, request.ry.Length);
+										}
+										if (request.rx != null)
+											Comet.Runtime.CometRuntime.FinishConnection(ref request, out mode, false, 0, ref content);
+										else
+											Comet.Runtime.CometRuntime.FinishConnection(ref request, out mode, false, --active, ref content);
+									}
+									else
+									{
+										bool done = false;
+										Runtime.ServerState.PendingEntry entry = null;
+										lock (Runtime.ServerState.PendingEntries[request.rq])
+										{
+											Runtime.ServerState.PendingEntry pending = null;
+											// The pending entry is looked up by sg() plus rz but
+											// written back under key plus rz; the content is taken
+											// and the original entry is emptied.
+											Runtime.ServerState.PendingEntries[request.rq].TryGetValue(request.sg() + request.rz, out pending);
+											if (pending != null)
+											{
+												entry = new Runtime.ServerState.PendingEntry(pending.Content, pending.Channel);
+												pending.Content = "";
+												Runtime.ServerState.PendingEntries[request.rq][key + request.rz] = pending;
+											}
+										}
+										if (entry != null)
+										{
+											request.ru = entry.Channel;
+											bool valid = Server.ClientOperations.ValidateClient(ref request, entry.Content);
+											if (!valid)
+												Server.ClientOperations.SendCubeMessage(request.rw, key, entry.Content);
+											if (request.ru != Comet.Runtime.CometRuntime.ResponseMode.Faulted)
+												done = true;
+										}
+										// The request is retired when no pending entry exists or
+										// when validation left its mode other than Faulted;
+										// otherwise it stays for the next pass.
+										if (entry == null || done)
+										{
+											Log(Licensing2.NativeHelper.DecryptString(576) + request.sg() + Licensing2.NativeHelper.DecryptString(594));
+											if (request.rr)
+												request.sl();
+											listeners[key].RemoveAt(i);
+											lock (Runtime.ServerState.PendingEntries[request.rq])
+												Runtime.ServerState.PendingEntries[request.rq].Remove(request.sg() + request.rz);
+										}
+										continue;
+									}
+									request.ru = mode;
+									if (mode != Comet.Runtime.CometRuntime.ResponseMode.Faulted)
+									{
+										if (request.ru == Comet.Runtime.CometRuntime.ResponseMode.None)
+										{
+											// A finished connection has its last-operation time
+											// pushed back by ListenerTimeout, which brings it
+											// closer to the idle sweep threshold.
+											lock (Runtime.ServerState.ClientStatuses[shard])
+											{
+												if (Runtime.ServerState.ClientStatuses[shard].ContainsKey(key))
+													if (Runtime.ServerState.ClientStatuses[shard][key].uniqueIds.ContainsKey(request.rz))
+														Runtime.ServerState.ClientStatuses[shard][key].uniqueIds[request.rz].lastOperation = DateTime.Now.AddMilliseconds(
+															-1 * IxriLin.Comet.CometSettings.ListenerTimeout);
+											}
+											request.rl = false;
+										}
+										else if (request.re != null)
+										{
+											request.rl = true;
+											// When this is the only listener for the key, it is
+											// released but kept in the list with its response
+											// cleared, so the key is not left without a request.
+											if (listeners[key].Count == 1)
+											{
+												Log(Licensing2.NativeHelper.DecryptString(676) + key + Licensing2.NativeHelper.DecryptString(694));
+												request.sl();
+												request.re = null;
+												continue;
+											}
+										}
+										Log(Licensing2.NativeHelper.DecryptString(820) + key + Licensing2.NativeHelper.DecryptString(838));
+										listeners[key].RemoveAt(i);
+										request.sl();
+									}
+									continue;
+								}
+
+								// Requests without a response object get the text pushed through
+								// the session manager when one exists; otherwise the batch is
+								// buffered on the request for its next poll.
+								if (request.rw == null)
+									if (received.Length > 0 || request.ry.Length > 0)
+									{
+										bool delivered = false;
+										if (CometSessions.CometClientManager.Client != null)
+										{
+											if (request.ry.Length > 0)
+											{
+												string message = request.ry.ToString();
+												if (received.Length > 0)
+													message += received;
+												if (CometSessions.CometClientManager.NotifySubscriber(key, request.rz, ref message))
+												{
+													request.ry.Remove(0, request.ry.Length);
+													delivered = true;
+												}
+											}
+											else 
+											{
+												lock (CometSessions.CometClientManager.PendingRequests[request.rq])
+												{
+													if (CometSessions.CometClientManager.PendingRequests[request.rq].ContainsKey(key))
+														if (CometSessions.CometClientManager.PendingRequests[request.rq][key].ContainsKey(request.rz))
+															delivered = true;
+												}
+											}
+										}
+										if (!delivered)
+										{
+											if (received.Length > 0)
+											{
+												// Undelivered text is appended to the request's own
+												// buffer so it is not lost when the shared batch is
+												// discarded.
+												listeners[key][i].ry.Append(received);
+											}
+										} else
+										{
+											Log(Licensing2.NativeHelper.DecryptString(938) + key + Licensing2.NativeHelper.DecryptString(956));
+											listeners[key].RemoveAt(i);
+											request.sl();
+										}
+									}
+							}
+						}
+					}
+					if (Scripting.ClientScriptSender.IsSuspended)
+						break;
+					if (removedKeys.Count > 0)
+					{
+						foreach (string key in removedKeys)
+							lock (listeners)
+								listeners.Remove(key);
+						removedKeys.Clear();
+					}
+					Dictionary<string, List<aa.AsyncPokeRequest>> incoming = new Dictionary<string, List<aa.AsyncPokeRequest>>();
+					// Newly arrived listeners are moved out under the origin lock and merged
+					// afterwards, so the origin table is locked only briefly.
+					lock (Runtime.ServerState.OriginListeners[shard])
+					{
+						foreach (string key in Runtime.ServerState.OriginListeners[shard].Keys)
+						{
+							if (!incoming.ContainsKey(key))
+								incoming.Add(key, new List<aa.AsyncPokeRequest>());
+							incoming[key].AddRange(Runtime.ServerState.OriginListeners[shard][key]);
+						}
+						Runtime.ServerState.OriginListeners[shard].Clear();
+					}
+					if (incoming.Count > 0)
+					{
+						lock (listeners)
+						{
+							foreach (string key in incoming.Keys)
+							{
+								if (!listeners.ContainsKey(key))
+									listeners.Add(key, new List<aa.AsyncPokeRequest>());
+								List<aa.AsyncPokeRequest> added = incoming[key];
+								List<aa.AsyncPokeRequest> existing = listeners[key];
+								foreach (aa.AsyncPokeRequest request in added)
+								{
+									int existingCount = existing.Count;
+									for (int j = existingCount - 1; j >= 0; j--)
+									{
+										// A new request replaces an older one with the same unique
+										// id and no response, and inherits that request's buffered
+										// text. Only the first match is replaced.
+										if (existing[j].re == null && request.rz == existing[j].rz)
+										{
+											if (existing[j].ry.Length > 0)
+											{
+												request.ry.Append(existing[j].ry);
+											}
+											existing.RemoveAt(j); break;
+										}
+									}
+								}
+								existing.AddRange(added);
+							}
+						}
+						incoming.Clear();
+					}
+				}
+				if (Scripting.ClientScriptSender.IsSuspended)
+					break;
+				lock (shardQueue)
+					shardQueue.Enqueue(shard);
+				// A short sleep keeps idle threads from spinning at full CPU.
+				Thread.Sleep(1);
+			}
+			if (!Scripting.ClientScriptSender.IsSuspended)
+				throw new Exception(Licensing2.NativeHelper.DecryptString(1026));
+		}
+
+		public PollingWorker()
+		{
+			Bootstrap.InliningGuard.Prime();
+		}
+	}
+}
