@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using aa;
 using IxriLin.Comet;
 using Runtime;
 using Hashing;
@@ -87,30 +88,30 @@ namespace CacheBuffers {
             scripts = null;
             chunkedModeOverflow = false;
             int i = 0;
-            lock (ServerState.ItemsByIndex[c.CidPath]) {
-                if (ServerState.ItemsByIndex[c.CidPath].ContainsKey(c.ClidCuid)) {
+            lock (ServerState.ItemsByIndex[c.rq]) {
+                if (ServerState.ItemsByIndex[c.rq].ContainsKey(c.sg())) {
                     if (CometSettings.QueueLength > 0) {
                         // The whole buffer is drained below, so the queue bookkeeping starts again
                         // from zero.
-                        ServerState.ItemsByIndex[c.CidPath][c.ClidCuid].QueueCount = 0;
-                        ServerState.ItemsByIndex[c.CidPath][c.ClidCuid].MessageSizes.Clear();
+                        ServerState.ItemsByIndex[c.rq][c.sg()].QueueCount = 0;
+                        ServerState.ItemsByIndex[c.rq][c.sg()].MessageSizes.Clear();
                     }
-                    scripts = ServerState.ItemsByIndex[c.CidPath][c.ClidCuid].Buffer.ToString();
+                    scripts = ServerState.ItemsByIndex[c.rq][c.sg()].Buffer.ToString();
                     i = scripts.Length;
                     if (i > 0) {
                         if (CometSettings.ChunkedMode) {
                             // ChunkBytes counts chars delivered since the last overflow. Once it
                             // exceeds 200000, the overflow flag is set and the count starts again
                             // from 0.
-                            ServerState.ItemsByIndex[c.CidPath][c.ClidCuid].ChunkBytes += (long)i;
-                            if (ServerState.ItemsByIndex[c.CidPath][c.ClidCuid].ChunkBytes > 200000) {
+                            ServerState.ItemsByIndex[c.rq][c.sg()].ChunkBytes += (long)i;
+                            if (ServerState.ItemsByIndex[c.rq][c.sg()].ChunkBytes > 200000) {
                                 chunkedModeOverflow = true;
-                                ServerState.ItemsByIndex[c.CidPath][c.ClidCuid].ChunkBytes = 0;
+                                ServerState.ItemsByIndex[c.rq][c.sg()].ChunkBytes = 0;
                             }
                         }
                         // Removes only the chars just read, under the same lock, so nothing
                         // appended later can be lost between the read and the removal.
-                        ServerState.ItemsByIndex[c.CidPath][c.ClidCuid].Buffer.Remove(0, i);
+                        ServerState.ItemsByIndex[c.rq][c.sg()].Buffer.Remove(0, i);
                     }
                 }
             }

@@ -6,6 +6,7 @@ using Runtime;
 using Hashing;
 using Caching.Engine;
 using Comet.Runtime;
+using ac;
 
 namespace CacheLogging {
     internal class CacheLogger {
@@ -41,7 +42,7 @@ namespace CacheLogging {
                     for (i = 0; i < CacheManager.GetScaledShardCount(); i++) {
                         foreach (string r in ServerState.GroupMembers[i].Keys) {
                             // The part before the first dot is the client ID. The part after it is
-                            // the source, which is passed to ScriptBuilder.Encrypt.
+                            // the source, which is passed to ScriptBuilder.sy.
                             string[] x = r.Split(new char[] { '.' });
                             myFile.WriteLine("Script stream in unification line: ");
                             myFile.WriteLine("Code generated for cuid (client unique id): " + x[0]);
@@ -49,7 +50,7 @@ namespace CacheLogging {
                             foreach (string c in ServerState.GroupMembers[i][r]) {
                                 string c2 = c;
                                 if (c.Contains("script>") || c.Contains("\"script\""))
-                                    c2 = ScriptBuilder.Encrypt(x[1], c2, true);
+                                    c2 = ScriptBuilder.sy(x[1], c2, true);
                                 myFile.WriteLine(c2);
                             }
                         }
@@ -118,10 +119,10 @@ namespace CacheLogging {
                                 string[] sl = r.Split(new char[] { '.' });
                                 for (int i = 0; i < lls.Length; i++) {
                                     string c = lls[i];
-                                    // Script-looking lines are passed through Encrypt with the
+                                    // Script-looking lines are passed through ScriptBuilder.sy with the
                                     // source part of the key, the same way as in ExportLog.
                                     if (c.Contains("script>") || c.Contains("\"script\""))
-                                        c = ScriptBuilder.Encrypt(sl[1], c, true);
+                                        c = ScriptBuilder.sy(sl[1], c, true);
                                     lls[i] = c;
                                 }
                                 allr.AddRange(lls);

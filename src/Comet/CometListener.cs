@@ -10,6 +10,7 @@ namespace Comet
     internal class CometListener : Networking2.SocketListenerBase, IDisposable
     {
         internal z.BackgroundTask Dispatcher;
+        internal readonly PolicyResponder lw;
         internal Callbacks.ContextAction ConnectedHandler;
         internal Callbacks.ContextAction ReceivedHandler;
         internal Callbacks.ContextAction ClosedHandler;
@@ -38,7 +39,29 @@ namespace Comet
             this.IdleTimeout = TimeSpan.FromMinutes(1.0);
             this.contextRoot = string.Empty;
             this.contextName = string.Empty;
+            this.lw = new PolicyResponder(this);
             #endregion
+        }
+
+        /// <summary>
+        /// Answers the fixed policy request (a Flash socket policy request) that ProtocolHandler
+        /// hands over: it sends the policy for this listener's port and closes the client.
+        /// </summary>
+        internal class PolicyResponder
+        {
+            private readonly CometListener listener;
+
+            internal PolicyResponder(CometListener listener)
+            {
+                this.listener = listener;
+            }
+
+            internal void qx(TcpClient client)
+            {
+                string policy = "<?xml version=\"1.0\"?><cross-domain-policy><allow-access-from domain=\"*\" to-ports=\"" + this.listener.get_ListenPort() + "\" /></cross-domain-policy>\0";
+                client.Client.Send(System.Text.Encoding.UTF8.GetBytes(policy));
+                client.Close();
+            }
         }
 
         internal string ContextName
@@ -252,7 +275,7 @@ namespace Comet
                                     // message only if its client is still known. A connection
                                     // without a request falls through to the else branch, and its
                                     // activity time is refreshed.
-                                    drop = !CometListener.ShouldDisconnect(connection.httpRequest.acf);
+                                    drop = !CometListener.ShouldDisconnect(connection.httpRequest.Path);
                                 }
                                 bool close = drop;
                                 if (close)
@@ -386,7 +409,7 @@ namespace Comet
                 bool received = connection.pendingCount > 0;
                 if (received)
                 {
-                    connection.protocolOptions.yz(connection);
+                    connection.protocolOptions.HandleRequest(connection);
                 }
                 else
                 {

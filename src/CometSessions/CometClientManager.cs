@@ -98,9 +98,9 @@ namespace CometSessions {
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void ProcessPollRequest(ad.CallContext c)
         {
-            // Requests without a provider key are ignored and left open. The same goes for an
-            // empty client id or a key that does not start with "H".
-            if (c.ProviderKey == null) { return; }
+            // Requests without a received message are ignored and left open. The same goes for an
+            // empty client id or a message that does not start with "H".
+            if (c.tc == null) { return; }
 
             if (c.GetRequestInfo().Path == "") { c.Close(); return; }
             string acf = c.GetRequestInfo().Path;
@@ -116,20 +116,18 @@ namespace CometSessions {
 
             if (string.IsNullOrEmpty(clientId)) { return; }
 
-            string httpproviderid = c.ProviderKey.ToString();
+            string httpproviderid = c.tc.ToString();
 
             if (!httpproviderid.StartsWith("H")) { return; }
 
             httpproviderid = httpproviderid.Substring(1);
 
             aa.AsyncPokeRequest cli = new aa.AsyncPokeRequest(c, null, null);
-            cli.IsSocketRequest = true;
-            cli.SetClientId(clientId);
-            cli.ProviderId = httpproviderid;
-            cli.IsNewClient = false;
-            cli.HandlerName = handlerName;
-            cli.ConnectionState = c.ConnectionState;
-            cli.IsCometRequest = true;
+            cli.rh = true;
+            cli.sf(clientId);
+            cli.rc = httpproviderid;
+            cli.rz = handlerName;
+            cli.si(true);
 
               // The encoded IP address is used as lastId when the path carries no fourth segment.
               string lastId = CometRuntime.GetEncodedIpAddress();
@@ -186,11 +184,11 @@ namespace CometSessions {
 
                         string msg = message;
 
-                        msg = ac.ScriptBuilder.WrapForClient(uniqueName, msg, false);
+                        msg = ac.ScriptBuilder.sy(uniqueName, msg, false);
 
                         // The write happens while the shard lock is held, so a slow connection
                         // holds up every client in that shard.
-                        provider.Write(msg, false, false);
+                        provider.ud(msg, false, false);
                     }
                 }
                 else { return false; }
@@ -220,9 +218,9 @@ namespace CometSessions {
 
                         string msg = message;
 
-                        msg = ac.ScriptBuilder.WrapForClient(cl, msg, false);
+                        msg = ac.ScriptBuilder.sy(cl, msg, false);
 
-                        provider.Write(msg, false, false);
+                        provider.ud(msg, false, false);
                     }
                 }
                 else { return false; }
@@ -257,16 +255,16 @@ namespace CometSessions {
             if (parts[3] != CometRuntime.GetEncodedIpAddress()) { c.Close(); return; }
 
             aa.AsyncPokeRequest cli = new aa.AsyncPokeRequest();
-            cli.SetClientId(clientId);
+            cli.sf(clientId);
 
             c.ClientId = clientId;
             // The closed handler is set before the connection is stored, so a close calls
             // RegisterPath for the shard that owns this client.
-            c.SetClosedHandler(CometClientManager.ResponseHandlers[cli.PoolIndex]);
+            c.tz(CometClientManager.ResponseHandlers[cli.rq]);
 
-            lock (CometClientManager.PendingRequests[cli.PoolIndex])
+            lock (CometClientManager.PendingRequests[cli.rq])
             {
-                Dictionary<string, Dictionary<string, ad.CallContext>> listener = CometClientManager.PendingRequests[cli.PoolIndex];
+                Dictionary<string, Dictionary<string, ad.CallContext>> listener = CometClientManager.PendingRequests[cli.rq];
 
                 if (listener.ContainsKey(clientId))
                 {
@@ -378,7 +376,7 @@ namespace CometSessions {
                             {
                                 foreach (ad.CallContext listener in dereference_all.Values)
                                 {
-                                    try { listener.Write("slm", false, false); }
+                                    try { listener.ud("slm", false, false); }
                                     catch { }
 
                                     listener.Close();

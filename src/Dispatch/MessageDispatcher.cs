@@ -110,7 +110,7 @@ namespace Dispatch
                         {
                             if (openedfull_CS_object.re != null || openedfull_CS_object.rg != null)
                             {
-                                Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16356)), openedfull_CS_object.Session);
+                                Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16356)), openedfull_CS_object.rf);
                                 Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16374)), openedfull_CS_object.rv);
 
                                 Comet.Runtime.CometRuntime.ProcessConnectionRequest(openedfull_CS_object.rb, ref openedfull_CS_object);
@@ -153,7 +153,7 @@ namespace Dispatch
                                 else
                                 {
                                     string var_data = ac.ScriptBuilder.sy(openedfull_CS_object.rz, var_message, true);
-                                    Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16414)), openedfull_CS_object.Session);
+                                    Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16414)), openedfull_CS_object.rf);
                                     Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16432)), openedfull_CS_object.rv);
                                     string sockId = openedfull_CS_object.sg(); 
                                     DispatchScript(ref sockId, ref var_data, openedfull_CS_object.rz);

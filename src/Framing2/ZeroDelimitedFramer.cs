@@ -51,7 +51,7 @@ namespace Framing2
 
                     if (endIndex != -1)
                     {
-                        um = ConnectionState.Closed;
+                        um = ConnectionState.Text;
                     }
                     else
                     {
@@ -75,7 +75,7 @@ namespace Framing2
                     Array.Copy(data, startIndex, payload, 0, endIndex - startIndex);
                     un.Add(new ArraySegment<byte>(payload));
 
-                    if (up() == ConnectionState.Closed)
+                    if (up() == ConnectionState.Text)
                     {
                         un.Add(new ArraySegment<byte>(new[] { EndMarker }));
                     }

@@ -40,7 +40,6 @@ namespace Handlers2
 			if (ValidateRequest(connection))
 			{
 				connection.SocketState.ti = connection.httpRequest.acc;
-				connection.SocketState.tj = connection.httpRequest.acf;
 				connection.isOpen = true;
 				connection.SocketState.tt();
 			}

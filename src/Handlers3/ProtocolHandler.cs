@@ -50,7 +50,7 @@ namespace Handlers3
         internal void ProcessHandshake(Models.WebSocketConnection context)
         {
             //00Aa: Handle Client Request
-            string var_full_request = Encoding.UTF8.GetString(context.receiveBuffer, 0, context.pendingCount);
+            string var_full_request = System.Text.Encoding.UTF8.GetString(context.receiveBuffer, 0, context.pendingCount);
             // A request matching this fixed string goes to the server's own handler and the
             // connection is then marked inactive.
             if (var_full_request == Licensing2.NativeHelper.DecryptString(16454))
@@ -68,7 +68,7 @@ namespace Handlers3
             {
                 case ax.ProtocolVersion.Http11: //protocol is HTTP 1.1 
                     context.protocolOptions = WebSockets2.WebSocketHandler.GetInstance();
-                    context.SocketState.tc = new bg.ZeroDelimitedFramer();
+                    context.SocketState.tc = new Framing2.ZeroDelimitedFramer();
                     break;
                 case ax.ProtocolVersion.WebSocket: //protocol is a WebSocket
                     context.protocolOptions = Services.ServiceSingleton.GetInstance();

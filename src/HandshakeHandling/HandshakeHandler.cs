@@ -45,7 +45,7 @@ namespace HandshakeHandling
                     {
                         // The Host header must match the expected key plus a separator plus the
                         // server's port exactly.
-                        if (status.Host != Handlers2.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(16880) + context.server.lp().ToString())
+                        if (status.Host != Handlers2.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(16880) + context.server.get_ListenPort().ToString())
                         {
                             return false;
                         }

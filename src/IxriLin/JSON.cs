@@ -26,15 +26,14 @@ namespace IxriLin
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static string Tidy(string parameter)
 		{
-			// In Base64 mode a "\r\n" pair stays as "\r\\n"; otherwise, since "\n" is replaced
-			// first, the last Replace matches nothing.
+			// In Base64 mode a "\r\n" pair stays as "\r\\n".
 			if (CometSettings.Base64Enabled)
 			{
 				return parameter.Replace("\t", "\\t").Replace("\n", "\\n");
 			}
 			else
 			{
-				return parameter.Replace("\t", "\\t").Replace("\n", "\\n").Replace("\r\n", "\\n");
+				return parameter.Replace("\t", "\\t").Replace("\r\n", "\\n").Replace("\n", "\\n");
 			}
 		}
 
@@ -64,7 +63,7 @@ namespace IxriLin
 			var tpe=parameter.GetType();
 			// Elements of these primitive array types are written with plain ToString, which skips
 			// the per-element type dispatch.
-			if (tpe == typeof(byte[]) || tpe == typeof(bool[]) || tpe == typeof(int[]) || tpe == typeof(double[]) || tpe == typeof(decimal[]) || tpe == typeof(float[]) || tpe == typeof(long[]))
+			if (tpe == typeof(byte[]) || tpe == typeof(int[]) || tpe == typeof(double[]) || tpe == typeof(decimal[]) || tpe == typeof(float[]) || tpe == typeof(long[]))
 			{
 				is_valueType = true;
 			}
@@ -364,9 +363,8 @@ namespace IxriLin
 							// String keys are quoted and escaped, while other keys use plain
 							// ToString.
 							string keyText = key is string ? ValueTo(string.Empty, key) : key.ToString();
-							// Each pair is written as {"IxriLinKey":k,"IxriLinValue":v, and the
-							// closing brace is not appended here.
-							jsonData += "{\"IxriLinKey\":" + keyText + ",\"IxriLinValue\":" + ValueTo(key.ToString(), valsArr.GetValue(i));
+							// Each pair is written as {"IxriLinKey":k,"IxriLinValue":v}.
+							jsonData += "{\"IxriLinKey\":" + keyText + ",\"IxriLinValue\":" + ValueTo(key.ToString(), valsArr.GetValue(i)) + "}";
 						}
 						jsonData += "]";
 					}

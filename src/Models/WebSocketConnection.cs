@@ -67,7 +67,7 @@ namespace Models
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void ResetPending()
         {
-            if (this.SocketState.tc != null && this.SocketState.tc.up() == ae.Heartbeat.ConnectionState.Expired)
+            if (this.SocketState.tc != null && this.SocketState.tc.up() == ae.Heartbeat.ConnectionState.Text)
             {
                 this.SocketState.tc.uu();
             }

@@ -12,6 +12,8 @@ namespace Networking
 {
 	partial class ServerConnection
 	{
+		internal enum ConnectionState { Initializing, Connecting, Connected }
+
 		/// <summary>
 		/// Client side of a socket connection that performs the handshake against host and port.
 		/// </summary>
@@ -92,11 +94,9 @@ namespace Networking
 			using (connection = new Models.WebSocketConnection(null, client))
 			{
 				connection.SocketState.tc = new WebSocketProtocol();
-				connection.SocketState.tx(OpenHandler);
-				connection.SocketState.ty(CloseHandler);
-				connection.SocketState.tz(MessageHandler);
-				connection.SocketState.ua(PingHandler);
-				connection.SocketState.ub(ErrorHandler);
+				connection.SocketState.ty(OpenHandler);
+				connection.SocketState.tz(CloseHandler);
+				connection.SocketState.ub(MessageHandler);
 				connection.SocketState.ts();
 				// sendLock makes sure only one receive is outstanding; OnReceive releases it after
 				// processing.
@@ -134,7 +134,7 @@ namespace Networking
 			// computed from it.
 			handshake.Origin = CreateKey();
 			handshake.Path = Origin;
-			client.Client.Send(Encoding.UTF8.GetBytes(handshake.ToString()));
+			client.Client.Send(System.Text.Encoding.UTF8.GetBytes(handshake.ToString()));
 		}
 
 		private void ProcessHandshakeResponse(Models.WebSocketConnection received)
@@ -160,14 +160,14 @@ namespace Networking
 				// parsed as part of the handshake.
 				byte[] data = new byte[received.pendingCount];
 				Array.Copy(received.receiveBuffer, 0, data, 0, received.pendingCount);
-				received.SocketState.tc.uw(data, false);
+				received.SocketState.tc.ReadFrame(data, false);
 				ProcessHandshakeResponse(received);
 				received.SocketState.tc.uu();
 			}
 			else
 			{
-				received.SocketState.tc.uw(received.receiveBuffer, true);
-				if (received.SocketState.tc.up() == Heartbeat.ConnectionState.Chunked)
+				received.SocketState.tc.ReadFrame(received.receiveBuffer, true);
+				if (received.SocketState.tc.up() == Heartbeat.ConnectionState.Text)
 				{
 					received.SocketState.tw();
 					received.SocketState.tc.uu();

@@ -214,8 +214,8 @@ namespace Scripting
 
             var message = new IxriLin.Cube.Message();
             message.parameters.Add(script);
-            message.task = IxriLin.Cube.CP.dr;
-            message.reason = IxriLin.Cube.CR.ds;
+            message.task = (int)IxriLin.Cube.Tasks.SendToAll;
+            message.reason = (int)IxriLin.Cube.Reasons.Task;
             ClientConnection.ConnectionManager.Enqueue(ref message);
         }
 

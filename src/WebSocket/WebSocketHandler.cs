@@ -35,7 +35,7 @@ namespace WebSocket
 					// separator and the server's port.
 					if (Handlers2.ConnectionHandler.GetExpectedKey() != string.Empty)
 					{
-						if (request.Host != Handlers2.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(280) + connection.server.lp().ToString())
+						if (request.Host != Handlers2.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(280) + connection.server.get_ListenPort().ToString())
 							return false;
 					}
 					WebSocketResponse.HandshakeResponse response = CreateResponse(request);

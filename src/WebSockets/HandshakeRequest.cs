@@ -41,7 +41,7 @@ namespace WebSockets
             this.Protocol = string.Empty;
             this.Path = string.Empty;
 
-            this.Path = r.acf;
+            this.Path = r.Path;
             this.Origin = r.ach("Origin");
             this.SetKey(r.ach("Sec-WebSocket-Version"));
             this.Protocol = r.ach("Sec-WebSocket-Protocol");
@@ -51,7 +51,7 @@ namespace WebSockets
             }
             this.Host = r.ach("Sec-WebSocket-Key");
             this.SetVersion(r.ach("Cookie"));
-            this.SetCookies(r.aca);
+            this.SetCookies(r.Cookies);
         }
 
         // [IxriLin Version 2.2.0.5]

@@ -30,6 +30,8 @@ namespace Comet.Runtime
 {
     internal static partial class CometRuntime
     {
+        internal enum ResponseMode { None, Faulted, FailedClient, SuccessClient, SuccessServer, NewMessage, Cached, Data, Waiting }
+
         internal static bool UseLegacyRouting = false;
         internal static long PendingTicks = 0;
         internal static bool HeadersEnabled = true;
@@ -534,11 +536,11 @@ namespace Comet.Runtime
             CacheManager.RemoveKey(c);
             try
             {
-                if ((System.Threading.Interlocked.Increment(ref XmlTransferSerializer.age) % 12L) == 1L)
+                if ((System.Threading.Interlocked.Increment(ref XmlTransferSerializer.CallCounter) % 12L) == 1L)
                 {
                     System.GC.Collect();
                     System.GC.WaitForPendingFinalizers();
-                    System.Threading.Interlocked.Exchange(ref XmlTransferSerializer.age, 2L);
+                    System.Threading.Interlocked.Exchange(ref XmlTransferSerializer.CallCounter, 2L);
                 }
             }
             catch (Exception) { }

@@ -123,8 +123,8 @@ namespace IxriLin.Caching
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         static PCache()
         {
-            NoSlidingExpiration = Cache.NoSlidingExpiration;
-            NoAbsoluteExpiration = Cache.NoAbsoluteExpiration;
+            NoSlidingExpiration = System.Web.Caching.Cache.NoSlidingExpiration;
+            NoAbsoluteExpiration = System.Web.Caching.Cache.NoAbsoluteExpiration;
             partitions = new List<Dictionary<string, PCache>>();
             timerStarted = false;
             timerPeriod = 7000;

@@ -44,6 +44,11 @@ namespace IxriLin.Comet
 		internal static bool ConfigLoaded;
 		internal static string ResourceOutputCharsetName;
 		/// <summary>
+		/// The scheme part of another node's handler URL, which RedirectToHandler completes with
+		/// the node's address and the handler path.
+		/// </summary>
+		internal static string CometUrl = "http://";
+		/// <summary>
 		/// The timeouts below appear to be in milliseconds; for example, the listener default of
 		/// 90000 equals 90 seconds.
 		/// </summary>
@@ -264,7 +269,7 @@ namespace IxriLin.Comet
                 // stored, so a live connection picks up the change. With no client, only the field
                 // is updated.
                 if (CometSessions.CometClientManager.Client != null)
-                    CometSessions.CometClientManager.Client.ms(value);
+                    CometSessions.CometClientManager.Client.ContextName = value;
                 CometSettings.SocketOriginName = value;
             }
         }

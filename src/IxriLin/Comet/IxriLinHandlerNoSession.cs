@@ -13,25 +13,25 @@ namespace IxriLin.Comet
         public IAsyncResult BeginProcessRequest(HttpContext context, AsyncCallback cb, object extraData)
         {
             AsyncPokeRequest result = new AsyncPokeRequest(context, cb, extraData);
-            result.url = context.Request.Url.OriginalString;
-            result.isFromPkIn = true;
+            result.rd = context.Request.Url.OriginalString;
+            result.rr = true;
             if (CometRuntime.TryServeHandlerPage(result))
             {
-                result.SetAsCompleted();
+                result.sl();
                 return result;
             }
             string strSay;
-            strSay = result.GetParam(Strings.Say);
+            strSay = result.sd(Strings.Say);
             if (strSay != Strings.Welcome && strSay != null)
             {
-                result.clientId = strSay;
+                result.rz = strSay;
             }
             else
             {
                 Interlocked.Increment(ref CometRuntime.PendingTicks);
                 long usrIndex = Interlocked.Read(ref CometRuntime.PendingTicks);
                 if (usrIndex > 99) Interlocked.Exchange(ref CometRuntime.PendingTicks, 0);
-                result.clientId = usrIndex.ToString();
+                result.rz = usrIndex.ToString();
             }
             // process it
             CometRuntime.HandleIncomingRequest(ref result);

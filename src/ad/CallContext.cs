@@ -1,0 +1,127 @@
+using System.Net;
+
+namespace ad
+{
+    /// <summary>
+    /// The state of one socket connection: its current frame (tc), the events it raises and the
+    /// sends that go through its connection's ProtocolHandler. Each event calls the handler that
+    /// the matching setter gave it: ts/tx when the socket is accepted or connected, tt/ty when the
+    /// handshake has passed, tu/tz when it is closed, tv/ua when a send has completed, tw/ub when a
+    /// text message has been received. A handler that is not set does nothing.
+    /// </summary>
+    internal class CallContext
+    {
+        internal EndPoint tb;
+        internal ae.Heartbeat tc;
+        internal ax.ProtocolVersion ti;
+        internal string ClientId;
+        private readonly Models.WebSocketConnection connection;
+        private Callbacks.ContextAction onConnect = c => { };
+        private Callbacks.ContextAction onOpen = c => { };
+        private Callbacks.ContextAction onClose = c => { };
+        private Callbacks.ContextAction onSent = c => { };
+        private Callbacks.ContextAction onReceive = c => { };
+
+        internal CallContext(Models.WebSocketConnection connection)
+        {
+            this.connection = connection;
+        }
+
+        /// <summary>
+        /// The request that opened the connection; null until its first data has arrived.
+        /// </summary>
+        internal ay.HttpRequest2 GetRequestInfo()
+        {
+            return this.connection.httpRequest;
+        }
+
+        internal void ts()
+        {
+            this.onConnect(this);
+        }
+
+        internal void tt()
+        {
+            this.onOpen(this);
+        }
+
+        /// <summary>
+        /// Closes the socket and raises the closed event (Dispose calls it once).
+        /// </summary>
+        internal void tu()
+        {
+            this.connection.tcpClient.Close();
+            this.onClose(this);
+        }
+
+        internal void tv()
+        {
+            this.onSent(this);
+        }
+
+        internal void tw()
+        {
+            this.onReceive(this);
+        }
+
+        internal void tx(Callbacks.ContextAction handler)
+        {
+            this.onConnect = handler;
+        }
+
+        internal void ty(Callbacks.ContextAction handler)
+        {
+            this.onOpen = handler;
+        }
+
+        internal void tz(Callbacks.ContextAction handler)
+        {
+            this.onClose = handler;
+        }
+
+        internal void ua(Callbacks.ContextAction handler)
+        {
+            this.onSent = handler;
+        }
+
+        internal void ub(Callbacks.ContextAction handler)
+        {
+            this.onReceive = handler;
+        }
+
+        /// <summary>
+        /// Asks for the connection to end: it is marked inactive, and the listener's next scan
+        /// drops it and disposes it, which runs tu. The closed event does not run here, so a
+        /// closed handler may change the caller's maps without re-entering them.
+        /// </summary>
+        internal void Close()
+        {
+            this.connection.MarkInactive();
+        }
+
+        /// <summary>
+        /// Sends a frame: raw sends its payload as it is (a handshake), otherwise the frame is
+        /// wrapped in the protocol's framing; close ends the connection after the send.
+        /// </summary>
+        internal void uc(ae.Heartbeat frame, bool raw, bool close)
+        {
+            this.connection.protocolOptions.SendFrame(frame, this.connection, raw, close);
+        }
+
+        internal void ud(string text, bool raw, bool close)
+        {
+            this.ue(System.Text.Encoding.UTF8.GetBytes(text), raw, close);
+        }
+
+        /// <summary>
+        /// Sends bytes in a new frame of the connection's kind; before a protocol is chosen (the
+        /// refusal of an unsupported request) they can only go raw, in any frame kind.
+        /// </summary>
+        internal void ue(byte[] data, bool raw, bool close)
+        {
+            ae.Heartbeat frame = this.tc != null ? this.tc.Clone() : new Framing2.ZeroDelimitedFramer();
+            frame.ReadFrame(data);
+            this.uc(frame, raw, close);
+        }
+    }
+}
