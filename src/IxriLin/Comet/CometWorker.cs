@@ -60,6 +60,11 @@ namespace IxriLin.Comet
         public static event DecisionDelegate OnReconnectDecision { add { nj += value; } remove { nj -= value; } }
 
         /// <summary>
+        /// A client posts a file: the handler receives it and may save it.
+        /// </summary>
+        public static event OnFileUploadRequest OnFileUpload { add { global::Comet.Runtime.CometRuntime.FileUploadHandler += value; } remove { global::Comet.Runtime.CometRuntime.FileUploadHandler -= value; } }
+
+        /// <summary>
         /// The first IPv4 address of this host; it identifies the node to the Cube relay.
         /// </summary>
         internal static string IPAddress => Array.Find(Dns.GetHostAddresses(Dns.GetHostName()), a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString() ?? "127.0.0.1";

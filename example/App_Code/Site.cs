@@ -1,0 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Web;
+using IxriLin.Comet;
+
+// The server object a connected client may call.
+public class Calculator
+{
+    public string Echo(string text) { return text; }
+    public int Add(int a, int b) { return a + b; }
+}
+
+// The site's part: hands the library its callbacks.
+public class SiteApplication : HttpApplication
+{
+    protected void Application_Start(object sender, EventArgs e)
+    {
+        CometWorker.OnClientConnected += Connected;
+        CometWorker.OnClientDisconnected += Disconnected;
+        CometWorker.OnFileUpload += Uploaded;
+    }
+
+    static void Connected(ConnectionDetails details, ref Dictionary<string, object> classList)
+    {
+        classList.Add("calc", new Calculator());
+    }
+
+    static void Disconnected(string clientId)
+    {
+        CometWorker.AddLog("disconnected " + clientId);
+    }
+
+    static void Uploaded(ref HttpFile file)
+    {
+        string folder = Path.Combine(HttpRuntime.AppDomainAppPath, "uploads");
+        Directory.CreateDirectory(folder);
+        file.SaveAs(Path.Combine(folder, file.FileName));
+    }
+}

@@ -1,0 +1,50 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using Xunit;
+
+namespace IxriLin.Tests
+{
+    // Serves example/ through example/start.sh (fastcgi-mono-server4 behind nginx) on its own port
+    // for the tests of the HTTP jobs, and stops it afterwards.
+    public sealed class HostFixture : IDisposable
+    {
+        public const int Port = 8090;
+        public readonly HttpClient Client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + Port + "/"), Timeout = TimeSpan.FromSeconds(60) };
+        public static readonly string Example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../example"));
+
+        public HostFixture()
+        {
+            Run("stop.sh");
+            if (Run("start.sh") != 0)
+            {
+                throw new Exception("example/start.sh failed");
+            }
+        }
+
+        // The library's name for a hidden-string id, built with the library's own call.
+        public static string Name(int id) => Licensing2.NativeHelper.DecryptString(id);
+
+        public string Get(string pathAndQuery) => Client.GetStringAsync(pathAndQuery).Result;
+
+        public void Dispose() => Run("stop.sh");
+
+        private static int Run(string script)
+        {
+            var info = new ProcessStartInfo("bash", Path.Combine(Example, script)) { UseShellExecute = false };
+            info.EnvironmentVariables["PORT"] = Port.ToString();
+            info.EnvironmentVariables["NO_BUILD"] = "1";
+            using (var process = Process.Start(info))
+            {
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+    }
+
+    [CollectionDefinition("host")]
+    public class HostCollection : ICollectionFixture<HostFixture>
+    {
+    }
+}
