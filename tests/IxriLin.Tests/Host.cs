@@ -10,7 +10,7 @@ namespace IxriLin.Tests
     // for the tests of the HTTP jobs, and stops it afterwards.
     public sealed class HostFixture : IDisposable
     {
-        public const int Port = 8090;
+        public static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("IXRILIN_TEST_PORT") ?? "8090");
         public readonly HttpClient Client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + Port + "/"), Timeout = TimeSpan.FromSeconds(60) };
         public static readonly string Example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../example"));
 
