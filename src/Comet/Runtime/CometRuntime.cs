@@ -491,6 +491,8 @@ namespace Comet.Runtime
             if (CometSettings.LogClientScripts)
             {
                 CacheLogger.AppendLog(c, o, NativeHelper.DecryptString(17470));
+                if (CacheManager.GetCachePath() != string.Empty)
+                    CacheLogger.ExportLog(CacheManager.GetCachePath() + "ClientScripts.log", false);
             }
             if (status != null)
             {
@@ -577,7 +579,7 @@ namespace Comet.Runtime
             }
             string item = string.Empty;
             args.url = o.re.Request.Url;
-            foreach (string key2 in o.re.Request.Params.Keys)
+            foreach (string key2 in o.re.Request.Params.AllKeys)
             {
                 args.RequestParams.Add(key2, o.re.Request.Params[key2]);
             }
