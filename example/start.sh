@@ -1,22 +1,29 @@
 #!/bin/bash
 # Builds the library, lays out the example site and serves it: fastcgi-mono-server4 on a loopback
 # TCP port behind nginx on 127.0.0.1:$PORT (default 8080). Stop it with example/stop.sh.
+# LICENSE_KEY=... (a key the site hands to the library) or EVENTS=1 (IxriLinTargets binds
+# SiteEvents) serve a copy of the site under $RUN/site with that web.config.
 set -e
 cd "$(dirname "$0")"
 SITE=$(pwd)
 PORT=${PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-$((PORT + 1000))}
 RUN=${RUN:-/tmp/ixrilin-$PORT}
-mkdir -p "$RUN" bin
+LOGS=$RUN/logs
+EVENTS_TYPE=${EVENTS:+SiteEvents, SiteEvents}
+mkdir -p "$RUN" "$LOGS" bin
 if [ -z "$NO_BUILD" ]; then dotnet build ../src/IxriLin.csproj -nologo -v q >/dev/null; fi
 cp ../src/bin/Debug/net48/IxriLin.dll bin/
+mcs -nologo -target:library -r:bin/IxriLin.dll -r:System.Web -out:bin/SiteEvents.dll SiteEvents.cs
+if [ -n "$LICENSE_KEY$EVENTS" ]; then rm -rf "$RUN/site"; cp -r . "$RUN/site"; SITE=$RUN/site; fi
 # web.config: each $(n) in web.config.in becomes the library's own NativeHelper.DecryptString(n).
 ids=$(grep -o '\$([0-9]*)' web.config.in | tr -dc '0-9\n' | sort -u | paste -sd, -)
 script="var h = System.Reflection.Assembly.LoadFrom(\"$SITE/bin/IxriLin.dll\").GetType(\"Licensing2.NativeHelper\").GetMethod(\"DecryptString\", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);"
 script="$script foreach (var i in new int[] { ${ids:-0} }) print(i + \" \" + h.Invoke(null, new object[] { i }));"
 cp web.config.in "$RUN/web.config"
 csharp -e "$script" | while read -r id text; do sed -i "s/\$($id)/$text/g" "$RUN/web.config"; done
-cp "$RUN/web.config" web.config
+sed -i "s|\${LOGS}|$LOGS|; s|\${LICENSE_KEY}|$LICENSE_KEY|; s|\${EVENTS_TYPE}|$EVENTS_TYPE|" "$RUN/web.config"
+cp "$RUN/web.config" "$SITE/web.config"
 cat > "$RUN/nginx.conf" <<CONF
 $([ "$(id -u)" = 0 ] && echo "user root;")
 daemon on;
@@ -33,6 +40,8 @@ http {
     client_max_body_size 20m;
     server {
         listen 127.0.0.1:$PORT;
+        set_real_ip_from 127.0.0.1;
+        real_ip_header X-Forwarded-For;
         location / {
             include /etc/nginx/fastcgi_params;
             fastcgi_param PATH_INFO "";
@@ -50,7 +59,7 @@ nohup fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:$FCGI_P
 echo $! > "$RUN/fastcgi.pid"
 nginx -c "$RUN/nginx.conf"
 for i in $(seq 1 120); do
-    if curl -s -o /dev/null "http://127.0.0.1:$PORT/comet.axd"; then
+    if curl -sf -o /dev/null "http://127.0.0.1:$PORT/comet.axd"; then
         echo "IxriLin example site: http://127.0.0.1:$PORT/comet.axd"
         exit 0
     fi

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Web;
 using IxriLin.Comet;
 
@@ -19,6 +20,21 @@ public class SiteApplication : HttpApplication
         CometWorker.OnClientConnected += Connected;
         CometWorker.OnClientDisconnected += Disconnected;
         CometWorker.OnFileUpload += Uploaded;
+
+        // Resources the library serves at ResourceManager.GetResourceURL(name, type).
+        byte[] note = System.Text.Encoding.UTF8.GetBytes("IxriLin resource text");
+        ResourceManager.AddResource(ref note, "note", ResourceType.Text, "text/plain", null);
+        ResourceManager.AddResource(Path.Combine(HttpRuntime.AppDomainAppPath, "logo.png"), "logo", ResourceType.Image, null);
+        byte[] once = System.Text.Encoding.UTF8.GetBytes("served once");
+        ResourceManager.AddResource(ref once, "once", ResourceType.Text, "text/plain", null);
+        ResourceManager.ResourceOneShot("once");
+
+        // A licence key from web.config; the library keeps it in a field nothing public sets.
+        string key = System.Configuration.ConfigurationManager.AppSettings["LicenseKey"];
+        if (!string.IsNullOrEmpty(key))
+        {
+            typeof(CometWorker).Assembly.GetType("Comet.Runtime.CometRuntime").GetField("LicenseKey", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, key);
+        }
     }
 
     static void Connected(ConnectionDetails details, ref Dictionary<string, object> classList)

@@ -1,0 +1,127 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using IxriLin.Comet;
+using Xunit;
+using static IxriLin.Tests.HostFixture;
+
+namespace IxriLin.Tests
+{
+    // A second instance of example/ on Port + 10 with LICENSE_KEY (a key that does not validate)
+    // and EVENTS=1 (web.config's IxriLinTargets binds SiteEvents.Connected).
+    public sealed class SecondSite : IDisposable
+    {
+        public static readonly int SecondPort = Port + 10;
+        public readonly HttpClient Client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + SecondPort + "/"), Timeout = TimeSpan.FromSeconds(60) };
+
+        public SecondSite()
+        {
+            Run("stop.sh");
+            Assert.Equal(0, Run("start.sh"));
+        }
+
+        public void Dispose() => Run("stop.sh");
+
+        private static int Run(string script)
+        {
+            var info = new ProcessStartInfo("bash", Path.Combine(Example, script)) { UseShellExecute = false };
+            info.EnvironmentVariables["PORT"] = SecondPort.ToString();
+            info.EnvironmentVariables["NO_BUILD"] = "1";
+            info.EnvironmentVariables["LICENSE_KEY"] = "not-a-key";
+            info.EnvironmentVariables["EVENTS"] = "1";
+            using (var process = Process.Start(info))
+            {
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+    }
+
+    [Collection("host")]
+    public class SiteJobTests : IClassFixture<SecondSite>
+    {
+        // TEST-NET-1 (RFC 5737): a client that is not this host; nginx hands it on as REMOTE_ADDR.
+        private const string RemoteClient = "192.0.2.7";
+        private readonly HostFixture host;
+        private readonly SecondSite second;
+
+        public SiteJobTests(HostFixture host, SecondSite second)
+        {
+            this.host = host;
+            this.second = second;
+        }
+
+        private static string Connect(HttpClient client, string query = "", bool remote = false)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "comet.axd?" + Name(20018) + "=" + Name(20102) + query);
+            if (remote)
+            {
+                request.Headers.Add("X-Forwarded-For", RemoteClient);
+            }
+            return client.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        // The client's own parameters from the connect script: id, unique id and server address.
+        private string ClientQuery()
+        {
+            string[] parts = Connect(host.Client).Split('"');
+            Assert.StartsWith(Name(6624) + "(", parts[0]);
+            return Name(20026) + "=" + parts[1] + "&" + Name(20052) + "=" + parts[9] + "&" + Strings.Say + "=" + parts[7];
+        }
+
+        [Fact]
+        public void UploadSavesTheFileAndAnswersWithTheForm()
+        {
+            string fileName = "up" + Guid.NewGuid().ToString("N") + ".txt";
+            var form = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 104, 105 }), "f", fileName } };
+            string page = host.Client.PostAsync("upload.aspx?" + ClientQuery() + "&" + Name(20018) + "=1&" + Name(20254) + "=1", form).Result.Content.ReadAsStringAsync().Result;
+            Assert.Equal("hi", File.ReadAllText(Path.Combine(Example, "uploads", fileName)));
+            Assert.Contains("id=\"" + Name(23456) + "\"", page);
+            Assert.Contains("id=\"" + Name(23570) + "\" type=\"file\"", page);
+        }
+
+        [Fact]
+        public void ResourceUrlAnswersNoClientButHandlerNameServesBytesOnceAndMissingIs404()
+        {
+            CometSettings.ResourceTarget = "/comet.axd";
+            string url = ResourceManager.GetResourceURL("note", ResourceType.Text);
+            Assert.Equal(Name(20126), host.Get(url));
+            string query = "comet.axd?" + Name(20006) + "=";
+            Assert.Equal("IxriLin resource text", host.Get(query + "note&ResourceType=Text"));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Example, "logo.png")), host.Client.GetByteArrayAsync(query + "logo&ResourceType=Image").Result);
+            Assert.Equal(200, (int)host.Client.GetAsync(query + "once&ResourceType=Text").Result.StatusCode);
+            Assert.Equal(404, (int)host.Client.GetAsync(query + "once&ResourceType=Text").Result.StatusCode);
+            Assert.Equal(404, (int)host.Client.GetAsync(query + "missing&ResourceType=Text").Result.StatusCode);
+        }
+
+        [Fact]
+        public void ClientScriptLogIsWrittenUnderTheLogFolderWhenTheClientLeaves()
+        {
+            string client = ClientQuery();
+            host.Get("comet.axd?" + client);
+            Assert.Equal(Name(21800), host.Get("comet.axd?" + client + "&" + Name(21786) + "=" + Name(21794)));
+            string log = File.ReadAllText("/tmp/ixrilin-" + Port + "/logs/ClientScripts.log");
+            Assert.Contains(client.Split('&')[0].Split('=')[1], log);
+            Assert.Contains(Name(17470), log);
+        }
+
+        [Fact]
+        public void RemoteConnectIsServedWithoutKeyAndRefusedWithKeyThatDoesNotValidate()
+        {
+            Assert.StartsWith(Name(6624) + "(", Connect(host.Client, remote: true));
+            Connect(second.Client, remote: true);
+            Assert.Equal(Name(18224), Connect(second.Client, remote: true));
+        }
+
+        [Fact]
+        public void ConfiguredEventsTakeEveryConnectAndStandInIdsRefuseIt()
+        {
+            // Routing is on (the handler type loaded), so even a plain connect goes to EventRouter.
+            Assert.Equal(Name(18628), Connect(second.Client));
+            // The name is checked under 17618 and read under 17638; the router stores the handler
+            // under 29230 and looks it up under 29372, so with the stand-in the lookup misses.
+            Assert.Equal(Name(18628), Connect(second.Client, "&" + Name(17618) + "=configured&" + Name(17638) + "=configured"));
+        }
+    }
+}
