@@ -76,7 +76,9 @@ namespace IxriLin.Tests
             string fileName = "up" + Guid.NewGuid().ToString("N") + ".txt";
             var form = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 104, 105 }), "f", fileName } };
             string page = host.Client.PostAsync("upload.aspx?" + ClientQuery() + "&" + Name(20018) + "=1&" + Name(20254) + "=1", form).Result.Content.ReadAsStringAsync().Result;
-            Assert.Equal("hi", File.ReadAllText(Path.Combine(Example, "uploads", fileName)));
+            string saved = Path.Combine(Example, "uploads", fileName);
+            Assert.Equal("hi", File.ReadAllText(saved));
+            File.Delete(saved);
             Assert.Contains("id=\"" + Name(23456) + "\"", page);
             Assert.Contains("id=\"" + Name(23570) + "\" type=\"file\"", page);
         }
