@@ -6,6 +6,8 @@ cd "$(dirname "$0")"
 SITE=$(pwd)
 PORT=${PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-$((PORT + 1000))}
+SOCKET_PORT=${SOCKET_PORT:-$((PORT + 10))}
+SOCKET_IP=${SOCKET_IP:-127.0.0.1}
 RUN=${RUN:-/tmp/ixrilin-$PORT}
 mkdir -p "$RUN" bin
 if [ -z "$NO_BUILD" ]; then dotnet build ../src/IxriLin.csproj -nologo -v q >/dev/null; fi
@@ -14,7 +16,7 @@ cp ../src/bin/Debug/net48/IxriLin.dll bin/
 ids=$(grep -o '\$([0-9]*)' web.config.in | tr -dc '0-9\n' | sort -u | paste -sd, -)
 script="var h = System.Reflection.Assembly.LoadFrom(\"$SITE/bin/IxriLin.dll\").GetType(\"Licensing2.NativeHelper\").GetMethod(\"DecryptString\", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);"
 script="$script foreach (var i in new int[] { ${ids:-0} }) print(i + \" \" + h.Invoke(null, new object[] { i }));"
-cp web.config.in "$RUN/web.config"
+sed -e "s/@SOCKET_PORT@/$SOCKET_PORT/" -e "s/@SOCKET_IP@/$SOCKET_IP/" web.config.in > "$RUN/web.config"
 csharp -e "$script" | while read -r id text; do sed -i "s/\$($id)/$text/g" "$RUN/web.config"; done
 cp "$RUN/web.config" web.config
 cat > "$RUN/nginx.conf" <<CONF
@@ -51,7 +53,7 @@ echo $! > "$RUN/fastcgi.pid"
 nginx -c "$RUN/nginx.conf"
 for i in $(seq 1 120); do
     if curl -s -o /dev/null "http://127.0.0.1:$PORT/comet.axd"; then
-        echo "IxriLin example site: http://127.0.0.1:$PORT/comet.axd"
+        echo "IxriLin example site: http://127.0.0.1:$PORT/comet.axd (socket listener $SOCKET_IP:$SOCKET_PORT)"
         exit 0
     fi
     sleep 1

@@ -24,6 +24,7 @@ public class SiteApplication : HttpApplication
     static void Connected(ConnectionDetails details, ref Dictionary<string, object> classList)
     {
         classList.Add("calc", new Calculator());
+        classList.Add("push", new Pusher());
     }
 
     static void Disconnected(string clientId)

@@ -42,15 +42,15 @@ namespace WebSockets
             this.Path = string.Empty;
 
             this.Path = r.Path;
-            this.Origin = r.ach("Origin");
-            this.SetKey(r.ach("Sec-WebSocket-Version"));
-            this.Protocol = r.ach("Sec-WebSocket-Protocol");
-            if (string.IsNullOrEmpty(this.Protocol))
+            this.Origin = r.ach("Sec-WebSocket-Key");
+            this.SetKey(r.ach("Sec-WebSocket-Protocol"));
+            if (string.IsNullOrEmpty(this.GetKey()))
             {
-                this.Protocol = r.ach("WebSocket-Protocol");
+                this.SetKey(r.ach("WebSocket-Protocol"));
             }
-            this.Host = r.ach("Sec-WebSocket-Key");
-            this.SetVersion(r.ach("Cookie"));
+            this.Protocol = r.ach("Origin");
+            this.Host = r.ach("Host");
+            this.SetVersion(r.ach("Sec-WebSocket-Version"));
             this.SetCookies(r.Cookies);
         }
 
