@@ -8,6 +8,8 @@ cd "$(dirname "$0")"
 SITE=$(pwd)
 PORT=${PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-$((PORT + 1000))}
+SOCKET_PORT=${SOCKET_PORT:-$((PORT + 10))}
+SOCKET_IP=${SOCKET_IP:-127.0.0.1}
 RUN=${RUN:-/tmp/ixrilin-$PORT}
 LOGS=$RUN/logs
 EVENTS_TYPE=${EVENTS:+SiteEvents, SiteEvents}
@@ -22,7 +24,7 @@ script="var h = System.Reflection.Assembly.LoadFrom(\"$SITE/bin/IxriLin.dll\").G
 script="$script foreach (var i in new int[] { ${ids:-0} }) print(i + \" \" + h.Invoke(null, new object[] { i }));"
 cp web.config.in "$RUN/web.config"
 csharp -e "$script" | while read -r id text; do sed -i "s/\$($id)/$text/g" "$RUN/web.config"; done
-sed -i "s|\${LOGS}|$LOGS|; s|\${LICENSE_KEY}|$LICENSE_KEY|; s|\${EVENTS_TYPE}|$EVENTS_TYPE|" "$RUN/web.config"
+sed -i "s|\${LOGS}|$LOGS|; s|\${LICENSE_KEY}|$LICENSE_KEY|; s|\${EVENTS_TYPE}|$EVENTS_TYPE|; s|\${SOCKET_PORT}|$SOCKET_PORT|; s|\${SOCKET_IP}|$SOCKET_IP|" "$RUN/web.config"
 cp "$RUN/web.config" "$SITE/web.config"
 cat > "$RUN/nginx.conf" <<CONF
 $([ "$(id -u)" = 0 ] && echo "user root;")
@@ -60,7 +62,7 @@ echo $! > "$RUN/fastcgi.pid"
 nginx -c "$RUN/nginx.conf"
 for i in $(seq 1 120); do
     if curl -sf -o /dev/null "http://127.0.0.1:$PORT/comet.axd"; then
-        echo "IxriLin example site: http://127.0.0.1:$PORT/comet.axd"
+        echo "IxriLin example site: http://127.0.0.1:$PORT/comet.axd (socket listener $SOCKET_IP:$SOCKET_PORT)"
         exit 0
     fi
     sleep 1

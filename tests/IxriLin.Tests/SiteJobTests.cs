@@ -8,11 +8,11 @@ using static IxriLin.Tests.HostFixture;
 
 namespace IxriLin.Tests
 {
-    // A second instance of example/ on Port + 10 with LICENSE_KEY (a key that does not validate)
+    // A second instance of example/ on Port + 20 with LICENSE_KEY (a key that does not validate)
     // and EVENTS=1 (web.config's IxriLinTargets binds SiteEvents.Connected).
     public sealed class SecondSite : IDisposable
     {
-        public static readonly int SecondPort = Port + 10;
+        public static readonly int SecondPort = Port + 20;
         public readonly HttpClient Client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + SecondPort + "/"), Timeout = TimeSpan.FromSeconds(60) };
 
         public SecondSite()
