@@ -15,9 +15,10 @@ LOGS=$RUN/logs
 EVENTS_TYPE=${EVENTS:+SiteEvents, SiteEvents}
 mkdir -p "$RUN" "$LOGS" bin
 if [ -z "$NO_BUILD" ]; then dotnet build ../src/IxriLin.csproj -nologo -v q >/dev/null; fi
-cp ../src/bin/Debug/net48/IxriLin.dll bin/
-mcs -nologo -target:library -r:bin/IxriLin.dll -r:System.Web -out:bin/SiteEvents.dll SiteEvents.cs
 if [ -n "$LICENSE_KEY$EVENTS" ]; then rm -rf "$RUN/site"; cp -r . "$RUN/site"; SITE=$RUN/site; fi
+# A changed bin/ restarts a running site, so files are only copied when they differ.
+cmp -s ../src/bin/Debug/net48/IxriLin.dll "$SITE/bin/IxriLin.dll" || cp ../src/bin/Debug/net48/IxriLin.dll "$SITE/bin/"
+if [ -n "$EVENTS" ]; then mcs -nologo -target:library -r:"$SITE/bin/IxriLin.dll" -r:System.Web -out:"$SITE/bin/SiteEvents.dll" SiteEvents.cs; fi
 # web.config: each $(n) in web.config.in becomes the library's own NativeHelper.DecryptString(n).
 ids=$(grep -o '\$([0-9]*)' web.config.in | tr -dc '0-9\n' | sort -u | paste -sd, -)
 script="var h = System.Reflection.Assembly.LoadFrom(\"$SITE/bin/IxriLin.dll\").GetType(\"Licensing2.NativeHelper\").GetMethod(\"DecryptString\", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);"
