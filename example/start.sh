@@ -10,6 +10,12 @@ RUN=${RUN:-/tmp/ixrilin-$PORT}
 mkdir -p "$RUN" bin
 if [ -z "$NO_BUILD" ]; then dotnet build ../src/IxriLin.csproj -nologo -v q >/dev/null; fi
 cp ../src/bin/Debug/net48/IxriLin.dll bin/
+# A node of several (CUBE_PORT set): its own copy of the site, whose web.config points at the Cube
+# relay on CUBE_IP:CUBE_PORT and gives the node its address NODE_IP (SocketServerIP).
+if [ -n "$CUBE_PORT" ]; then
+    rm -rf "$RUN/site"; mkdir -p "$RUN/site"; cp -r bin App_Code *.asax *.ashx web.config.in "$RUN/site/"; cd "$RUN/site"; SITE=$(pwd)
+    sed -i "s|<appSettings>|&<add key=\"\$(3896)\" value=\"ws://${CUBE_IP:-127.0.0.1}:$CUBE_PORT\" /><add key=\"\$(3854)\" value=\"${CUBE_IP:-127.0.0.1}\" /><add key=\"\$(3808)\" value=\"$CUBE_PORT\" /><add key=\"\$(3526)\" value=\"${NODE_IP:-127.0.0.1}\" />|" web.config.in
+fi
 # web.config: each $(n) in web.config.in becomes the library's own NativeHelper.DecryptString(n).
 ids=$(grep -o '\$([0-9]*)' web.config.in | tr -dc '0-9\n' | sort -u | paste -sd, -)
 script="var h = System.Reflection.Assembly.LoadFrom(\"$SITE/bin/IxriLin.dll\").GetType(\"Licensing2.NativeHelper\").GetMethod(\"DecryptString\", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);"

@@ -19,6 +19,13 @@ public class SiteApplication : HttpApplication
         CometWorker.OnClientConnected += Connected;
         CometWorker.OnClientDisconnected += Disconnected;
         CometWorker.OnFileUpload += Uploaded;
+        CometWorker.OnFirstJoint += FirstJoint;
+    }
+
+    // The first client of a group (joint): the objects its clients share.
+    static void FirstJoint(ConnectionDetails details, string jointId, ref Dictionary<string, object> classList)
+    {
+        classList.Add("calc", new Calculator());
     }
 
     static void Connected(ConnectionDetails details, ref Dictionary<string, object> classList)

@@ -577,7 +577,7 @@ namespace Comet.Runtime
             }
             string item = string.Empty;
             args.url = o.re.Request.Url;
-            foreach (string key2 in o.re.Request.Params.Keys)
+            foreach (string key2 in o.re.Request.Params.AllKeys)
             {
                 args.RequestParams.Add(key2, o.re.Request.Params[key2]);
             }

@@ -65,9 +65,10 @@ namespace IxriLin.Comet
         public static event OnFileUploadRequest OnFileUpload { add { global::Comet.Runtime.CometRuntime.FileUploadHandler += value; } remove { global::Comet.Runtime.CometRuntime.FileUploadHandler -= value; } }
 
         /// <summary>
-        /// The first IPv4 address of this host; it identifies the node to the Cube relay.
+        /// The node's address, which identifies it to the Cube relay: the configured SocketServerIP
+        /// (so two nodes on one machine can be 127.0.0.1 and 127.0.0.2), else this host's first IPv4.
         /// </summary>
-        internal static string IPAddress => Array.Find(Dns.GetHostAddresses(Dns.GetHostName()), a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString() ?? "127.0.0.1";
+        internal static string IPAddress => (CometSettings.SocketServerIP != System.Net.IPAddress.None ? CometSettings.SocketServerIP : Array.Find(Dns.GetHostAddresses(Dns.GetHostName()), a => a.AddressFamily == AddressFamily.InterNetwork) ?? System.Net.IPAddress.Loopback).ToString();
 
         /// <summary>
         /// Number of connected clients.
@@ -91,11 +92,22 @@ namespace IxriLin.Comet
         }
 
         /// <summary>
-        /// Pushes a script to a client of this node; it is buffered until the client listens.
+        /// Pushes a script to a client; it is buffered until the client listens. With a Cube host
+        /// the relay also carries it to the other nodes (Tasks.SendToClient), which drop ids they do not know.
         /// </summary>
         public static void SendToClient(string clientId, string script)
         {
             ClientScriptSender.SendThrottledScript(ref clientId, ref script);
+            if (CometSettings.CubeHost != null)
+                Server.ClientOperations.SendCubeMessage(global::Comet.Runtime.CometRuntime.GetEncodedIpAddress(), clientId, script);
+        }
+
+        /// <summary>
+        /// Pushes a script to every client of this node and, through the Cube relay, of the others.
+        /// </summary>
+        public static void SendToAll(string script)
+        {
+            ClientScriptSender.BroadcastScript(ref script);
         }
 
         /// <summary>

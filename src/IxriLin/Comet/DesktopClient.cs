@@ -1,13 +1,15 @@
 using System;
+using System.IO;
 using System.Net;
+using System.Runtime.Serialization.Formatters.Binary;
 using Networking;
-using XmlCaching;
 
 namespace IxriLin.Comet
 {
     /// <summary>
-    /// Socket client of a node towards the Cube relay. Calls travel as EXTML (XMLTransfer: a
-    /// method name and its arguments); a received call runs the MessageHandler method it names.
+    /// Socket client of a node towards the Cube relay. A call travels as the [Serializable]
+    /// XMLTransfer (a method name and its arguments) in BinaryFormatter bytes, base64 in a text
+    /// frame; a received call runs the MessageHandler method it names.
     /// </summary>
     public class DesktopClient
     {
@@ -73,17 +75,29 @@ namespace IxriLin.Comet
         /// </summary>
         internal void SendAsync(string method, params object[] parameters)
         {
-            connection.Send(EXTML.Method(method, parameters));
+            connection.Send(Encode(new XMLTransfer { method_name = method, parameters = parameters }));
+        }
+
+        internal static string Encode(XMLTransfer call)
+        {
+            using (var stream = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(stream, call);
+                return Convert.ToBase64String(stream.ToArray());
+            }
+        }
+
+        internal static XMLTransfer Decode(string text)
+        {
+            return (XMLTransfer)new BinaryFormatter().Deserialize(new MemoryStream(Convert.FromBase64String(text)));
         }
 
         private void OnMessage(ad.CallContext context)
         {
             try
             {
-                string data = context.tc.ToString();
-                XMLTransfer call = XmlTransferSerializer.DeserializeTransfer(ref data);
-                if (call != null)
-                    typeof(Messaging.MessageHandler).GetMethod(call.method_name).Invoke(handler, call.parameters);
+                XMLTransfer call = Decode(context.tc.ToString());
+                typeof(Messaging.MessageHandler).GetMethod(call.method_name).Invoke(handler, call.parameters);
             }
             catch (Exception e)
             {
