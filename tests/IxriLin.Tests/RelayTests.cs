@@ -111,6 +111,7 @@ namespace IxriLin.Tests
         }
     }
 
+    [Collection("host")]
     public class RelayTests : IClassFixture<RelayFixture>
     {
         private readonly RelayFixture f;
