@@ -20,6 +20,7 @@ public class SiteApplication : HttpApplication
         CometWorker.OnClientConnected += Connected;
         CometWorker.OnClientDisconnected += Disconnected;
         CometWorker.OnFileUpload += Uploaded;
+        CometWorker.OnFirstJoint += FirstJoint;
 
         // Resources the library serves at ResourceManager.GetResourceURL(name, type).
         byte[] note = System.Text.Encoding.UTF8.GetBytes("IxriLin resource text");
@@ -35,6 +36,12 @@ public class SiteApplication : HttpApplication
         {
             typeof(CometWorker).Assembly.GetType("Comet.Runtime.CometRuntime").GetField("LicenseKey", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, key);
         }
+    }
+
+    // The first client of a group (joint): the objects its clients share.
+    static void FirstJoint(ConnectionDetails details, string jointId, ref Dictionary<string, object> classList)
+    {
+        classList.Add("calc", new Calculator());
     }
 
     static void Connected(ConnectionDetails details, ref Dictionary<string, object> classList)
