@@ -7,7 +7,8 @@ SITE=$(pwd)
 PORT=${PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-$((PORT + 1000))}
 RUN=${RUN:-/tmp/ixrilin-$PORT}
-mkdir -p "$RUN" bin
+LOGS=$RUN/logs
+mkdir -p "$RUN" "$LOGS" bin
 if [ -z "$NO_BUILD" ]; then dotnet build ../src/IxriLin.csproj -nologo -v q >/dev/null; fi
 cp ../src/bin/Debug/net48/IxriLin.dll bin/
 # web.config: each $(n) in web.config.in becomes the library's own NativeHelper.DecryptString(n).
@@ -16,6 +17,7 @@ script="var h = System.Reflection.Assembly.LoadFrom(\"$SITE/bin/IxriLin.dll\").G
 script="$script foreach (var i in new int[] { ${ids:-0} }) print(i + \" \" + h.Invoke(null, new object[] { i }));"
 cp web.config.in "$RUN/web.config"
 csharp -e "$script" | while read -r id text; do sed -i "s/\$($id)/$text/g" "$RUN/web.config"; done
+sed -i "s|\${LOGS}|$LOGS|" "$RUN/web.config"
 cp "$RUN/web.config" web.config
 cat > "$RUN/nginx.conf" <<CONF
 $([ "$(id -u)" = 0 ] && echo "user root;")
@@ -50,7 +52,7 @@ nohup fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:$FCGI_P
 echo $! > "$RUN/fastcgi.pid"
 nginx -c "$RUN/nginx.conf"
 for i in $(seq 1 120); do
-    if curl -s -o /dev/null "http://127.0.0.1:$PORT/comet.axd"; then
+    if curl -sf -o /dev/null "http://127.0.0.1:$PORT/comet.axd"; then
         echo "IxriLin example site: http://127.0.0.1:$PORT/comet.axd"
         exit 0
     fi

@@ -9,6 +9,11 @@ public class Calculator
 {
     public string Echo(string text) { return text; }
     public int Add(int a, int b) { return a + b; }
+
+    // Server pushes, asked for by a client: to one client, to a joint's clients, to every client.
+    public void Push(string clientId, string script) { CometWorker.SendToClient(clientId, script); }
+    public void PushJoint(string jointId, string script) { CometWorker.Groups.Send(jointId, script, false); }
+    public void PushAll(string script) { CometWorker.SendToAll(script); }
 }
 
 // The site's part: hands the library its callbacks.
@@ -17,6 +22,9 @@ public class SiteApplication : HttpApplication
     protected void Application_Start(object sender, EventArgs e)
     {
         CometWorker.OnClientConnected += Connected;
+        CometWorker.OnFirstJoint += FirstJoint;
+        CometWorker.OnClientJoined += Joined;
+        CometWorker.OnClientCreated += Created;
         CometWorker.OnClientDisconnected += Disconnected;
         CometWorker.OnFileUpload += Uploaded;
     }
@@ -24,6 +32,21 @@ public class SiteApplication : HttpApplication
     static void Connected(ConnectionDetails details, ref Dictionary<string, object> classList)
     {
         classList.Add("calc", new Calculator());
+    }
+
+    static void FirstJoint(ConnectionDetails details, string jointId, ref Dictionary<string, object> classList)
+    {
+        classList.Add("calc", new Calculator());
+    }
+
+    static void Joined(ConnectionDetails details, string jointId, ref Dictionary<string, object> classList)
+    {
+        CometWorker.AddLog("joined " + jointId + " " + details.ClientId);
+    }
+
+    static void Created(string clientId)
+    {
+        CometWorker.AddLog("created " + clientId);
     }
 
     static void Disconnected(string clientId)

@@ -57,6 +57,7 @@ namespace aa
         private readonly AsyncCallback callback;
         private readonly object state;
         private readonly int thread = Thread.CurrentThread.ManagedThreadId;
+        private readonly DateTime started = DateTime.Now;
         private bool completed;
         private bool completedSynchronously;
         private ManualResetEvent handle;
@@ -107,10 +108,10 @@ namespace aa
             return id;
         }
 
-        /// <summary>Listener: closed after each answer.</summary>
+        /// <summary>Listener that has waited ListenerTimeout: it is answered and closed now.</summary>
         internal bool sh()
         {
-            return listening;
+            return listening && (DateTime.Now - started).TotalMilliseconds >= IxriLin.Comet.CometSettings.ListenerTimeout;
         }
 
         internal void si(bool value)

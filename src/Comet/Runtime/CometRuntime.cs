@@ -30,7 +30,7 @@ namespace Comet.Runtime
 {
     internal static partial class CometRuntime
     {
-        internal enum ResponseMode { None, Faulted, FailedClient, SuccessClient, SuccessServer, NewMessage, Cached, Data, Waiting }
+        internal enum ResponseMode { None, Faulted, FailedClient, SuccessClient, SuccessServer = Faulted, NewMessage, Cached, Data, Waiting }
 
         internal static bool UseLegacyRouting = false;
         internal static long PendingTicks = 0;
@@ -577,7 +577,7 @@ namespace Comet.Runtime
             }
             string item = string.Empty;
             args.url = o.re.Request.Url;
-            foreach (string key2 in o.re.Request.Params.Keys)
+            foreach (string key2 in o.re.Request.Params.AllKeys)
             {
                 args.RequestParams.Add(key2, o.re.Request.Params[key2]);
             }

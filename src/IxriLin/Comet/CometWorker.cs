@@ -99,6 +99,14 @@ namespace IxriLin.Comet
         }
 
         /// <summary>
+        /// Pushes a script to every client of this node and, through the Cube relay, of the others.
+        /// </summary>
+        public static void SendToAll(string script)
+        {
+            ClientScriptSender.BroadcastScript(ref script);
+        }
+
+        /// <summary>
         /// Serves a resource stored through ResourceManager (see ResourceManager.GetResourceURL).
         /// </summary>
         internal static void nl(ref HttpContext context)
