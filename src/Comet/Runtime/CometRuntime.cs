@@ -30,7 +30,7 @@ namespace Comet.Runtime
 {
     internal static partial class CometRuntime
     {
-        internal enum ResponseMode { None, Faulted, FailedClient, SuccessClient, SuccessServer = Faulted, NewMessage, Cached, Data, Waiting }
+        internal enum ResponseMode { None, Faulted, FailedClient, SuccessClient, NewMessage, Cached, Data, Waiting, SuccessServer = Faulted }
 
         internal static bool UseLegacyRouting = false;
         internal static long PendingTicks = 0;
