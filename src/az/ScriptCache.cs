@@ -14,7 +14,7 @@ namespace az
         /// Runs a client's call "clientId|object|method|arg1|arg2..." (each argument escaped as
         /// script escape() does) on the object that FailureRegistry.vk stored for that client,
         /// picking the public method of that name with as many parameters. Returns the result
-        /// as JSON text, an empty string for a void or null result, and the error's message
+        /// as text, an empty string for a void or null result, and the error's message
         /// when the object or method is missing or the call fails.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -40,7 +40,7 @@ namespace az
                     args[i] = Convert.ChangeType(SecureEncoder.PercentDecode(parts[i + 3]), parameters[i].ParameterType, CultureInfo.InvariantCulture);
                 }
                 object result = method.Invoke(target, args);
-                return result == null ? string.Empty : IxriLin.JSON.ValueTo(string.Empty, result);
+                return result == null ? string.Empty : Convert.ToString(result, CultureInfo.InvariantCulture);
             }
             catch (Exception e)
             {

@@ -209,13 +209,13 @@ namespace IxriLin.Tests
             using (sb)
             {
                 Assert.Equal(new[] { (1, "") }, flushB);
-                Call(sb, b[0], "push|ToClient|" + a[0] + "|first()");
+                Call(sb, b[0], "calc|Push|" + a[0] + "|first()");
                 Thread.Sleep(500);
                 var (sa, flushA) = Subscribe(a);
                 using (sa)
                 {
                     Assert.Equal(new[] { (1, "first()") }, flushA);
-                    Call(sb, b[0], "push|ToClient|" + a[0] + "|second()");
+                    Call(sb, b[0], "calc|Push|" + a[0] + "|second()");
                     Assert.Equal(new[] { (1, "second()") }, Frames(Read(sa, d => Frames(d).Length > 0, out _)));
                 }
             }
@@ -266,7 +266,7 @@ namespace IxriLin.Tests
                     sa.Close();
                     for (int i = 0; i < 2; i++)
                     {
-                        Call(sb, b[0], "push|ToClient|" + a[0] + "|lost()");
+                        Call(sb, b[0], "calc|Push|" + a[0] + "|lost()");
                         Thread.Sleep(300);
                     }
                 }
@@ -277,7 +277,7 @@ namespace IxriLin.Tests
                     sa.Close();
                 }
                 Thread.Sleep(300);
-                Call(sb, b[0], "push|ToClient|" + a[0] + "|later()");
+                Call(sb, b[0], "calc|Push|" + a[0] + "|later()");
                 Thread.Sleep(500);
                 var (again, flush) = Subscribe(a);
                 again.Close();
