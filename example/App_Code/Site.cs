@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Web;
 using IxriLin.Comet;
 
@@ -37,11 +36,11 @@ public class SiteApplication : HttpApplication
         ResourceManager.AddResource(ref once, "once", ResourceType.Text, "text/plain", null);
         ResourceManager.ResourceOneShot("once");
 
-        // A licence key from web.config; the library keeps it in a field nothing public sets.
+        // A licence key from web.config, handed to the library.
         string key = System.Configuration.ConfigurationManager.AppSettings["LicenseKey"];
         if (!string.IsNullOrEmpty(key))
         {
-            typeof(CometWorker).Assembly.GetType("Comet.Runtime.CometRuntime").GetField("LicenseKey", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, key);
+            CometSettings.LicenseKey = key;
         }
     }
 

@@ -109,6 +109,23 @@ namespace IxriLin.Comet
         }
 
         /// <summary>
+        /// The licence key the site hands in; the licence checks read it.
+        /// </summary>
+        public static string LicenseKey
+        {
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            get
+            {
+                return global::Comet.Runtime.CometRuntime.LicenseKey;
+            }
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            set
+            {
+                global::Comet.Runtime.CometRuntime.LicenseKey = value;
+            }
+        }
+
+        /// <summary>
         /// Reads true only when both conditions hold: LicenseKey is null or empty, and the flag is
         /// set. A non-empty key makes this read false whatever was assigned, so the getter can
         /// disagree with the value just set.
