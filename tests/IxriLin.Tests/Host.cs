@@ -30,11 +30,18 @@ namespace IxriLin.Tests
 
         public void Dispose() => Run("stop.sh");
 
-        private static int Run(string script)
+        private static int Run(string script) => Run(script, Port);
+
+        // Runs example/<script> for the site on port, with the extra environment variables given.
+        public static int Run(string script, int port, params (string name, string value)[] environment)
         {
             var info = new ProcessStartInfo("bash", Path.Combine(Example, script)) { UseShellExecute = false };
-            info.EnvironmentVariables["PORT"] = Port.ToString();
+            info.EnvironmentVariables["PORT"] = port.ToString();
             info.EnvironmentVariables["NO_BUILD"] = "1";
+            foreach (var (name, value) in environment)
+            {
+                info.EnvironmentVariables[name] = value;
+            }
             using (var process = Process.Start(info))
             {
                 process.WaitForExit();

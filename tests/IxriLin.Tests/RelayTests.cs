@@ -91,16 +91,7 @@ namespace IxriLin.Tests
 
         public string Push(int port, string query) => Http.GetStringAsync("http://127.0.0.1:" + port + "/Push.ashx?" + query).Result;
 
-        private static void Node(string script, int port, string address)
-        {
-            var info = new ProcessStartInfo("bash", Path.Combine(HostFixture.Example, script)) { UseShellExecute = false };
-            info.EnvironmentVariables["PORT"] = port.ToString();
-            info.EnvironmentVariables["CUBE_PORT"] = RelayPort.ToString();
-            info.EnvironmentVariables["NODE_IP"] = address;
-            info.EnvironmentVariables["NO_BUILD"] = "1";
-            using (var process = Process.Start(info))
-                process.WaitForExit();
-        }
+        private static void Node(string script, int port, string address) => HostFixture.Run(script, port, ("CUBE_PORT", RelayPort.ToString()), ("NODE_IP", address));
 
         public void Dispose()
         {

@@ -23,19 +23,7 @@ namespace IxriLin.Tests
 
         public void Dispose() => Run("stop.sh");
 
-        private static int Run(string script)
-        {
-            var info = new ProcessStartInfo("bash", Path.Combine(Example, script)) { UseShellExecute = false };
-            info.EnvironmentVariables["PORT"] = SecondPort.ToString();
-            info.EnvironmentVariables["NO_BUILD"] = "1";
-            info.EnvironmentVariables["LICENSE_KEY"] = "not-a-key";
-            info.EnvironmentVariables["EVENTS"] = "1";
-            using (var process = Process.Start(info))
-            {
-                process.WaitForExit();
-                return process.ExitCode;
-            }
-        }
+        private static int Run(string script) => HostFixture.Run(script, SecondPort, ("LICENSE_KEY", "not-a-key"), ("EVENTS", "1"));
     }
 
     [Collection("host")]
