@@ -70,7 +70,8 @@ nohup fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:$FCGI_P
 echo $! > "$RUN/fastcgi.pid"
 nginx -c "$RUN/nginx.conf"
 for i in $(seq 1 120); do
-    if curl -sf -o /dev/null "http://127.0.0.1:$PORT/comet.axd"; then
+    # The socket listener starts with the site's first request and binds a moment later.
+    if curl -sf -o /dev/null "http://127.0.0.1:$PORT/comet.axd" && (exec 3<>"/dev/tcp/$SOCKET_IP/$SOCKET_PORT") 2>/dev/null; then
         echo "IxriLin example site: http://127.0.0.1:$PORT/comet.axd (socket listener $SOCKET_IP:$SOCKET_PORT)"
         exit 0
     fi
