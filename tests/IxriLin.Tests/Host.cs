@@ -26,6 +26,14 @@ namespace IxriLin.Tests
         // The library's name for a hidden-string id, built with the library's own call.
         public static string Name(int id) => Licensing2.NativeHelper.DecryptString(id);
 
+        // The request that connects a new client.
+        public static readonly string ConnectPath = "comet.axd?" + Name(20018) + "=" + Name(20102);
+
+        // What a connected client's later requests carry: its id, the server's encoded address and
+        // its unique id, as the connect script Name(6624)("id",...,"unique","address") names them.
+        public static string ClientQuery(string id, string unique, string address) =>
+            Name(20026) + "=" + id + "&" + Name(20052) + "=" + address + "&" + IxriLin.Comet.Strings.Say + "=" + unique;
+
         public string Get(string pathAndQuery) => Client.GetStringAsync(pathAndQuery).Result;
 
         public void Dispose() => Run("stop.sh");

@@ -35,7 +35,7 @@ namespace IxriLin.Tests
         }
 
         private Task<string> ConnectAsync(string unique, string joint = null) =>
-            host.Client.GetStringAsync("comet.axd?" + Name(20018) + "=" + Name(20102) + "&" + IxriLin.Comet.Strings.Say + "=" + unique + (joint == null ? "" : "&" + Name(20120) + "=" + joint));
+            host.Client.GetStringAsync(ConnectPath + "&" + IxriLin.Comet.Strings.Say + "=" + unique + (joint == null ? "" : "&" + Name(20120) + "=" + joint));
 
         // Connects and takes the first listen, which only answers that the page is connected.
         private async Task<Client> Connect(string unique, string joint = null) => Listening(await ConnectAsync(unique, joint), unique);
@@ -44,7 +44,7 @@ namespace IxriLin.Tests
         {
             // The connect script is Name(6624)("id","path","target",true,false,"unique","address").
             string[] parts = script.Split('"');
-            var client = new Client { Id = parts[1], Script = script, Query = "comet.axd?" + Name(20026) + "=" + parts[1] + "&" + Name(20052) + "=" + parts[9] + "&" + IxriLin.Comet.Strings.Say + "=" + unique };
+            var client = new Client { Id = parts[1], Script = script, Query = "comet.axd?" + ClientQuery(parts[1], unique, parts[9]) };
             Assert.Equal(Name(21670) + unique + Name(21746), host.Get(client.Query));
             return client;
         }

@@ -69,12 +69,12 @@ namespace IxriLin.Tests
         // Connects a client: its id, unique id and node address, as the reply names them.
         public string[] Connect(int port, string query = "")
         {
-            string[] reply = Http.GetStringAsync("http://127.0.0.1:" + port + "/comet.axd?" + HostFixture.Name(20018) + "=" + HostFixture.Name(20102) + query).Result.Split('"');
+            string[] reply = Http.GetStringAsync("http://127.0.0.1:" + port + "/" + HostFixture.ConnectPath + query).Result.Split('"');
             return new[] { reply[1], reply[7], reply[9] };
         }
 
         public string Listen(int port, string[] client) =>
-            Http.GetStringAsync("http://127.0.0.1:" + port + "/comet.axd?" + HostFixture.Name(20026) + "=" + client[0] + "&" + HostFixture.Name(20052) + "=" + client[2] + "&_timestamp=" + client[1]).Result;
+            Http.GetStringAsync("http://127.0.0.1:" + port + "/comet.axd?" + HostFixture.ClientQuery(client[0], client[1], client[2])).Result;
 
         // Listens until the text arrives or the time is up; all that came back.
         // (A listen is answered at once, so the client keeps listening while the push is made.)

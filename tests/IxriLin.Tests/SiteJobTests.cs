@@ -42,7 +42,7 @@ namespace IxriLin.Tests
 
         private static string Connect(HttpClient client, string query = "", bool remote = false)
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, "comet.axd?" + Name(20018) + "=" + Name(20102) + query);
+            var request = new HttpRequestMessage(HttpMethod.Get, ConnectPath + query);
             if (remote)
             {
                 request.Headers.Add("X-Forwarded-For", RemoteClient);
@@ -55,7 +55,7 @@ namespace IxriLin.Tests
         {
             string[] parts = Connect(host.Client).Split('"');
             Assert.StartsWith(Name(6624) + "(", parts[0]);
-            return Name(20026) + "=" + parts[1] + "&" + Name(20052) + "=" + parts[9] + "&" + Strings.Say + "=" + parts[7];
+            return HostFixture.ClientQuery(parts[1], parts[7], parts[9]);
         }
 
         [Fact]

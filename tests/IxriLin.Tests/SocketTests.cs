@@ -25,42 +25,20 @@ namespace IxriLin.Tests
         }
 
         // Connects a client over HTTP; gives its id, its instance id and the encoded server address.
-        // start.sh may return before fastcgi answers (nginx then gives 502), so it asks again.
         private string[] ConnectClient()
         {
-            string reply = null;
-            for (int i = 0; reply == null; i++)
-            {
-                try
-                {
-                    reply = host.Get("comet.axd?" + Name(20018) + "=" + Name(20102));
-                }
-                catch (AggregateException) when (i < 20)
-                {
-                    Thread.Sleep(500);
-                }
-            }
+            string reply = host.Get(ConnectPath);
             Assert.StartsWith(Name(6624) + "(", reply);
             string[] args = Regex.Matches(reply, "\"([^\"]*)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
             return new[] { args[0], args[3], args[4] };
         }
 
+        // start.sh returns once the listener accepts connections.
         private static Socket Open()
         {
-            for (int i = 0; ; i++)
-            {
-                var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                try
-                {
-                    socket.Connect("127.0.0.1", Port + 10);
-                    return socket;
-                }
-                catch (SocketException) when (i < 40)
-                {
-                    socket.Close();
-                    Thread.Sleep(250);
-                }
-            }
+            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            socket.Connect("127.0.0.1", Port + 10);
+            return socket;
         }
 
         // Reads until done says so, the peer closes (closed) or ms pass.
