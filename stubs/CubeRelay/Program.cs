@@ -18,7 +18,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Threading;
 using IxriLin;
@@ -106,16 +105,14 @@ static class CubeRelay
         Send(node, new XMLTransfer { method_name = "HandleMessage", parameters = new object[] { m } });
     }
 
-    static XMLTransfer Decode(string text) =>
-        (XMLTransfer)new BinaryFormatter().Deserialize(new MemoryStream(Convert.FromBase64String(text)));
+    // The library's own wire format for a call (DesktopClient.Encode/Decode).
+    static XMLTransfer Decode(string text) => (XMLTransfer)Library("IxriLin.Comet.DesktopClient", "Decode", text);
 
     // One unmasked text frame; frames to one node go out one at a time with a short gap, since the
     // node reads one frame per receive.
     static void Send(Node node, XMLTransfer call)
     {
-        var stream = new MemoryStream();
-        new BinaryFormatter().Serialize(stream, call);
-        byte[] payload = System.Text.Encoding.UTF8.GetBytes(Convert.ToBase64String(stream.ToArray()));
+        byte[] payload = System.Text.Encoding.UTF8.GetBytes((string)Library("IxriLin.Comet.DesktopClient", "Encode", call));
         var frame = new MemoryStream();
         frame.WriteByte(0x81);
         if (payload.Length < 126) frame.WriteByte((byte)payload.Length);
