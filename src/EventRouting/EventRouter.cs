@@ -70,7 +70,7 @@ namespace EventRouting
             {
                 return false;
             }
-            type = uniqueName + NativeHelper.DecryptString(29372) + EventTypes.ClientConnected.ToString();
+            type = uniqueName + NativeHelper.DecryptString(29230) + EventTypes.ClientConnected.ToString();
             if (handlers.ContainsKey(type))
             {
                 object[] args = new object[2];
@@ -94,7 +94,7 @@ namespace EventRouting
             {
                 return false;
             }
-            type = uniqueName + NativeHelper.DecryptString(29378) + EventTypes.ClientJoined.ToString();
+            type = uniqueName + NativeHelper.DecryptString(29230) + EventTypes.ClientJoined.ToString();
             if (handlers.ContainsKey(type))
             {
                 object[] args = new object[3];
@@ -119,7 +119,7 @@ namespace EventRouting
             {
                 return false;
             }
-            type = uniqueName + NativeHelper.DecryptString(29384) + EventTypes.FirstJoint.ToString();
+            type = uniqueName + NativeHelper.DecryptString(29230) + EventTypes.FirstJoint.ToString();
             if (handlers.ContainsKey(type))
             {
                 object[] args = new object[3];
@@ -144,7 +144,7 @@ namespace EventRouting
             {
                 return false;
             }
-            type = uniqueName + NativeHelper.DecryptString(29390) + EventTypes.ClientCreated.ToString();
+            type = uniqueName + NativeHelper.DecryptString(29230) + EventTypes.ClientCreated.ToString();
             if (handlers.ContainsKey(type))
             {
                 object[] args = new object[1];

@@ -6,7 +6,7 @@ using IxriLin.Caching;
 namespace ag
 {
     /// <summary>
-    /// The server objects of each client, kept in CacheManager under "clientId.key".
+    /// The server objects of each client, kept in CacheManager under clientId + DecryptString(19352) + key.
     /// </summary>
     internal static class FailureRegistry
     {
@@ -38,7 +38,7 @@ namespace ag
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void vk(string key, ref object value, string clientId, bool overwrite)
         {
-            if (!overwrite && CacheManager.caches[Hashing.KeyHashing.GetBucketIndex(clientId)].ContainsKey(clientId + "." + key))
+            if (!overwrite && CacheManager.caches[Hashing.KeyHashing.GetBucketIndex(clientId)].ContainsKey(clientId + Licensing2.NativeHelper.DecryptString(19352) + key))
             {
                 return;
             }

@@ -23,7 +23,7 @@ namespace az
             try
             {
                 string[] parts = c.Split('|');
-                object target = CacheManager.caches[KeyHashing.GetBucketIndex(parts[0])].Get(parts[0] + "." + parts[1]);
+                object target = CacheManager.caches[KeyHashing.GetBucketIndex(parts[0])].Get(parts[0] + Licensing2.NativeHelper.DecryptString(19352) + parts[1]);
                 if (target == null)
                 {
                     throw new MissingMemberException(parts[0], parts[1]);

@@ -55,27 +55,28 @@ namespace IxriLin.Tests
             Assert.ThrowsAny<Exception>(() => cache.Insert("k", 2));
         }
 
-        // The backup writes its entry fields under ids 4878/4888/4928 and reads them back under
-        // 4790/4800/4840; with the string stand-in those names differ, so restore stops at the
-        // first field. Reaching that field shows the XOR layer and the formatter round trip.
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void BackupThenRestore_StopsAtFieldNamesUnderStringStandIn(bool encrypted)
+        public void BackupThenRestoreGivesBackValuesAndExpirations(bool encrypted)
         {
             var cache = new PCache();
-            cache.Insert("k", "v", TimeSpan.FromMinutes(5));
+            var until = DateTime.Now.AddMinutes(3);
+            cache.Insert("sliding", "v", TimeSpan.FromMinutes(5));
+            cache.Insert("absolute", 7, until);
             cache.BackupCache(out byte[] data, encrypted);
-            var error = Assert.ThrowsAny<Exception>(() => new PCache().RestoreCache(data, encrypted));
-            Assert.IsType<SerializationException>(error.InnerException);
-            Assert.Contains("4790", error.InnerException.Message);
+            var restored = new PCache();
+            restored.RestoreCache(data, encrypted);
+            Assert.Equal("v", restored.Get("sliding"));
+            Assert.Equal(7, restored.Get("absolute"));
+            Assert.Equal(TimeSpan.FromMinutes(5), restored.items["sliding"].SlidingExpiration);
+            Assert.Equal(until, restored.items["absolute"].AbsoluteExpiration);
         }
 
         [Fact]
         public void RestoreOfBytesThatAreNoBackupThrows()
         {
-            var error = Assert.ThrowsAny<Exception>(() => new PCache().RestoreCache(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14 }, false));
-            Assert.DoesNotContain("4790", error.Message);
+            Assert.ThrowsAny<Exception>(() => new PCache().RestoreCache(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14 }, false));
         }
     }
 }

@@ -91,21 +91,22 @@ namespace IxriLin.Tests
             Assert.True(await WaitFor(() => InLog("created " + client.Id), 5));
         }
 
-        // The joint's objects are stored under "id.name" (CacheManager) and read back under
-        // "id" + Name(19352) + "name": with the stand-in a joining client finds none and waits until
-        // the joint's first client has gone, then starts the joint again itself.
         [Fact]
-        public async Task JoiningALiveJointWaitsUntilItsFirstClientIsRemoved()
+        public async Task SecondClientOfALiveJointIsAnsweredAtOnceAndSharesItsObjectsAndPushes()
         {
             Client first = await Connect("j1", "room");
             Assert.EndsWith(Name(17498) + "room" + Name(17538), first.Script);
             Task<string> join = ConnectAsync("j2", "room");
-            Assert.False(await Within(join, 1000));
-            Assert.True(await Within(join, 20000));
+            Assert.True(await Within(join, 2000));
             Assert.EndsWith(Name(17498) + "room" + Name(17538), await join);
             Client second = Listening(await join, "j2");
-            string log = Log();
-            Assert.True(log.IndexOf("disconnected " + first.Id) < log.IndexOf("joined room " + second.Id));
+            Assert.True(await WaitFor(() => InLog("joined room " + second.Id), 5));
+            Call(second, "calc", "Add", "2", "3");
+            Assert.Contains(Name(16312) + "(\"5\")", await Listen(second));
+            Task<string> l1 = Listen(first), l2 = Listen(second);
+            Call(second, "calc", "PushJoint", "room", "toRoom()");
+            Assert.StartsWith("toRoom()", await l1);
+            Assert.StartsWith("toRoom()", await l2);
         }
 
         [Fact]

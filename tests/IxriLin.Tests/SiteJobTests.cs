@@ -72,17 +72,15 @@ namespace IxriLin.Tests
         }
 
         [Fact]
-        public void ResourceUrlAnswersNoClientButHandlerNameServesBytesOnceAndMissingIs404()
+        public void ResourceUrlServesTextImageBytesOneShotOnceAndMissingIs404()
         {
             CometSettings.ResourceTarget = "/comet.axd";
-            string url = ResourceManager.GetResourceURL("note", ResourceType.Text);
-            Assert.Equal(Name(20126), host.Get(url));
-            string query = "comet.axd?" + Name(20006) + "=";
-            Assert.Equal("IxriLin resource text", host.Get(query + "note&ResourceType=Text"));
-            Assert.Equal(File.ReadAllBytes(Path.Combine(Example, "logo.png")), host.Client.GetByteArrayAsync(query + "logo&ResourceType=Image").Result);
-            Assert.Equal(200, (int)host.Client.GetAsync(query + "once&ResourceType=Text").Result.StatusCode);
-            Assert.Equal(404, (int)host.Client.GetAsync(query + "once&ResourceType=Text").Result.StatusCode);
-            Assert.Equal(404, (int)host.Client.GetAsync(query + "missing&ResourceType=Text").Result.StatusCode);
+            Assert.Equal("IxriLin resource text", host.Get(ResourceManager.GetResourceURL("note", ResourceType.Text)));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(Example, "logo.png")), host.Client.GetByteArrayAsync(ResourceManager.GetResourceURL("logo", ResourceType.Image)).Result);
+            string once = ResourceManager.GetResourceURL("once", ResourceType.Text);
+            Assert.Equal(200, (int)host.Client.GetAsync(once).Result.StatusCode);
+            Assert.Equal(404, (int)host.Client.GetAsync(once).Result.StatusCode);
+            Assert.Equal(404, (int)host.Client.GetAsync(ResourceManager.GetResourceURL("missing", ResourceType.Text)).Result.StatusCode);
         }
 
         [Fact]
@@ -105,13 +103,20 @@ namespace IxriLin.Tests
         }
 
         [Fact]
-        public void ConfiguredEventsTakeEveryConnectAndStandInIdsRefuseIt()
+        public void ConfiguredEventsRunForTheirNameAndRefuseAConnectWithoutOne()
         {
-            // Routing is on (the handler type loaded), so even a plain connect goes to EventRouter.
+            // Routing is on (the handler type loaded), so a connect that names no configured
+            // name is refused.
             Assert.Equal(Name(18628), Connect(second.Client));
-            // The name is checked under 17618 and read under 17638; the router stores the handler
-            // under 29230 and looks it up under 29372, so with the stand-in the lookup misses.
-            Assert.Equal(Name(18628), Connect(second.Client, "&" + Name(17618) + "=configured&" + Name(17638) + "=configured"));
+            string[] parts = Connect(second.Client, "&" + Name(17618) + "=configured").Split('"');
+            Assert.StartsWith(Name(6624) + "(", parts[0]);
+            string query = "comet.axd?" + HostFixture.ClientQuery(parts[1], parts[7], parts[9]);
+            Assert.Equal(Name(21670) + parts[7] + Name(21746), Get(second.Client, query));
+            Assert.Equal(";", Get(second.Client, query + "&" + Name(20286) + "=1&" + Name(20018) + "=" + Uri.EscapeDataString(parts[1] + "|events|Echo|hi")));
+            Assert.Contains(Name(16312) + "(\"hi\")", Get(second.Client, query));
+            Assert.Contains("configured created " + parts[1], File.ReadAllText("/tmp/ixrilin-" + SecondSite.SecondPort + "/logs/FatalErrors.log"));
         }
+
+        private static string Get(HttpClient client, string pathAndQuery) => client.GetStringAsync(pathAndQuery).Result;
     }
 }

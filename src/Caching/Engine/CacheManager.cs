@@ -292,15 +292,15 @@ namespace Caching.Engine
 					keyIndexes[cacheSub].Add(qid,new List<string>());
 				}
 				// Adding the same ccid twice puts a duplicate into the list; the cache entry key
-				// is "qid.ccid".
+				// is qid, DecryptString(19352), ccid.
 				keyIndexes[cacheSub][qid].Add(ccid);
 			}
 			try
 			{
 				// If the expiring insert throws, the value is stored through the indexer instead.
-				caches[cacheSub].Insert(qid+"."+ccid,data,expiresAfter);
+				caches[cacheSub].Insert(qid+Licensing2.NativeHelper.DecryptString(19352)+ccid,data,expiresAfter);
 			}
-			catch {caches[cacheSub][qid+"."+ccid]=data;}
+			catch {caches[cacheSub][qid+Licensing2.NativeHelper.DecryptString(19352)+ccid]=data;}
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -317,9 +317,9 @@ namespace Caching.Engine
 			}
 			try
 			{
-				caches[cacheSub].Insert(qid+"."+ccid,data,expiresAt);
+				caches[cacheSub].Insert(qid+Licensing2.NativeHelper.DecryptString(19352)+ccid,data,expiresAt);
 			}
-			catch {caches[cacheSub][qid+"."+ccid]=data;}
+			catch {caches[cacheSub][qid+Licensing2.NativeHelper.DecryptString(19352)+ccid]=data;}
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -338,7 +338,7 @@ namespace Caching.Engine
 			Object obj;
 			// The entry is removed without the removed-item callback, so it is disposed here
 			// instead of by OnItemRemoved.
-			caches[cacheSub].RemoveNoEvent(qid+"."+ccid,out obj);
+			caches[cacheSub].RemoveNoEvent(qid+Licensing2.NativeHelper.DecryptString(19352)+ccid,out obj);
 			try
 			{
 				if(obj!=null)
@@ -376,7 +376,7 @@ namespace Caching.Engine
 					{
 						// Despite the method name, this only refreshes the sliding expiry of each
 						// entry; nothing is removed.
-						caches[cacheSub].RefreshSliding(qid+"."+id);
+						caches[cacheSub].RefreshSliding(qid+Licensing2.NativeHelper.DecryptString(19352)+id);
 					}
 				}
 			}
@@ -405,7 +405,7 @@ namespace Caching.Engine
 			{
 				try
 				{
-					caches[cacheSub].RemoveNoEvent(qid + "." + ccid,out Object obj);
+					caches[cacheSub].RemoveNoEvent(qid + Licensing2.NativeHelper.DecryptString(19352) + ccid,out Object obj);
 					if(obj!=null)
 					{
 						MethodInfo methodInfo = obj.GetType().GetMethod("Dispose");

@@ -617,7 +617,7 @@ namespace Comet.Runtime
 
             if (args.RequestParams.ContainsKey(NativeHelper.DecryptString(17618)))
             {
-                o.qz = args.RequestParams[NativeHelper.DecryptString(17638)];
+                o.qz = args.RequestParams[NativeHelper.DecryptString(17618)];
             }
 
             if (!o.re.Request.IsLocal)

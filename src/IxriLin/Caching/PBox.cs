@@ -34,9 +34,9 @@ namespace IxriLin.Caching
         /// </summary>
         private PBox(SerializationInfo info, StreamingContext ctxt)
         {
-            StoredObject = info.GetValue(Licensing2.NativeHelper.DecryptString(4790), typeof(T));
-            AbsoluteExpiration = info.GetDateTime(Licensing2.NativeHelper.DecryptString(4800));
-            SlidingExpiration = (TimeSpan)info.GetValue(Licensing2.NativeHelper.DecryptString(4840), typeof(TimeSpan));
+            StoredObject = info.GetValue(Licensing2.NativeHelper.DecryptString(4878), typeof(T));
+            AbsoluteExpiration = info.GetDateTime(Licensing2.NativeHelper.DecryptString(4888));
+            SlidingExpiration = (TimeSpan)info.GetValue(Licensing2.NativeHelper.DecryptString(4928), typeof(TimeSpan));
         }
 
         /// <summary>
@@ -97,9 +97,9 @@ Flags = SecurityPermissionFlag.SerializationFormatter)]
         {
             // Reads the value as PType. A null or different PType at load time changes how the
             // value is restored.
-            StoredObject = info.GetValue(Licensing2.NativeHelper.DecryptString(4966), PType);
-            AbsoluteExpiration = info.GetDateTime(Licensing2.NativeHelper.DecryptString(4976));
-            SlidingExpiration = (TimeSpan)info.GetValue(Licensing2.NativeHelper.DecryptString(5016), typeof(TimeSpan));
+            StoredObject = info.GetValue(Licensing2.NativeHelper.DecryptString(5054), PType);
+            AbsoluteExpiration = info.GetDateTime(Licensing2.NativeHelper.DecryptString(5064));
+            SlidingExpiration = (TimeSpan)info.GetValue(Licensing2.NativeHelper.DecryptString(5104), typeof(TimeSpan));
         }
 
         [SecurityPermissionAttribute(SecurityAction.LinkDemand,

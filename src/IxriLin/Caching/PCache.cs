@@ -429,10 +429,10 @@ namespace IxriLin.Caching
             Backup backup = (Backup)obj2.StoredObject;
             foreach (string text in backup.Caches.Keys)
             {
-                string[] array2 = text.Split(new char[]
+                string[] array2 = text.Split(new string[]
                 {
-                    '+'
-                });
+                    NativeHelper.DecryptString(29588)
+                }, StringSplitOptions.None);
                 if (array2.Length > 1)
                 {
                     PBox.PType = Type.GetType(array2[1]);

@@ -33,7 +33,7 @@ namespace IxriLin.Comet
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetResourceURL(string specialName, ResourceType type)
         {
-            return CometSettings.ResourceTarget + "?SpecialName=" + specialName + "&ResourceType=" + type.ToString();
+            return CometSettings.ResourceTarget + "?" + Licensing2.NativeHelper.DecryptString(20006) + "=" + specialName + "&ResourceType=" + type.ToString();
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void GetFileExtension(ref string fileLocation, out string fileMime)
