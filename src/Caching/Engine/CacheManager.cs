@@ -430,9 +430,8 @@ namespace Caching.Engine
 		{
 			if (reason == CachedItemRemovedReason.Expired)
 			{
-				// The key has the form "qid.ccid", so the first dot-separated part is the qid; a
-				// qid that contains a dot would be split wrongly here.
-				string[] array = key.Split('.');
+				// The key has the form qid, DecryptString(19352), ccid, so the first part is the qid.
+				string[] array = key.Split(new string[] { Licensing2.NativeHelper.DecryptString(19352) }, StringSplitOptions.None);
 				string text = array[0];
 				var cacheSub=Hashing.KeyHashing.GetBucketIndex(text);
 				bool flag = false;
