@@ -27,6 +27,7 @@ public class SiteApplication : HttpApplication
         CometWorker.OnClientCreated += Created;
         CometWorker.OnClientDisconnected += Disconnected;
         CometWorker.OnFileUpload += Uploaded;
+        CometWorker.OnReconnectDecision += Reconnect;
 
         // Resources the library serves at ResourceManager.GetResourceURL(name, type).
         byte[] note = System.Text.Encoding.UTF8.GetBytes("IxriLin resource text");
@@ -67,6 +68,12 @@ public class SiteApplication : HttpApplication
     static void Disconnected(string clientId)
     {
         CometWorker.AddLog("disconnected " + clientId);
+    }
+
+    // A returning session gets its earlier client back, unless its connect asks for a new one.
+    static void Reconnect(ConnectionDetails details, ref bool accepted)
+    {
+        accepted = !details.RequestParams.ContainsKey("fresh");
     }
 
     static void Uploaded(ref HttpFile file)

@@ -147,9 +147,9 @@ namespace CacheLogging {
             if (r == CachedItemRemovedReason.Expired) {
                 if (v == null)
                     v = "empty";
-                // The key may carry a suffix after a dot. Only the part before the first dot is
-                // used as the client ID.
-                string[] s = k.Split('.');
+                // The key is the client ID followed by the suffix TryRegisterClient stores it
+                // under; only the part before the suffix is used as the client ID.
+                string[] s = k.Split(new string[] { Licensing2.NativeHelper.DecryptString(17382) }, StringSplitOptions.None);
                 k = s[0];
                 // A null value has already become "empty". A value of "ok" or a blank value is
                 // reported as "upstream".

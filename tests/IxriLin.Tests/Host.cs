@@ -7,11 +7,12 @@ using Xunit;
 namespace IxriLin.Tests
 {
     // Serves example/ through example/start.sh (fastcgi-mono-server4 behind nginx) on its own port
-    // for the tests of the HTTP jobs, and stops it afterwards.
+    // for the tests of the HTTP jobs, and stops it afterwards. Its client keeps no session cookie, so
+    // each connect is a new client.
     public sealed class HostFixture : IDisposable
     {
         public static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("IXRILIN_TEST_PORT") ?? "8090");
-        public readonly HttpClient Client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + Port + "/"), Timeout = TimeSpan.FromSeconds(60) };
+        public readonly HttpClient Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri("http://127.0.0.1:" + Port + "/"), Timeout = TimeSpan.FromSeconds(60) };
         public static readonly string Example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../example"));
 
         public HostFixture()

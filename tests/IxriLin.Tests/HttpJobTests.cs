@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Xunit;
 using static IxriLin.Tests.HostFixture;
@@ -28,32 +29,36 @@ namespace IxriLin.Tests
             Assert.DoesNotContain(Name(17092), page);
         }
 
-        // A connected client: its id and the query every later request of its page carries.
+        // A connected client: its id, the query every later request of its page carries, and the
+        // browser (HTTP client) its page runs in.
         private sealed class Client
         {
             public string Id, Script, Query;
+            public HttpClient Http;
         }
 
-        private Task<string> ConnectAsync(string unique, string joint = null) =>
-            host.Client.GetStringAsync(ConnectPath + "&" + IxriLin.Comet.Strings.Say + "=" + unique + (joint == null ? "" : "&" + Name(20120) + "=" + joint));
+        private Task<string> ConnectAsync(string unique, string joint = null, HttpClient http = null) =>
+            (http ?? host.Client).GetStringAsync(ConnectPath + "&" + IxriLin.Comet.Strings.Say + "=" + unique + (joint == null ? "" : "&" + Name(20120) + "=" + joint));
 
         // Connects and takes the first listen, which only answers that the page is connected.
-        private async Task<Client> Connect(string unique, string joint = null) => Listening(await ConnectAsync(unique, joint), unique);
+        private async Task<Client> Connect(string unique, string joint = null, HttpClient http = null) => Listening(await ConnectAsync(unique, joint, http), unique, http);
 
-        private Client Listening(string script, string unique)
+        private Client Listening(string script, string unique, HttpClient http = null)
         {
             // The connect script is Name(6624)("id","path","target",true,false,"unique","address").
             string[] parts = script.Split('"');
-            var client = new Client { Id = parts[1], Script = script, Query = "comet.axd?" + ClientQuery(parts[1], unique, parts[9]) };
-            Assert.Equal(Name(21670) + unique + Name(21746), host.Get(client.Query));
+            var client = new Client { Id = parts[1], Script = script, Query = "comet.axd?" + ClientQuery(parts[1], unique, parts[9]), Http = http ?? host.Client };
+            Assert.Equal(Name(21670) + unique + Name(21746), client.Http.GetStringAsync(client.Query).Result);
             return client;
         }
 
-        private Task<string> Listen(Client client) => host.Client.GetStringAsync(client.Query);
+        private Task<string> Listen(Client client) => client.Http.GetStringAsync(client.Query);
 
         // A call "clientId|object|method|arguments..." (ScriptCache.acm); the answer comes through a listen.
-        private void Call(Client client, params string[] call) =>
-            Assert.Equal(";", host.Get(client.Query + "&" + Name(20286) + "=1&" + Name(20018) + "=" + Uri.EscapeDataString(client.Id + "|" + string.Join("|", call))));
+        private void Call(Client client, params string[] call) => Send(client, client.Id + "|" + string.Join("|", call));
+
+        private void Send(Client client, string message) =>
+            Assert.Equal(";", client.Http.GetStringAsync(client.Query + "&" + Name(20286) + "=1&" + Name(20018) + "=" + Uri.EscapeDataString(message)).Result);
 
         private static string Log()
         {
@@ -138,6 +143,28 @@ namespace IxriLin.Tests
             Assert.True(await WaitFor(async () => (text += await Listen(client)).Contains(Name(16312) + "(\"5\")"), 10));
             Assert.Contains(Name(16312) + "(\"hi\")", text);
             Assert.Contains(Name(16312) + "(\"Method 'Calculator.Nope' not found.\")", text);
+        }
+
+        // A browser session (its cookie from the site's page upload.aspx) whose page leaves (the
+        // message id + Name(16396)) keeps its client for ReConnectToSameInstanceTimeout: a connect
+        // within it gets the earlier client back unless the site's decision says no ("fresh");
+        // once the timeout has passed, the client is removed and the session gets a new one.
+        [Fact]
+        public async Task SessionConnectingAgainWithinTheTimeoutGetsItsEarlierClient()
+        {
+            var browser = new HttpClient { BaseAddress = host.Client.BaseAddress };
+            await browser.GetStringAsync("upload.aspx");
+            Client first = await Connect("r1", http: browser);
+            Send(first, first.Id + Name(16396));
+            string again = await ConnectAsync("r2", http: browser);
+            Assert.Equal(first.Script.Replace("r1", "r2") + Name(17716), again);
+            var second = new Client { Id = first.Id, Query = first.Query.Replace("r1", "r2"), Http = browser };
+            Call(second, "calc", "Add", "2", "3");
+            Assert.Contains(Name(16312) + "(\"5\")", await Listen(second));
+            Assert.DoesNotContain(first.Id, await ConnectAsync("r3&fresh=1", http: browser));
+            Send(second, first.Id + Name(16396));
+            Assert.True(await WaitFor(() => InLog("disconnected " + first.Id), 20));
+            Assert.DoesNotContain(first.Id, await ConnectAsync("r4", http: browser));
         }
 
         [Fact]

@@ -342,19 +342,19 @@ namespace Comet.Runtime
                 {
                     if (!ServerState.Cache.ContainsKey(c + NativeHelper.DecryptString(17302)))
                     {
-                        if ((obj3 = ServerState.Cache[c + NativeHelper.DecryptString(17316)]) != null)
+                        if ((obj3 = ServerState.Cache[c + NativeHelper.DecryptString(17382)]) != null)
                         {
                             if (obj3.ToString() == o)
                             {
                                 return true;
                             }
                             UnregisterClient(c, obj3.ToString());
-                            if (!ServerState.Cache.ContainsKey(c + NativeHelper.DecryptString(17338)))
+                            if (!ServerState.Cache.ContainsKey(c + NativeHelper.DecryptString(17382)))
                             {
                                 return true;
                             }
                         }
-                        ServerState.Cache.Remove(c + NativeHelper.DecryptString(17360));
+                        ServerState.Cache.Remove(c + NativeHelper.DecryptString(17382));
                         ServerState.Cache.Insert(c + NativeHelper.DecryptString(17382), o, new TimeSpan(0, 0, 0, 0, CometSettings.ReConnectToSameInstanceTimeout));
                     }
                     else { UnregisterClient(c, o); }
