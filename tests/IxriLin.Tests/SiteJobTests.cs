@@ -9,7 +9,7 @@ using static IxriLin.Tests.HostFixture;
 namespace IxriLin.Tests
 {
     // A second instance of example/ on Port + 20 with LICENSE_KEY (a key that does not validate)
-    // and EVENTS=1 (web.config's IxriLinTargets binds SiteEvents.Connected).
+    // and EVENTS=1 (web.config's IxriLinTargets binds SiteEvents.Connected and SiteEvents.Created).
     public sealed class SecondSite : IDisposable
     {
         public static readonly int SecondPort = Port + 20;
