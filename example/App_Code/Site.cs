@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Web;
 using IxriLin.Comet;
+using IxriLin.Internal;
 
 // The server object a connected client may call.
 public class Calculator
@@ -48,6 +49,16 @@ public class SiteApplication : HttpApplication
     static void Connected(ConnectionDetails details, ref Dictionary<string, object> classList)
     {
         classList.Add("calc", new Calculator());
+        // The site's own parameter "module": the client also gets the module "mod", a Calculator,
+        // and the module's code follows its connect script.
+        if (details.RequestParams.ContainsKey("module"))
+        {
+            var settings = System.Configuration.ConfigurationManager.AppSettings;
+            var module = new ModuleDefiner(typeof(Calculator)) { ModuleName = "mod" };
+            module.Code.Append("modReady()");
+            classList.Add(settings["ModuleKeyStart"] + module.ModuleName + settings["ModuleKeyEnd"], new Calculator());
+            classList.Add(settings["ModuleDefinerKey"], module);
+        }
     }
 
     static void FirstJoint(ConnectionDetails details, string jointId, ref Dictionary<string, object> classList)

@@ -55,10 +55,21 @@ namespace IxriLin.Tests
         private Task<string> Listen(Client client) => client.Http.GetStringAsync(client.Query);
 
         // A call "clientId|object|method|arguments..." (ScriptCache.acm); the answer comes through a listen.
-        private void Call(Client client, params string[] call) => Send(client, client.Id + "|" + string.Join("|", call));
+        private void Call(Client client, params string[] call) => Assert.Equal(";", Send(client, client.Id + "|" + string.Join("|", call)));
 
-        private void Send(Client client, string message) =>
-            Assert.Equal(";", client.Http.GetStringAsync(client.Query + "&" + Name(20286) + "=1&" + Name(20018) + "=" + Uri.EscapeDataString(message)).Result);
+        private string Send(Client client, string message) =>
+            client.Http.GetStringAsync(client.Query + "&" + Name(20286) + "=1&" + Name(20018) + "=" + Uri.EscapeDataString(message)).Result;
+
+        // The page leaves: the message id + Name(16396), answered Name(20852).
+        private void Leave(Client client) => Assert.Equal(Name(20852) + ";", Send(client, client.Id + Name(16396)));
+
+        // A browser whose session cookie comes from the site's page upload.aspx.
+        private async Task<HttpClient> Browser()
+        {
+            var browser = new HttpClient { BaseAddress = host.Client.BaseAddress };
+            await browser.GetStringAsync("upload.aspx");
+            return browser;
+        }
 
         private static string Log()
         {
@@ -152,19 +163,50 @@ namespace IxriLin.Tests
         [Fact]
         public async Task SessionConnectingAgainWithinTheTimeoutGetsItsEarlierClient()
         {
-            var browser = new HttpClient { BaseAddress = host.Client.BaseAddress };
-            await browser.GetStringAsync("upload.aspx");
+            HttpClient browser = await Browser();
             Client first = await Connect("r1", http: browser);
-            Send(first, first.Id + Name(16396));
+            Leave(first);
             string again = await ConnectAsync("r2", http: browser);
             Assert.Equal(first.Script.Replace("r1", "r2") + Name(17716), again);
             var second = new Client { Id = first.Id, Query = first.Query.Replace("r1", "r2"), Http = browser };
             Call(second, "calc", "Add", "2", "3");
             Assert.Contains(Name(16312) + "(\"5\")", await Listen(second));
             Assert.DoesNotContain(first.Id, await ConnectAsync("r3&fresh=1", http: browser));
-            Send(second, first.Id + Name(16396));
+            Leave(second);
             Assert.True(await WaitFor(() => InLog("disconnected " + first.Id), 20));
             Assert.DoesNotContain(first.Id, await ConnectAsync("r4", http: browser));
+        }
+
+        // A connect flagged Name(17686)=Name(17710) skips the reconnect decision: in a session that
+        // keeps a client it gets a new one. Another value is an ordinary connect and gets the kept one.
+        [Fact]
+        public async Task FlaggedConnectGetsANewClientWhereAnOrdinaryOneReconnects()
+        {
+            HttpClient browser = await Browser();
+            Client first = await Connect("v1", http: browser);
+            Leave(first);
+            string flagged = await ConnectAsync("v2&" + Name(17686) + "=" + Name(17710), http: browser);
+            Assert.StartsWith(Name(6624) + "(\"", flagged);
+            Assert.DoesNotContain(first.Id, flagged);
+            Assert.StartsWith(Name(6624) + "(\"" + first.Id + "\"", await ConnectAsync("v3&" + Name(17686) + "=other", http: browser));
+        }
+
+        // The site hands the module "mod" on its parameter "module": the connect script ends with the
+        // module's code and "mod" answers calls. Its page's leave removes it at once, so the session's
+        // next connect gets a new client, with the module's code again.
+        [Fact]
+        public async Task ModuleClientRunsItsModuleAndIsRemovedAtOnceWhenItsPageLeaves()
+        {
+            HttpClient browser = await Browser();
+            Client client = Listening(await ConnectAsync("m1&module=1", http: browser), "m1", browser);
+            Assert.EndsWith("modReady()", client.Script);
+            Call(client, "mod", "Add", "2", "3");
+            Assert.Contains(Name(16312) + "(\"5\")", await Listen(client));
+            Leave(client);
+            Assert.True(await WaitFor(() => InLog("disconnected " + client.Id), 2));
+            string again = await ConnectAsync("m2&module=1", http: browser);
+            Assert.DoesNotContain(client.Id, again);
+            Assert.EndsWith("modReady()", again);
         }
 
         [Fact]

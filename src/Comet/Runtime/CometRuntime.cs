@@ -340,7 +340,7 @@ namespace Comet.Runtime
             {
                 if ((CometSettings.ReConnectToSameInstanceTimeout > 0) && (CometWorker.nj != null))
                 {
-                    if (!ServerState.Cache.ContainsKey(c + NativeHelper.DecryptString(17302)))
+                    if (!ServerState.Cache.ContainsKey(c + NativeHelper.DecryptString(19886)))
                     {
                         if ((obj3 = ServerState.Cache[c + NativeHelper.DecryptString(17382)]) != null)
                         {
@@ -473,8 +473,8 @@ namespace Comet.Runtime
             {
                 return;
             }
-            ServerState.Cache.Remove(c + NativeHelper.DecryptString(17434));
-            ServerState.Cache.Remove(c + NativeHelper.DecryptString(17456));
+            ServerState.Cache.Remove(c + NativeHelper.DecryptString(17382));
+            ServerState.Cache.Remove(c + NativeHelper.DecryptString(19886));
             lock (ServerState.FlagsByName)
             {
                 if (ServerState.FlagsByName.Remove(c))
@@ -634,7 +634,7 @@ namespace Comet.Runtime
 
             if (args.RequestParams.ContainsKey(NativeHelper.DecryptString(17686)))
             {
-                if (args.RequestParams[NativeHelper.DecryptString(17698)].Trim() == NativeHelper.DecryptString(17710))
+                if (args.RequestParams[NativeHelper.DecryptString(17686)].Trim() == NativeHelper.DecryptString(17710))
                 {
                     args.isVisualJSCall = true;
                 }
@@ -953,7 +953,7 @@ namespace Comet.Runtime
             ClientScriptSender.IncrementPendingWrites();
             if (md != null)
             {
-                if ((CometSettings.ReConnectToSameInstanceTimeout > 0) && !ServerState.Cache.ContainsKey(item + NativeHelper.DecryptString(19872)))
+                if ((CometSettings.ReConnectToSameInstanceTimeout > 0) && !ServerState.Cache.ContainsKey(item + NativeHelper.DecryptString(19886)))
                 {
                     ServerState.Cache.Insert(item + NativeHelper.DecryptString(19886), NativeHelper.DecryptString(19900));
                 }
@@ -1317,7 +1317,7 @@ namespace Comet.Runtime
             }
             c.rs = ResolveChunkedMode(ref c);
             ClientScriptSender.FinishContext(ref c, ref @as);
-            if (@as.IndexOf(c.sg() + NativeHelper.DecryptString(20582)) >= 0)
+            if (@as.IndexOf(c.sg() + NativeHelper.DecryptString(16396)) >= 0)
             {
                 if (CometSettings.LogClientScripts)
                 {
