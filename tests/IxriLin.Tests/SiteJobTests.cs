@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Threading.Tasks;
 using IxriLin.Comet;
 using Xunit;
 using static IxriLin.Tests.HostFixture;
@@ -61,14 +62,21 @@ namespace IxriLin.Tests
         [Fact]
         public void UploadSavesTheFileAndAnswersWithTheForm()
         {
+            string client = ClientQuery();
+            string upload = "upload.aspx?" + client + "&" + Name(20018) + "=1&" + Name(20254) + "=1";
+            // The form asked for with a progress control's id carries it in its hidden field.
+            Assert.Contains("id=\"" + Name(23540) + "\" type=\"hidden\" value=\"c1\"", host.Get(upload + "&" + Name(23068) + "=c1&" + Name(23080) + "=300.40|red"));
+            host.Get("comet.axd?" + client);
+            Task<string> listen = host.Client.GetStringAsync("comet.axd?" + client);
             string fileName = "up" + Guid.NewGuid().ToString("N") + ".txt";
-            var form = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 104, 105 }), "f", fileName } };
-            string page = host.Client.PostAsync("upload.aspx?" + ClientQuery() + "&" + Name(20018) + "=1&" + Name(20254) + "=1", form).Result.Content.ReadAsStringAsync().Result;
+            var form = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 104, 105 }), Name(23570), fileName }, { new StringContent("c1"), Name(23540) } };
+            string page = host.Client.PostAsync(upload, form).Result.Content.ReadAsStringAsync().Result;
             string saved = Path.Combine(Example, "uploads", fileName);
             Assert.Equal("hi", File.ReadAllText(saved));
             File.Delete(saved);
             Assert.Contains("id=\"" + Name(23456) + "\"", page);
             Assert.Contains("id=\"" + Name(23570) + "\" type=\"file\"", page);
+            Assert.StartsWith("window.ixrilin.progresses['c1'].setProgressValueBySaveAs();", listen.Result);
         }
 
         [Fact]

@@ -1696,7 +1696,7 @@ namespace Comet.Runtime
             string fileId = string.Empty;
             if (request.Params[NativeHelper.DecryptString(23068)] != null)
             {
-                fileId = request.Params[NativeHelper.DecryptString(23074)];
+                fileId = request.Params[NativeHelper.DecryptString(23068)];
                 string str3 = request.Params[NativeHelper.DecryptString(23080)];
                 string[] strArray = str3.Split(new char[] { '|' });
                 if (strArray.Length > 1)
@@ -1755,9 +1755,9 @@ namespace Comet.Runtime
         {
             HttpRequest request = o.Request;
             string fileType = NativeHelper.DecryptString(24014);
-            if (request.Params[NativeHelper.DecryptString(24020)] != null)
+            if (request.Params[NativeHelper.DecryptString(23540)] != null)
             {
-                fileType = request.Params[NativeHelper.DecryptString(24026)];
+                fileType = request.Params[NativeHelper.DecryptString(23540)];
             }
             bool flag;
             int num = 0;
