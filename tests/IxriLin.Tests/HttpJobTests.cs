@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading.Tasks;
+using System.Web;
+using IxriLin.Comet;
 using Xunit;
 using static IxriLin.Tests.HostFixture;
 
@@ -105,6 +109,26 @@ namespace IxriLin.Tests
             Client client = await Connect("cn");
             Assert.StartsWith(Name(6624) + "(\"" + client.Id + "\",\"/comet.axd\",\"/comet.axd\",true,false,\"cn\",\"", client.Script);
             Assert.True(await WaitFor(() => InLog("created " + client.Id), 5));
+        }
+
+        // A connect without a unique id gets one from the handler's counter; no two are the same.
+        [Fact]
+        public async Task ConnectsWithoutUniqueIdGetDistinctOnes()
+        {
+            var uniques = new HashSet<string>();
+            for (int i = 0; i < 101; i++)
+                Assert.True(uniques.Add((await host.Client.GetStringAsync(ConnectPath)).Split('"')[7]));
+        }
+
+        // The connect job hands the site a ConnectionDetails; its context is left out when it is serialized.
+        [Fact]
+        public void ConnectionDetailsWithContextSerializes()
+        {
+            var details = new ConnectionDetails { clientId = "c1", context = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(TextWriter.Null)) };
+            var stream = new MemoryStream();
+            new BinaryFormatter().Serialize(stream, details);
+            stream.Position = 0;
+            Assert.Equal("c1", ((ConnectionDetails)new BinaryFormatter().Deserialize(stream)).ClientId);
         }
 
         [Fact]

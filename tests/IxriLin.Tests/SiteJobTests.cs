@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Net.Http;
 using System.Threading.Tasks;
 using IxriLin.Comet;
@@ -89,6 +90,24 @@ namespace IxriLin.Tests
             Assert.Equal(200, (int)host.Client.GetAsync(once).Result.StatusCode);
             Assert.Equal(404, (int)host.Client.GetAsync(once).Result.StatusCode);
             Assert.Equal(404, (int)host.Client.GetAsync(ResourceManager.GetResourceURL("missing", ResourceType.Text)).Result.StatusCode);
+        }
+
+        // Served gzip: a text resource's later append reaches the compressed copy, and a one-shot
+        // text is gone after its first compressed serving.
+        [Fact]
+        public void CompressedTextResourceTakesAppendsAndIsServedOnce()
+        {
+            byte[] a = { 97 }, b = { 98 }, bytes;
+            string mime;
+            ResourceManager.AddResource(ref a, "grows", ResourceType.Text, "text/plain", null);
+            ResourceManager.TryGetCompressed("grows", out bytes, out mime, ResourceManager.Compress.Gzip);
+            ResourceManager.AppendResource(ref b, "grows", ResourceType.Text, null);
+            ResourceManager.TryGetCompressed("grows", out bytes, out mime, ResourceManager.Compress.Gzip);
+            Assert.Equal("ab", new StreamReader(new GZipStream(new MemoryStream(bytes), CompressionMode.Decompress)).ReadToEnd());
+            ResourceManager.AddResource(ref a, "zipOnce", ResourceType.Text, "text/plain", null);
+            ResourceManager.ResourceOneShot("zipOnce");
+            Assert.True(ResourceManager.TryGetCompressed("zipOnce", out bytes, out mime, ResourceManager.Compress.Gzip));
+            Assert.False(ResourceManager.IsResourceExist("zipOnce"));
         }
 
         [Fact]

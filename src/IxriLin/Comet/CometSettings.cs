@@ -520,9 +520,10 @@ namespace IxriLin.Comet
 			CometSettings.ConfigLoaded = true;
 			if(reconnectTimeoutSetting != null)
 			{
-				// On a parse failure TryParse writes 0 into the field, so an unparseable value
-				// replaces the 6000 default with 0 instead of keeping it.
-				Int32.TryParse(reconnectTimeoutSetting, out CometSettings.reconnectToSameInstanceTimeout);
+				// An unparseable value leaves the field as it is (by default 6000).
+				int reconnectTimeout;
+				if(Int32.TryParse(reconnectTimeoutSetting, out reconnectTimeout))
+					CometSettings.reconnectToSameInstanceTimeout = reconnectTimeout;
 				// Values at or above 2147473647, which is just below int.MaxValue, and negative
 				// values stop loading with an exception.
 				if(CometSettings.reconnectToSameInstanceTimeout < 0 || CometSettings.reconnectToSameInstanceTimeout >= 2147473647)
@@ -605,15 +606,19 @@ namespace IxriLin.Comet
 			}
 			if(connectionLostTimeoutSetting != null)
 			{
-				// Bypasses the 8000..60000 range of the ConnectionLostTimeout setter; a parse
-				// failure writes 0.
-				Int32.TryParse(connectionLostTimeoutSetting, out CometSettings.connectionLostTimeout);
+				// Bypasses the 8000..60000 range of the ConnectionLostTimeout setter; an
+				// unparseable value leaves the field as it is (by default 10000).
+				int lostTimeout;
+				if(Int32.TryParse(connectionLostTimeoutSetting, out lostTimeout))
+					CometSettings.connectionLostTimeout = lostTimeout;
 			}
 			if(listenerTimeoutSetting != null)
 			{
-				// Bypasses the 20000..600000 range of the ListenerTimeout setter; a parse failure
-				// writes 0.
-				Int32.TryParse(listenerTimeoutSetting, out CometSettings.listenerTimeout);
+				// Bypasses the 20000..600000 range of the ListenerTimeout setter; an unparseable
+				// value leaves the field as it is (by default 90000).
+				int listenTimeout;
+				if(Int32.TryParse(listenerTimeoutSetting, out listenTimeout))
+					CometSettings.listenerTimeout = listenTimeout;
 			}
 			if(logClientScriptsSetting != null)
 			{

@@ -13,6 +13,7 @@ namespace IxriLin.Comet
     public class ConnectionDetails
     {
         internal string clientId;
+        [NonSerialized]
         internal HttpContext context;
 
         internal string sessionId;
@@ -54,8 +55,8 @@ namespace IxriLin.Comet
         }
 
         /// <summary>
-        /// HttpContext is not serializable, so this value cannot be relied on after the object has
-        /// been serialized.
+        /// HttpContext is not serializable, so it is left out when the object is serialized and is
+        /// null in a deserialized copy.
         /// </summary>
         public HttpContext Context
         {

@@ -28,9 +28,7 @@ namespace IxriLin.Comet
             }
             else
             {
-                Interlocked.Increment(ref CometRuntime.PendingTicks);
-                long usrIndex = Interlocked.Read(ref CometRuntime.PendingTicks);
-                if (usrIndex > 99) Interlocked.Exchange(ref CometRuntime.PendingTicks, 0);
+                long usrIndex = Interlocked.Increment(ref CometRuntime.PendingTicks);
                 result.rz = usrIndex.ToString();
             }
             // process it

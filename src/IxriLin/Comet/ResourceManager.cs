@@ -89,15 +89,16 @@ namespace IxriLin.Comet
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void AddReplaceResource(string fileLocation, string specialName, ResourceType type, string clientOrJointId)
         {
-            if (CometRuntime.StringCache.ContainsKey(specialName))
+            if (ResourceManager.IsResourceExist(specialName))
                 ResourceManager.UpdateResource(fileLocation, specialName, type);
             else
-                ResourceManager.AddResource(fileLocation, specialName, type, clientOrJointId);
+                if (!ResourceManager.AddResource(fileLocation, specialName, type, clientOrJointId))
+                    ResourceManager.UpdateResource(fileLocation, specialName, type);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void AddReplaceResource(ref byte[] bytes, string specialName, ResourceType type, string fileMime, string clientOrJointId)
         {
-            if (CometRuntime.StringCache.ContainsKey(specialName))
+            if (ResourceManager.IsResourceExist(specialName))
                 ResourceManager.UpdateResource(ref bytes, specialName, type, fileMime);
             else
                 if (!ResourceManager.AddResource(ref bytes, specialName, type, fileMime, clientOrJointId))
@@ -215,6 +216,8 @@ namespace IxriLin.Comet
                 case ResourceType.Text:
                     lock (CometRuntime.ResponseByteMap)
                     {
+                        CometRuntime.ResponseByteMap.Remove(specialName + "-gzip");
+                        CometRuntime.ResponseByteMap.Remove(specialName + "-deflate");
                         CometRuntime.AppendBytes(ref CometRuntime.ResponseByteMap, ref specialName, ref bytes);
                     }
                     break;
@@ -435,7 +438,6 @@ namespace IxriLin.Comet
                         bytes = cmpMs.ToArray();
                         cmpMs.Close();
                         CometRuntime.ResponseByteMap.Add(specialName + "-gzip", bytes);
-                        return true;
                     }
                 }
             }
@@ -457,7 +459,6 @@ namespace IxriLin.Comet
                         bytes = cmpMs.ToArray();
                         cmpMs.Close();
                         CometRuntime.ResponseByteMap.Add(specialName + "-deflate", bytes);
-                        return true;
                     }
                 }
             }
