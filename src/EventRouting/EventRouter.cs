@@ -21,43 +21,46 @@ namespace EventRouting
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         internal static void LoadHandlers()
         {
-            if (!initialized)
+            lock (handlers)
             {
-                initialized = true;
-                IxriLinTargets config = IxriLinTargets.GetConfiguration();
-                if (config == null)
+                if (!initialized)
                 {
-                    hasHandlers = false;
-                    return;
-                }
-                Type handlerType;
-                EventInvoker invoker;
-                foreach (EventElement element in config.Events)
-                {
-                    if (!string.IsNullOrEmpty(element.UniqueName) && !string.IsNullOrEmpty(element.Handler))
+                    initialized = true;
+                    IxriLinTargets config = IxriLinTargets.GetConfiguration();
+                    if (config == null)
                     {
-                        handlerType = Type.GetType(element.StrongName);
-                        if (handlerType != null)
+                        hasHandlers = false;
+                        return;
+                    }
+                    Type handlerType;
+                    EventInvoker invoker;
+                    foreach (EventElement element in config.Events)
+                    {
+                        if (!string.IsNullOrEmpty(element.UniqueName) && !string.IsNullOrEmpty(element.Handler))
                         {
-                            invoker = new EventInvoker();
-                            invoker.HandlerMethod = handlerType.GetMethod(element.Handler);
-                            if (invoker.HandlerMethod != null)
+                            handlerType = Type.GetType(element.StrongName);
+                            if (handlerType != null)
                             {
-                                invoker.HandlerType = handlerType;
-                                try
+                                invoker = new EventInvoker();
+                                invoker.HandlerMethod = handlerType.GetMethod(element.Handler);
+                                if (invoker.HandlerMethod != null)
                                 {
-                                    invoker.HandlerTarget = Activator.CreateInstance(handlerType);
-                                    handlers[element.UniqueName + NativeHelper.DecryptString(29230) + element.EventType.ToString()] = invoker;
-                                }
-                                catch
-                                {
-                                    CometWorker.AddLog(element.StrongName + NativeHelper.DecryptString(29236));
+                                    invoker.HandlerType = handlerType;
+                                    try
+                                    {
+                                        invoker.HandlerTarget = Activator.CreateInstance(handlerType);
+                                        handlers[element.UniqueName + NativeHelper.DecryptString(29230) + element.EventType.ToString()] = invoker;
+                                    }
+                                    catch
+                                    {
+                                        CometWorker.AddLog(element.StrongName + NativeHelper.DecryptString(29236));
+                                    }
                                 }
                             }
                         }
                     }
+                    hasHandlers = handlers.Count > 0;
                 }
-                hasHandlers = handlers.Count > 0;
             }
         }
 

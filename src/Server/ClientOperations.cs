@@ -189,14 +189,16 @@ namespace Server
             }
             if (request.sd("csrfmiddlewaretoken") != null)
             {
-                sb.Append("&_csrf=" + request.sd("_csrf") + "&csrfmiddlewaretoken=");
+                sb.Append("&_csrf=" + request.sd("_csrf") + "&csrfmiddlewaretoken=" + request.sd("csrfmiddlewaretoken"));
             }
             sb.Append("&_timestamp=" + request.rz + "&_tag=" + request.rw);
 
             try
             {
-                WebClient wc = new WebClient();
-                wc.DownloadData(CometSettings.CometUrl + Comet.Runtime.CometRuntime.EncodeToDigits(ref request.rw) + sb.ToString());
+                using (WebClient wc = new WebClient())
+                {
+                    wc.DownloadData(CometSettings.CometUrl + Comet.Runtime.CometRuntime.EncodeToDigits(ref request.rw) + sb.ToString());
+                }
             }
             catch
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading.Tasks;
@@ -231,6 +232,28 @@ namespace IxriLin.Tests
             string again = await ConnectAsync("m2&module=1", http: browser);
             Assert.DoesNotContain(client.Id, again);
             Assert.EndsWith("modReady()", again);
+        }
+
+        // A request for a client of another node (an address that is not this server's; one not in
+        // the encoded form is used as it is) is handed on to that node's handler with its CSRF token.
+        [Fact]
+        public async Task RequestForAnotherNodeIsHandedOnWithItsCsrfToken()
+        {
+            var node = new HttpListener();
+            node.Prefixes.Add("http://127.0.0.1:" + (Port + 5) + "/");
+            node.Start();
+            try
+            {
+                Task<string> answer = host.Client.GetStringAsync("comet.axd?" + Name(20018) + "=hi&" + Name(20026) + "=n1&" + Name(20052) + "=127.0.0.1:" + (Port + 5) + "&csrfmiddlewaretoken=tok");
+                HttpListenerContext handed = await node.GetContextAsync();
+                handed.Response.Close();
+                Assert.Equal("tok", handed.Request.QueryString["csrfmiddlewaretoken"]);
+                Assert.Equal("<!--finished-->", await answer);
+            }
+            finally
+            {
+                node.Close();
+            }
         }
 
         [Fact]

@@ -144,6 +144,18 @@ namespace IxriLin.Tests
             Assert.Contains("configured created " + parts[1], File.ReadAllText("/tmp/ixrilin-" + SecondSite.SecondPort + "/logs/FatalErrors.log"));
         }
 
+        // "configured" binds no FirstJoint event, so a joint's first client is refused; it leaves
+        // the joint, and the next connect to the joint is refused at once too.
+        [Fact]
+        public async Task RefusedFirstClientOfAJointDoesNotHoldUpTheNextConnect()
+        {
+            string joint = "&" + Name(17618) + "=configured&" + Name(20120) + "=cj";
+            Assert.Equal(Name(19124), await Task.Run(() => Connect(second.Client, joint)));
+            Task<string> again = Task.Run(() => Connect(second.Client, joint));
+            Assert.Same(again, await Task.WhenAny(again, Task.Delay(5000)));
+            Assert.Equal(Name(19124), await again);
+        }
+
         private static string Get(HttpClient client, string pathAndQuery) => client.GetStringAsync(pathAndQuery).Result;
     }
 }

@@ -644,16 +644,19 @@ namespace Comet.Runtime
             {
                 int num = KeyHashing.HashKey(sessionId);
                 Dictionary<string, bool> dictionary;
+                List<string> keys = null;
                 lock (ServerState.BoolFlagsByIndex[num])
                 {
                     ServerState.BoolFlagsByIndex[num].TryGetValue(sessionId, out dictionary);
+                    if (dictionary != null)
+                        keys = new List<string>(dictionary.Keys);
                 }
                 if (dictionary != null)
                 {
                     lock (dictionary)
                     {
                         bool response = false;
-                        foreach (string key in dictionary.Keys)
+                        foreach (string key in keys)
                         {
                             item = key;
                             args.clientId = key;
@@ -826,6 +829,7 @@ namespace Comet.Runtime
                     }
                     else if (!EventRouter.RaiseFirstJoint(ref args, ref c, ref response2, ref o.qz))
                     {
+                        ClientScriptSender.RemoveClientFromGroup(item, c);
                         ClientScriptSender.TrySendScript(NativeHelper.DecryptString(19124), null, ref o);
                         return NativeHelper.DecryptString(19238);
                     }
@@ -888,6 +892,7 @@ namespace Comet.Runtime
                 }
                 else if (!EventRouter.RaiseClientJoined(ref args, ref c, ref dictionary5, ref o.qz))
                 {
+                    ClientScriptSender.RemoveClientFromGroup(item, c);
                     ClientScriptSender.TrySendScript(NativeHelper.DecryptString(19358), null, ref o);
                     return NativeHelper.DecryptString(19466);
                 }
@@ -1036,21 +1041,23 @@ namespace Comet.Runtime
                             }
                         }
                         char[] chArray = CometWorker.IPAddress.ToCharArray();
+                        string encoded = string.Empty;
                         try
                         {
                             for (int i = 0; i < chArray.Length; i++)
                             {
                                 if (chArray[i] == '.')
                                 {
-                                    EncodedIpAddress = EncodedIpAddress + EncodingAlphabet[10];
+                                    encoded = encoded + EncodingAlphabet[10];
                                 }
                                 else
                                 {
-                                    EncodedIpAddress = EncodedIpAddress + EncodingAlphabet[Convert.ToInt16(chArray[i].ToString())];
+                                    encoded = encoded + EncodingAlphabet[Convert.ToInt16(chArray[i].ToString())];
                                 }
                             }
                         }
-                        catch { EncodedIpAddress = CometWorker.IPAddress; }
+                        catch { encoded = CometWorker.IPAddress; }
+                        EncodedIpAddress = encoded;
                     }
                 }
             }
@@ -1787,8 +1794,14 @@ namespace Comet.Runtime
                     {
                         HttpPostedFile @as = request.Files[key];
                         IxriLin.Comet.HttpFile file2 = new IxriLin.Comet.HttpFile(ref @as, mapPath, c, fileType);
-                        FileUploadHandler(ref file2);
-                        file2.Dispose();
+                        try
+                        {
+                            FileUploadHandler(ref file2);
+                        }
+                        finally
+                        {
+                            file2.Dispose();
+                        }
                     }
                     catch (Exception exception)
                     {
