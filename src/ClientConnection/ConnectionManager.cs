@@ -128,7 +128,8 @@ namespace ClientConnection
             lock (syncLock)
             {
                 // Another thread may already have connected while this one waited for the lock.
-                if (client != null && client.IsConnected)
+                DesktopClient current = client;
+                if (current != null && current.IsConnected)
                 {
                     return;
                 }
@@ -264,7 +265,9 @@ namespace ClientConnection
                         return;
                     }
                 }
-                if (client != null)
+                // A local copy, since a reconnect may set client to null on another thread.
+                DesktopClient current = client;
+                if (current != null)
                 {
                     // An unchanged, non-zero heartbeat across a full interval means no Tick
                     // arrived, so the link is closed or rebuilt.
@@ -273,9 +276,9 @@ namespace ClientConnection
                         if (!isConnecting) // might be closing / opening so dont treat this client as failed
                         {
                             HeartbeatCounter = 0;
-                            if (client.IsConnected)
+                            if (current.IsConnected)
                             {
-                                client.Close();
+                                current.Close();
                             }
                             else
                             {
@@ -294,11 +297,11 @@ namespace ClientConnection
                             LastHeartbeat = -1;
                             HeartbeatCounter = -1; // means that no need to close connection for now
                         }
-                        if (client.IsConnected)
+                        if (current.IsConnected)
                         {
                             // The ping asks the relay for activity so a Tick can arrive before the
                             // next check.
-                            client.SendAsync("{ \"task\" : \"Ping\"}", new object[0]);
+                            current.SendAsync("{ \"task\" : \"Ping\"}", new object[0]);
                         }
                     }
                 }

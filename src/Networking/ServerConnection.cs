@@ -105,7 +105,9 @@ namespace Networking
 					connection.sendLock.WaitOne();
 					try
 					{
-						if (connection.tcpClient.Client != null)
+						// OnReceive marks the connection inactive when the peer has closed it or sent what
+						// cannot be read; the loop then ends.
+						if (connection.isActive && connection.tcpClient.Client != null)
 							connection.tcpClient.Client.BeginReceive(connection.receiveBuffer, 0, connection.receiveBuffer.Length, SocketFlags.None,
 								OnReceive, connection);
 						else break;
@@ -154,19 +156,19 @@ namespace Networking
 
 		private void ProcessReceived(Models.WebSocketConnection received)
 		{
+			// Only the bytes actually received are copied, so stale buffer contents are not
+			// parsed as part of the handshake or of a frame.
+			byte[] data = new byte[received.pendingCount];
+			Array.Copy(received.receiveBuffer, 0, data, 0, received.pendingCount);
 			if (!IsAuthenticated)
 			{
-				// Only the bytes actually received are copied, so stale buffer contents are not
-				// parsed as part of the handshake.
-				byte[] data = new byte[received.pendingCount];
-				Array.Copy(received.receiveBuffer, 0, data, 0, received.pendingCount);
 				received.SocketState.tc.ReadFrame(data, false);
 				ProcessHandshakeResponse(received);
 				received.SocketState.tc.uu();
 			}
 			else
 			{
-				received.SocketState.tc.ReadFrame(received.receiveBuffer, true);
+				received.SocketState.tc.ReadFrame(data, true);
 				if (received.SocketState.tc.up() == Heartbeat.ConnectionState.Text)
 				{
 					received.SocketState.tw();
@@ -196,6 +198,8 @@ namespace Networking
 				}
 				catch
 				{
+					// A frame or response that cannot be read ends the link, which reports its close.
+					state.MarkInactive();
 				}
 			}
 			else

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Security.Cryptography;
 using IxriLin.Comet;
 using System.Runtime.CompilerServices;
@@ -124,7 +125,9 @@ namespace WebSockets
             string c = string.Empty;
             if (this.GetCookies() != null)
             {
-                c += "Set-Cookie: " + this.GetCookies().ToString() + "\r\n";
+                // A request carries its cookies as name=value pairs in one Cookie header.
+                System.Web.HttpCookieCollection cookies = this.GetCookies();
+                c += "Cookie: " + string.Join("; ", Enumerable.Range(0, cookies.Count).Select(i => cookies[i].Name + "=" + cookies[i].Value)) + "\r\n";
             }
             c += "\r\n";
             return string.Format("GET {0} HTTP/1.1\r\nHost: {2}\r\nOrigin: {1}\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: {4}\r\nSec-WebSocket-Protocol: {3}\r\nSec-WebSocket-Version: 8\r\n{5}", new object[]

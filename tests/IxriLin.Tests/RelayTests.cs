@@ -178,4 +178,52 @@ namespace IxriLin.Tests
             Assert.True(RelayFixture.Wait(() => f.Has("node QsRzazazQ connected", from) && f.Has("node QsRzazazs connected", from), 60));
         }
     }
+
+    // The node's end of the relay link (Networking.ServerConnection, WebSockets.HandshakeRequest)
+    // against a relay played here.
+    public class ServerConnectionRelayTests
+    {
+        private static void Write(Stream stream, byte[] data) => stream.Write(data, 0, data.Length);
+
+        [Fact]
+        public void LinkJoinsAFrameSplitOverTwoReceivesAndClosesWhenTheRelayDoes()
+        {
+            var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var link = new Networking.ServerConnection("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port, "/x");
+            string got = null;
+            var closed = new ManualResetEventSlim();
+            link.MessageHandler = c => got = c.tc.ToString();
+            link.CloseHandler = c => closed.Set();
+            new Thread(link.Connect).Start();
+            using (var relay = listener.AcceptTcpClient())
+            {
+                relay.NoDelay = true;
+                var stream = relay.GetStream();
+                var reader = new StreamReader(stream);
+                string key = null;
+                for (string line; (line = reader.ReadLine()) != "";)
+                    if (line.StartsWith("Sec-WebSocket-Key:")) key = line.Substring(18).Trim();
+                Write(stream, System.Text.Encoding.UTF8.GetBytes("HTTP/1.1 101 Switching Protocols\r\n" + HostFixture.Name(15874) + ": " + HandshakeHandling.HandshakeHandler.ComputeAcceptKey(key) + "\r\n\r\n"));
+                RelayFixture.Wait(() => link.IsAuthenticated, 10);
+                Write(stream, new byte[] { 0x81, 11, (byte)'h', (byte)'e', (byte)'l', (byte)'l', (byte)'o' });
+                Thread.Sleep(500);
+                Write(stream, System.Text.Encoding.UTF8.GetBytes(" world"));
+                RelayFixture.Wait(() => got != null, 10);
+            }
+            bool closedInTime = closed.Wait(10000);
+            link.Disconnect();
+            listener.Stop();
+            Assert.Equal("hello world", got);
+            Assert.True(closedInTime);
+        }
+
+        [Fact]
+        public void HandshakeRequestWritesItsCookiesInACookieHeader()
+        {
+            var request = new WebSockets.HandshakeRequest();
+            request.SetCookies(new System.Web.HttpCookieCollection { new System.Web.HttpCookie("a", "1"), new System.Web.HttpCookie("b", "2") });
+            Assert.Contains("\r\nCookie: a=1; b=2\r\n", request.ToString());
+        }
+    }
 }
