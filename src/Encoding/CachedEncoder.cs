@@ -10,19 +10,25 @@ namespace Encoding
     {
         internal static string lastInput;
         internal static string lastOutput;
+        internal static bool lastSmall;
+        private static readonly object cacheLock = new object();
 
         // [IxriLin Version 2.2.0.5]
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void EncodeWithCache(ref string val, out string result, bool useSmall)
         {
-            if (lastInput == val)
+            lock (cacheLock)
             {
-                result = (string)lastOutput.Clone();
-                return;
+                if (lastInput == val && lastSmall == useSmall)
+                {
+                    result = (string)lastOutput.Clone();
+                    return;
+                }
+                EncryptToBase64(ref val, out result, CometSettings.SerializationEncoding, useSmall);
+                lastInput = (string)val.Clone();
+                lastOutput = (string)result.Clone();
+                lastSmall = useSmall;
             }
-            EncryptToBase64(ref val, out result, CometSettings.SerializationEncoding, useSmall);
-            lastInput = (string)val.Clone();
-            lastOutput = (string)result.Clone();
         }
 
         // [IxriLin Version 2.2.0.5]

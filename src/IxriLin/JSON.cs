@@ -26,10 +26,9 @@ namespace IxriLin
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static string Tidy(string parameter)
 		{
-			// In Base64 mode a "\r\n" pair stays as "\r\\n".
 			if (CometSettings.Base64Enabled)
 			{
-				return parameter.Replace("\t", "\\t").Replace("\n", "\\n");
+				return parameter.Replace("\t", "\\t").Replace("\r\n", "\\n").Replace("\n", "\\n");
 			}
 			else
 			{
@@ -126,10 +125,11 @@ namespace IxriLin
 		internal static string ValueTo(string fieldName, object parameter)
 		{
 			string res;
+			if (parameter == null) return "null";
 			Type t = parameter.GetType();
 			// Enums are rejected; callers must cast them to an integer first.
 			if (t.IsEnum) throw new Exception("You cannot serialize Enumeration, you have to cast it to integer");
-			bool is_number = t == typeof(double) || t == typeof(byte) || t == typeof(int) || t == typeof(decimal) || t == typeof(long) || t == typeof(short) || t == typeof(float);
+			bool is_number = t == typeof(double) || t == typeof(byte) || t == typeof(int) || t == typeof(decimal) || t == typeof(long) || t == typeof(short) || t == typeof(float) || t == typeof(uint) || t == typeof(ulong) || t == typeof(ushort) || t == typeof(sbyte);
 			if (t.IsGenericType)
 			{
 				res = GenericTo(t, parameter);
@@ -168,9 +168,9 @@ namespace IxriLin
 						type = type.Replace("short", string.Empty);
 						type = type.Replace("double", string.Empty);
 					}
-					// When the field has a name, an extra statement "name___type = ..." is added
-					// after the array text.
-					res = ArrayTo((Array)parameter) + ";var " + fieldName + "___type = " + type + ";";
+					// When the field has a name, a member "name___type" holding the type text is
+					// added after the array text, in the same object.
+					res = ArrayTo((Array)parameter) + ",\"" + EscapeStringLiteral(fieldName) + "___type\":\"" + type + "\"";
 				}
 				else
 				{
@@ -179,8 +179,7 @@ namespace IxriLin
 			}
 			else if (t == typeof(Guid))
 			{
-				// The Guid is written without quotes.
-				res = parameter.ToString();
+				res = "\"" + parameter.ToString() + "\"";
 			}
 			else
 			{
@@ -360,9 +359,9 @@ namespace IxriLin
 						{
 							if (i != 0) jsonData += ",";
 							object key = keysArr.GetValue(i);
-							// String keys are quoted and escaped, while other keys use plain
-							// ToString.
-							string keyText = key is string ? ValueTo(string.Empty, key) : key.ToString();
+							// String, DateTime and Guid keys are written as values, while other keys use
+							// plain ToString.
+							string keyText = key is string || key is DateTime || key is Guid ? ValueTo(string.Empty, key) : key.ToString();
 							// Each pair is written as {"IxriLinKey":k,"IxriLinValue":v}.
 							jsonData += "{\"IxriLinKey\":" + keyText + ",\"IxriLinValue\":" + ValueTo(key.ToString(), valsArr.GetValue(i)) + "}";
 						}

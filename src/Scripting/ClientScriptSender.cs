@@ -21,7 +21,7 @@ namespace Scripting
                 System.Web.HttpContext context = request.re;
                 if (context == null)
                 {
-                    request.ry.Append(pending);
+                    request.ry.Append(pending ?? script);
                     return false;
                 }
 
@@ -103,6 +103,8 @@ namespace Scripting
                     }
                     catch (System.Exception)
                     {
+                        request.ry.Append(pending ?? script);
+                        return false;
                     }
                 }
                 else

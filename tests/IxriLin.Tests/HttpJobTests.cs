@@ -168,6 +168,24 @@ namespace IxriLin.Tests
             Assert.Contains("toAll()", await lc);
         }
 
+        private sealed class Broken : StringWriter
+        {
+            public override void Write(string value) => throw new IOException();
+        }
+
+        // A script that cannot be written (no context, or a response that throws) is kept for the
+        // request's next answer, and the send reports false.
+        [Fact]
+        public void ScriptThatCannotBeWrittenIsKeptAndReportedUnsent()
+        {
+            var idle = new aa.AsyncPokeRequest();
+            var broken = new aa.AsyncPokeRequest(new System.Web.HttpContext(new System.Web.HttpRequest("", "http://127.0.0.1/", ""), new System.Web.HttpResponse(new Broken())), null, null);
+            Assert.False(Scripting.ClientScriptSender.TrySendScript("a()", null, ref idle));
+            Assert.False(Scripting.ClientScriptSender.TrySendScript("b()", null, ref broken));
+            Assert.Equal("a()", idle.ry.ToString());
+            Assert.Equal("b()", broken.ry.ToString());
+        }
+
         [Fact]
         public async Task CallsAnswerAsJsonMethodTextAndAMissingMethodWithItsMessage()
         {

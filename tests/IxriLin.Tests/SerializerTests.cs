@@ -41,6 +41,61 @@ namespace IxriLin.Tests
             Assert.Equal("[\"x\",null]", JSON.ArrayTo(new[] { "x", null }));
         }
 
+        [Fact]
+        public void MethodWritesNullUnsignedGuidAndDictionaryKeysAsScriptValues()
+        {
+            Assert.Equal("f(null,7,8,9,-1,\"" + Guid.Empty + "\")", JSON.Method("f", null, 7u, 8UL, (ushort)9, (sbyte)-1, Guid.Empty));
+            Assert.Equal("g([{\"IxriLinKey\":new Date(2024, 2,5,0,0,0,0),\"IxriLinValue\":null}],[{\"IxriLinKey\":\"" + Guid.Empty + "\",\"IxriLinValue\":1}])",
+                JSON.Method("g", new Dictionary<DateTime, string> { { new DateTime(2024, 3, 5), null } }, new Dictionary<Guid, int> { { Guid.Empty, 1 } }));
+        }
+
+        public class Arrays
+        {
+            public int[] Ints { get; set; }
+            public double[] Reals;
+        }
+
+        [Fact]
+        public void ClassToWritesArrayTypesAsMembersAndLineBreaksInBase64Mode()
+        {
+            Assert.Equal("{\"Ints\":[1],\"Ints___type\":\"32\",\"Reals\":[2],\"Reals___type\":\"\"}", JSON.ClassTo(new Arrays { Ints = new[] { 1 }, Reals = new[] { 2.0 } }));
+            IxriLin.Comet.CometSettings.Base64Enabled = true;
+            try
+            {
+                Assert.Equal("{\"Text\":\"a\\nb\"}", JSON.ClassTo(new Inner { Text = "a\r\nb" }));
+            }
+            finally
+            {
+                IxriLin.Comet.CometSettings.Base64Enabled = false;
+            }
+        }
+
+        // Each mode keeps its own encoding of the same text, also while threads encode other texts.
+        [Fact]
+        public void CachedEncoderGivesEachModeAndThreadItsOwnEncoding()
+        {
+            string text = "abc", small, plain, back;
+            Encoding.CachedEncoder.EncodeWithCache(ref text, out small, true);
+            Encoding.CachedEncoder.EncodeWithCache(ref text, out plain, false);
+            Encoding.CachedEncoder.DecodeValue(ref plain, out back, false);
+            Assert.Equal(text, back);
+            Encoding.CachedEncoder.DecodeValue(ref small, out back, true);
+            Assert.Equal(text, back);
+            int wrong = 0;
+            System.Threading.Tasks.Parallel.For(0, 4, t =>
+            {
+                for (var watch = System.Diagnostics.Stopwatch.StartNew(); wrong == 0 && watch.ElapsedMilliseconds < 3000;)
+                {
+                    string value = "v" + (t & 1), encoded;
+                    Encoding.CachedEncoder.EncodeWithCache(ref value, out encoded, false);
+                    Encoding.CachedEncoder.DecodeValue(ref encoded, out string decoded, false);
+                    if (decoded != value)
+                        System.Threading.Interlocked.Increment(ref wrong);
+                }
+            });
+            Assert.Equal(0, wrong);
+        }
+
         // DeserializeTransfer looks for a marker (id 30970) that SerializeTransfer does not write
         // under the string stand-in, so the round trip gives null there.
         [Fact]
