@@ -245,6 +245,14 @@ namespace Comet
                             }
                             catch (SocketException)
                             {
+                                // No read started, so the slot's semaphore is given back here.
+                                try
+                                {
+                                    CometListener.SlotLocks[slot].Release();
+                                }
+                                catch
+                                {
+                                }
                                 drop = true;
                             }
                         }
@@ -342,9 +350,9 @@ namespace Comet
         }
         internal static bool ShouldDisconnect(string c)
         {
-            // A missing path, fewer than three '/'-separated parts, or an empty name all count as
-            // keep rather than disconnect. Only a name and id that TouchClientStatus rejects
-            // disconnect the client.
+            // TouchClientStatus returns true for a client or instance it does not know, so this
+            // returns true only for a known client instance, and PollLoop keeps just that socket. A
+            // missing path, fewer than three '/'-separated parts or an empty name give false.
             bool empty = string.IsNullOrEmpty(c);
             if (empty)
             {

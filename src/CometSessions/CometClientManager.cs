@@ -271,7 +271,9 @@ namespace CometSessions {
                     if (listener[clientId].ContainsKey(handlerName))
                     {
                         // A newer subscription for the same client and handler replaces the older
-                        // one. The older connection is not closed here.
+                        // one. The older connection is not closed here, and its close no longer
+                        // removes the mapping, which is now the newer one's.
+                        listener[clientId][handlerName].tz(old => { });
                         listener[clientId][handlerName] = c;
                     }
                     else

@@ -33,8 +33,9 @@ namespace Framing2
         {
             if (ul == FrameOpenState.Open)
             {
-                un.RemoveAt(0);
-                un.RemoveAt(un.Count - 1);
+                // Only the marker segments are removed: a read that lacked a marker added none.
+                if (un.Count > 0 && un[0].Count == 1 && un[0].Array[un[0].Offset] == StartMarker) un.RemoveAt(0);
+                if (un.Count > 0 && un[un.Count - 1].Count == 1 && un[un.Count - 1].Array[un[un.Count - 1].Offset] == EndMarker) un.RemoveAt(un.Count - 1);
                 ul = FrameOpenState.Closed;
             }
             return un;

@@ -22,11 +22,11 @@ namespace Handlers3
         {
             if (instance == null)
             {
-                // The null check sits outside the lock, so two threads that race here can each
-                // build an instance.
+                // Checked again inside the lock, so two threads that race here build one instance.
                 lock (InstanceLock)
                 {
-                    instance = new ProtocolHandler();
+                    if (instance == null)
+                        instance = new ProtocolHandler();
                 }
             }
             return instance;

@@ -93,10 +93,12 @@ namespace HandshakeHandling
             if (!string.IsNullOrEmpty(key12))
             {
                 string key12_ = key12 + Licensing2.NativeHelper.DecryptString(16900);
-                System.Security.Cryptography.SHA1 crypto = System.Security.Cryptography.SHA1.Create();
-                // The accept key is the Base64 of the SHA-1 hash of the client key joined to a
-                // fixed suffix.
-                return System.Convert.ToBase64String(crypto.ComputeHash(System.Text.Encoding.UTF8.GetBytes(key12_)));
+                using (System.Security.Cryptography.SHA1 crypto = System.Security.Cryptography.SHA1.Create())
+                {
+                    // The accept key is the Base64 of the SHA-1 hash of the client key joined to a
+                    // fixed suffix.
+                    return System.Convert.ToBase64String(crypto.ComputeHash(System.Text.Encoding.UTF8.GetBytes(key12_)));
+                }
             }
             else
             {

@@ -104,7 +104,7 @@ namespace Networking2
             {
                 // Retries binding up to 9 times, 500 ms apart, which is about 4.5 s, for example
                 // while a previous instance still holds the port. It gives up early once script
-                // sending is suspended.
+                // sending is suspended or Stop has cleared the listener.
                 int attempts = 0;
 
                 while (true)
@@ -120,6 +120,8 @@ namespace Networking2
                         Thread.Sleep(500);
 
                         if (Scripting.ClientScriptSender.IsSuspended) return;
+                        // Stop cleared the listener before it was bound.
+                        if (listener == null) return;
                         if (attempts > 8) throw;
                     }
                 }
@@ -163,14 +165,15 @@ namespace Networking2
             {
                 try
                 {
-                    // Errors starting an accept are ignored, and the loop still waits for a slot.
-                    // A failed BeginAccept never returns its slot, so each failure permanently
-                    // removes one of the 10.
+                    // Errors starting an accept are ignored. A failed BeginAccept has no completion
+                    // to return a slot, so the loop goes on without taking one. A Stop on another
+                    // thread can leave the listener null or stopped here; the loop then ends on its
+                    // next check.
                     listener.BeginAcceptTcpClient(OnClientAccepted, null);
                 }
-                catch (SocketException)
+                catch (Exception)
                 {
-
+                    continue;
                 }
 
                 // Blocks when 10 accepts are outstanding, until a completion releases a slot.

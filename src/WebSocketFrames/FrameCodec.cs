@@ -35,9 +35,9 @@ namespace WebSocketFrames
             }
             else
             {
-                for (int i = 0; i <= end; i++)
+                for (int i = start; i <= end; i++)
                 {
-                    data[i] = value[i];
+                    data[i - start] = value[i];
                 }
             }
 
@@ -63,11 +63,14 @@ namespace WebSocketFrames
             //
             byte opcode = (byte)(data[0] & 0x0F);    // 00001111
             byte flag_bits = (byte)(data[0] & 0xF0); // 11110000
-            // IsFinal is only ever set here, never cleared, so it stays true once set and starts
-            // out true from the constructor.
+            // IsFinal follows the frame's final bit; a fragment of a longer message clears it.
             if ((flag_bits & FinBit) == 0x80)
             {
                 IsFinal = true;
+            }
+            else
+            {
+                IsFinal = false;
             }
 
             //

@@ -175,9 +175,11 @@ namespace WebSocketHandshake
         /// </summary>
         public override string ToString() {
             String queryHeaders = String.Empty;
-            if (this.GetCookies() != null) {
-                // The cookie collection is written through its own ToString.
-                queryHeaders = queryHeaders + "Cookie: " + this.GetCookies() + "\r\n";
+            if (this.GetCookies() != null && this.GetCookies().Count > 0) {
+                // Each cookie is written as name=value, separated by "; ".
+                List<string> cookies = new List<string>();
+                foreach (string name in this.GetCookies().AllKeys) cookies.Add(name + "=" + this.GetCookies()[name].Value);
+                queryHeaders = queryHeaders + "Cookie: " + String.Join("; ", cookies) + "\r\n";
             }
             if (this.GetExtraHeaders() != null) {
                 // The extra header value is always sent as Sec-WebSocket-Protocol.

@@ -17,13 +17,14 @@ namespace WebSockets2
 
         internal static WebSocketHandler GetInstance()
         {
-            // As in ProtocolHandler, the null check sits outside the lock, so a race can create
-            // two instances.
+            // As in ProtocolHandler, the null check is repeated inside the lock, so a race
+            // creates one instance.
             if (instance == null)
             {
                 lock (ProtocolHandler.InstanceLock)
                 {
-                    instance = new WebSocketHandler();
+                    if (instance == null)
+                        instance = new WebSocketHandler();
                 }
             }
             return instance;

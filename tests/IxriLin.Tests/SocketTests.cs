@@ -263,6 +263,25 @@ namespace IxriLin.Tests
             }
         }
 
+        // The older socket's close leaves the newer subscription of the same client instance.
+        [Fact]
+        public void NewerSubscriptionKeptWhenOlderSocketCloses()
+        {
+            string[] a = ConnectClient();
+            var (old, _) = Subscribe(a);
+            var (sa, _) = Subscribe(a);
+            using (sa)
+            {
+                old.Send(Frame(8, ""));
+                Read(old, d => false, out bool closed);
+                Assert.True(closed);
+                old.Close();
+                Thread.Sleep(300);
+                Call(sa, a[0], "calc|Push|" + a[0] + "|kept()");
+                Assert.Contains((1, "kept()"), Frames(Read(sa, d => Frames(d).Contains((1, "kept()")), out _)));
+            }
+        }
+
         [Fact]
         public void PolicyRequestGetsPolicyAndClose()
         {
@@ -274,6 +293,49 @@ namespace IxriLin.Tests
                 Assert.Contains("<cross-domain-policy>", reply);
                 Assert.Contains("to-ports=\"" + (Port + 10) + "\"", reply);
             }
+        }
+    }
+
+    // Pure faults of the listener's parts, without the site.
+    public class SocketUnitTests
+    {
+        [Fact]
+        public void FragmentHeaderIsNotFinal()
+        {
+            var codec = new WebSocketFrames.FrameCodec();
+            byte[] fragment = { 0x01, 0x03 };
+            codec.ParseHeader(ref fragment);
+            Assert.False(codec.IsFinal);
+        }
+
+        [Fact]
+        public void DraftHandshakeRequestWritesCookieValues()
+        {
+            var request = new ay.HttpRequest2("GET /p HTTP/1.1\r\nCookie: a=1; b=2\r\n\r\n");
+            string text = new WebSocketHandshake.HandshakeRequest(new ArraySegment<byte>(new byte[8]), request).ToString();
+            Assert.Contains("\r\nCookie: a=1; b=2\r\n", text);
+        }
+
+        private class Listener : Networking2.SocketListenerBase
+        {
+            internal Listener() : base(HostFixture.Port + 20, System.Net.IPAddress.Loopback) { }
+            internal override void AddContext(TcpClient client) => client.Close();
+        }
+
+        // Stopped while its bind retries on a held port (for about 4.5 s): the retries end quietly
+        // instead of suspending scripting.
+        [Fact]
+        public void ListenerStoppedBeforeBindEndsQuietly()
+        {
+            var holder = new TcpListener(System.Net.IPAddress.Loopback, HostFixture.Port + 20);
+            holder.Start();
+            var listener = new Listener();
+            listener.Start();
+            Thread.Sleep(200);
+            listener.Stop();
+            Thread.Sleep(5500);
+            holder.Stop();
+            Assert.False(Scripting.ClientScriptSender.IsSuspended);
         }
     }
 }
