@@ -201,7 +201,9 @@ namespace IxriLin
 			jsonData.Append("{");
 			Type pType = parameter.GetType();
 			if (pType.IsGenericType) return GenericTo(pType, parameter);
-			PropertyInfo[] pProps = pType.GetProperties();
+			// Only instance members: a static member of the class's own type (TimeSpan.Zero,
+			// char.MaxValue) would be written again without end.
+			PropertyInfo[] pProps = pType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
 			bool is_first = true;
 			bool processed = false;
 			foreach (PropertyInfo pProp in pProps)
@@ -247,7 +249,7 @@ namespace IxriLin
 					}
 				}
 			}
-			FieldInfo[] pFields = pType.GetFields();
+			FieldInfo[] pFields = pType.GetFields(BindingFlags.Public | BindingFlags.Instance);
 			foreach (FieldInfo pField in pFields)
 			{
 				object value = null;

@@ -165,15 +165,19 @@ namespace Networking2
             {
                 try
                 {
-                    // Errors starting an accept are ignored. A failed BeginAccept has no completion
-                    // to return a slot, so the loop goes on without taking one. A Stop on another
-                    // thread can leave the listener null or stopped here; the loop then ends on its
-                    // next check.
+                    // Socket errors starting an accept are ignored. A failed BeginAccept has no
+                    // completion to return a slot, so the loop goes on without taking one. A Stop
+                    // on another thread can leave the listener null or stopped here; the loop then
+                    // ends.
                     listener.BeginAcceptTcpClient(OnClientAccepted, null);
+                }
+                catch (SocketException)
+                {
+                    continue;
                 }
                 catch (Exception)
                 {
-                    continue;
+                    return;
                 }
 
                 // Blocks when 10 accepts are outstanding, until a completion releases a slot.

@@ -47,6 +47,7 @@ namespace IxriLin.Tests
             Assert.Equal("f(null,7,8,9,-1,\"" + Guid.Empty + "\")", JSON.Method("f", null, 7u, 8UL, (ushort)9, (sbyte)-1, Guid.Empty));
             Assert.Equal("g([{\"IxriLinKey\":new Date(2024, 2,5,0,0,0,0),\"IxriLinValue\":null}],[{\"IxriLinKey\":\"" + Guid.Empty + "\",\"IxriLinValue\":1}])",
                 JSON.Method("g", new Dictionary<DateTime, string> { { new DateTime(2024, 3, 5), null } }, new Dictionary<Guid, int> { { Guid.Empty, 1 } }));
+            Assert.Contains("\"Ticks\":10,", JSON.Method("h", TimeSpan.FromTicks(10)));
         }
 
         public class Arrays
