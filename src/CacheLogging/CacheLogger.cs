@@ -29,17 +29,20 @@ namespace CacheLogging {
         }
 
         internal static void ExportLog(string fname, bool clean) {
+            System.IO.StreamWriter myFile = null;
+            bool iccs = CometSettings.LogClientScripts;
             try {
                 // The file is overwritten, not appended to.
-                System.IO.StreamWriter myFile = new System.IO.StreamWriter(fname, false, CometSettings.SerializationEncoding);
-                bool iccs = CometSettings.LogClientScripts;
+                myFile = new System.IO.StreamWriter(fname, false, CometSettings.SerializationEncoding);
                 // Client script logging is switched off while exporting and restored afterwards.
                 CometSettings.LogClientScripts = false;
                 int i;
-                // Locks the GroupMembers container as a whole, not each bucket.
+                // Locks the GroupMembers container, and each bucket while it is read or cleared, as
+                // AppendLog locks it.
                 lock (ServerState.GroupMembers) {
                     //repeat for every path.
                     for (i = 0; i < CacheManager.GetScaledShardCount(); i++) {
+                        lock (ServerState.GroupMembers[i])
                         foreach (string r in ServerState.GroupMembers[i].Keys) {
                             // The part before the first dot is the client ID. The part after it is
                             // the source, which is passed to ScriptBuilder.sy.
@@ -59,13 +62,18 @@ namespace CacheLogging {
                     // written.
                     if (clean) {
                         for (i = 0; i < CacheManager.GetScaledShardCount(); i++) {
-                            ServerState.GroupMembers[i].Clear();
+                            lock (ServerState.GroupMembers[i])
+                                ServerState.GroupMembers[i].Clear();
                         }
                     }
                 }
                 CometSettings.LogClientScripts = iccs;
                 myFile.Close();
             } catch (Exception e) {
+                // The setting is restored and the file closed also when writing fails.
+                CometSettings.LogClientScripts = iccs;
+                if (myFile != null)
+                    myFile.Close();
                 // The original exception is replaced by one that carries only its message.
                 throw new Exception("Writing debug to file failed: " + e.Message);
             }
@@ -78,7 +86,7 @@ namespace CacheLogging {
         /// <param name="clean">Also removes the emptied entries</param>
         internal static void ClearLog(string id, bool clean) {            
             // An exact key match clears that single log. Otherwise every key in the bucket that
-            // starts with id is cleared, which covers all "id.source" entries.
+            // starts with id and a dot is cleared, which covers all "id.source" entries.
             int index = KeyHashing.GetBucketIndex(id);
             if (index >= 0) {
                 lock (ServerState.GroupMembers[index]) {
@@ -86,7 +94,7 @@ namespace CacheLogging {
                         // Iterates over a copy of the keys, because removing entries while
                         // enumerating the live key collection would throw.
                         foreach (string r in new System.Collections.Generic.List<string>(ServerState.GroupMembers[index].Keys)) {
-                            if (r.StartsWith(id)) {
+                            if (r.StartsWith(id + ".")) {
                                 ServerState.GroupMembers[index][r].Clear();
                                 if (clean)
                                     ServerState.GroupMembers[index].Remove(r);
@@ -114,7 +122,7 @@ namespace CacheLogging {
                     if (!ServerState.GroupMembers[index].ContainsKey(id)) {                        
                         System.Collections.Generic.List<string> allr = new System.Collections.Generic.List<string>();
                         foreach (string r in ServerState.GroupMembers[index].Keys) {
-                            if (r.StartsWith(id)) {
+                            if (r.StartsWith(id + ".")) {
                                 string[] lls = ServerState.GroupMembers[index][r].ToArray();
                                 string[] sl = r.Split(new char[] { '.' });
                                 for (int i = 0; i < lls.Length; i++) {

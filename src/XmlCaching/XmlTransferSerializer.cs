@@ -58,7 +58,8 @@ namespace XmlCaching
 
                     lock (XmlSerializersByTypes)
                     {
-                        XmlSerializersByTypes.Add(typeKey, serializer);
+                        // Another thread may have stored one for the same types meanwhile.
+                        XmlSerializersByTypes[typeKey] = serializer;
                     }
                 }
 
@@ -148,7 +149,8 @@ namespace XmlCaching
                                     if (!string.IsNullOrEmpty(typeName))
                                     {
                                         Type type = Type.GetType(typeName);
-                                        if (type != null)
+                                        // Only the expected types are given to the deserializer.
+                                        if (type != null && IsExpectedType(type))
                                         {
                                             types.Add(type);
                                         }
@@ -203,6 +205,23 @@ namespace XmlCaching
             }
 
             return transfer;
+        }
+
+        /// <summary>
+        /// The argument types a transfer may name: the serializer's plain types, and arrays and
+        /// lists of them.
+        /// </summary>
+        private static bool IsExpectedType(Type type)
+        {
+            if (type.IsArray)
+            {
+                return IsExpectedType(type.GetElementType());
+            }
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                return IsExpectedType(type.GetGenericArguments()[0]);
+            }
+            return type.IsPrimitive || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(Guid) || type == typeof(object);
         }
         #endregion
     }

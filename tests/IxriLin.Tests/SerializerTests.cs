@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using XmlCaching;
 
@@ -108,6 +111,14 @@ namespace IxriLin.Tests
             Assert.Contains(typeof(string).AssemblyQualifiedName, text);
             Assert.Contains(">three<", text);
             Assert.Null(XmlTransferSerializer.DeserializeTransfer(ref text));
+        }
+
+        [Fact]
+        public void ExtmlMethodOnANewTypeSetFromSeveralThreads()
+        {
+            var barrier = new Barrier(4);
+            var calls = Enumerable.Range(0, 4).Select(i => Task.Run(() => { barrier.SignalAndWait(); return EXTML.Method("m", (ushort)i, 2L); })).ToArray();
+            Assert.All(calls, call => Assert.Contains("<method_name>m</method_name>", call.Result));
         }
     }
 }

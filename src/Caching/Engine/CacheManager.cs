@@ -131,6 +131,9 @@ namespace Caching.Engine
 			}
 			catch (Exception) 
 			{
+				// A failed read still sets a count, as for a single processor, so that GetShardCount
+				// does not run Initialize again.
+				shardCount = 2;
 			}
 			String logsFolder= System.Configuration.ConfigurationSettings.AppSettings["IxriLin.LogsFile"];
 			if(logsFolder==null)

@@ -257,7 +257,10 @@ namespace IxriLin.Caching
             }
             if (OnItemRemoved != null)
             {
-                OnItemRemoved.BeginInvoke(key, obj, CachedItemRemovedReason.Expired, null, null);
+                foreach (CachedItemRemovedCallback callback in OnItemRemoved.GetInvocationList())
+                {
+                    callback.BeginInvoke(key, obj, CachedItemRemovedReason.Expired, null, null);
+                }
             }
             return true;
         }
@@ -282,13 +285,16 @@ namespace IxriLin.Caching
             {
                 Monitor.Exit(dictionary);
             }
-            if (obj == null)
+            if (pBox == null)
             {
                 return null;
             }
             if (OnItemRemoved != null)
             {
-                OnItemRemoved.BeginInvoke(key, pBox.StoredObject, CachedItemRemovedReason.Removed, null, null);
+                foreach (CachedItemRemovedCallback callback in OnItemRemoved.GetInvocationList())
+                {
+                    callback.BeginInvoke(key, pBox.StoredObject, CachedItemRemovedReason.Removed, null, null);
+                }
             }
             return obj;
         }
@@ -375,13 +381,28 @@ namespace IxriLin.Caching
             Backup backup = new Backup();
             foreach (string text in GetKeys())
             {
-                object obj = Get(text);
+                object obj = GetNoRefresh(text);
                 if (obj == null)
                 {
                     continue;
                 }
+                PBox pBox;
+                Dictionary<string, PBox> dictionary;
+                Monitor.Enter(dictionary = items);
+                try
+                {
+                    items.TryGetValue(text, out pBox);
+                }
+                finally
+                {
+                    Monitor.Exit(dictionary);
+                }
+                if (pBox == null)
+                {
+                    continue;
+                }
                 PBox.PType = obj.GetType();
-                PBox obj2 = new PBox(obj, items[text]);
+                PBox obj2 = new PBox(obj, pBox);
                 byte[] array;
                 BinarySerializer.Serialize(out array, obj2);
                 backup.Caches.Add(text + NativeHelper.DecryptString(29588) + PBox.PType.AssemblyQualifiedName, array);
@@ -432,7 +453,7 @@ namespace IxriLin.Caching
                 string[] array2 = text.Split(new string[]
                 {
                     NativeHelper.DecryptString(29588)
-                }, StringSplitOptions.None);
+                }, 2, StringSplitOptions.None);
                 if (array2.Length > 1)
                 {
                     PBox.PType = Type.GetType(array2[1]);
@@ -585,15 +606,15 @@ namespace IxriLin.Caching
                 try
                 {
                     items.TryGetValue(key, out pBox);
+                    if (pBox == null)
+                    {
+                        Insert(key, value);
+                        return;
+                    }
                 }
                 finally
                 {
                     Monitor.Exit(dictionary);
-                }
-                if (pBox == null)
-                {
-                    Insert(key, value);
-                    return;
                 }
                 PBox pBox2;
                 Monitor.Enter(pBox2 = pBox);
