@@ -93,12 +93,13 @@ namespace IxriLin.Tests
             Assert.True(removed.TryTake(out _, 2000));
         }
 
-        // Two threads run side by side: each round both start their step at the same time.
+        // Two threads run side by side: each round both start their step at the same time. Busy
+        // threads of the tests are their own, so the pool stays free for the cache's callbacks.
         private static void Together(Action<int> first, Action<int> second, int rounds)
         {
             var barrier = new Barrier(2);
             Action<Action<int>> run = step => { try { for (int i = 0; i < rounds; i++) { barrier.SignalAndWait(); step(i); } } finally { barrier.RemoveParticipant(); } };
-            var other = Task.Run(() => run(second));
+            var other = Task.Factory.StartNew(() => run(second), TaskCreationOptions.LongRunning);
             run(first);
             other.Wait();
         }
@@ -120,7 +121,7 @@ namespace IxriLin.Tests
             var cache = new PCache();
             for (int j = 0; j < 10; j++) cache.Insert(LongKey(j), j);
             bool done = false;
-            var other = Task.Run(() => { while (!Volatile.Read(ref done)) for (int j = 0; j < 10; j++) { cache.Remove(LongKey(j)); cache.Insert(LongKey(j), j); } });
+            var other = Task.Factory.StartNew(() => { while (!Volatile.Read(ref done)) for (int j = 0; j < 10; j++) { cache.Remove(LongKey(j)); cache.Insert(LongKey(j), j); } }, TaskCreationOptions.LongRunning);
             try { for (int i = 0; i < 100; i++) cache.BackupCache(out _, false); }
             finally { done = true; other.Wait(); }
         }

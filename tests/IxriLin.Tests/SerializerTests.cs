@@ -86,7 +86,7 @@ namespace IxriLin.Tests
             Encoding.CachedEncoder.DecodeValue(ref small, out back, true);
             Assert.Equal(text, back);
             int wrong = 0;
-            System.Threading.Tasks.Parallel.For(0, 4, t =>
+            Task.WaitAll(Enumerable.Range(0, 4).Select(t => Task.Factory.StartNew(() =>
             {
                 for (var watch = System.Diagnostics.Stopwatch.StartNew(); wrong == 0 && watch.ElapsedMilliseconds < 3000;)
                 {
@@ -96,7 +96,7 @@ namespace IxriLin.Tests
                     if (decoded != value)
                         System.Threading.Interlocked.Increment(ref wrong);
                 }
-            });
+            }, TaskCreationOptions.LongRunning)).ToArray());
             Assert.Equal(0, wrong);
         }
 
@@ -117,7 +117,7 @@ namespace IxriLin.Tests
         public void ExtmlMethodOnANewTypeSetFromSeveralThreads()
         {
             var barrier = new Barrier(4);
-            var calls = Enumerable.Range(0, 4).Select(i => Task.Run(() => { barrier.SignalAndWait(); return EXTML.Method("m", (ushort)i, 2L); })).ToArray();
+            var calls = Enumerable.Range(0, 4).Select(i => Task.Factory.StartNew(() => { barrier.SignalAndWait(); return EXTML.Method("m", (ushort)i, 2L); }, TaskCreationOptions.LongRunning)).ToArray();
             Assert.All(calls, call => Assert.Contains("<method_name>m</method_name>", call.Result));
         }
     }
