@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Web;
 using Licensing2;
 using ay;
@@ -176,10 +177,10 @@ namespace WebSocketHandshake
         public override string ToString() {
             String queryHeaders = String.Empty;
             if (this.GetCookies() != null && this.GetCookies().Count > 0) {
-                // Each cookie is written as name=value, separated by "; ".
-                List<string> cookies = new List<string>();
-                foreach (string name in this.GetCookies().AllKeys) cookies.Add(name + "=" + this.GetCookies()[name].Value);
-                queryHeaders = queryHeaders + "Cookie: " + String.Join("; ", cookies) + "\r\n";
+                // Each cookie is written as name=value, separated by "; ", as WebSockets.HandshakeRequest
+                // writes them.
+                HttpCookieCollection cookies = this.GetCookies();
+                queryHeaders = queryHeaders + "Cookie: " + String.Join("; ", Enumerable.Range(0, cookies.Count).Select(i => cookies[i].Name + "=" + cookies[i].Value)) + "\r\n";
             }
             if (this.GetExtraHeaders() != null) {
                 // The extra header value is always sent as Sec-WebSocket-Protocol.

@@ -381,11 +381,8 @@ namespace IxriLin.Caching
             Backup backup = new Backup();
             foreach (string text in GetKeys())
             {
-                object obj = GetNoRefresh(text);
-                if (obj == null)
-                {
-                    continue;
-                }
+                // One look-up under the store's lock gives the value and its expiration from the
+                // same entry; an expired item is dropped without refreshing the sliding ones.
                 PBox pBox;
                 Dictionary<string, PBox> dictionary;
                 Monitor.Enter(dictionary = items);
@@ -397,7 +394,12 @@ namespace IxriLin.Caching
                 {
                     Monitor.Exit(dictionary);
                 }
-                if (pBox == null)
+                if (pBox == null || ExpireItem(text, ref pBox, false))
+                {
+                    continue;
+                }
+                object obj = pBox.StoredObject;
+                if (obj == null)
                 {
                     continue;
                 }
