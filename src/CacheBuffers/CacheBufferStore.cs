@@ -88,30 +88,30 @@ namespace CacheBuffers {
             scripts = null;
             chunkedModeOverflow = false;
             int i = 0;
-            lock (ServerState.ItemsByIndex[c.rq]) {
-                if (ServerState.ItemsByIndex[c.rq].ContainsKey(c.sg())) {
+            lock (ServerState.ItemsByIndex[c.PoolIndex]) {
+                if (ServerState.ItemsByIndex[c.PoolIndex].ContainsKey(c.GetClientId())) {
                     if (CometSettings.QueueLength > 0) {
                         // The whole buffer is drained below, so the queue bookkeeping starts again
                         // from zero.
-                        ServerState.ItemsByIndex[c.rq][c.sg()].QueueCount = 0;
-                        ServerState.ItemsByIndex[c.rq][c.sg()].MessageSizes.Clear();
+                        ServerState.ItemsByIndex[c.PoolIndex][c.GetClientId()].QueueCount = 0;
+                        ServerState.ItemsByIndex[c.PoolIndex][c.GetClientId()].MessageSizes.Clear();
                     }
-                    scripts = ServerState.ItemsByIndex[c.rq][c.sg()].Buffer.ToString();
+                    scripts = ServerState.ItemsByIndex[c.PoolIndex][c.GetClientId()].Buffer.ToString();
                     i = scripts.Length;
                     if (i > 0) {
                         if (CometSettings.ChunkedMode) {
                             // ChunkBytes counts chars delivered since the last overflow. Once it
                             // exceeds 200000, the overflow flag is set and the count starts again
                             // from 0.
-                            ServerState.ItemsByIndex[c.rq][c.sg()].ChunkBytes += (long)i;
-                            if (ServerState.ItemsByIndex[c.rq][c.sg()].ChunkBytes > 200000) {
+                            ServerState.ItemsByIndex[c.PoolIndex][c.GetClientId()].ChunkBytes += (long)i;
+                            if (ServerState.ItemsByIndex[c.PoolIndex][c.GetClientId()].ChunkBytes > 200000) {
                                 chunkedModeOverflow = true;
-                                ServerState.ItemsByIndex[c.rq][c.sg()].ChunkBytes = 0;
+                                ServerState.ItemsByIndex[c.PoolIndex][c.GetClientId()].ChunkBytes = 0;
                             }
                         }
                         // Removes only the chars just read, under the same lock, so nothing
                         // appended later can be lost between the read and the removal.
-                        ServerState.ItemsByIndex[c.rq][c.sg()].Buffer.Remove(0, i);
+                        ServerState.ItemsByIndex[c.PoolIndex][c.GetClientId()].Buffer.Remove(0, i);
                     }
                 }
             }

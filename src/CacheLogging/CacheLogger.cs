@@ -45,7 +45,7 @@ namespace CacheLogging {
                         lock (ServerState.GroupMembers[i])
                         foreach (string r in ServerState.GroupMembers[i].Keys) {
                             // The part before the first dot is the client ID. The part after it is
-                            // the source, which is passed to ScriptBuilder.sy.
+                            // the source, which is passed to ScriptBuilder.WrapForClient.
                             string[] x = r.Split(new char[] { '.' });
                             myFile.WriteLine("Script stream in unification line: ");
                             myFile.WriteLine("Code generated for cuid (client unique id): " + x[0]);
@@ -53,7 +53,7 @@ namespace CacheLogging {
                             foreach (string c in ServerState.GroupMembers[i][r]) {
                                 string c2 = c;
                                 if (c.Contains("script>") || c.Contains("\"script\""))
-                                    c2 = ScriptBuilder.sy(x[1], c2, true);
+                                    c2 = ScriptBuilder.WrapForClient(x[1], c2, true);
                                 myFile.WriteLine(c2);
                             }
                         }
@@ -127,10 +127,10 @@ namespace CacheLogging {
                                 string[] sl = r.Split(new char[] { '.' });
                                 for (int i = 0; i < lls.Length; i++) {
                                     string c = lls[i];
-                                    // Script-looking lines are passed through ScriptBuilder.sy with the
+                                    // Script-looking lines are passed through ScriptBuilder.WrapForClient with the
                                     // source part of the key, the same way as in ExportLog.
                                     if (c.Contains("script>") || c.Contains("\"script\""))
-                                        c = ScriptBuilder.sy(sl[1], c, true);
+                                        c = ScriptBuilder.WrapForClient(sl[1], c, true);
                                     lls[i] = c;
                                 }
                                 allr.AddRange(lls);

@@ -10,7 +10,7 @@ namespace Comet
     internal class CometListener : Networking2.SocketListenerBase, IDisposable
     {
         internal z.BackgroundTask Dispatcher;
-        internal readonly PolicyResponder lw;
+        internal readonly PolicyResponder Policy;
         internal Callbacks.ContextAction ConnectedHandler;
         internal Callbacks.ContextAction ReceivedHandler;
         internal Callbacks.ContextAction ClosedHandler;
@@ -39,7 +39,7 @@ namespace Comet
             this.IdleTimeout = TimeSpan.FromMinutes(1.0);
             this.contextRoot = string.Empty;
             this.contextName = string.Empty;
-            this.lw = new PolicyResponder(this);
+            this.Policy = new PolicyResponder(this);
             #endregion
         }
 
@@ -56,7 +56,7 @@ namespace Comet
                 this.listener = listener;
             }
 
-            internal void qx(TcpClient client)
+            internal void SendPolicy(TcpClient client)
             {
                 string policy = "<?xml version=\"1.0\"?><cross-domain-policy><allow-access-from domain=\"*\" to-ports=\"" + this.listener.get_ListenPort() + "\" /></cross-domain-policy>\0";
                 client.Client.Send(System.Text.Encoding.UTF8.GetBytes(policy));
@@ -143,14 +143,14 @@ namespace Comet
             // shards, counts 1, 2, 3, 4 go to slots 1, 2, 3, 0.
             int slot = (int)count % CometListener.shardCount;
             Models.WebSocketConnection connection = new Models.WebSocketConnection(this, c);
-            connection.SocketState.tb = connection.tcpClient.Client.RemoteEndPoint;
-            connection.SocketState.tx(this.ConnectedHandler);
-            connection.SocketState.ty(this.ReceivedHandler);
-            connection.SocketState.tz(this.ClosedHandler);
-            connection.SocketState.ua(this.TimeoutHandler);
-            connection.SocketState.ub(this.ErrorHandler);
+            connection.SocketState.RemoteEndPoint = connection.tcpClient.Client.RemoteEndPoint;
+            connection.SocketState.SetConnectedHandler(this.ConnectedHandler);
+            connection.SocketState.SetOpenedHandler(this.ReceivedHandler);
+            connection.SocketState.SetClosedHandler(this.ClosedHandler);
+            connection.SocketState.SetSentHandler(this.TimeoutHandler);
+            connection.SocketState.SetReceivedHandler(this.ErrorHandler);
             connection.lastActivity = DateTime.Now;
-            connection.SocketState.ts();
+            connection.SocketState.RaiseConnected();
             List<Models.WebSocketConnection> slotList = CometListener.ClientSlots[slot];
             try
             {
@@ -278,7 +278,7 @@ namespace Comet
                                 bool hasRequest = connection.httpRequest != null;
                                 if (hasRequest)
                                 {
-                                    connection.SocketState.ud(Licensing2.NativeHelper.DecryptString(5386), false, false);
+                                    connection.SocketState.Write(Licensing2.NativeHelper.DecryptString(5386), false, false);
                                     // A connection with a request path is kept after the idle
                                     // message only if its client is still known. A connection
                                     // without a request falls through to the else branch, and its

@@ -100,7 +100,7 @@ namespace CometSessions {
         {
             // Requests without a received message are ignored and left open. The same goes for an
             // empty client id or a message that does not start with "H".
-            if (c.tc == null) { return; }
+            if (c.Frame == null) { return; }
 
             if (c.GetRequestInfo().Path == "") { c.Close(); return; }
             string acf = c.GetRequestInfo().Path;
@@ -116,18 +116,18 @@ namespace CometSessions {
 
             if (string.IsNullOrEmpty(clientId)) { return; }
 
-            string httpproviderid = c.tc.ToString();
+            string httpproviderid = c.Frame.ToString();
 
             if (!httpproviderid.StartsWith("H")) { return; }
 
             httpproviderid = httpproviderid.Substring(1);
 
             aa.AsyncPokeRequest cli = new aa.AsyncPokeRequest(c, null, null);
-            cli.rh = true;
-            cli.sf(clientId);
-            cli.rc = httpproviderid;
-            cli.rz = handlerName;
-            cli.si(true);
+            cli.IsSocketRequest = true;
+            cli.SetClientId(clientId);
+            cli.Messages = httpproviderid;
+            cli.UniqueId = handlerName;
+            cli.SetListening(true);
 
               // The encoded IP address is used as lastId when the path carries no fourth segment.
               string lastId = CometRuntime.GetEncodedIpAddress();
@@ -184,11 +184,11 @@ namespace CometSessions {
 
                         string msg = message;
 
-                        msg = ac.ScriptBuilder.sy(uniqueName, msg, false);
+                        msg = ac.ScriptBuilder.WrapForClient(uniqueName, msg, false);
 
                         // The write happens while the shard lock is held, so a slow connection
                         // holds up every client in that shard.
-                        provider.ud(msg, false, false);
+                        provider.Write(msg, false, false);
                     }
                 }
                 else { return false; }
@@ -218,9 +218,9 @@ namespace CometSessions {
 
                         string msg = message;
 
-                        msg = ac.ScriptBuilder.sy(cl, msg, false);
+                        msg = ac.ScriptBuilder.WrapForClient(cl, msg, false);
 
-                        provider.ud(msg, false, false);
+                        provider.Write(msg, false, false);
                     }
                 }
                 else { return false; }
@@ -255,16 +255,16 @@ namespace CometSessions {
             if (parts[3] != CometRuntime.GetEncodedIpAddress()) { c.Close(); return; }
 
             aa.AsyncPokeRequest cli = new aa.AsyncPokeRequest();
-            cli.sf(clientId);
+            cli.SetClientId(clientId);
 
             c.ClientId = clientId;
             // The closed handler is set before the connection is stored, so a close calls
             // RegisterPath for the shard that owns this client.
-            c.tz(CometClientManager.ResponseHandlers[cli.rq]);
+            c.SetClosedHandler(CometClientManager.ResponseHandlers[cli.PoolIndex]);
 
-            lock (CometClientManager.PendingRequests[cli.rq])
+            lock (CometClientManager.PendingRequests[cli.PoolIndex])
             {
-                Dictionary<string, Dictionary<string, ad.CallContext>> listener = CometClientManager.PendingRequests[cli.rq];
+                Dictionary<string, Dictionary<string, ad.CallContext>> listener = CometClientManager.PendingRequests[cli.PoolIndex];
 
                 if (listener.ContainsKey(clientId))
                 {
@@ -273,7 +273,7 @@ namespace CometSessions {
                         // A newer subscription for the same client and handler replaces the older
                         // one. The older connection is not closed here, and its close no longer
                         // removes the mapping, which is now the newer one's.
-                        listener[clientId][handlerName].tz(old => { });
+                        listener[clientId][handlerName].SetClosedHandler(old => { });
                         listener[clientId][handlerName] = c;
                     }
                     else
@@ -378,7 +378,7 @@ namespace CometSessions {
                             {
                                 foreach (ad.CallContext listener in dereference_all.Values)
                                 {
-                                    try { listener.ud("slm", false, false); }
+                                    try { listener.Write("slm", false, false); }
                                     catch { }
 
                                     listener.Close();

@@ -42,7 +42,7 @@ namespace Dispatch
             }
             if (enter)
             {
-                result = az.ScriptCache.acm(a_data);
+                result = az.ScriptCache.Invoke(a_data);
                 if (result != string.Empty)
                 {
                     if (IxriLin.Comet.CometSettings.LogClientScripts)
@@ -104,34 +104,34 @@ namespace Dispatch
                         }
 
                         aa.AsyncPokeRequest openedfull_CS_object = var_outputs[output_index];
-                        // An empty rc marks a connection request; anything else is treated as a
+                        // An empty Messages marks a connection request; anything else is treated as a
                         // batch of messages.
-                        if (openedfull_CS_object.rc == string.Empty)
+                        if (openedfull_CS_object.Messages == string.Empty)
                         {
-                            if (openedfull_CS_object.re != null || openedfull_CS_object.rg != null)
+                            if (openedfull_CS_object.Context != null || openedfull_CS_object.SocketContext != null)
                             {
-                                Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16356)), openedfull_CS_object.rf);
-                                Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16374)), openedfull_CS_object.rv);
+                                Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16356)), openedfull_CS_object.Session);
+                                Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16374)), openedfull_CS_object.SessionId);
 
-                                Comet.Runtime.CometRuntime.ProcessConnectionRequest(openedfull_CS_object.rb, ref openedfull_CS_object);
-                                string sockId = openedfull_CS_object.sg();
-                                if (EventRouting.EventRouter.hasHandlers && openedfull_CS_object.qz != "")
+                                Comet.Runtime.CometRuntime.ProcessConnectionRequest(openedfull_CS_object.SerializedArguments, ref openedfull_CS_object);
+                                string sockId = openedfull_CS_object.GetClientId();
+                                if (EventRouting.EventRouter.hasHandlers && openedfull_CS_object.EventHandlerName != "")
                                 {
-                                    EventRouting.EventRouter.RaiseClientCreated(ref sockId, ref openedfull_CS_object.qz);
+                                    EventRouting.EventRouter.RaiseClientCreated(ref sockId, ref openedfull_CS_object.EventHandlerName);
                                 }
-                                else if (IxriLin.Comet.CometWorker.ni != null)
+                                else if (IxriLin.Comet.CometWorker.ClientCreatedHandler != null)
                                 {
-                                    IxriLin.Comet.CometWorker.ni.Invoke(openedfull_CS_object.sg());
+                                    IxriLin.Comet.CometWorker.ClientCreatedHandler.Invoke(openedfull_CS_object.GetClientId());
                                 }
                             }
-                            openedfull_CS_object.sl();
+                            openedfull_CS_object.SetAsCompleted();
                         }
                         else
                         {
                             // Messages are separated by double quotes, and only the newest
                             // SenderQueueSize of them are kept; with 10 parts and a size of 4,
                             // processing starts at index 6.
-                            var messages = openedfull_CS_object.rc.Split('\"');
+                            var messages = openedfull_CS_object.Messages.Split('\"');
                             int messageIdx = 0;
                             if (messages.Length > IxriLin.Comet.CometSettings.SenderQueueSize)
                             {
@@ -146,23 +146,23 @@ namespace Dispatch
                                 {
                                     return;
                                 }
-                                if (var_message.IndexOf(openedfull_CS_object.sg() + Licensing2.NativeHelper.DecryptString(16396)) >= 0)
+                                if (var_message.IndexOf(openedfull_CS_object.GetClientId() + Licensing2.NativeHelper.DecryptString(16396)) >= 0)
                                 {
-                                    Comet.Runtime.CometRuntime.TryRegisterClient(openedfull_CS_object.sg(), openedfull_CS_object.rz);
+                                    Comet.Runtime.CometRuntime.TryRegisterClient(openedfull_CS_object.GetClientId(), openedfull_CS_object.UniqueId);
                                 }
                                 else
                                 {
-                                    string var_data = ac.ScriptBuilder.sy(openedfull_CS_object.rz, var_message, true);
-                                    Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16414)), openedfull_CS_object.rf);
-                                    Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16432)), openedfull_CS_object.rv);
-                                    string sockId = openedfull_CS_object.sg(); 
-                                    DispatchScript(ref sockId, ref var_data, openedfull_CS_object.rz);
+                                    string var_data = ac.ScriptBuilder.WrapForClient(openedfull_CS_object.UniqueId, var_message, true);
+                                    Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16414)), openedfull_CS_object.Session);
+                                    Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16432)), openedfull_CS_object.SessionId);
+                                    string sockId = openedfull_CS_object.GetClientId(); 
+                                    DispatchScript(ref sockId, ref var_data, openedfull_CS_object.UniqueId);
                                 }
                                 messageIdx++;
                             }
                             // The request is flagged only after every kept message in the batch
                             // has been handled.
-                            openedfull_CS_object.sb = true;
+                            openedfull_CS_object.Dispatched = true;
                         }
                     }
                 }
@@ -172,19 +172,19 @@ namespace Dispatch
         }
 
         /// <summary>
-        /// A request with rq of -1 is given a new client id when it has none, and rq is read again
+        /// A request with PoolIndex of -1 is given a new client id when it has none, and PoolIndex is read again
         /// afterwards so the request lands in the queue picked for that id.
         /// </summary>
         internal static void EnqueueMessage(ref aa.AsyncPokeRequest openedfull_CS_object)
         {
-            int cid = openedfull_CS_object.rq;
+            int cid = openedfull_CS_object.PoolIndex;
             if (cid == -1)
             {
-                if (string.IsNullOrEmpty(openedfull_CS_object.sg()))
+                if (string.IsNullOrEmpty(openedfull_CS_object.GetClientId()))
                 {
-                    openedfull_CS_object.sf(Comet.Runtime.CometRuntime.GenerateClientId(openedfull_CS_object.rz));
+                    openedfull_CS_object.SetClientId(Comet.Runtime.CometRuntime.GenerateClientId(openedfull_CS_object.UniqueId));
                 }
-                cid = openedfull_CS_object.rq;
+                cid = openedfull_CS_object.PoolIndex;
             }
 
             lock (Runtime.ServerState.ListenersByIndex[cid])

@@ -11,17 +11,17 @@ namespace Framing
             {
                 // The frame is read before the size check, so an oversized message is dropped only
                 // after its header has been parsed.
-                context.SocketState.tc.ReadFrame(context.receiveBuffer, true);
-                if (context.SocketState.tc.uo() > context.maxMessageSize)
+                context.SocketState.Frame.ReadFrame(context.receiveBuffer, true);
+                if (context.SocketState.Frame.GetLength() > context.maxMessageSize)
                 {
                     context.MarkInactive();
                     return;
                 }
 
-                switch (context.SocketState.tc.up())
+                switch (context.SocketState.Frame.GetState())
                 {
                     case ae.Heartbeat.ConnectionState.Text:
-                        context.SocketState.tw();
+                        context.SocketState.RaiseReceived();
                         break;
                     case ae.Heartbeat.ConnectionState.Close:
                         try
@@ -39,20 +39,20 @@ namespace Framing
                     case ae.Heartbeat.ConnectionState.Ping:
                         // The incoming frame is reset to Text before it is cloned, so later frames
                         // on this connection are not treated as Ping.
-                        context.SocketState.tc.uq(ae.Heartbeat.ConnectionState.Text);
-                        ae.Heartbeat response = context.SocketState.tc.Clone();
-                        response.uq(ae.Heartbeat.ConnectionState.Pong);
+                        context.SocketState.Frame.SetState(ae.Heartbeat.ConnectionState.Text);
+                        ae.Heartbeat response = context.SocketState.Frame.Clone();
+                        response.SetState(ae.Heartbeat.ConnectionState.Pong);
 
                         // The pong carries the ping's payload back to the client.
-                        List<ArraySegment<byte>> random_data = context.SocketState.tc.UnwrapFrame();
+                        List<ArraySegment<byte>> random_data = context.SocketState.Frame.UnwrapFrame();
                         foreach (var data in random_data)
                         {
                             response.ReadFrame(data.Array, false);
                         }
-                        context.SocketState.uc(response, false, false);
+                        context.SocketState.SendFrame(response, false, false);
                         break;
                     case ae.Heartbeat.ConnectionState.Pong:
-                        context.SocketState.tc.uq(ae.Heartbeat.ConnectionState.Text);
+                        context.SocketState.Frame.SetState(ae.Heartbeat.ConnectionState.Text);
                         break;
                     default:
                         break;

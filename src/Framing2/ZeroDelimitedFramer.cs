@@ -20,51 +20,51 @@ namespace Framing2
 
         [MethodImpl(MethodImplOptions.NoInlining)] internal override List<ArraySegment<byte>> WrapFrame()
         {
-            if (ul == FrameOpenState.Closed)
+            if (OpenState == FrameOpenState.Closed)
             {
-                un.Insert(0, new ArraySegment<byte>(new[] { StartMarker }));
-                un.Add(new ArraySegment<byte>(new[] { EndMarker }));
-                ul = FrameOpenState.Open;
+                Segments.Insert(0, new ArraySegment<byte>(new[] { StartMarker }));
+                Segments.Add(new ArraySegment<byte>(new[] { EndMarker }));
+                OpenState = FrameOpenState.Open;
             }
-            return un;
+            return Segments;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)] internal override List<ArraySegment<byte>> UnwrapFrame()
         {
-            if (ul == FrameOpenState.Open)
+            if (OpenState == FrameOpenState.Open)
             {
                 // Only the marker segments are removed: a read that lacked a marker added none.
-                if (un.Count > 0 && un[0].Count == 1 && un[0].Array[un[0].Offset] == StartMarker) un.RemoveAt(0);
-                if (un.Count > 0 && un[un.Count - 1].Count == 1 && un[un.Count - 1].Array[un[un.Count - 1].Offset] == EndMarker) un.RemoveAt(un.Count - 1);
-                ul = FrameOpenState.Closed;
+                if (Segments.Count > 0 && Segments[0].Count == 1 && Segments[0].Array[Segments[0].Offset] == StartMarker) Segments.RemoveAt(0);
+                if (Segments.Count > 0 && Segments[Segments.Count - 1].Count == 1 && Segments[Segments.Count - 1].Array[Segments[Segments.Count - 1].Offset] == EndMarker) Segments.RemoveAt(Segments.Count - 1);
+                OpenState = FrameOpenState.Closed;
             }
-            return un;
+            return Segments;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)] internal override void ReadFrame(byte[] data, bool framed = false)
         {
             if (framed)
             {
-                ul = FrameOpenState.Open;
+                OpenState = FrameOpenState.Open;
                 if (data.Length > 0)
                 {
                     var endIndex = Array.IndexOf(data, EndMarker);
 
                     if (endIndex != -1)
                     {
-                        um = ConnectionState.Text;
+                        State = ConnectionState.Text;
                     }
                     else
                     {
                         endIndex = data.Length;
-                        um = ConnectionState.Open;
+                        State = ConnectionState.Open;
                     }
 
                     var startIndex = Array.IndexOf(data, StartMarker);
 
                     if (startIndex != -1 && startIndex < endIndex)
                     {
-                        un.Add(new ArraySegment<byte>(new[] { StartMarker }));
+                        Segments.Add(new ArraySegment<byte>(new[] { StartMarker }));
                         startIndex++;
                     }
                     else
@@ -74,20 +74,20 @@ namespace Framing2
 
                     var payload = new byte[endIndex - startIndex];
                     Array.Copy(data, startIndex, payload, 0, endIndex - startIndex);
-                    un.Add(new ArraySegment<byte>(payload));
+                    Segments.Add(new ArraySegment<byte>(payload));
 
-                    if (up() == ConnectionState.Text)
+                    if (GetState() == ConnectionState.Text)
                     {
-                        un.Add(new ArraySegment<byte>(new[] { EndMarker }));
+                        Segments.Add(new ArraySegment<byte>(new[] { EndMarker }));
                     }
                 }
                 return;
             }
 
-            ul = FrameOpenState.Closed;
+            OpenState = FrameOpenState.Closed;
             var copy = new byte[data.Length];
             Array.Copy(data, 0, copy, 0, data.Length);
-            un.Add(new ArraySegment<byte>(copy));
+            Segments.Add(new ArraySegment<byte>(copy));
         }
         #endregion
     }

@@ -39,9 +39,9 @@ namespace Handlers2
 		{
 			if (ValidateRequest(connection))
 			{
-				connection.SocketState.ti = connection.httpRequest.acc;
+				connection.SocketState.Protocol = connection.httpRequest.Protocol;
 				connection.isOpen = true;
-				connection.SocketState.tt();
+				connection.SocketState.RaiseOpened();
 			}
 			else
 				connection.MarkInactive();

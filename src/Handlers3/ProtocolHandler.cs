@@ -55,7 +55,7 @@ namespace Handlers3
             // connection is then marked inactive.
             if (var_full_request == Licensing2.NativeHelper.DecryptString(16454))
             {
-                context.server.lw.qx(context.tcpClient);
+                context.server.Policy.SendPolicy(context.tcpClient);
                 context.MarkInactive();
                 return;
             }
@@ -64,30 +64,30 @@ namespace Handlers3
             context.httpRequest = new ay.HttpRequest2(var_full_request);
 
             //00Cc: Switch Protocol Method by Request Type
-            switch (context.httpRequest.acc)
+            switch (context.httpRequest.Protocol)
             {
                 case ax.ProtocolVersion.Http11: //protocol is HTTP 1.1 
                     context.protocolOptions = WebSockets2.WebSocketHandler.GetInstance();
-                    context.SocketState.tc = new Framing2.ZeroDelimitedFramer();
+                    context.SocketState.Frame = new Framing2.ZeroDelimitedFramer();
                     break;
                 case ax.ProtocolVersion.WebSocket: //protocol is a WebSocket
                     context.protocolOptions = Services.ServiceSingleton.GetInstance();
-                    context.SocketState.tc = new af.WebSocketProtocol();
+                    context.SocketState.Frame = new af.WebSocketProtocol();
                     break;
                 // An unknown protocol is forced to Unsupported so the check below sends the
                 // refusal instead of using protocolOptions, which was never set for it.
                 default: // -Not supported protocol, close connection.
-                    context.httpRequest.acc = ax.ProtocolVersion.Unsupported;
+                    context.httpRequest.Protocol = ax.ProtocolVersion.Unsupported;
                     break;
             }
 
-            if (context.httpRequest.acc != ax.ProtocolVersion.Unsupported)
+            if (context.httpRequest.Protocol != ax.ProtocolVersion.Unsupported)
             {
                 context.protocolOptions.HandleRequest(context);
             }
             else
             {
-                context.SocketState.ud(Licensing2.NativeHelper.DecryptString(16504), true, true);
+                context.SocketState.Write(Licensing2.NativeHelper.DecryptString(16504), true, true);
             }        
         }
 
@@ -144,7 +144,7 @@ namespace Handlers3
             }
             catch { }
 
-            context.SocketState.tv();
+            context.SocketState.RaiseSent();
         }
 
         internal void OnSendCompleteAndClose(IAsyncResult result)

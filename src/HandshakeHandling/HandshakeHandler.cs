@@ -81,7 +81,7 @@ namespace HandshakeHandling
         {
             string response_text = response.ToString();
             byte[] buffer = System.Text.Encoding.UTF8.GetBytes(response_text);
-            context.SocketState.ue(buffer, true, false);
+            context.SocketState.WriteBytes(buffer, true, false);
         }
         #endregion
 

@@ -36,8 +36,8 @@ namespace HandshakeResponses
         {
             this.Location = string.Empty;
             this.Origin = string.Empty;
-            this.SetAcceptKey(reader.ach(Licensing2.NativeHelper.DecryptString(15874)));
-            this.SetSubprotocol(reader.ach(Licensing2.NativeHelper.DecryptString(15918)));
+            this.SetAcceptKey(reader.GetHeader(Licensing2.NativeHelper.DecryptString(15874)));
+            this.SetSubprotocol(reader.GetHeader(Licensing2.NativeHelper.DecryptString(15918)));
         }
 
         /// <summary>

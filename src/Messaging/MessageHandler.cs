@@ -80,9 +80,9 @@ namespace Messaging
                         cback = message.parameters[3].ToString();
                     }
                     AsyncPokeRequest listener = new AsyncPokeRequest();
-                    listener.sf(id);
-                    listener.rz = arg;
-                    listener.rv = cback;
+                    listener.SetClientId(id);
+                    listener.UniqueId = arg;
+                    listener.SessionId = cback;
                     ClientScriptSender.FinishContext(ref listener, ref groupId);
                     break;
                 case Tasks.Tick:
@@ -130,33 +130,33 @@ namespace Messaging
                     break;
                 case Tasks.Listener:
                     AsyncPokeRequest request = new AsyncPokeRequest();
-                    request.sf(message.parameters[0].ToString());
-                    request.ra = Convert.ToBoolean(message.parameters[1]);
-                    request.rz = message.parameters[2].ToString();
-                    request.rs = Convert.ToBoolean(message.parameters[3]);
-                    request.rv = message.parameters[4].ToString();
-                    request.rx = message.parameters[5].ToString();
-                    // Parameter 6 is optional; when null, sa keeps its default.
+                    request.SetClientId(message.parameters[0].ToString());
+                    request.IsDesktop = Convert.ToBoolean(message.parameters[1]);
+                    request.UniqueId = message.parameters[2].ToString();
+                    request.IsChunked = Convert.ToBoolean(message.parameters[3]);
+                    request.SessionId = message.parameters[4].ToString();
+                    request.RelayNode = message.parameters[5].ToString();
+                    // Parameter 6 is optional; when null, PiFName keeps its default.
                     if (message.parameters[6] != null)
                     {
-                        request.sa = message.parameters[6].ToString();
+                        request.PiFName = message.parameters[6].ToString();
                     }
-                    request.si(true);
+                    request.SetListening(true);
                     bool isInvalidUserId = false;
                     // Any exception while checking the status leaves isInvalidUserId false, so the
                     // request is still queued.
                     try
                     {
-                        Monitor.Enter(ServerState.ClientStatuses[request.rq]);// enter the lock of the client statuses
+                        Monitor.Enter(ServerState.ClientStatuses[request.PoolIndex]);// enter the lock of the client statuses
                         try
                         {
                             // The request is valid only if both the client code and its unique id
                             // are known on this shard.
-                            if (!ServerState.ClientStatuses[request.rq].ContainsKey(request.sg()))
+                            if (!ServerState.ClientStatuses[request.PoolIndex].ContainsKey(request.GetClientId()))
                             {
                                 isInvalidUserId = true;
                             }
-                            else if (!ServerState.ClientStatuses[request.rq][request.sg()].uniqueIds.ContainsKey(request.rz))
+                            else if (!ServerState.ClientStatuses[request.PoolIndex][request.GetClientId()].uniqueIds.ContainsKey(request.UniqueId))
                             {
                                 isInvalidUserId = true;
                             }
@@ -164,12 +164,12 @@ namespace Messaging
                             {
                                 // Refreshing lastOperation keeps the client from being treated as
                                 // idle.
-                                ServerState.ClientStatuses[request.rq][request.sg()].uniqueIds[request.rz].lastOperation = DateTime.Now;
+                                ServerState.ClientStatuses[request.PoolIndex][request.GetClientId()].uniqueIds[request.UniqueId].lastOperation = DateTime.Now;
                             }
                         }
                         finally
                         {
-                            Monitor.Exit(ServerState.ClientStatuses[request.rq]); // exit the lock.
+                            Monitor.Exit(ServerState.ClientStatuses[request.PoolIndex]); // exit the lock.
                         }
                     }
                     catch { }
@@ -181,7 +181,7 @@ namespace Messaging
                     {
                         // Invalid requests get a NewMessage reply with the status text instead of
                         // being queued.
-                        request.ru = CometRuntime.ResponseMode.NewMessage;
+                        request.Mode = CometRuntime.ResponseMode.NewMessage;
                         ClientOperations.SendClientStatus(ref request, "Invalid status or uniqueId");
                     }
                     break;

@@ -42,7 +42,7 @@ namespace Models
             client.Client.ReceiveBufferSize = 4096;
             this.receiveBuffer = new byte[4096];
             ad.CallContext state = new ad.CallContext(this);
-            state.tb = client.Client.RemoteEndPoint;
+            state.RemoteEndPoint = client.Client.RemoteEndPoint;
             this.SocketState = state;
         }
 
@@ -53,7 +53,7 @@ namespace Models
         public void Dispose()
         {
             this.isActive = false;
-            this.SocketState.tu();
+            this.SocketState.CloseSocket();
         }
 
         // [IxriLin Version 2.2.0.5]
@@ -67,9 +67,9 @@ namespace Models
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void ResetPending()
         {
-            if (this.SocketState.tc != null && this.SocketState.tc.up() == ae.Heartbeat.ConnectionState.Text)
+            if (this.SocketState.Frame != null && this.SocketState.Frame.GetState() == ae.Heartbeat.ConnectionState.Text)
             {
-                this.SocketState.tc.uu();
+                this.SocketState.Frame.Reset();
             }
             pendingCount = 0;
         }

@@ -93,11 +93,11 @@ namespace Networking
 				return;
 			using (connection = new Models.WebSocketConnection(null, client))
 			{
-				connection.SocketState.tc = new WebSocketProtocol();
-				connection.SocketState.ty(OpenHandler);
-				connection.SocketState.tz(CloseHandler);
-				connection.SocketState.ub(MessageHandler);
-				connection.SocketState.ts();
+				connection.SocketState.Frame = new WebSocketProtocol();
+				connection.SocketState.SetOpenedHandler(OpenHandler);
+				connection.SocketState.SetClosedHandler(CloseHandler);
+				connection.SocketState.SetReceivedHandler(MessageHandler);
+				connection.SocketState.RaiseConnected();
 				// sendLock makes sure only one receive is outstanding; OnReceive releases it after
 				// processing.
 				while (connection.tcpClient.Connected)
@@ -141,7 +141,7 @@ namespace Networking
 
 		private void ProcessHandshakeResponse(Models.WebSocketConnection received)
 		{
-			string text = received.SocketState.tc.ToString();
+			string text = received.SocketState.Frame.ToString();
 			ay.HttpRequest2 request = new ay.HttpRequest2(text);
 			HandshakeResponses.HandshakeResponse response = new HandshakeResponses.HandshakeResponse(request);
 			// A mismatching accept key leaves the connection unauthenticated, so the handshake is
@@ -151,7 +151,7 @@ namespace Networking
 			State = ConnectionState.Connected;
 			IsAuthenticated = true;
 			connecting = false;
-			received.SocketState.tt();
+			received.SocketState.RaiseOpened();
 		}
 
 		private void ProcessReceived(Models.WebSocketConnection received)
@@ -162,17 +162,17 @@ namespace Networking
 			Array.Copy(received.receiveBuffer, 0, data, 0, received.pendingCount);
 			if (!IsAuthenticated)
 			{
-				received.SocketState.tc.ReadFrame(data, false);
+				received.SocketState.Frame.ReadFrame(data, false);
 				ProcessHandshakeResponse(received);
-				received.SocketState.tc.uu();
+				received.SocketState.Frame.Reset();
 			}
 			else
 			{
-				received.SocketState.tc.ReadFrame(data, true);
-				if (received.SocketState.tc.up() == Heartbeat.ConnectionState.Text)
+				received.SocketState.Frame.ReadFrame(data, true);
+				if (received.SocketState.Frame.GetState() == Heartbeat.ConnectionState.Text)
 				{
-					received.SocketState.tw();
-					received.SocketState.tc.uu();
+					received.SocketState.RaiseReceived();
+					received.SocketState.Frame.Reset();
 				}
 			}
 		}
@@ -239,7 +239,7 @@ namespace Networking
 
 		internal void Send(string message)
 		{
-			connection.SocketState.ud(message, false, false);
+			connection.SocketState.Write(message, false, false);
 		}
 
 		private static void OnOpen(CallContext context)

@@ -18,25 +18,25 @@ namespace Scripting
         {
             if (request != null)
             {
-                System.Web.HttpContext context = request.re;
+                System.Web.HttpContext context = request.Context;
                 if (context == null)
                 {
-                    request.ry.Append(pending ?? script);
+                    request.PendingScripts.Append(pending ?? script);
                     return false;
                 }
 
                 if (context.Response.IsClientConnected)
                 {
-                    if (request.rs)
+                    if (request.IsChunked)
                     {
                         script = string.Concat(Licensing2.NativeHelper.DecryptString(29594), script, Licensing2.NativeHelper.DecryptString(29600));
                     }
 
                     try
                     {
-                        if (request.sj())
+                        if (request.IsListening())
                         {
-                            if ((context.Request.RequestType.ToLower() == Licensing2.NativeHelper.DecryptString(29606)) && !request.ra)
+                            if ((context.Request.RequestType.ToLower() == Licensing2.NativeHelper.DecryptString(29606)) && !request.IsDesktop)
                             {
                                 context.Response.Write(Licensing2.NativeHelper.DecryptString(29616) + script + Licensing2.NativeHelper.DecryptString(29648));
                             }
@@ -50,11 +50,11 @@ namespace Scripting
                                 {
                                     if (pending != null)
                                     {
-                                        request.ry.Append(pending);
+                                        request.PendingScripts.Append(pending);
                                     }
                                     else
                                     {
-                                        request.ry.Append(script);
+                                        request.PendingScripts.Append(script);
                                     }
                                     return false;
                                 }
@@ -63,11 +63,11 @@ namespace Scripting
                                 {
                                     if (pending != null)
                                     {
-                                        request.ry.Append(pending);
+                                        request.PendingScripts.Append(pending);
                                     }
                                     else
                                     {
-                                        request.ry.Append(script);
+                                        request.PendingScripts.Append(script);
                                     }
                                     return false;
                                 }
@@ -79,7 +79,7 @@ namespace Scripting
                             context.Response.Write(script);
                         }
 
-                        if (request.rs)
+                        if (request.IsChunked)
                         {
                             try
                             {
@@ -97,25 +97,25 @@ namespace Scripting
                             markerIndex = script.IndexOf(Licensing2.NativeHelper.DecryptString(29658));
                             if (markerIndex < 0 || markerIndex > 2)
                             {
-                                CacheLogging.CacheLogger.AppendLog(request.sg(), request.rz, Licensing2.NativeHelper.DecryptString(29684) + script.Replace(Licensing2.NativeHelper.DecryptString(29702), string.Empty));
+                                CacheLogging.CacheLogger.AppendLog(request.GetClientId(), request.UniqueId, Licensing2.NativeHelper.DecryptString(29684) + script.Replace(Licensing2.NativeHelper.DecryptString(29702), string.Empty));
                             }
                         }
                     }
                     catch (System.Exception)
                     {
-                        request.ry.Append(pending ?? script);
+                        request.PendingScripts.Append(pending ?? script);
                         return false;
                     }
                 }
                 else
                 {
-                    if (request.sg() == string.Empty)
+                    if (request.GetClientId() == string.Empty)
                     {
                         return false;
                     }
 
                     // It seems client is not connected..
-                    Comet.Runtime.CometRuntime.UnregisterClient(request.sg(), request.rz);
+                    Comet.Runtime.CometRuntime.UnregisterClient(request.GetClientId(), request.UniqueId);
                     return false;
                 }
             }
@@ -127,22 +127,22 @@ namespace Scripting
             if (request != null)
             {
                 var connected = true;
-                if (!request.rh)
+                if (!request.IsSocketRequest)
                 {
-                    connected = request.re.Response.IsClientConnected;
+                    connected = request.Context.Response.IsClientConnected;
                 }
 
                 if (connected)
                 {
                     try
                     {
-                        if (request.rh)
+                        if (request.IsSocketRequest)
                         {
-                            request.rg.ud(script, false, false);
+                            request.SocketContext.Write(script, false, false);
                         }
                         else
                         {
-                            request.re.Response.Write(script);
+                            request.Context.Response.Write(script);
                         }
 
                         if (IxriLin.Comet.CometSettings.LogClientScripts && script.Trim().Length > 0)
@@ -154,9 +154,9 @@ namespace Scripting
                             }
                         }
 
-                        if (!request.rh)
+                        if (!request.IsSocketRequest)
                         {
-                            request.re.Response.Flush();
+                            request.Context.Response.Flush();
                         }
                     }
                     catch (System.Exception)
@@ -176,7 +176,7 @@ namespace Scripting
 
         [MethodImpl(MethodImplOptions.NoInlining)] internal static void FinishContext(ref aa.AsyncPokeRequest request, ref string script)
         {
-            request.se(ref script);
+            request.SetMessages(ref script);
             Dispatch.MessageDispatcher.EnqueueMessage(ref request);
         }
 

@@ -18,17 +18,17 @@ namespace Server
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static bool ValidateClient(ref aa.AsyncPokeRequest request, string code)
         {
-            if (!request.re.Response.IsClientConnected)
+            if (!request.Context.Response.IsClientConnected)
             {
-                if (request.rs)
+                if (request.IsChunked)
                 {
-                    request.ru = Comet.Runtime.CometRuntime.ResponseMode.Cached;
+                    request.Mode = Comet.Runtime.CometRuntime.ResponseMode.Cached;
                 }
                 else
                 {
-                    request.ru = Comet.Runtime.CometRuntime.ResponseMode.Data;
+                    request.Mode = Comet.Runtime.CometRuntime.ResponseMode.Data;
                 }
-                Workers.PollingWorker.Log("CheckClient() Client-disconnected: " + request.sg());
+                Workers.PollingWorker.Log("CheckClient() Client-disconnected: " + request.GetClientId());
                 return false;
             }
             if (code.Length == 0)
@@ -39,7 +39,7 @@ namespace Server
             string script = "";
             if (code.Length > 1)
             {
-                script = ac.ScriptBuilder.sy(request.rz, code.Replace("{items: ", ""), false);
+                script = ac.ScriptBuilder.WrapForClient(request.UniqueId, code.Replace("{items: ", ""), false);
             }
             if (hasItems)
             {
@@ -56,40 +56,40 @@ namespace Server
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void RegisterPendingClient(ref aa.AsyncPokeRequest request)
         {
-            Workers.PollingWorker.Log("SendSyncRequest() InternalRequest: " + request.sg());
+            Workers.PollingWorker.Log("SendSyncRequest() InternalRequest: " + request.GetClientId());
             if (CometSettings.CubeHost != null)
             {
                 Message m = new Message();
                 m.task = 4;
-                m.serverId = request.rw;
-                m.parameters.Add(request.sg());
-                m.parameters.Add(request.ra);
-                m.parameters.Add(request.rz);
-                request.rs = Comet.Runtime.CometRuntime.ResolveChunkedMode(ref request);
-                m.parameters.Add(request.rs);
-                m.parameters.Add(request.rv);
+                m.serverId = request.TargetNode;
+                m.parameters.Add(request.GetClientId());
+                m.parameters.Add(request.IsDesktop);
+                m.parameters.Add(request.UniqueId);
+                request.IsChunked = Comet.Runtime.CometRuntime.ResolveChunkedMode(ref request);
+                m.parameters.Add(request.IsChunked);
+                m.parameters.Add(request.SessionId);
                 m.parameters.Add(Comet.Runtime.CometRuntime.GetEncodedIpAddress());
-                m.parameters.Add(request.sd("_pi_fname"));
+                m.parameters.Add(request.GetParam("_pi_fname"));
                 ClientConnection.ConnectionManager.Enqueue(ref m);
-                lock (Runtime.ServerState.PendingEntries[request.rq])
+                lock (Runtime.ServerState.PendingEntries[request.PoolIndex])
                 {
-                    Runtime.ServerState.PendingEntries[request.rq][request.sg() + request.rz] = new Runtime.ServerState.PendingEntry("", Comet.Runtime.CometRuntime.ResponseMode.Waiting);
+                    Runtime.ServerState.PendingEntries[request.PoolIndex][request.GetClientId() + request.UniqueId] = new Runtime.ServerState.PendingEntry("", Comet.Runtime.CometRuntime.ResponseMode.Waiting);
                 }
-                lock (Runtime.ServerState.OriginListeners[request.rq])
+                lock (Runtime.ServerState.OriginListeners[request.PoolIndex])
                 {
-                    if (!Runtime.ServerState.OriginListeners[request.rq].ContainsKey(request.sg()))
+                    if (!Runtime.ServerState.OriginListeners[request.PoolIndex].ContainsKey(request.GetClientId()))
                     {
-                        Runtime.ServerState.OriginListeners[request.rq].Add(request.sg(), new List<aa.AsyncPokeRequest>());
+                        Runtime.ServerState.OriginListeners[request.PoolIndex].Add(request.GetClientId(), new List<aa.AsyncPokeRequest>());
                     }
-                    Runtime.ServerState.OriginListeners[request.rq][request.sg()].Add(request);
+                    Runtime.ServerState.OriginListeners[request.PoolIndex][request.GetClientId()].Add(request);
                 }
             }
             else
             {
                 Scripting.ClientScriptSender.TrySendScript("\"_pi_allv\"", null, ref request);
-                if (request.rr)
+                if (request.IsFromAsyncHandler)
                 {
-                    request.sl();
+                    request.SetAsCompleted();
                 }
             }
         }
@@ -114,23 +114,23 @@ namespace Server
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void NotifyCubeOfUpdate(ref aa.AsyncPokeRequest request, string code)
         {
-            if (code.IndexOf(request.sg() + "_s") >= 0)
+            if (code.IndexOf(request.GetClientId() + "_s") >= 0)
             {
                 if (CometSettings.LogClientScripts)
                 {
-                    CacheLogging.CacheLogger.AppendLog(request.sg(), request.rz, "Detected a server request/response from a client script.  Possibly a server-side memory attack.  Type: SendInternalRequest(); ");
+                    CacheLogging.CacheLogger.AppendLog(request.GetClientId(), request.UniqueId, "Detected a server request/response from a client script.  Possibly a server-side memory attack.  Type: SendInternalRequest(); ");
                 }
-                Scripting.ClientScriptSender.WriteToClient(request.sg(), request.rz, "Ack", ref request);
+                Scripting.ClientScriptSender.WriteToClient(request.GetClientId(), request.UniqueId, "Ack", ref request);
             }
-            request.rs = Comet.Runtime.CometRuntime.ResolveChunkedMode(ref request);
-            Workers.PollingWorker.Log("SendInternalRequest() Request: " + request.sg() + " | code: " + code);
+            request.IsChunked = Comet.Runtime.CometRuntime.ResolveChunkedMode(ref request);
+            Workers.PollingWorker.Log("SendInternalRequest() Request: " + request.GetClientId() + " | code: " + code);
             Message m = new Message();
             m.task = 1;
-            m.serverId = request.rw;
-            m.parameters.Add(request.sg());
-            m.parameters.Add(request.rz);
+            m.serverId = request.TargetNode;
+            m.parameters.Add(request.GetClientId());
+            m.parameters.Add(request.UniqueId);
             m.parameters.Add(code);
-            m.parameters.Add(request.rv);
+            m.parameters.Add(request.SessionId);
             ClientConnection.ConnectionManager.Enqueue(ref m);
         }
 
@@ -141,15 +141,15 @@ namespace Server
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void SendClientStatus(ref aa.AsyncPokeRequest request, string code)
         {
-            Workers.PollingWorker.Log("WebRequest() " + request.sg() + " | code: " + code);
+            Workers.PollingWorker.Log("WebRequest() " + request.GetClientId() + " | code: " + code);
             Message m = new Message();
-            m.parameters.Add(request.rq);
-            m.parameters.Add(request.sg());
-            m.parameters.Add(request.rz);
+            m.parameters.Add(request.PoolIndex);
+            m.parameters.Add(request.GetClientId());
+            m.parameters.Add(request.UniqueId);
             m.parameters.Add(code);
             m.parameters.Add(Comet.Runtime.CometRuntime.GetEncodedIpAddress());
-            m.parameters.Add((int)request.ru);
-            m.serverId = request.rx;
+            m.parameters.Add((int)request.Mode);
+            m.serverId = request.RelayNode;
             m.task = 5;
             ClientConnection.ConnectionManager.Enqueue(ref m);
         }
@@ -161,16 +161,16 @@ namespace Server
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static void RedirectToHandler(ref aa.AsyncPokeRequest request, ref string code)
         {
-            if (code.IndexOf(request.sg() + "_c") >= 0)
+            if (code.IndexOf(request.GetClientId() + "_c") >= 0)
             {
                 if (CometSettings.LogClientScripts)
                 {
-                    CacheLogging.CacheLogger.AppendLog(request.sg(), request.rz, "Detected a client request/response from the client script.  Possibly a request replay attack.  Type: SendToCometHandler(); ");
+                    CacheLogging.CacheLogger.AppendLog(request.GetClientId(), request.UniqueId, "Detected a client request/response from the client script.  Possibly a request replay attack.  Type: SendToCometHandler(); ");
                 }
-                Scripting.ClientScriptSender.WriteToClient(request.sg(), request.rz, "Ack", ref request);
+                Scripting.ClientScriptSender.WriteToClient(request.GetClientId(), request.UniqueId, "Ack", ref request);
             }
-            HttpContext context = request.re;
-            Workers.PollingWorker.Log("SendToCometHandler() Request: " + request.sg() + " | code: " + code);
+            HttpContext context = request.Context;
+            Workers.PollingWorker.Log("SendToCometHandler() Request: " + request.GetClientId() + " | code: " + code);
             StringBuilder sb = new StringBuilder();
             sb.Append(context.Request.FilePath);
             if (!CometSettings.HandlerTarget.Contains("?"))
@@ -182,22 +182,22 @@ namespace Server
                 sb.Append("&");
             }
             sb.Append(code);
-            sb.Append("&_request_id=" + request.sg());
-            if (request.ra)
+            sb.Append("&_request_id=" + request.GetClientId());
+            if (request.IsDesktop)
             {
                 sb.Append("&_pi_sync=1");
             }
-            if (request.sd("csrfmiddlewaretoken") != null)
+            if (request.GetParam("csrfmiddlewaretoken") != null)
             {
-                sb.Append("&_csrf=" + request.sd("_csrf") + "&csrfmiddlewaretoken=" + request.sd("csrfmiddlewaretoken"));
+                sb.Append("&_csrf=" + request.GetParam("_csrf") + "&csrfmiddlewaretoken=" + request.GetParam("csrfmiddlewaretoken"));
             }
-            sb.Append("&_timestamp=" + request.rz + "&_tag=" + request.rw);
+            sb.Append("&_timestamp=" + request.UniqueId + "&_tag=" + request.TargetNode);
 
             try
             {
                 using (WebClient wc = new WebClient())
                 {
-                    wc.DownloadData(CometSettings.CometUrl + Comet.Runtime.CometRuntime.EncodeToDigits(ref request.rw) + sb.ToString());
+                    wc.DownloadData(CometSettings.CometUrl + Comet.Runtime.CometRuntime.EncodeToDigits(ref request.TargetNode) + sb.ToString());
                 }
             }
             catch
@@ -205,9 +205,9 @@ namespace Server
             }
 
             context.Response.Write("<!--finished-->");
-            if (request.rr)
+            if (request.IsFromAsyncHandler)
             {
-                request.sl();
+                request.SetAsCompleted();
             }
         }
     }

@@ -62,7 +62,7 @@ namespace WebSocket
 			// The 16-byte MD5 digest overwrites the final 16 bytes of the serialized response, so
 			// ToString must reserve room for it there.
 			Array.Copy(response.GetResponseDigest(), 0, data, data.Length - 16, 16);
-			connection.SocketState.ue(data, true, false);
+			connection.SocketState.WriteBytes(data, true, false);
 		}
 
 		/// <summary>

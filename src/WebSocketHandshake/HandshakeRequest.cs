@@ -65,11 +65,11 @@ namespace WebSocketHandshake
             // Header names are looked up through NativeHelper.DecryptString.
             SetChallengeBytes(challengeBytes);
             this.Path = request.Path;
-            this.Key1 = request.ach(NativeHelper.DecryptString(6366));
-            this.Key2 = request.ach(NativeHelper.DecryptString(6406));
-            SetExtraHeaders(request.ach(NativeHelper.DecryptString(6446)));
-            this.Origin = request.ach(NativeHelper.DecryptString(6494));
-            this.Host = request.ach(NativeHelper.DecryptString(6510));
+            this.Key1 = request.GetHeader(NativeHelper.DecryptString(6366));
+            this.Key2 = request.GetHeader(NativeHelper.DecryptString(6406));
+            SetExtraHeaders(request.GetHeader(NativeHelper.DecryptString(6446)));
+            this.Origin = request.GetHeader(NativeHelper.DecryptString(6494));
+            this.Host = request.GetHeader(NativeHelper.DecryptString(6510));
             // The cookie collection is stored by reference.
             SetCookies(request.Cookies);
         }

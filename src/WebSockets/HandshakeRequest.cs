@@ -43,15 +43,15 @@ namespace WebSockets
             this.Path = string.Empty;
 
             this.Path = r.Path;
-            this.Origin = r.ach("Sec-WebSocket-Key");
-            this.SetKey(r.ach("Sec-WebSocket-Protocol"));
+            this.Origin = r.GetHeader("Sec-WebSocket-Key");
+            this.SetKey(r.GetHeader("Sec-WebSocket-Protocol"));
             if (string.IsNullOrEmpty(this.GetKey()))
             {
-                this.SetKey(r.ach("WebSocket-Protocol"));
+                this.SetKey(r.GetHeader("WebSocket-Protocol"));
             }
-            this.Protocol = r.ach("Origin");
-            this.Host = r.ach("Host");
-            this.SetVersion(r.ach("Sec-WebSocket-Version"));
+            this.Protocol = r.GetHeader("Origin");
+            this.Host = r.GetHeader("Host");
+            this.SetVersion(r.GetHeader("Sec-WebSocket-Version"));
             this.SetCookies(r.Cookies);
         }
 

@@ -121,7 +121,7 @@ namespace Workers
 							for (int i = count - 1; i >= 0; i--)
 							{
 								aa.AsyncPokeRequest request = listeners[key][i];
-								if (request.re != null && request.ru != Comet.Runtime.CometRuntime.ResponseMode.None)
+								if (request.Context != null && request.Mode != Comet.Runtime.CometRuntime.ResponseMode.None)
 									active++;
 							}
 							// Walks backwards so RemoveAt(i) does not shift the indices still to
@@ -133,30 +133,30 @@ namespace Workers
 									return;
 								// Mode None marks a finished request: it is removed and released,
 								// and a status is sent back.
-								if (request.ru == Comet.Runtime.CometRuntime.ResponseMode.None)
+								if (request.Mode == Comet.Runtime.CometRuntime.ResponseMode.None)
 								{
 									listeners[key].RemoveAt(i);
-									request.sl();
+									request.SetAsCompleted();
 									Server.ClientOperations.SendClientStatus(ref request, Licensing2.NativeHelper.DecryptString(360));
 									Log(Licensing2.NativeHelper.DecryptString(496) + key + Licensing2.NativeHelper.DecryptString(514));
 									continue;
 								}
 
-								if (request.re != null || request.rx != null)
+								if (request.Context != null || request.RelayNode != null)
 								{
 									Comet.Runtime.CometRuntime.ResponseMode mode = Comet.Runtime.CometRuntime.ResponseMode.Faulted;
-									if (request.rw == null)
+									if (request.TargetNode == null)
 									{
 										String content = received;
 										// Text buffered on this request is appended after the
 										// shared batch, and the buffer is emptied so it is not
 										// sent twice.
-										if (request.ry.Length > 0)
+										if (request.PendingScripts.Length > 0)
 										{
-											content = content + request.ry;
-											request.ry.Remove(0, request.ry.Length);
+											content = content + request.PendingScripts;
+											request.PendingScripts.Remove(0, request.PendingScripts.Length);
 										}
-										if (request.rx != null)
+										if (request.RelayNode != null)
 											Comet.Runtime.CometRuntime.FinishConnection(ref request, out mode, false, 0, ref content);
 										else
 											Comet.Runtime.CometRuntime.FinishConnection(ref request, out mode, false, --active, ref content);
@@ -165,27 +165,27 @@ namespace Workers
 									{
 										bool done = false;
 										Runtime.ServerState.PendingEntry entry = null;
-										lock (Runtime.ServerState.PendingEntries[request.rq])
+										lock (Runtime.ServerState.PendingEntries[request.PoolIndex])
 										{
 											Runtime.ServerState.PendingEntry pending = null;
-											// The pending entry is looked up by sg() plus rz but
-											// written back under key plus rz; the content is taken
+											// The pending entry is looked up by GetClientId() plus UniqueId but
+											// written back under key plus UniqueId; the content is taken
 											// and the original entry is emptied.
-											Runtime.ServerState.PendingEntries[request.rq].TryGetValue(request.sg() + request.rz, out pending);
+											Runtime.ServerState.PendingEntries[request.PoolIndex].TryGetValue(request.GetClientId() + request.UniqueId, out pending);
 											if (pending != null)
 											{
 												entry = new Runtime.ServerState.PendingEntry(pending.Content, pending.Channel);
 												pending.Content = "";
-												Runtime.ServerState.PendingEntries[request.rq][key + request.rz] = pending;
+												Runtime.ServerState.PendingEntries[request.PoolIndex][key + request.UniqueId] = pending;
 											}
 										}
 										if (entry != null)
 										{
-											request.ru = entry.Channel;
+											request.Mode = entry.Channel;
 											bool valid = Server.ClientOperations.ValidateClient(ref request, entry.Content);
 											if (!valid)
-												Server.ClientOperations.SendCubeMessage(request.rw, key, entry.Content);
-											if (request.ru != Comet.Runtime.CometRuntime.ResponseMode.Faulted)
+												Server.ClientOperations.SendCubeMessage(request.TargetNode, key, entry.Content);
+											if (request.Mode != Comet.Runtime.CometRuntime.ResponseMode.Faulted)
 												done = true;
 										}
 										// The request is retired when no pending entry exists or
@@ -193,19 +193,19 @@ namespace Workers
 										// otherwise it stays for the next pass.
 										if (entry == null || done)
 										{
-											Log(Licensing2.NativeHelper.DecryptString(576) + request.sg() + Licensing2.NativeHelper.DecryptString(594));
-											if (request.rr)
-												request.sl();
+											Log(Licensing2.NativeHelper.DecryptString(576) + request.GetClientId() + Licensing2.NativeHelper.DecryptString(594));
+											if (request.IsFromAsyncHandler)
+												request.SetAsCompleted();
 											listeners[key].RemoveAt(i);
-											lock (Runtime.ServerState.PendingEntries[request.rq])
-												Runtime.ServerState.PendingEntries[request.rq].Remove(request.sg() + request.rz);
+											lock (Runtime.ServerState.PendingEntries[request.PoolIndex])
+												Runtime.ServerState.PendingEntries[request.PoolIndex].Remove(request.GetClientId() + request.UniqueId);
 										}
 										continue;
 									}
-									request.ru = mode;
+									request.Mode = mode;
 									if (mode != Comet.Runtime.CometRuntime.ResponseMode.Faulted)
 									{
-										if (request.ru == Comet.Runtime.CometRuntime.ResponseMode.None)
+										if (request.Mode == Comet.Runtime.CometRuntime.ResponseMode.None)
 										{
 											// A finished connection has its last-operation time
 											// pushed back by ListenerTimeout, which brings it
@@ -213,29 +213,29 @@ namespace Workers
 											lock (Runtime.ServerState.ClientStatuses[shard])
 											{
 												if (Runtime.ServerState.ClientStatuses[shard].ContainsKey(key))
-													if (Runtime.ServerState.ClientStatuses[shard][key].uniqueIds.ContainsKey(request.rz))
-														Runtime.ServerState.ClientStatuses[shard][key].uniqueIds[request.rz].lastOperation = DateTime.Now.AddMilliseconds(
+													if (Runtime.ServerState.ClientStatuses[shard][key].uniqueIds.ContainsKey(request.UniqueId))
+														Runtime.ServerState.ClientStatuses[shard][key].uniqueIds[request.UniqueId].lastOperation = DateTime.Now.AddMilliseconds(
 															-1 * IxriLin.Comet.CometSettings.ListenerTimeout);
 											}
-											request.rl = false;
+											request.Queued = false;
 										}
-										else if (request.re != null)
+										else if (request.Context != null)
 										{
-											request.rl = true;
+											request.Queued = true;
 											// When this is the only listener for the key, it is
 											// released but kept in the list with its response
 											// cleared, so the key is not left without a request.
 											if (listeners[key].Count == 1)
 											{
 												Log(Licensing2.NativeHelper.DecryptString(676) + key + Licensing2.NativeHelper.DecryptString(694));
-												request.sl();
-												request.re = null;
+												request.SetAsCompleted();
+												request.Context = null;
 												continue;
 											}
 										}
 										Log(Licensing2.NativeHelper.DecryptString(820) + key + Licensing2.NativeHelper.DecryptString(838));
 										listeners[key].RemoveAt(i);
-										request.sl();
+										request.SetAsCompleted();
 									}
 									continue;
 								}
@@ -243,29 +243,29 @@ namespace Workers
 								// Requests without a response object get the text pushed through
 								// the session manager when one exists; otherwise the batch is
 								// buffered on the request for its next poll.
-								if (request.rw == null)
-									if (received.Length > 0 || request.ry.Length > 0)
+								if (request.TargetNode == null)
+									if (received.Length > 0 || request.PendingScripts.Length > 0)
 									{
 										bool delivered = false;
 										if (CometSessions.CometClientManager.Client != null)
 										{
-											if (request.ry.Length > 0)
+											if (request.PendingScripts.Length > 0)
 											{
-												string message = request.ry.ToString();
+												string message = request.PendingScripts.ToString();
 												if (received.Length > 0)
 													message += received;
-												if (CometSessions.CometClientManager.NotifySubscriber(key, request.rz, ref message))
+												if (CometSessions.CometClientManager.NotifySubscriber(key, request.UniqueId, ref message))
 												{
-													request.ry.Remove(0, request.ry.Length);
+													request.PendingScripts.Remove(0, request.PendingScripts.Length);
 													delivered = true;
 												}
 											}
 											else 
 											{
-												lock (CometSessions.CometClientManager.PendingRequests[request.rq])
+												lock (CometSessions.CometClientManager.PendingRequests[request.PoolIndex])
 												{
-													if (CometSessions.CometClientManager.PendingRequests[request.rq].ContainsKey(key))
-														if (CometSessions.CometClientManager.PendingRequests[request.rq][key].ContainsKey(request.rz))
+													if (CometSessions.CometClientManager.PendingRequests[request.PoolIndex].ContainsKey(key))
+														if (CometSessions.CometClientManager.PendingRequests[request.PoolIndex][key].ContainsKey(request.UniqueId))
 															delivered = true;
 												}
 											}
@@ -277,13 +277,13 @@ namespace Workers
 												// Undelivered text is appended to the request's own
 												// buffer so it is not lost when the shared batch is
 												// discarded.
-												listeners[key][i].ry.Append(received);
+												listeners[key][i].PendingScripts.Append(received);
 											}
 										} else
 										{
 											Log(Licensing2.NativeHelper.DecryptString(938) + key + Licensing2.NativeHelper.DecryptString(956));
 											listeners[key].RemoveAt(i);
-											request.sl();
+											request.SetAsCompleted();
 										}
 									}
 							}
@@ -329,11 +329,11 @@ namespace Workers
 										// A new request replaces an older one with the same unique
 										// id and no response, and inherits that request's buffered
 										// text. Only the first match is replaced.
-										if (existing[j].re == null && request.rz == existing[j].rz)
+										if (existing[j].Context == null && request.UniqueId == existing[j].UniqueId)
 										{
-											if (existing[j].ry.Length > 0)
+											if (existing[j].PendingScripts.Length > 0)
 											{
-												request.ry.Append(existing[j].ry);
+												request.PendingScripts.Append(existing[j].PendingScripts);
 											}
 											existing.RemoveAt(j); break;
 										}

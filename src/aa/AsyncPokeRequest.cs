@@ -15,42 +15,42 @@ namespace aa
     internal class AsyncPokeRequest : IAsyncResult
     {
         /// <summary>The HTTP context; null for socket and relayed requests.</summary>
-        internal HttpContext re;
-        internal HttpSessionState rf;
+        internal HttpContext Context;
+        internal HttpSessionState Session;
         /// <summary>Session id; null until known.</summary>
-        internal string rv;
+        internal string SessionId;
         /// <summary>The page's unique id (the handler name on a socket).</summary>
-        internal string rz;
+        internal string UniqueId;
         /// <summary>The node the client came through, when it is another one.</summary>
-        internal string rw;
+        internal string TargetNode;
         /// <summary>UniqueName of the configured event handler; empty when there is none.</summary>
-        internal string qz = "";
+        internal string EventHandlerName = "";
         /// <summary>Serialized arguments of a connection request.</summary>
-        internal string rb;
+        internal string SerializedArguments;
         /// <summary>Messages to dispatch; empty for a connection request.</summary>
-        internal string rc = string.Empty;
+        internal string Messages = string.Empty;
         /// <summary>The request URL.</summary>
-        internal string rd;
+        internal string Url;
         /// <summary>The node that relayed a listener; null for local requests.</summary>
-        internal string rx;
-        internal string sa;
+        internal string RelayNode;
+        internal string PiFName;
         /// <summary>Desktop client.</summary>
-        internal bool ra;
-        /// <summary>Socket request (rg).</summary>
-        internal bool rh;
-        internal bool rl;
+        internal bool IsDesktop;
+        /// <summary>Socket request (SocketContext).</summary>
+        internal bool IsSocketRequest;
+        internal bool Queued;
         /// <summary>Came through the async handler, so it must be completed.</summary>
-        internal bool rr;
+        internal bool IsFromAsyncHandler;
         /// <summary>Chunked mode.</summary>
-        internal bool rs;
+        internal bool IsChunked;
         /// <summary>Its messages have been dispatched.</summary>
-        internal bool sb;
-        internal ad.CallContext rg;
+        internal bool Dispatched;
+        internal ad.CallContext SocketContext;
         /// <summary>Shard of the client id; -1 while there is no client id.</summary>
-        internal int rq = -1;
-        internal CometRuntime.ResponseMode ru = CometRuntime.ResponseMode.Waiting;
+        internal int PoolIndex = -1;
+        internal CometRuntime.ResponseMode Mode = CometRuntime.ResponseMode.Waiting;
         /// <summary>Scripts kept for the client until it can take them.</summary>
-        internal StringBuilder ry = new StringBuilder();
+        internal StringBuilder PendingScripts = new StringBuilder();
 
         private string id = string.Empty;
         private bool listening;
@@ -68,71 +68,71 @@ namespace aa
 
         internal AsyncPokeRequest(HttpContext context, AsyncCallback cb, object extraData)
         {
-            re = context;
+            Context = context;
             callback = cb;
             state = extraData;
         }
 
         internal AsyncPokeRequest(ad.CallContext context, AsyncCallback cb, object extraData)
         {
-            rg = context;
+            SocketContext = context;
             callback = cb;
             state = extraData;
         }
 
         /// <summary>Reads a request parameter from the query string or the form.</summary>
-        internal string sd(string name)
+        internal string GetParam(string name)
         {
-            if (re != null)
-                return re.Request.QueryString[name] ?? re.Request.Form[name];
-            int q = rd == null ? -1 : rd.IndexOf('?');
-            return q < 0 ? null : HttpUtility.ParseQueryString(rd.Substring(q + 1))[name];
+            if (Context != null)
+                return Context.Request.QueryString[name] ?? Context.Request.Form[name];
+            int q = Url == null ? -1 : Url.IndexOf('?');
+            return q < 0 ? null : HttpUtility.ParseQueryString(Url.Substring(q + 1))[name];
         }
 
         /// <summary>Sets the messages to dispatch.</summary>
-        internal void se(ref string messages)
+        internal void SetMessages(ref string messages)
         {
-            rc = messages;
+            Messages = messages;
         }
 
         /// <summary>Sets the client id and its shard.</summary>
-        internal void sf(string clientId)
+        internal void SetClientId(string clientId)
         {
             id = clientId;
-            rq = KeyHashing.GetBucketIndex(clientId);
+            PoolIndex = KeyHashing.GetBucketIndex(clientId);
         }
 
         /// <summary>The client id.</summary>
-        internal string sg()
+        internal string GetClientId()
         {
             return id;
         }
 
         /// <summary>Listener that has waited ListenerTimeout: it is answered and closed now.</summary>
-        internal bool sh()
+        internal bool HasListenerTimedOut()
         {
             return listening && (DateTime.Now - started).TotalMilliseconds >= IxriLin.Comet.CometSettings.ListenerTimeout;
         }
 
-        internal void si(bool value)
+        internal void SetListening(bool value)
         {
             listening = value;
         }
 
         /// <summary>Listener: what it cannot take now is kept for its next poll.</summary>
-        internal bool sj()
+        internal bool IsListening()
         {
             return listening;
         }
 
         /// <summary>Waits until the request is completed.</summary>
-        internal void sk()
+        internal void WaitForCompletion()
         {
             AsyncWaitHandle.WaitOne();
         }
 
         /// <summary>Completes the request; the callback runs once.</summary>
-        internal void sl()
+        internal void SetAsCompleted()
         {
             lock (this)
             {

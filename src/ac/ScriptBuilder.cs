@@ -20,7 +20,7 @@ namespace ac
         /// path, the handler target and the page's query parameters.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static string st()
+        internal static string BuildClientPage()
         {
             return NativeHelper.DecryptString(6516) + NativeHelper.DecryptString(17002) + NativeHelper.DecryptString(6546) + NativeHelper.DecryptString(17030) + NativeHelper.DecryptString(6572) + NativeHelper.DecryptString(17092) + NativeHelper.DecryptString(6598);
         }
@@ -29,9 +29,9 @@ namespace ac
         /// Connect script with a module: the connect script followed by the module's own code.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static string sw(string clientId, string handlerLoc, string id, ref ModuleDefiner md, string joint, ref AsyncPokeRequest o)
+        internal static string BuildModuleConnectScript(string clientId, string handlerLoc, string id, ref ModuleDefiner md, string joint, ref AsyncPokeRequest o)
         {
-            return sx(clientId, handlerLoc, id, true, joint, o.ra, o.rz) + md.Code.ToString();
+            return BuildConnectScript(clientId, handlerLoc, id, true, joint, o.IsDesktop, o.UniqueId) + md.Code.ToString();
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace ac
         /// script of a group join, if any.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static string sx(string clientId, string handlerLoc, string id, bool connected, string joint, bool isDesktop, string uniqueId)
+        internal static string BuildConnectScript(string clientId, string handlerLoc, string id, bool connected, string joint, bool isDesktop, string uniqueId)
         {
             return IxriLin.JSON.Method(NativeHelper.DecryptString(6624), clientId, handlerLoc, id, connected, isDesktop, uniqueId, CometRuntime.GetEncodedIpAddress()) + joint;
         }
@@ -53,7 +53,7 @@ namespace ac
         /// text goes unchanged both ways.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static string sy(string uniqueId, string code, bool decode)
+        internal static string WrapForClient(string uniqueId, string code, bool decode)
         {
             if (!CometSettings.Base64Enabled)
             {

@@ -3,17 +3,18 @@ using System.Net;
 namespace ad
 {
     /// <summary>
-    /// The state of one socket connection: its current frame (tc), the events it raises and the
+    /// The state of one socket connection: its current frame (Frame), the events it raises and the
     /// sends that go through its connection's ProtocolHandler. Each event calls the handler that
-    /// the matching setter gave it: ts/tx when the socket is accepted or connected, tt/ty when the
-    /// handshake has passed, tu/tz when it is closed, tv/ua when a send has completed, tw/ub when a
-    /// text message has been received. A handler that is not set does nothing.
+    /// the matching setter gave it: RaiseConnected/SetConnectedHandler when the socket is accepted or connected,
+    /// RaiseOpened/SetOpenedHandler when the handshake has passed, CloseSocket/SetClosedHandler when
+    /// it is closed, RaiseSent/SetSentHandler when a send has completed, RaiseReceived/
+    /// SetReceivedHandler when a text message has been received. A handler that is not set does nothing.
     /// </summary>
     internal class CallContext
     {
-        internal EndPoint tb;
-        internal ae.Heartbeat tc;
-        internal ax.ProtocolVersion ti;
+        internal EndPoint RemoteEndPoint;
+        internal ae.Heartbeat Frame;
+        internal ax.ProtocolVersion Protocol;
         internal string ClientId;
         private readonly Models.WebSocketConnection connection;
         private Callbacks.ContextAction onConnect = c => { };
@@ -35,12 +36,12 @@ namespace ad
             return this.connection.httpRequest;
         }
 
-        internal void ts()
+        internal void RaiseConnected()
         {
             this.onConnect(this);
         }
 
-        internal void tt()
+        internal void RaiseOpened()
         {
             this.onOpen(this);
         }
@@ -48,50 +49,50 @@ namespace ad
         /// <summary>
         /// Closes the socket and raises the closed event (Dispose calls it once).
         /// </summary>
-        internal void tu()
+        internal void CloseSocket()
         {
             this.connection.tcpClient.Close();
             this.onClose(this);
         }
 
-        internal void tv()
+        internal void RaiseSent()
         {
             this.onSent(this);
         }
 
-        internal void tw()
+        internal void RaiseReceived()
         {
             this.onReceive(this);
         }
 
-        internal void tx(Callbacks.ContextAction handler)
+        internal void SetConnectedHandler(Callbacks.ContextAction handler)
         {
             this.onConnect = handler;
         }
 
-        internal void ty(Callbacks.ContextAction handler)
+        internal void SetOpenedHandler(Callbacks.ContextAction handler)
         {
             this.onOpen = handler;
         }
 
-        internal void tz(Callbacks.ContextAction handler)
+        internal void SetClosedHandler(Callbacks.ContextAction handler)
         {
             this.onClose = handler;
         }
 
-        internal void ua(Callbacks.ContextAction handler)
+        internal void SetSentHandler(Callbacks.ContextAction handler)
         {
             this.onSent = handler;
         }
 
-        internal void ub(Callbacks.ContextAction handler)
+        internal void SetReceivedHandler(Callbacks.ContextAction handler)
         {
             this.onReceive = handler;
         }
 
         /// <summary>
         /// Asks for the connection to end: it is marked inactive, and the listener's next scan
-        /// drops it and disposes it, which runs tu. The closed event does not run here, so a
+        /// drops it and disposes it, which runs CloseSocket. The closed event does not run here, so a
         /// closed handler may change the caller's maps without re-entering them.
         /// </summary>
         internal void Close()
@@ -103,25 +104,25 @@ namespace ad
         /// Sends a frame: raw sends its payload as it is (a handshake), otherwise the frame is
         /// wrapped in the protocol's framing; close ends the connection after the send.
         /// </summary>
-        internal void uc(ae.Heartbeat frame, bool raw, bool close)
+        internal void SendFrame(ae.Heartbeat frame, bool raw, bool close)
         {
             this.connection.protocolOptions.SendFrame(frame, this.connection, raw, close);
         }
 
-        internal void ud(string text, bool raw, bool close)
+        internal void Write(string text, bool raw, bool close)
         {
-            this.ue(System.Text.Encoding.UTF8.GetBytes(text), raw, close);
+            this.WriteBytes(System.Text.Encoding.UTF8.GetBytes(text), raw, close);
         }
 
         /// <summary>
         /// Sends bytes in a new frame of the connection's kind; before a protocol is chosen (the
         /// refusal of an unsupported request) they can only go raw, in any frame kind.
         /// </summary>
-        internal void ue(byte[] data, bool raw, bool close)
+        internal void WriteBytes(byte[] data, bool raw, bool close)
         {
-            ae.Heartbeat frame = this.tc != null ? this.tc.Clone() : new Framing2.ZeroDelimitedFramer();
+            ae.Heartbeat frame = this.Frame != null ? this.Frame.Clone() : new Framing2.ZeroDelimitedFramer();
             frame.ReadFrame(data);
-            this.uc(frame, raw, close);
+            this.SendFrame(frame, raw, close);
         }
     }
 }

@@ -4,8 +4,8 @@ namespace ae
     using System.Collections.Generic;
 
     /// <summary>
-    /// One frame of a socket connection: the bytes it holds in un, whether they carry the
-    /// protocol's wrapping (ul) and what kind of frame it is (um).
+    /// One frame of a socket connection: the bytes it holds in Segments, whether they carry the
+    /// protocol's wrapping (OpenState) and what kind of frame it is (State).
     /// </summary>
     internal abstract class Heartbeat
     {
@@ -18,37 +18,37 @@ namespace ae
 
         internal enum FrameOpenState { Open, Closed }
 
-        internal FrameOpenState ul = FrameOpenState.Closed;
-        internal ConnectionState um = ConnectionState.Text;
-        internal List<ArraySegment<byte>> un = new List<ArraySegment<byte>>();
+        internal FrameOpenState OpenState = FrameOpenState.Closed;
+        internal ConnectionState State = ConnectionState.Text;
+        internal List<ArraySegment<byte>> Segments = new List<ArraySegment<byte>>();
 
-        internal ConnectionState up()
+        internal ConnectionState GetState()
         {
-            return um;
+            return State;
         }
 
-        internal void uq(ConnectionState state)
+        internal void SetState(ConnectionState state)
         {
-            um = state;
+            State = state;
         }
 
         /// <summary>
         /// Number of bytes the frame holds.
         /// </summary>
-        internal ulong uo()
+        internal ulong GetLength()
         {
             ulong length = 0;
-            foreach (var segment in un)
+            foreach (var segment in Segments)
             {
                 length += (ulong)segment.Count;
             }
             return length;
         }
 
-        internal void uu()
+        internal void Reset()
         {
-            un.Clear();
-            ul = FrameOpenState.Closed;
+            Segments.Clear();
+            OpenState = FrameOpenState.Closed;
         }
 
         internal abstract Heartbeat Clone();

@@ -27,26 +27,26 @@ namespace af
 
         internal override List<ArraySegment<byte>> WrapFrame()
         {
-            if (ul == FrameOpenState.Closed)
+            if (OpenState == FrameOpenState.Closed)
             {
                 var codec = new WebSocketFrames.FrameCodec();
-                codec.PayloadLength = uo();
+                codec.PayloadLength = GetLength();
                 byte[] bytes = codec.BuildFrame();
-                bytes[0] = (byte)(WebSocketFrames.FrameCodec.FinBit | (byte)um);
-                un.Insert(0, new ArraySegment<byte>(bytes));
-                ul = FrameOpenState.Open;
+                bytes[0] = (byte)(WebSocketFrames.FrameCodec.FinBit | (byte)State);
+                Segments.Insert(0, new ArraySegment<byte>(bytes));
+                OpenState = FrameOpenState.Open;
             }
-            return un;
+            return Segments;
         }
 
         internal override List<ArraySegment<byte>> UnwrapFrame()
         {
-            if (ul == FrameOpenState.Open)
+            if (OpenState == FrameOpenState.Open)
             {
-                un.RemoveAt(0);
-                ul = FrameOpenState.Closed;
+                Segments.RemoveAt(0);
+                OpenState = FrameOpenState.Closed;
             }
-            return un;
+            return Segments;
         }
 
         /// <summary>
@@ -55,13 +55,13 @@ namespace af
         /// </summary>
         internal override void ReadFrame(byte[] data, bool framed = false)
         {
-            ul = FrameOpenState.Closed;
+            OpenState = FrameOpenState.Closed;
             int offset = 0;
             if (framed && remaining == 0)
             {
-                if (um != ConnectionState.Open)
+                if (State != ConnectionState.Open)
                 {
-                    un.Clear();
+                    Segments.Clear();
                 }
                 header = new WebSocketFrames.FrameCodec();
                 offset = header.ParseHeader(ref data);
@@ -76,7 +76,7 @@ namespace af
             int count = framed ? (int)Math.Min(remaining, (ulong)(data.Length - offset)) : data.Length;
             var payload = new byte[count];
             Array.Copy(data, offset, payload, 0, count);
-            un.Add(new ArraySegment<byte>(payload));
+            Segments.Add(new ArraySegment<byte>(payload));
             if (!framed)
             {
                 return;
@@ -92,7 +92,7 @@ namespace af
             }
             position += (ulong)count;
             remaining -= (ulong)count;
-            um = remaining > 0 || !header.IsFinal ? ConnectionState.Open : (ConnectionState)messageType;
+            State = remaining > 0 || !header.IsFinal ? ConnectionState.Open : (ConnectionState)messageType;
         }
     }
 }

@@ -13,7 +13,7 @@ namespace ag
         /// <summary>
         /// Client keys whose objects UnregisterClient removes on its next run.
         /// </summary>
-        internal static List<string> ve = new List<string>();
+        internal static List<string> PendingRemovals = new List<string>();
 
         /// <summary>
         /// Client keys whose objects threw while being disposed.
@@ -25,7 +25,7 @@ namespace ag
         /// connected, so the objects stored next start from an empty set.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void vj(string c)
+        internal static void RemoveObjects(string c)
         {
             CacheManager.RemoveKey(c);
         }
@@ -36,7 +36,7 @@ namespace ag
         /// is unregistered.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void vk(string key, ref object value, string clientId, bool overwrite)
+        internal static void StoreObject(string key, ref object value, string clientId, bool overwrite)
         {
             if (!overwrite && CacheManager.caches[Hashing.KeyHashing.GetBucketIndex(clientId)].ContainsKey(clientId + Licensing2.NativeHelper.DecryptString(19352) + key))
             {

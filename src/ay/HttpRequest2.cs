@@ -10,7 +10,7 @@ namespace ay
     /// </summary>
     internal class HttpRequest2
     {
-        internal ax.ProtocolVersion acc;
+        internal ax.ProtocolVersion Protocol;
         internal string Path;
         internal HttpCookieCollection Cookies;
         private readonly Dictionary<string, string> headers;
@@ -29,7 +29,7 @@ namespace ay
                     this.headers[lines[i].Substring(0, colon).Trim()] = lines[i].Substring(colon + 1).Trim();
                 }
             }
-            string cookie = this.ach("Cookie");
+            string cookie = this.GetHeader("Cookie");
             if (cookie != null)
             {
                 foreach (string pair in cookie.Split(';'))
@@ -48,18 +48,18 @@ namespace ay
             if (requestLine.Length == 3 && requestLine[2] == "HTTP/1.1")
             {
                 this.Path = requestLine[1];
-                this.acc = this.ach("Sec-WebSocket-Version") != null ? ax.ProtocolVersion.WebSocket : ax.ProtocolVersion.Http11;
+                this.Protocol = this.GetHeader("Sec-WebSocket-Version") != null ? ax.ProtocolVersion.WebSocket : ax.ProtocolVersion.Http11;
             }
             else
             {
-                this.acc = ax.ProtocolVersion.Unsupported;
+                this.Protocol = ax.ProtocolVersion.Unsupported;
             }
         }
 
         /// <summary>
         /// The value of a header, matched without regard to case; null when the request lacks it.
         /// </summary>
-        internal string ach(string header)
+        internal string GetHeader(string header)
         {
             string value;
             return this.headers.TryGetValue(header, out value) ? value : null;

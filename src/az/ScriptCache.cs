@@ -12,13 +12,13 @@ namespace az
     {
         /// <summary>
         /// Runs a client's call "clientId|object|method|arg1|arg2..." (each argument escaped as
-        /// script escape() does) on the object that FailureRegistry.vk stored for that client,
+        /// script escape() does) on the object that FailureRegistry.StoreObject stored for that client,
         /// picking the public method of that name with as many parameters. Returns the result
         /// as text, an empty string for a void or null result, and the error's message
         /// when the object or method is missing or the call fails.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static string acm(string c)
+        internal static string Invoke(string c)
         {
             try
             {

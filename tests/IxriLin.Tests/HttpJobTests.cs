@@ -59,7 +59,7 @@ namespace IxriLin.Tests
 
         private Task<string> Listen(Client client) => client.Http.GetStringAsync(client.Query);
 
-        // A call "clientId|object|method|arguments..." (ScriptCache.acm); the answer comes through a listen.
+        // A call "clientId|object|method|arguments..." (ScriptCache.Invoke); the answer comes through a listen.
         private void Call(Client client, params string[] call) => Assert.Equal(";", Send(client, client.Id + "|" + string.Join("|", call)));
 
         private string Send(Client client, string message) =>
@@ -182,8 +182,8 @@ namespace IxriLin.Tests
             var broken = new aa.AsyncPokeRequest(new System.Web.HttpContext(new System.Web.HttpRequest("", "http://127.0.0.1/", ""), new System.Web.HttpResponse(new Broken())), null, null);
             Assert.False(Scripting.ClientScriptSender.TrySendScript("a()", null, ref idle));
             Assert.False(Scripting.ClientScriptSender.TrySendScript("b()", null, ref broken));
-            Assert.Equal("a()", idle.ry.ToString());
-            Assert.Equal("b()", broken.ry.ToString());
+            Assert.Equal("a()", idle.PendingScripts.ToString());
+            Assert.Equal("b()", broken.PendingScripts.ToString());
         }
 
         [Fact]

@@ -193,7 +193,7 @@ namespace IxriLin.Tests
             var link = new Networking.ServerConnection("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port, "/x");
             string got = null;
             var closed = new ManualResetEventSlim();
-            link.MessageHandler = c => got = c.tc.ToString();
+            link.MessageHandler = c => got = c.Frame.ToString();
             link.CloseHandler = c => closed.Set();
             new Thread(link.Connect).Start();
             using (var relay = listener.AcceptTcpClient())

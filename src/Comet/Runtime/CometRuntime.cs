@@ -95,7 +95,7 @@ namespace Comet.Runtime
             string o = "";
             try
             {
-                o = c.sd(NativeHelper.DecryptString(16976));
+                o = c.GetParam(NativeHelper.DecryptString(16976));
             }
             catch
             {
@@ -103,22 +103,22 @@ namespace Comet.Runtime
             }
             if (!string.IsNullOrEmpty(o) && o == NativeHelper.DecryptString(16996))
             {
-                string client = ScriptBuilder.st();
+                string client = ScriptBuilder.BuildClientPage();
 
-                client = client.Replace(NativeHelper.DecryptString(17002), c.re.Request.Url.AbsolutePath);
+                client = client.Replace(NativeHelper.DecryptString(17002), c.Context.Request.Url.AbsolutePath);
                 client = client.Replace(NativeHelper.DecryptString(17030), CometSettings.HandlerTarget);
 
                 string aParams = string.Empty;
-                for (int i = 0; i < c.re.Request.QueryString.Count; i++)
+                for (int i = 0; i < c.Context.Request.QueryString.Count; i++)
                 {
-                    if (c.re.Request.QueryString.AllKeys.GetValue(i).ToString() != NativeHelper.DecryptString(17060))
+                    if (c.Context.Request.QueryString.AllKeys.GetValue(i).ToString() != NativeHelper.DecryptString(17060))
                     {
-                        aParams += NativeHelper.DecryptString(17080) + Uri.EscapeDataString(c.re.Request.QueryString.AllKeys.GetValue(i).ToString()) + NativeHelper.DecryptString(17086) + Uri.EscapeDataString(c.re.Request.QueryString[i] ?? string.Empty);
+                        aParams += NativeHelper.DecryptString(17080) + Uri.EscapeDataString(c.Context.Request.QueryString.AllKeys.GetValue(i).ToString()) + NativeHelper.DecryptString(17086) + Uri.EscapeDataString(c.Context.Request.QueryString[i] ?? string.Empty);
                     }
                 }
                 client = client.Replace(NativeHelper.DecryptString(17092), aParams);
 
-                c.re.Response.Write(client);
+                c.Context.Response.Write(client);
                 return true;
             }
             return false;
@@ -338,7 +338,7 @@ namespace Comet.Runtime
             }
             lock (ServerState.IndexLocks[num])
             {
-                if ((CometSettings.ReConnectToSameInstanceTimeout > 0) && (CometWorker.nj != null))
+                if ((CometSettings.ReConnectToSameInstanceTimeout > 0) && (CometWorker.ReconnectDecisionHandler != null))
                 {
                     if (!ServerState.Cache.ContainsKey(c + NativeHelper.DecryptString(19886)))
                     {
@@ -429,9 +429,9 @@ namespace Comet.Runtime
                     {
                         foreach (AsyncPokeRequest conn2 in ServerState.OriginListeners[num][c])
                         {
-                            if (conn2.rz == o)
+                            if (conn2.UniqueId == o)
                             {
-                                conn2.ru = ResponseMode.FailedClient;
+                                conn2.Mode = ResponseMode.FailedClient;
                             }
                         }
                     }
@@ -449,9 +449,9 @@ namespace Comet.Runtime
                     {
                         foreach (AsyncPokeRequest conn in ServerState.ListenersByKey[num][c])
                         {
-                            if (conn.rz == o)
+                            if (conn.UniqueId == o)
                             {
-                                conn.ru = ResponseMode.FailedClient;
+                                conn.Mode = ResponseMode.FailedClient;
                             }
                         }
                     }
@@ -520,12 +520,12 @@ namespace Comet.Runtime
             }
             IxriLin.Comet.ResourceManager.FreeClientResources(c);
             string[] strArray = null;
-            lock (FailureRegistry.ve)
+            lock (FailureRegistry.PendingRemovals)
             {
-                if (FailureRegistry.ve.Count > 0)
+                if (FailureRegistry.PendingRemovals.Count > 0)
                 {
-                    strArray = FailureRegistry.ve.ToArray();
-                    FailureRegistry.ve.Clear();
+                    strArray = FailureRegistry.PendingRemovals.ToArray();
+                    FailureRegistry.PendingRemovals.Clear();
                 }
             }
             if (strArray != null)
@@ -548,9 +548,9 @@ namespace Comet.Runtime
             catch (Exception) { }
             try
             {
-                if (CometWorker.nh != null)
+                if (CometWorker.ClientDisconnectedHandler != null)
                 {
-                    CometWorker.nh(c);
+                    CometWorker.ClientDisconnectedHandler(c);
                 }
             }
             catch (Exception) { }
@@ -569,25 +569,25 @@ namespace Comet.Runtime
             ConnectionDetails args = new IxriLin.Comet.ConnectionDetails();
             string handlerLocation = string.Empty;
             string sessionId = string.Empty;
-            if (o.re.Session != null)
+            if (o.Context.Session != null)
             {
                 try
                 {
-                    sessionId += o.re.Session.SessionID;
+                    sessionId += o.Context.Session.SessionID;
                 }
                 catch (Exception) { }
             }
             string item = string.Empty;
-            args.url = o.re.Request.Url;
-            foreach (string key2 in o.re.Request.Params.AllKeys)
+            args.url = o.Context.Request.Url;
+            foreach (string key2 in o.Context.Request.Params.AllKeys)
             {
-                args.RequestParams.Add(key2, o.re.Request.Params[key2]);
+                args.RequestParams.Add(key2, o.Context.Request.Params[key2]);
             }
-            args.requestPath = o.re.Request.Path;
-            args.url = o.re.Request.Url;
-            args.urlReferrer = o.re.Request.UrlReferrer;
-            args.userAgent = o.re.Request.UserAgent;
-            args.userHostAddress = o.re.Request.UserHostAddress;
+            args.requestPath = o.Context.Request.Path;
+            args.url = o.Context.Request.Url;
+            args.urlReferrer = o.Context.Request.UrlReferrer;
+            args.userAgent = o.Context.Request.UserAgent;
+            args.userHostAddress = o.Context.Request.UserHostAddress;
             if (string.IsNullOrEmpty(args.userHostAddress))
             {
                 try { args.userHostAddress = HttpContext.Current.Request.ServerVariables[NativeHelper.DecryptString(17548)]; }
@@ -598,16 +598,16 @@ namespace Comet.Runtime
                     catch { }
                 }
             }
-            args.userHostName = o.re.Request.UserHostName;
-            if (o.re.Request.UserLanguages != null)
+            args.userHostName = o.Context.Request.UserHostName;
+            if (o.Context.Request.UserLanguages != null)
             {
-                args.UserLanguages = (string[])o.re.Request.UserLanguages.Clone();
+                args.UserLanguages = (string[])o.Context.Request.UserLanguages.Clone();
             }
 
-            args.isSecureConnection = o.re.Request.IsSecureConnection;
-            args.isAuthenticated = o.re.Request.IsAuthenticated;
+            args.isSecureConnection = o.Context.Request.IsSecureConnection;
+            args.isAuthenticated = o.Context.Request.IsAuthenticated;
             args.sessionId = sessionId;
-            args.context = o.re;
+            args.context = o.Context;
 
             handlerLocation = args.Url.AbsolutePath;
             if (!string.IsNullOrEmpty(CometSettings.HandlerTarget))
@@ -617,10 +617,10 @@ namespace Comet.Runtime
 
             if (args.RequestParams.ContainsKey(NativeHelper.DecryptString(17618)))
             {
-                o.qz = args.RequestParams[NativeHelper.DecryptString(17618)];
+                o.EventHandlerName = args.RequestParams[NativeHelper.DecryptString(17618)];
             }
 
-            if (!o.re.Request.IsLocal)
+            if (!o.Context.Request.IsLocal)
             {
                 if (SecureEncoder.IsLicenseOverride)
                 {
@@ -640,7 +640,7 @@ namespace Comet.Runtime
                 }
             }
 
-            if ((CometWorker.nj != null) && (!args.isVisualJSCall) && o.rr && (CometSettings.ReConnectToSameInstanceTimeout > 0) && !string.IsNullOrEmpty(sessionId))
+            if ((CometWorker.ReconnectDecisionHandler != null) && (!args.isVisualJSCall) && o.IsFromAsyncHandler && (CometSettings.ReConnectToSameInstanceTimeout > 0) && !string.IsNullOrEmpty(sessionId))
             {
                 int num = KeyHashing.HashKey(sessionId);
                 Dictionary<string, bool> dictionary;
@@ -660,7 +660,7 @@ namespace Comet.Runtime
                         {
                             item = key;
                             args.clientId = key;
-                            CometWorker.nj(args, ref response);
+                            CometWorker.ReconnectDecisionHandler(args, ref response);
                             if (response)
                             {
                                 break;
@@ -671,8 +671,8 @@ namespace Comet.Runtime
                             args.clientId = item;
                             CacheManager.RemoveDependencies(item);
                             args.reConnected = true;
-                            string url = ScriptBuilder.sx(item, handlerLocation, handlerLocation, true, str, o.ra, o.rz);
-                            o.sf(item);
+                            string url = ScriptBuilder.BuildConnectScript(item, handlerLocation, handlerLocation, true, str, o.IsDesktop, o.UniqueId);
+                            o.SetClientId(item);
                             url = url + NativeHelper.DecryptString(17716);
                             ClientScriptSender.TrySendScript(url, null, ref o);
 
@@ -683,13 +683,13 @@ namespace Comet.Runtime
                                 {
                                     ServerState.ClientStatuses[num3].Add(item, new ClientCodeStatus());
                                 }
-                                if (!ServerState.ClientStatuses[num3][item].uniqueIds.ContainsKey(o.rz))
+                                if (!ServerState.ClientStatuses[num3][item].uniqueIds.ContainsKey(o.UniqueId))
                                 {
-                                    ServerState.ClientStatuses[num3][item].uniqueIds[o.rz] = new ClientStatus();
+                                    ServerState.ClientStatuses[num3][item].uniqueIds[o.UniqueId] = new ClientStatus();
                                 }
                                 else
                                 {
-                                    ServerState.ClientStatuses[num3][item].uniqueIds[o.rz].lastOperation = DateTime.Now;
+                                    ServerState.ClientStatuses[num3][item].uniqueIds[o.UniqueId].lastOperation = DateTime.Now;
                                 }
                             }
 
@@ -700,23 +700,23 @@ namespace Comet.Runtime
                     }
                 }
             }
-            if (string.IsNullOrEmpty(o.sg()))
+            if (string.IsNullOrEmpty(o.GetClientId()))
             {
-                item = GenerateClientId(o.rz);
+                item = GenerateClientId(o.UniqueId);
                 args.clientId = item;
             }
             else
             {
-                item = o.sg();
-                args.clientId = o.sg();
+                item = o.GetClientId();
+                args.clientId = o.GetClientId();
             }
-            if (o.ra)
+            if (o.IsDesktop)
             {
                 args.isDesktopClient = true;
             }
-            flag2 = !o.re.Request.IsLocal;
+            flag2 = !o.Context.Request.IsLocal;
             if (o != null)
-                o.sf(item);
+                o.SetClientId(item);
             int num4 = 1;
             if (flag2)
             {
@@ -734,18 +734,18 @@ namespace Comet.Runtime
             }
             if (!flag)
             {
-                if ((CometWorker.nd == null) && (CometWorker.ne == null))
+                if ((CometWorker.ClientConnectedHandler == null) && (CometWorker.VisualJSClientConnectedHandler == null))
                 {
-                    if (!EventRouter.hasHandlers || o.qz == "")
+                    if (!EventRouter.hasHandlers || o.EventHandlerName == "")
                     {
                         ClientScriptSender.TrySendScript(NativeHelper.DecryptString(17748), null, ref o);
                         return NativeHelper.DecryptString(17872);
                     }
                 }
             }
-            else if (CometWorker.ng == null)
+            else if (CometWorker.FirstJointHandler == null)
             {
-                if (!EventRouter.hasHandlers || o.qz == "")
+                if (!EventRouter.hasHandlers || o.EventHandlerName == "")
                 {
                     ClientScriptSender.TrySendScript(NativeHelper.DecryptString(17996), null, ref o);
                     return NativeHelper.DecryptString(18110);
@@ -764,7 +764,7 @@ namespace Comet.Runtime
                 {
                     ServerState.ClientStatuses[key3][item] = new ClientCodeStatus(item);
                 }
-                ServerState.ClientStatuses[key3][item].uniqueIds[o.rz] = new ClientStatus();
+                ServerState.ClientStatuses[key3][item].uniqueIds[o.UniqueId] = new ClientStatus();
             }
             lock (ServerState.FlagsByName)
             {
@@ -797,11 +797,11 @@ namespace Comet.Runtime
                 {
                     if (!UseLegacyRouting)
                     {
-                        if (!EventRouter.hasHandlers && o.qz == "")
+                        if (!EventRouter.hasHandlers && o.EventHandlerName == "")
                         {
-                            CometWorker.nd(args, ref response2);
+                            CometWorker.ClientConnectedHandler(args, ref response2);
                         }
-                        else if (!EventRouter.RaiseClientConnected(ref args, ref response2, ref o.qz))
+                        else if (!EventRouter.RaiseClientConnected(ref args, ref response2, ref o.EventHandlerName))
                         {
                             ClientScriptSender.TrySendScript(NativeHelper.DecryptString(18628), null, ref o);
                             return NativeHelper.DecryptString(18752);
@@ -809,13 +809,13 @@ namespace Comet.Runtime
                     }
                     else if (args.isVisualJSCall)
                     {
-                        CometWorker.ne(args, ref response2);
+                        CometWorker.VisualJSClientConnectedHandler(args, ref response2);
                     }
-                    else if (string.IsNullOrEmpty(o.qz))
+                    else if (string.IsNullOrEmpty(o.EventHandlerName))
                     {
-                        CometWorker.nd(args, ref response2);
+                        CometWorker.ClientConnectedHandler(args, ref response2);
                     }
-                    else if (!EventRouter.RaiseClientConnected(ref args, ref response2, ref o.qz))
+                    else if (!EventRouter.RaiseClientConnected(ref args, ref response2, ref o.EventHandlerName))
                     {
                         ClientScriptSender.TrySendScript(NativeHelper.DecryptString(18876), null, ref o);
                         return NativeHelper.DecryptString(19000);
@@ -823,11 +823,11 @@ namespace Comet.Runtime
                 }
                 else
                 {
-                    if (!EventRouter.hasHandlers && o.qz == "")
+                    if (!EventRouter.hasHandlers && o.EventHandlerName == "")
                     {
-                        CometWorker.ng(args, c, ref response2);
+                        CometWorker.FirstJointHandler(args, c, ref response2);
                     }
-                    else if (!EventRouter.RaiseFirstJoint(ref args, ref c, ref response2, ref o.qz))
+                    else if (!EventRouter.RaiseFirstJoint(ref args, ref c, ref response2, ref o.EventHandlerName))
                     {
                         ClientScriptSender.RemoveClientFromGroup(item, c);
                         ClientScriptSender.TrySendScript(NativeHelper.DecryptString(19124), null, ref o);
@@ -882,15 +882,15 @@ namespace Comet.Runtime
                 SharedCache.SetValue(item, c);
             }
             bool flag4 = false;
-            FailureRegistry.vj(item);
-            if ((c != string.Empty) && (CometWorker.nf != null))
+            FailureRegistry.RemoveObjects(item);
+            if ((c != string.Empty) && (CometWorker.ClientJoinedHandler != null))
             {
                 Dictionary<string, object> dictionary5 = new Dictionary<string, object>();
-                if (!EventRouter.hasHandlers && o.qz == "")
+                if (!EventRouter.hasHandlers && o.EventHandlerName == "")
                 {
-                    CometWorker.nf(args, c, ref dictionary5);
+                    CometWorker.ClientJoinedHandler(args, c, ref dictionary5);
                 }
-                else if (!EventRouter.RaiseClientJoined(ref args, ref c, ref dictionary5, ref o.qz))
+                else if (!EventRouter.RaiseClientJoined(ref args, ref c, ref dictionary5, ref o.EventHandlerName))
                 {
                     ClientScriptSender.RemoveClientFromGroup(item, c);
                     ClientScriptSender.TrySendScript(NativeHelper.DecryptString(19358), null, ref o);
@@ -928,14 +928,14 @@ namespace Comet.Runtime
                     {
                         md = (IxriLin.Internal.ModuleDefiner)response2[NativeHelper.DecryptString(19630)];
                         object obj4 = pair.Value;
-                        FailureRegistry.vk(md.ModuleName, ref obj4, item, true);
+                        FailureRegistry.StoreObject(md.ModuleName, ref obj4, item, true);
                         flag4 = true;
                     }
                 }
                 else
                 {
                     object obj5 = pair.Value;
-                    FailureRegistry.vk(pair.Key, ref obj5, item, true);
+                    FailureRegistry.StoreObject(pair.Key, ref obj5, item, true);
                     flag4 = true;
                 }
             }
@@ -962,34 +962,34 @@ namespace Comet.Runtime
                 {
                     ServerState.Cache.Insert(item + NativeHelper.DecryptString(19886), NativeHelper.DecryptString(19900));
                 }
-                ClientScriptSender.TrySendScript(ScriptBuilder.sw(item, handlerLocation, id, ref md, str, ref o), null, ref o);
+                ClientScriptSender.TrySendScript(ScriptBuilder.BuildModuleConnectScript(item, handlerLocation, id, ref md, str, ref o), null, ref o);
                 return string.Empty;
             }
-            ClientScriptSender.TrySendScript(ScriptBuilder.sx(item, handlerLocation, id, true, str, args.IsDesktopClient, o.rz), null, ref o);
+            ClientScriptSender.TrySendScript(ScriptBuilder.BuildConnectScript(item, handlerLocation, id, true, str, args.IsDesktopClient, o.UniqueId), null, ref o);
             return string.Empty;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static bool TryHandleCodeRequest(ref string c, ref AsyncPokeRequest o)
         {
-            if (o.ra && (c != null) && (o.sd(NativeHelper.DecryptString(19920)) == NativeHelper.DecryptString(19938)))
+            if (o.IsDesktop && (c != null) && (o.GetParam(NativeHelper.DecryptString(19920)) == NativeHelper.DecryptString(19938)))
             {
-                string h = o.sd(NativeHelper.DecryptString(19944));
+                string h = o.GetParam(NativeHelper.DecryptString(19944));
                 if (h != GetEncodedIpAddress())
                 {
-                    o.re.Response.Write(NativeHelper.DecryptString(19954));
-                    if (o.rr)
+                    o.Context.Response.Write(NativeHelper.DecryptString(19954));
+                    if (o.IsFromAsyncHandler)
                     {
-                        o.sl();
+                        o.SetAsCompleted();
                     }
                     return true;
                 }
                 string str2 = NativeHelper.DecryptString(19968);
                 CometClientManager.NotifyAllSubscribers(c, ref str2);
-                o.re.Response.Write(NativeHelper.DecryptString(19988));
-                if (o.rr)
+                o.Context.Response.Write(NativeHelper.DecryptString(19988));
+                if (o.IsFromAsyncHandler)
                 {
-                    o.sl();
+                    o.SetAsCompleted();
                 }
                 return true;
             }
@@ -1067,25 +1067,25 @@ namespace Comet.Runtime
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void HandleIncomingRequest(ref AsyncPokeRequest c)
         {
-            HttpContext ctx = c.re;
+            HttpContext ctx = c.Context;
             string str = "", str2 = "", str3 = "";
             bool flag2 = false;
             string str4 = "";
 
             try
             {
-                str = c.sd(NativeHelper.DecryptString(20006));
-                str2 = c.sd(NativeHelper.DecryptString(20018));
-                str3 = c.sd(NativeHelper.DecryptString(20026));
-                flag2 = c.sd(NativeHelper.DecryptString(20032)) != null;
-                c.ra = (c.sd(NativeHelper.DecryptString(20038)) == NativeHelper.DecryptString(20046));
-                str4 = c.sd(NativeHelper.DecryptString(20052));
+                str = c.GetParam(NativeHelper.DecryptString(20006));
+                str2 = c.GetParam(NativeHelper.DecryptString(20018));
+                str3 = c.GetParam(NativeHelper.DecryptString(20026));
+                flag2 = c.GetParam(NativeHelper.DecryptString(20032)) != null;
+                c.IsDesktop = (c.GetParam(NativeHelper.DecryptString(20038)) == NativeHelper.DecryptString(20046));
+                str4 = c.GetParam(NativeHelper.DecryptString(20052));
             }
             catch { }
 
             if ((str2 != NativeHelper.DecryptString(20062)) && (str3 != null))
             {
-                c.sf(str3);
+                c.SetClientId(str3);
                 if (str4 == null)
                 {
                     return;
@@ -1094,28 +1094,28 @@ namespace Comet.Runtime
                 {
                     if (str2 == null)
                     {
-                        c.rw = str4;
+                        c.TargetNode = str4;
                         ClientOperations.RegisterPendingClient(ref c);
                         return;
                     }
                     if (CometSettings.CubeHostName == null)
                     {
-                        c.rw = str4;
+                        c.TargetNode = str4;
                         ClientOperations.RedirectToHandler(ref c, ref str2);
                         return;
                     }
                 }
             }
-            if (c.ra && !CometSettings.AcceptDesktopClientsEnabled)
+            if (c.IsDesktop && !CometSettings.AcceptDesktopClientsEnabled)
             {
                 try
                 {
-                    c.re.Response.Write(NativeHelper.DecryptString(20080));
+                    c.Context.Response.Write(NativeHelper.DecryptString(20080));
                 }
                 catch { }
-                if (c.rr)
+                if (c.IsFromAsyncHandler)
                 {
-                    c.sl();
+                    c.SetAsCompleted();
                 }
                 return;
             }
@@ -1129,8 +1129,8 @@ namespace Comet.Runtime
             }
             if ((str != null) && (str2 == null) && !flag2)
             {
-                IxriLin.Comet.CometWorker.nl(ref ctx);
-                c.sl();
+                IxriLin.Comet.CometWorker.ServeResource(ref ctx);
+                c.SetAsCompleted();
             }
             else
             {
@@ -1140,38 +1140,38 @@ namespace Comet.Runtime
                     {
                         if (str2.ToLower().Trim() == NativeHelper.DecryptString(20102))
                         {
-                            string serializedArguments = c.sd(NativeHelper.DecryptString(20120));
+                            string serializedArguments = c.GetParam(NativeHelper.DecryptString(20120));
                             if (serializedArguments == null)
                             {
                                 serializedArguments = string.Empty;
                             }
-                            if (c.rr)
+                            if (c.IsFromAsyncHandler)
                             {
-                                c.rb = serializedArguments;
+                                c.SerializedArguments = serializedArguments;
                                 if (HttpContext.Current != null)
                                 {
-                                    c.rf = HttpContext.Current.Session;
-                                    if (c.rf != null)
+                                    c.Session = HttpContext.Current.Session;
+                                    if (c.Session != null)
                                     {
-                                        c.rv = HttpContext.Current.Session.SessionID;
+                                        c.SessionId = HttpContext.Current.Session.SessionID;
                                     }
                                 }
                                 MessageDispatcher.EnqueueMessage(ref c);
                             }
                             else
                             {
-                                c.rd = ctx.Request.Url.OriginalString;
+                                c.Url = ctx.Request.Url.OriginalString;
                                 ProcessConnectionRequest(serializedArguments, ref c);
-                                string id = c.sg();
-                                if (EventRouter.hasHandlers && c.qz != "")
+                                string id = c.GetClientId();
+                                if (EventRouter.hasHandlers && c.EventHandlerName != "")
                                 {
-                                    EventRouter.RaiseClientCreated(ref id, ref c.qz);
+                                    EventRouter.RaiseClientCreated(ref id, ref c.EventHandlerName);
                                 }
                                 else
                                 {
-                                    if (CometWorker.ni != null)
+                                    if (CometWorker.ClientCreatedHandler != null)
                                     {
-                                        CometWorker.ni.BeginInvoke(id, null, null);
+                                        CometWorker.ClientCreatedHandler.BeginInvoke(id, null, null);
                                     }
                                 }
                             }
@@ -1181,30 +1181,30 @@ namespace Comet.Runtime
                     {
                         try
                         {
-                            c.re.Response.Write(NativeHelper.DecryptString(20126));
+                            c.Context.Response.Write(NativeHelper.DecryptString(20126));
                         }
                         catch { }
-                        c.sl();
+                        c.SetAsCompleted();
                     }
                 }
                 else
                 {
-                    c.sf(str3);
-                    if (!flag2 && (str4 == GetEncodedIpAddress()) && TouchClientStatus(str3, c.rz))
+                    c.SetClientId(str3);
+                    if (!flag2 && (str4 == GetEncodedIpAddress()) && TouchClientStatus(str3, c.UniqueId))
                     {
-                        ClientScriptSender.TrySendScript(NativeHelper.DecryptString(20132) + str3 + NativeHelper.DecryptString(20216) + c.rz + NativeHelper.DecryptString(20222), null, ref c);
-                        if (c.rr)
+                        ClientScriptSender.TrySendScript(NativeHelper.DecryptString(20132) + str3 + NativeHelper.DecryptString(20216) + c.UniqueId + NativeHelper.DecryptString(20222), null, ref c);
+                        if (c.IsFromAsyncHandler)
                         {
-                            c.sl();
+                            c.SetAsCompleted();
                         }
                         return;
                     }
                     if ((str2 == null) && !flag2)
                     {
-                        c.si(true);
-                        if (TryQueueRequest(ref c, c.rr, false))
+                        c.SetListening(true);
+                        if (TryQueueRequest(ref c, c.IsFromAsyncHandler, false))
                         {
-                            c.rl = true;
+                            c.Queued = true;
                         }
                     }
                     else
@@ -1214,12 +1214,12 @@ namespace Comet.Runtime
                         {
                             if (!flag2)
                             {
-                                c.re.Response.Write(';');
+                                c.Context.Response.Write(';');
                             }
                         }
                         catch { }
-                        if (c.rr)
-                            c.sl();
+                        if (c.IsFromAsyncHandler)
+                            c.SetAsCompleted();
                     }
                 }
             }
@@ -1258,7 +1258,7 @@ namespace Comet.Runtime
                 return;
             }
             bool flag = true;
-            if (!c.rh && (c.sd(NativeHelper.DecryptString(20248)) != null))
+            if (!c.IsSocketRequest && (c.GetParam(NativeHelper.DecryptString(20248)) != null))
             {
                 flag = false;
             }
@@ -1266,17 +1266,17 @@ namespace Comet.Runtime
             {
                 if (flag)
                 {
-                    c.rw = by;
+                    c.TargetNode = by;
                     ClientOperations.NotifyCubeOfUpdate(ref c, @as);
                     return;
                 }
             }
-            if (!c.rh)
+            if (!c.IsSocketRequest)
             {
-                System.Web.HttpContext ctx = c.re;
-                if (c.sd(NativeHelper.DecryptString(20254)) != null)
+                System.Web.HttpContext ctx = c.Context;
+                if (c.GetParam(NativeHelper.DecryptString(20254)) != null)
                 {
-                    ProcessUploadedFiles(c.sg(), ref ctx);
+                    ProcessUploadedFiles(c.GetClientId(), ref ctx);
                     return;
                 }
                 if (!o)
@@ -1291,23 +1291,23 @@ namespace Comet.Runtime
                 {
                     return;
                 }
-                string str = c.sd(NativeHelper.DecryptString(20260));
-                if ((@as != NativeHelper.DecryptString(20268)) && !CometSettings.CrossDomain && (c.sd(NativeHelper.DecryptString(20286)) == null) && ((str == null) || (ctx.Request.ServerVariables[NativeHelper.DecryptString(20296)] == null) || (ctx.Request.ServerVariables[NativeHelper.DecryptString(20332)] != str)))
+                string str = c.GetParam(NativeHelper.DecryptString(20260));
+                if ((@as != NativeHelper.DecryptString(20268)) && !CometSettings.CrossDomain && (c.GetParam(NativeHelper.DecryptString(20286)) == null) && ((str == null) || (ctx.Request.ServerVariables[NativeHelper.DecryptString(20296)] == null) || (ctx.Request.ServerVariables[NativeHelper.DecryptString(20332)] != str)))
                 {
                     return;
                 }
             }
             else
             {
-                @as = c.rc;
+                @as = c.Messages;
             }
             if (CometSettings.LogClientScripts)
             {
-                CacheLogger.AppendLog(c.sg(), c.rz, NativeHelper.DecryptString(20368) + @as);
+                CacheLogger.AppendLog(c.GetClientId(), c.UniqueId, NativeHelper.DecryptString(20368) + @as);
             }
             bool flag2;
             bool flag3;
-            if (!c.rh)
+            if (!c.IsSocketRequest)
             {
                 flag2 = false;
                 flag3 = false;
@@ -1315,39 +1315,39 @@ namespace Comet.Runtime
                 {
                     if (CometSettings.LogClientScripts)
                     {
-                        CacheLogger.AppendLog(c.sg(), c.rz, NativeHelper.DecryptString(20390));
+                        CacheLogger.AppendLog(c.GetClientId(), c.UniqueId, NativeHelper.DecryptString(20390));
                     }
-                    TryRegisterClient(c.sg(), c.rz);
-                    ClientScriptSender.WriteToClient(c.sg(), c.rz, NativeHelper.DecryptString(20504), ref c);
+                    TryRegisterClient(c.GetClientId(), c.UniqueId);
+                    ClientScriptSender.WriteToClient(c.GetClientId(), c.UniqueId, NativeHelper.DecryptString(20504), ref c);
                     return;
                 }
             }
-            c.rs = ResolveChunkedMode(ref c);
+            c.IsChunked = ResolveChunkedMode(ref c);
             ClientScriptSender.FinishContext(ref c, ref @as);
-            if (@as.IndexOf(c.sg() + NativeHelper.DecryptString(16396)) >= 0)
+            if (@as.IndexOf(c.GetClientId() + NativeHelper.DecryptString(16396)) >= 0)
             {
                 if (CometSettings.LogClientScripts)
                 {
-                    CacheLogger.AppendLog(c.sg(), c.rz, NativeHelper.DecryptString(20600));
+                    CacheLogger.AppendLog(c.GetClientId(), c.UniqueId, NativeHelper.DecryptString(20600));
                 }
-                ClientScriptSender.WriteToClient(c.sg(), c.rz, NativeHelper.DecryptString(20852), ref c);
+                ClientScriptSender.WriteToClient(c.GetClientId(), c.UniqueId, NativeHelper.DecryptString(20852), ref c);
                 return;
             }
-            if (CometSettings.ReservedFlag && !c.rh)
+            if (CometSettings.ReservedFlag && !c.IsSocketRequest)
             {
                 bool flag4 = false;
-                object obj2 = CacheManager.caches[c.rq][c.sg() + NativeHelper.DecryptString(20938) + c.rz + NativeHelper.DecryptString(20944)];
+                object obj2 = CacheManager.caches[c.PoolIndex][c.GetClientId() + NativeHelper.DecryptString(20938) + c.UniqueId + NativeHelper.DecryptString(20944)];
                 if ((obj2 != null) && Convert.ToBoolean(obj2))
                 {
                     flag4 = true;
                 }
                 if (!flag4)
                 {
-                    CacheManager.caches[c.rq][c.sg() + NativeHelper.DecryptString(20986) + c.rz + NativeHelper.DecryptString(20992)] = true;
+                    CacheManager.caches[c.PoolIndex][c.GetClientId() + NativeHelper.DecryptString(20986) + c.UniqueId + NativeHelper.DecryptString(20992)] = true;
                     DateTime now = DateTime.Now.AddMilliseconds((double)CometSettings.ConnectionLostTimeout);
                     while (DateTime.Now < now)
                     {
-                        if (c.sb)
+                        if (c.Dispatched)
                         {
                             break;
                         }
@@ -1357,7 +1357,7 @@ namespace Comet.Runtime
                     ResponseMode mode;
                     string existConId = string.Empty;
                     FinishConnection(ref c, out mode, true, 0, ref existConId);
-                    CacheManager.caches[c.rq][c.sg() + NativeHelper.DecryptString(21034) + c.rz + NativeHelper.DecryptString(21040)] = false;
+                    CacheManager.caches[c.PoolIndex][c.GetClientId() + NativeHelper.DecryptString(21034) + c.UniqueId + NativeHelper.DecryptString(21040)] = false;
                 }
             }
         }
@@ -1404,9 +1404,9 @@ namespace Comet.Runtime
             bool flag = false;
             ClientCodeStatus status;
             int num;
-            lock (ServerState.ClientStatuses[c.rq])
+            lock (ServerState.ClientStatuses[c.PoolIndex])
             {
-                ServerState.ClientStatuses[c.rq].TryGetValue(c.sg(), out status);
+                ServerState.ClientStatuses[c.PoolIndex].TryGetValue(c.GetClientId(), out status);
             }
             if (status != null)
             {
@@ -1415,34 +1415,34 @@ namespace Comet.Runtime
                     o = status.NewConnection;
                     if (!o)
                     {
-                        o = !status.uniqueIds.ContainsKey(c.rz);
+                        o = !status.uniqueIds.ContainsKey(c.UniqueId);
                     }
                     if (o)
                     {
-                        if (!string.IsNullOrEmpty(c.rv))
+                        if (!string.IsNullOrEmpty(c.SessionId))
                         {
                             flag = true;
                         }
                         status.NewConnection = false;
                     }
                 }
-                if (!string.IsNullOrEmpty(c.rv))
+                if (!string.IsNullOrEmpty(c.SessionId))
                 {
-                    status.SessionId = c.rv;
+                    status.SessionId = c.SessionId;
                 }
             }
-            if (flag && (c.rv != null))
+            if (flag && (c.SessionId != null))
             {
-                num = KeyHashing.HashKey(c.rv);
+                num = KeyHashing.HashKey(c.SessionId);
                 lock (ServerState.BoolFlagsByIndex[num])
                 {
-                    if (!ServerState.BoolFlagsByIndex[num].ContainsKey(c.rv))
+                    if (!ServerState.BoolFlagsByIndex[num].ContainsKey(c.SessionId))
                     {
-                        ServerState.BoolFlagsByIndex[num].Add(c.rv, new Dictionary<string, bool>());
+                        ServerState.BoolFlagsByIndex[num].Add(c.SessionId, new Dictionary<string, bool>());
                     }
-                    if (!ServerState.BoolFlagsByIndex[num][c.rv].ContainsKey(c.sg()))
+                    if (!ServerState.BoolFlagsByIndex[num][c.SessionId].ContainsKey(c.GetClientId()))
                     {
-                        ServerState.BoolFlagsByIndex[num][c.rv].Add(c.sg(), true);
+                        ServerState.BoolFlagsByIndex[num][c.SessionId].Add(c.GetClientId(), true);
                     }
                 }
             }
@@ -1452,7 +1452,7 @@ namespace Comet.Runtime
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static bool ResolveChunkedMode(ref AsyncPokeRequest c)
         {
-            if (c.rg != null)
+            if (c.SocketContext != null)
             {
                 return true;
             }
@@ -1460,8 +1460,8 @@ namespace Comet.Runtime
             bool flag2 = true;
             try
             {
-                flag = c.re.Request.RequestType.ToLower() == NativeHelper.DecryptString(21138);
-                string str = c.re.Request.UserAgent;
+                flag = c.Context.Request.RequestType.ToLower() == NativeHelper.DecryptString(21138);
+                string str = c.Context.Request.UserAgent;
                 if (string.IsNullOrEmpty(str))
                     str = "";
                 else
@@ -1472,16 +1472,16 @@ namespace Comet.Runtime
             catch { }
 
             bool flag3 = false;
-            if (!flag2 && !flag && !c.ra && !CometSettings.ReservedFlag)
+            if (!flag2 && !flag && !c.IsDesktop && !CometSettings.ReservedFlag)
             { flag3 = CometSettings.ChunkedMode; }
-            if (c.rv == null)
+            if (c.SessionId == null)
             {
-                c.rv = "";
-                if ((c.re != null) && (c.re.Session != null))
+                c.SessionId = "";
+                if ((c.Context != null) && (c.Context.Session != null))
                 {
                     try
                     {
-                        c.rv = c.re.Session.SessionID;
+                        c.SessionId = c.Context.Session.SessionID;
                     }
                     catch (Exception) { }
                 }
@@ -1492,20 +1492,20 @@ namespace Comet.Runtime
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static bool TryQueueRequest(ref AsyncPokeRequest c, bool o, bool @as = false)
         {
-            string str = c.sg();
+            string str = c.GetClientId();
             bool flag = false;
             bool flag2 = true;
             bool flag3 = false;
             bool flag4 = false;
             if (!@as)
             {
-                c.rs = ResolveChunkedMode(ref c);
+                c.IsChunked = ResolveChunkedMode(ref c);
             }
             if (!RegisterSessionConnection(ref c, ref flag2, ref flag3))
             {
                 if (CometSettings.LogClientScripts)
                 {
-                    CacheLogger.AppendLog(c.sg(), c.rz, NativeHelper.DecryptString(21192));
+                    CacheLogger.AppendLog(c.GetClientId(), c.UniqueId, NativeHelper.DecryptString(21192));
                 }
                 if (!@as)
                 {
@@ -1513,29 +1513,29 @@ namespace Comet.Runtime
                 }
                 else
                 {
-                    c.ru = ResponseMode.FailedClient;
+                    c.Mode = ResponseMode.FailedClient;
                     ClientOperations.SendClientStatus(ref c, NativeHelper.DecryptString(21524));
                 }
                 flag = true;
             }
             else
             {
-                string str5 = c.sd(NativeHelper.DecryptString(21660));
+                string str5 = c.GetParam(NativeHelper.DecryptString(21660));
                 if (flag2 || (str5 != null))
                 {
-                    string str2 = NativeHelper.DecryptString(21670) + c.rz + NativeHelper.DecryptString(21746);
+                    string str2 = NativeHelper.DecryptString(21670) + c.UniqueId + NativeHelper.DecryptString(21746);
                     if (!@as)
                     {
                         string item = (string)str2.Clone();
                         if (CometSettings.Base64Enabled)
                         {
-                            str2 = ScriptBuilder.sy("", item, false);
+                            str2 = ScriptBuilder.WrapForClient("", item, false);
                         }
                         ClientScriptSender.TrySendScript(str2, item, ref c);
                     }
                     else
                     {
-                        c.ru = ResponseMode.SuccessClient;
+                        c.Mode = ResponseMode.SuccessClient;
                         ClientOperations.SendClientStatus(ref c, str2);
                     }
                     flag4 = true;
@@ -1544,32 +1544,32 @@ namespace Comet.Runtime
             }
             if (flag)
             {
-                c.sl();
+                c.SetAsCompleted();
                 return flag4;
             }
             string str3 = null;
             if (!@as)
             {
-                str3 = c.sd(NativeHelper.DecryptString(21786));
+                str3 = c.GetParam(NativeHelper.DecryptString(21786));
             }
             if (!string.IsNullOrEmpty(str3) && (str3 == NativeHelper.DecryptString(21794)))
             {
-                UnregisterClient(str, c.rz);
+                UnregisterClient(str, c.UniqueId);
                 ClientScriptSender.TrySendScript(NativeHelper.DecryptString(21800), null, ref c);
-                c.sl();
+                c.SetAsCompleted();
                 return false;
             }
-            lock (ServerState.OriginListeners[c.rq])
+            lock (ServerState.OriginListeners[c.PoolIndex])
             {
-                if (!ServerState.OriginListeners[c.rq].ContainsKey(str))
+                if (!ServerState.OriginListeners[c.PoolIndex].ContainsKey(str))
                 {
-                    ServerState.OriginListeners[c.rq].Add(str, new List<AsyncPokeRequest>());
+                    ServerState.OriginListeners[c.PoolIndex].Add(str, new List<AsyncPokeRequest>());
                 }
-                ServerState.OriginListeners[c.rq][str].Add(c);
+                ServerState.OriginListeners[c.PoolIndex][str].Add(c);
             }
             if (!@as && !o)
             {
-                c.sk();
+                c.WaitForCompletion();
             }
             return true;
         }
@@ -1577,16 +1577,16 @@ namespace Comet.Runtime
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         internal static void FinishConnection(ref AsyncPokeRequest c, out ResponseMode o, bool @as, int by, ref string cb)
         {
-            if ((c.rx == null) && !c.re.Response.IsClientConnected)
+            if ((c.RelayNode == null) && !c.Context.Response.IsClientConnected)
             {
                 o = ResponseMode.FailedClient;
-                PollingWorker.Log(NativeHelper.DecryptString(21936) + c.sg() + NativeHelper.DecryptString(21954));
+                PollingWorker.Log(NativeHelper.DecryptString(21936) + c.GetClientId() + NativeHelper.DecryptString(21954));
                 return;
             }
             string str;
             bool flag = false;
             bool flag2 = by == 0;
-            if (c.ra)
+            if (c.IsDesktop)
             {
                 flag2 = true;
             }
@@ -1596,69 +1596,69 @@ namespace Comet.Runtime
                 {
                     str = str + NativeHelper.DecryptString(22034) + cb;
                     bool flag3 = false;
-                    if (!CometSettings.ReservedFlag && (!c.rs || flag))
+                    if (!CometSettings.ReservedFlag && (!c.IsChunked || flag))
                     {
                         str = str + NativeHelper.DecryptString(22040);
                         flag3 = true;
                     }
-                    if (!c.rs || flag)
+                    if (!c.IsChunked || flag)
                     {
                         o = ResponseMode.SuccessClient;
-                        PollingWorker.Log(NativeHelper.DecryptString(22078) + c.sg() + NativeHelper.DecryptString(22096));
+                        PollingWorker.Log(NativeHelper.DecryptString(22078) + c.GetClientId() + NativeHelper.DecryptString(22096));
                     }
                     else
                     {
                         o = ResponseMode.SuccessServer;
                     }
-                    if (!flag3 && (c.sh() || (o == ResponseMode.SuccessClient)))
+                    if (!flag3 && (c.HasListenerTimedOut() || (o == ResponseMode.SuccessClient)))
                     {
                         o = ResponseMode.SuccessClient;
                         str = str + NativeHelper.DecryptString(22166);
                     }
-                    if (c.rx == null)
+                    if (c.RelayNode == null)
                     {
-                        string url = ScriptBuilder.sy(c.rz, str, false);
+                        string url = ScriptBuilder.WrapForClient(c.UniqueId, str, false);
                         ClientScriptSender.TrySendScript(url, str, ref c);
                         return;
                     }
-                    c.ru = o;
-                    PollingWorker.Log(NativeHelper.DecryptString(22204) + c.sg() + NativeHelper.DecryptString(22222) + str + NativeHelper.DecryptString(22300));
+                    c.Mode = o;
+                    PollingWorker.Log(NativeHelper.DecryptString(22204) + c.GetClientId() + NativeHelper.DecryptString(22222) + str + NativeHelper.DecryptString(22300));
                     ClientOperations.SendClientStatus(ref c, str);
                     return;
                 }
             }
             bool flag4 = true;
-            if (c.re != null)
+            if (c.Context != null)
             {
-                flag4 = c.re.Response.IsClientConnected;
+                flag4 = c.Context.Response.IsClientConnected;
             }
             if ((str == null) || !flag4)
             {
                 o = ResponseMode.FailedClient;
                 if (flag4)
                 {
-                    if (c.rx == null)
+                    if (c.RelayNode == null)
                     {
-                        if (TryRegisterClient(c.sg(), c.rz))
+                        if (TryRegisterClient(c.GetClientId(), c.UniqueId))
                         {
                             ClientScriptSender.TrySendScript(NativeHelper.DecryptString(22306), null, ref c);
                         }
                     }
                     else
                     {
-                        c.ru = o;
+                        c.Mode = o;
                         ClientOperations.SendClientStatus(ref c, NativeHelper.DecryptString(22386));
                     }
                 }
-                PollingWorker.Log(NativeHelper.DecryptString(22466) + c.sg() + NativeHelper.DecryptString(22484));
+                PollingWorker.Log(NativeHelper.DecryptString(22466) + c.GetClientId() + NativeHelper.DecryptString(22484));
                 return;
             }
-            if (c.sh() || CometSettings.ReservedFlag || flag)
+            if (c.HasListenerTimedOut() || CometSettings.ReservedFlag || flag)
             {
                 if (!@as || flag)
                 {
                     o = ResponseMode.SuccessClient;
-                    PollingWorker.Log(NativeHelper.DecryptString(22552) + c.sg() + NativeHelper.DecryptString(22570));
+                    PollingWorker.Log(NativeHelper.DecryptString(22552) + c.GetClientId() + NativeHelper.DecryptString(22570));
                 }
                 else
                 {
@@ -1666,15 +1666,15 @@ namespace Comet.Runtime
                 }
                 if (!CometSettings.ReservedFlag || flag)
                 {
-                    if (c.rx == null)
+                    if (c.RelayNode == null)
                     {
                         ClientScriptSender.TrySendScript(NativeHelper.DecryptString(22646), null, ref c);
-                        PollingWorker.Log(NativeHelper.DecryptString(22682) + c.sg() + NativeHelper.DecryptString(22700));
+                        PollingWorker.Log(NativeHelper.DecryptString(22682) + c.GetClientId() + NativeHelper.DecryptString(22700));
                         return;
                     }
-                    c.ru = o;
+                    c.Mode = o;
                     ClientOperations.SendClientStatus(ref c, NativeHelper.DecryptString(22768));
-                    PollingWorker.Log(NativeHelper.DecryptString(22804) + c.sg() + NativeHelper.DecryptString(22822));
+                    PollingWorker.Log(NativeHelper.DecryptString(22804) + c.GetClientId() + NativeHelper.DecryptString(22822));
                 }
             }
             else

@@ -22,42 +22,42 @@ namespace IxriLin.Comet
         /// The backing delegates are invoked directly by the runtime; they are null while no
         /// handlers are attached.
         /// </summary>
-        internal static DefineClassObjects nd;
-        internal static DefineClassObjects ne;
-        internal static ClientJoinDelegate nf;
-        internal static FirstJointObjects ng;
-        internal static ClientDisconnectedDelegate nh;
-        internal static ClientCreatedDelegate ni;
-        internal static DecisionDelegate nj;
+        internal static DefineClassObjects ClientConnectedHandler;
+        internal static DefineClassObjects VisualJSClientConnectedHandler;
+        internal static ClientJoinDelegate ClientJoinedHandler;
+        internal static FirstJointObjects FirstJointHandler;
+        internal static ClientDisconnectedDelegate ClientDisconnectedHandler;
+        internal static ClientCreatedDelegate ClientCreatedHandler;
+        internal static DecisionDelegate ReconnectDecisionHandler;
 
         /// <summary>
         /// A new client connects: the handler fills the server objects the client may call.
         /// </summary>
-        public static event DefineClassObjects OnClientConnected { add { nd += value; } remove { nd -= value; } }
+        public static event DefineClassObjects OnClientConnected { add { ClientConnectedHandler += value; } remove { ClientConnectedHandler -= value; } }
 
         /// <summary>
         /// The same as OnClientConnected for VisualJS calls when legacy routing is on.
         /// </summary>
-        public static event DefineClassObjects OnVisualJSClientConnected { add { ne += value; } remove { ne -= value; } }
+        public static event DefineClassObjects OnVisualJSClientConnected { add { VisualJSClientConnectedHandler += value; } remove { VisualJSClientConnectedHandler -= value; } }
 
         /// <summary>
         /// A client joins an existing joint: the handler adds objects of its own to the shared ones.
         /// </summary>
-        public static event ClientJoinDelegate OnClientJoined { add { nf += value; } remove { nf -= value; } }
+        public static event ClientJoinDelegate OnClientJoined { add { ClientJoinedHandler += value; } remove { ClientJoinedHandler -= value; } }
 
         /// <summary>
         /// The first client of a joint connects: the handler fills the objects the joint shares.
         /// </summary>
-        public static event FirstJointObjects OnFirstJoint { add { ng += value; } remove { ng -= value; } }
+        public static event FirstJointObjects OnFirstJoint { add { FirstJointHandler += value; } remove { FirstJointHandler -= value; } }
 
-        public static event ClientDisconnectedDelegate OnClientDisconnected { add { nh += value; } remove { nh -= value; } }
+        public static event ClientDisconnectedDelegate OnClientDisconnected { add { ClientDisconnectedHandler += value; } remove { ClientDisconnectedHandler -= value; } }
 
-        public static event ClientCreatedDelegate OnClientCreated { add { ni += value; } remove { ni -= value; } }
+        public static event ClientCreatedDelegate OnClientCreated { add { ClientCreatedHandler += value; } remove { ClientCreatedHandler -= value; } }
 
         /// <summary>
         /// Decides whether a returning session is handed its earlier client (ReConnectToSameInstanceTimeout).
         /// </summary>
-        public static event DecisionDelegate OnReconnectDecision { add { nj += value; } remove { nj -= value; } }
+        public static event DecisionDelegate OnReconnectDecision { add { ReconnectDecisionHandler += value; } remove { ReconnectDecisionHandler -= value; } }
 
         /// <summary>
         /// A client posts a file: the handler receives it and may save it.
@@ -113,7 +113,7 @@ namespace IxriLin.Comet
         /// <summary>
         /// Serves a resource stored through ResourceManager (see ResourceManager.GetResourceURL).
         /// </summary>
-        internal static void nl(ref HttpContext context)
+        internal static void ServeResource(ref HttpContext context)
         {
             string name = context.Request[NativeHelper.DecryptString(20006)];
             ResourceType type = (ResourceType)Enum.Parse(typeof(ResourceType), context.Request["ResourceType"]);

@@ -96,7 +96,7 @@ namespace IxriLin.Comet
         {
             try
             {
-                XMLTransfer call = Decode(context.tc.ToString());
+                XMLTransfer call = Decode(context.Frame.ToString());
                 typeof(Messaging.MessageHandler).GetMethod(call.method_name).Invoke(handler, call.parameters);
             }
             catch (Exception e)

@@ -13,23 +13,23 @@ namespace IxriLin.Comet
         public IAsyncResult BeginProcessRequest(HttpContext context, AsyncCallback cb, object extraData)
         {
             AsyncPokeRequest result = new AsyncPokeRequest(context, cb, extraData);
-            result.rd = context.Request.Url.OriginalString;
-            result.rr = true;
+            result.Url = context.Request.Url.OriginalString;
+            result.IsFromAsyncHandler = true;
             if (CometRuntime.TryServeHandlerPage(result))
             {
-                result.sl();
+                result.SetAsCompleted();
                 return result;
             }
             string strSay;
-            strSay = result.sd(Strings.Say);
+            strSay = result.GetParam(Strings.Say);
             if (strSay != Strings.Welcome && strSay != null)
             {
-                result.rz = strSay;
+                result.UniqueId = strSay;
             }
             else
             {
                 long usrIndex = Interlocked.Increment(ref CometRuntime.PendingTicks);
-                result.rz = usrIndex.ToString();
+                result.UniqueId = usrIndex.ToString();
             }
             // process it
             CometRuntime.HandleIncomingRequest(ref result);
