@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using aa;
+using Requests;
 using IxriLin.Comet;
 using Runtime;
 using Hashing;

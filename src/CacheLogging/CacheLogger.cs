@@ -6,7 +6,7 @@ using Runtime;
 using Hashing;
 using Caching.Engine;
 using Comet.Runtime;
-using ac;
+using Scripting;
 
 namespace CacheLogging {
     internal class CacheLogger {

@@ -7,9 +7,9 @@ using IxriLin.Comet;
 
 namespace Comet
 {
-    internal class CometListener : Networking2.SocketListenerBase, IDisposable
+    internal class CometListener : Networking.SocketListenerBase, IDisposable
     {
-        internal z.BackgroundTask Dispatcher;
+        internal Workers.BackgroundTask Dispatcher;
         internal readonly PolicyResponder Policy;
         internal Callbacks.ContextAction ConnectedHandler;
         internal Callbacks.ContextAction ReceivedHandler;
@@ -74,7 +74,7 @@ namespace Comet
             {
                 // Setting the name also updates the origin the connection handler expects.
                 this.contextName = value;
-                Handlers2.ConnectionHandler.SetExpectedOrigin(value);
+                Handlers.ConnectionHandler.SetExpectedOrigin(value);
             }
         }
         internal string ContextRoot
@@ -87,7 +87,7 @@ namespace Comet
             {
                 // Setting the root also updates the key the connection handler expects.
                 this.contextRoot = value;
-                Handlers2.ConnectionHandler.SetExpectedKey(value);
+                Handlers.ConnectionHandler.SetExpectedKey(value);
             }
         }
         internal override void Stop()

@@ -34,7 +34,7 @@ namespace CometSessions {
 		/// Each shard maps client id to handler name to connection. A shard's dictionary is also
 		/// its own lock, so every read and write of it must hold that lock.
 		/// </summary>
-		internal static List<Dictionary<string, Dictionary<string, ad.CallContext>>>
+		internal static List<Dictionary<string, Dictionary<string, Sockets.CallContext>>>
 			PendingRequests;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -82,7 +82,7 @@ namespace CometSessions {
             // literal shares this lock.
             CometClientManager.SyncRoot = "ITC"; CometClientManager.IsStarted = false;
             ResponseHandlers = null;
-            CometClientManager.PendingRequests = new List<Dictionary<string, Dictionary<string, ad.CallContext>>>();
+            CometClientManager.PendingRequests = new List<Dictionary<string, Dictionary<string, Sockets.CallContext>>>();
 
             ResponseHandlers = new List<ContextAction>();
 
@@ -91,12 +91,12 @@ namespace CometSessions {
             for (int i = 0; i < CacheManager.GetScaledShardCount(); i++)
             {
                 CometClientManager.ResponseHandlers.Add(new ContextAction(RegisterPath));
-                CometClientManager.PendingRequests.Add(new Dictionary<string, Dictionary<string, ad.CallContext>>());
+                CometClientManager.PendingRequests.Add(new Dictionary<string, Dictionary<string, Sockets.CallContext>>());
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void ProcessPollRequest(ad.CallContext c)
+        internal static void ProcessPollRequest(Sockets.CallContext c)
         {
             // Requests without a received message are ignored and left open. The same goes for an
             // empty client id or a message that does not start with "H".
@@ -122,7 +122,7 @@ namespace CometSessions {
 
             httpproviderid = httpproviderid.Substring(1);
 
-            aa.AsyncPokeRequest cli = new aa.AsyncPokeRequest(c, null, null);
+            Requests.AsyncPokeRequest cli = new Requests.AsyncPokeRequest(c, null, null);
             cli.IsSocketRequest = true;
             cli.SetClientId(clientId);
             cli.Messages = httpproviderid;
@@ -145,7 +145,7 @@ namespace CometSessions {
         /// since deleted is false.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void RegisterPath(ad.CallContext c)
+        internal static void RegisterPath(Sockets.CallContext c)
         {
             if (c.GetRequestInfo().Path == "") { return; }
 
@@ -172,7 +172,7 @@ namespace CometSessions {
 
             lock (CometClientManager.PendingRequests[hash])
             {
-                Dictionary<string, ad.CallContext> clients = null;
+                Dictionary<string, Sockets.CallContext> clients = null;
 
                 CometClientManager.PendingRequests[hash].TryGetValue(uniqueType, out clients);
 
@@ -180,11 +180,11 @@ namespace CometSessions {
                 {
                     if (clients.ContainsKey(uniqueName))
                     {
-                        ad.CallContext provider = clients[uniqueName];
+                        Sockets.CallContext provider = clients[uniqueName];
 
                         string msg = message;
 
-                        msg = ac.ScriptBuilder.WrapForClient(uniqueName, msg, false);
+                        msg = Scripting.ScriptBuilder.WrapForClient(uniqueName, msg, false);
 
                         // The write happens while the shard lock is held, so a slow connection
                         // holds up every client in that shard.
@@ -206,7 +206,7 @@ namespace CometSessions {
 
             lock (CometClientManager.PendingRequests[hash])
             {
-                Dictionary<string, ad.CallContext> clients = null;
+                Dictionary<string, Sockets.CallContext> clients = null;
 
                 CometClientManager.PendingRequests[hash].TryGetValue(uniqueType, out clients);
 
@@ -214,11 +214,11 @@ namespace CometSessions {
                 {
                     foreach (string cl in clients.Keys)
                     {
-                        ad.CallContext provider = clients[cl];
+                        Sockets.CallContext provider = clients[cl];
 
                         string msg = message;
 
-                        msg = ac.ScriptBuilder.WrapForClient(cl, msg, false);
+                        msg = Scripting.ScriptBuilder.WrapForClient(cl, msg, false);
 
                         provider.Write(msg, false, false);
                     }
@@ -230,7 +230,7 @@ namespace CometSessions {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void HandleSubscribe(ad.CallContext c)
+        internal static void HandleSubscribe(Sockets.CallContext c)
         {
             if (c.GetRequestInfo().Path == "") { c.Close(); return; }
             string acf = c.GetRequestInfo().Path;
@@ -254,7 +254,7 @@ namespace CometSessions {
 
             if (parts[3] != CometRuntime.GetEncodedIpAddress()) { c.Close(); return; }
 
-            aa.AsyncPokeRequest cli = new aa.AsyncPokeRequest();
+            Requests.AsyncPokeRequest cli = new Requests.AsyncPokeRequest();
             cli.SetClientId(clientId);
 
             c.ClientId = clientId;
@@ -264,7 +264,7 @@ namespace CometSessions {
 
             lock (CometClientManager.PendingRequests[cli.PoolIndex])
             {
-                Dictionary<string, Dictionary<string, ad.CallContext>> listener = CometClientManager.PendingRequests[cli.PoolIndex];
+                Dictionary<string, Dictionary<string, Sockets.CallContext>> listener = CometClientManager.PendingRequests[cli.PoolIndex];
 
                 if (listener.ContainsKey(clientId))
                 {
@@ -283,7 +283,7 @@ namespace CometSessions {
                 }
                 else
                 {
-                    listener.Add(clientId, new Dictionary<string, ad.CallContext>());
+                    listener.Add(clientId, new Dictionary<string, Sockets.CallContext>());
 
                     listener[clientId].Add(handlerName, c);
                 }
@@ -329,7 +329,7 @@ namespace CometSessions {
             {
                 if (CometClientManager.PendingRequests[pool_index].ContainsKey(clientId))
                 {
-                    ad.CallContext listener = null;
+                    Sockets.CallContext listener = null;
 
                     CometClientManager.PendingRequests[pool_index][clientId].TryGetValue(handlerName, out listener);
 
@@ -362,7 +362,7 @@ namespace CometSessions {
 
             bool remove_reference = false;
 
-            Dictionary<string, ad.CallContext> dereference_all=null;
+            Dictionary<string, Sockets.CallContext> dereference_all=null;
 
             lock (CometClientManager.PendingRequests[pool_index])
             {
@@ -376,7 +376,7 @@ namespace CometSessions {
 
                             if (dereference_all != null)
                             {
-                                foreach (ad.CallContext listener in dereference_all.Values)
+                                foreach (Sockets.CallContext listener in dereference_all.Values)
                                 {
                                     try { listener.Write("slm", false, false); }
                                     catch { }
@@ -391,7 +391,7 @@ namespace CometSessions {
                         }
                         else
                         {
-                            ad.CallContext listener = null;
+                            Sockets.CallContext listener = null;
 
                             CometClientManager.PendingRequests[pool_index][clientId].TryGetValue(handlerName, out listener);
 

@@ -42,7 +42,7 @@ namespace Dispatch
             }
             if (enter)
             {
-                result = az.ScriptCache.Invoke(a_data);
+                result = Dispatch.ScriptCache.Invoke(a_data);
                 if (result != string.Empty)
                 {
                     if (IxriLin.Comet.CometSettings.LogClientScripts)
@@ -80,7 +80,7 @@ namespace Dispatch
                     variablefb = variableblock;
                 }
 
-                aa.AsyncPokeRequest[] var_outputs = null;
+                Requests.AsyncPokeRequest[] var_outputs = null;
                 try
                 {
                     // The queue is copied and cleared in one locked step, so requests added by
@@ -103,7 +103,7 @@ namespace Dispatch
                             break;
                         }
 
-                        aa.AsyncPokeRequest openedfull_CS_object = var_outputs[output_index];
+                        Requests.AsyncPokeRequest openedfull_CS_object = var_outputs[output_index];
                         // An empty Messages marks a connection request; anything else is treated as a
                         // batch of messages.
                         if (openedfull_CS_object.Messages == string.Empty)
@@ -152,7 +152,7 @@ namespace Dispatch
                                 }
                                 else
                                 {
-                                    string var_data = ac.ScriptBuilder.WrapForClient(openedfull_CS_object.UniqueId, var_message, true);
+                                    string var_data = Scripting.ScriptBuilder.WrapForClient(openedfull_CS_object.UniqueId, var_message, true);
                                     Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16414)), openedfull_CS_object.Session);
                                     Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16432)), openedfull_CS_object.SessionId);
                                     string sockId = openedfull_CS_object.GetClientId(); 
@@ -175,7 +175,7 @@ namespace Dispatch
         /// A request with PoolIndex of -1 is given a new client id when it has none, and PoolIndex is read again
         /// afterwards so the request lands in the queue picked for that id.
         /// </summary>
-        internal static void EnqueueMessage(ref aa.AsyncPokeRequest openedfull_CS_object)
+        internal static void EnqueueMessage(ref Requests.AsyncPokeRequest openedfull_CS_object)
         {
             int cid = openedfull_CS_object.PoolIndex;
             if (cid == -1)

@@ -1,4 +1,4 @@
-using Messaging2;
+using Messaging;
 
 namespace Events {
     internal class EventRelay {

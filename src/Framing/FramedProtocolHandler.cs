@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Framing
 {
-    internal class FramedProtocolHandler : Handlers3.ProtocolHandler
+    internal class FramedProtocolHandler : Handlers.ProtocolHandler
     {
         internal override void HandleRequest(Models.WebSocketConnection context)
         {
@@ -20,10 +20,10 @@ namespace Framing
 
                 switch (context.SocketState.Frame.GetState())
                 {
-                    case ae.Heartbeat.ConnectionState.Text:
+                    case Framing.Heartbeat.ConnectionState.Text:
                         context.SocketState.RaiseReceived();
                         break;
-                    case ae.Heartbeat.ConnectionState.Close:
+                    case Framing.Heartbeat.ConnectionState.Close:
                         try
                         {
                             context.MarkInactive();
@@ -33,15 +33,15 @@ namespace Framing
                             context.MarkInactive();
                         }
                         break;
-                    case ae.Heartbeat.ConnectionState.Binary:
+                    case Framing.Heartbeat.ConnectionState.Binary:
                         //do nothing
                         break;
-                    case ae.Heartbeat.ConnectionState.Ping:
+                    case Framing.Heartbeat.ConnectionState.Ping:
                         // The incoming frame is reset to Text before it is cloned, so later frames
                         // on this connection are not treated as Ping.
-                        context.SocketState.Frame.SetState(ae.Heartbeat.ConnectionState.Text);
-                        ae.Heartbeat response = context.SocketState.Frame.Clone();
-                        response.SetState(ae.Heartbeat.ConnectionState.Pong);
+                        context.SocketState.Frame.SetState(Framing.Heartbeat.ConnectionState.Text);
+                        Framing.Heartbeat response = context.SocketState.Frame.Clone();
+                        response.SetState(Framing.Heartbeat.ConnectionState.Pong);
 
                         // The pong carries the ping's payload back to the client.
                         List<ArraySegment<byte>> random_data = context.SocketState.Frame.UnwrapFrame();
@@ -51,8 +51,8 @@ namespace Framing
                         }
                         context.SocketState.SendFrame(response, false, false);
                         break;
-                    case ae.Heartbeat.ConnectionState.Pong:
-                        context.SocketState.Frame.SetState(ae.Heartbeat.ConnectionState.Text);
+                    case Framing.Heartbeat.ConnectionState.Pong:
+                        context.SocketState.Frame.SetState(Framing.Heartbeat.ConnectionState.Text);
                         break;
                     default:
                         break;

@@ -1,9 +1,9 @@
-using Handlers3;
+using Handlers;
 using HandshakeHandling;
 
 namespace HandshakeHandling
 {
-    internal class HandshakeHandler : Handlers2.ConnectionHandler
+    internal class HandshakeHandler : Handlers.ConnectionHandler
     {
         protected override bool ValidateRequest(Models.WebSocketConnection context)
         {
@@ -19,13 +19,13 @@ namespace HandshakeHandling
                     // before the checks below.
                     if (string.IsNullOrEmpty(Comet.Runtime.CometRuntime.LicenseKey) == false)
                     {
-                        Handlers2.ConnectionHandler.SetExpectedOrigin(Licensing2.NativeHelper.DecryptString(16606));
+                        Handlers.ConnectionHandler.SetExpectedOrigin(Licensing2.NativeHelper.DecryptString(16606));
                     }
 
                     //check if server has checking options
-                    if (string.IsNullOrEmpty(Handlers2.ConnectionHandler.GetExpectedOrigin()) == false)
+                    if (string.IsNullOrEmpty(Handlers.ConnectionHandler.GetExpectedOrigin()) == false)
                     {
-                        if (Handlers2.ConnectionHandler.GetExpectedOrigin() == Licensing2.NativeHelper.DecryptString(16628))
+                        if (Handlers.ConnectionHandler.GetExpectedOrigin() == Licensing2.NativeHelper.DecryptString(16628))
                         {
                             if (!status.Protocol.StartsWith(Licensing2.NativeHelper.DecryptString(16650)) && status.Protocol != Licensing2.NativeHelper.DecryptString(16688))
                             {
@@ -33,7 +33,7 @@ namespace HandshakeHandling
                                 return false;
                             }
                         }
-                        else if (status.Protocol != Licensing2.NativeHelper.DecryptString(16862) + Handlers2.ConnectionHandler.GetExpectedOrigin())
+                        else if (status.Protocol != Licensing2.NativeHelper.DecryptString(16862) + Handlers.ConnectionHandler.GetExpectedOrigin())
                         {
                             return false;
                         }
@@ -41,11 +41,11 @@ namespace HandshakeHandling
 
 
                     //check if server ask for certain origin
-                    if (string.IsNullOrEmpty(Handlers2.ConnectionHandler.GetExpectedKey()) == false)
+                    if (string.IsNullOrEmpty(Handlers.ConnectionHandler.GetExpectedKey()) == false)
                     {
                         // The Host header must match the expected key plus a separator plus the
                         // server's port exactly.
-                        if (status.Host != Handlers2.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(16880) + context.server.get_ListenPort().ToString())
+                        if (status.Host != Handlers.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(16880) + context.server.get_ListenPort().ToString())
                         {
                             return false;
                         }

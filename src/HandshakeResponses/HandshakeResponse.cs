@@ -32,7 +32,7 @@ namespace HandshakeResponses
         /// <summary>
         /// Fills the accept key and subprotocol from two headers of the parsed request.
         /// </summary>
-        internal HandshakeResponse(ay.HttpRequest2 reader)
+        internal HandshakeResponse(WebSocketHandshake.HttpRequest2 reader)
         {
             this.Location = string.Empty;
             this.Origin = string.Empty;

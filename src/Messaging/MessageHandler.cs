@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Web;
-using aa;
+using Requests;
 using ClientConnection;
 using Comet.Runtime;
 using IxriLin.Comet;

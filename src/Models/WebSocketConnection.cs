@@ -9,13 +9,13 @@ namespace Models
 {
     internal class WebSocketConnection : IDisposable
     {
-        internal readonly ad.CallContext SocketState;
+        internal readonly Sockets.CallContext SocketState;
         internal byte[] receiveBuffer;
         internal bool isActive;
         internal DateTime lastActivity;
         internal TcpClient tcpClient;
-        internal Handlers3.ProtocolHandler protocolOptions;
-        internal ay.HttpRequest2 httpRequest;
+        internal Handlers.ProtocolHandler protocolOptions;
+        internal WebSocketHandshake.HttpRequest2 httpRequest;
         internal bool isOpen;
         internal ulong maxMessageSize;
         internal Semaphore sendLock;
@@ -32,7 +32,7 @@ namespace Models
             // Initialize following fields.
             this.isActive = true;
             this.lastActivity = DateTime.MinValue;
-            this.protocolOptions = Handlers3.ProtocolHandler.Current();
+            this.protocolOptions = Handlers.ProtocolHandler.Current();
             this.maxMessageSize = 5120000;
             this.sendLock = new Semaphore(1, 1);
             this.receiveLock = new Semaphore(1, 1);
@@ -41,7 +41,7 @@ namespace Models
             this.tcpClient = client;
             client.Client.ReceiveBufferSize = 4096;
             this.receiveBuffer = new byte[4096];
-            ad.CallContext state = new ad.CallContext(this);
+            Sockets.CallContext state = new Sockets.CallContext(this);
             state.RemoteEndPoint = client.Client.RemoteEndPoint;
             this.SocketState = state;
         }
@@ -67,7 +67,7 @@ namespace Models
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void ResetPending()
         {
-            if (this.SocketState.Frame != null && this.SocketState.Frame.GetState() == ae.Heartbeat.ConnectionState.Text)
+            if (this.SocketState.Frame != null && this.SocketState.Frame.GetState() == Framing.Heartbeat.ConnectionState.Text)
             {
                 this.SocketState.Frame.Reset();
             }

@@ -4,9 +4,8 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 
-using ad;
-using ae;
-using af;
+using Sockets;
+using Framing;
 
 namespace Networking
 {
@@ -142,7 +141,7 @@ namespace Networking
 		private void ProcessHandshakeResponse(Models.WebSocketConnection received)
 		{
 			string text = received.SocketState.Frame.ToString();
-			ay.HttpRequest2 request = new ay.HttpRequest2(text);
+			WebSocketHandshake.HttpRequest2 request = new WebSocketHandshake.HttpRequest2(text);
 			HandshakeResponses.HandshakeResponse response = new HandshakeResponses.HandshakeResponse(request);
 			// A mismatching accept key leaves the connection unauthenticated, so the handshake is
 			// retried.

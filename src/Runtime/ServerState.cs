@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Web;
-using aa;
+using Requests;
 using CacheLogging;
 using CacheState;
 using Caching.Engine;

@@ -14,7 +14,7 @@ namespace Scripting
         #endregion
 
         #region Methods
-        [MethodImpl(MethodImplOptions.NoInlining)] internal static bool TrySendScript(string script, string pending, ref aa.AsyncPokeRequest request)
+        [MethodImpl(MethodImplOptions.NoInlining)] internal static bool TrySendScript(string script, string pending, ref Requests.AsyncPokeRequest request)
         {
             if (request != null)
             {
@@ -122,7 +122,7 @@ namespace Scripting
             return true;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] internal static void WriteToClient(string clientId, string sessionId, string script, ref aa.AsyncPokeRequest request)
+        [MethodImpl(MethodImplOptions.NoInlining)] internal static void WriteToClient(string clientId, string sessionId, string script, ref Requests.AsyncPokeRequest request)
         {
             if (request != null)
             {
@@ -174,7 +174,7 @@ namespace Scripting
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] internal static void FinishContext(ref aa.AsyncPokeRequest request, ref string script)
+        [MethodImpl(MethodImplOptions.NoInlining)] internal static void FinishContext(ref Requests.AsyncPokeRequest request, ref string script)
         {
             request.SetMessages(ref script);
             Dispatch.MessageDispatcher.EnqueueMessage(ref request);

@@ -16,7 +16,7 @@ namespace Server
         /// Check if the connection is available before a request.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool ValidateClient(ref aa.AsyncPokeRequest request, string code)
+        internal static bool ValidateClient(ref Requests.AsyncPokeRequest request, string code)
         {
             if (!request.Context.Response.IsClientConnected)
             {
@@ -39,7 +39,7 @@ namespace Server
             string script = "";
             if (code.Length > 1)
             {
-                script = ac.ScriptBuilder.WrapForClient(request.UniqueId, code.Replace("{items: ", ""), false);
+                script = Scripting.ScriptBuilder.WrapForClient(request.UniqueId, code.Replace("{items: ", ""), false);
             }
             if (hasItems)
             {
@@ -54,7 +54,7 @@ namespace Server
 
         // [IxriLin Version 2.2.0.5]
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void RegisterPendingClient(ref aa.AsyncPokeRequest request)
+        internal static void RegisterPendingClient(ref Requests.AsyncPokeRequest request)
         {
             Workers.PollingWorker.Log("SendSyncRequest() InternalRequest: " + request.GetClientId());
             if (CometSettings.CubeHost != null)
@@ -79,7 +79,7 @@ namespace Server
                 {
                     if (!Runtime.ServerState.OriginListeners[request.PoolIndex].ContainsKey(request.GetClientId()))
                     {
-                        Runtime.ServerState.OriginListeners[request.PoolIndex].Add(request.GetClientId(), new List<aa.AsyncPokeRequest>());
+                        Runtime.ServerState.OriginListeners[request.PoolIndex].Add(request.GetClientId(), new List<Requests.AsyncPokeRequest>());
                     }
                     Runtime.ServerState.OriginListeners[request.PoolIndex][request.GetClientId()].Add(request);
                 }
@@ -112,7 +112,7 @@ namespace Server
         /// Send a request from server to client.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void NotifyCubeOfUpdate(ref aa.AsyncPokeRequest request, string code)
+        internal static void NotifyCubeOfUpdate(ref Requests.AsyncPokeRequest request, string code)
         {
             if (code.IndexOf(request.GetClientId() + "_s") >= 0)
             {
@@ -139,7 +139,7 @@ namespace Server
         /// Transmit the request to the processor.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SendClientStatus(ref aa.AsyncPokeRequest request, string code)
+        internal static void SendClientStatus(ref Requests.AsyncPokeRequest request, string code)
         {
             Workers.PollingWorker.Log("WebRequest() " + request.GetClientId() + " | code: " + code);
             Message m = new Message();
@@ -159,7 +159,7 @@ namespace Server
         /// Send a request from client to server.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void RedirectToHandler(ref aa.AsyncPokeRequest request, ref string code)
+        internal static void RedirectToHandler(ref Requests.AsyncPokeRequest request, ref string code)
         {
             if (code.IndexOf(request.GetClientId() + "_c") >= 0)
             {

@@ -1,5 +1,5 @@
 using Framing;
-using Handlers3;
+using Handlers;
 using HandshakeHandling;
 using System.Runtime.CompilerServices;
 using System.Threading;

@@ -4,7 +4,7 @@ using System.Text;
 
 namespace WebSocket
 {
-	class WebSocketHandler : Handlers2.ConnectionHandler
+	class WebSocketHandler : Handlers.ConnectionHandler
 	{
 		protected override bool ValidateRequest(Models.WebSocketConnection connection)
 		{
@@ -16,10 +16,10 @@ namespace WebSocket
 				if (request.IsComplete())
 				{
 					if (!String.IsNullOrEmpty(Comet.Runtime.CometRuntime.LicenseKey))
-						Handlers2.ConnectionHandler.SetExpectedOrigin(Licensing2.NativeHelper.DecryptString(6));
-					if (!String.IsNullOrEmpty(Handlers2.ConnectionHandler.GetExpectedOrigin()))
+						Handlers.ConnectionHandler.SetExpectedOrigin(Licensing2.NativeHelper.DecryptString(6));
+					if (!String.IsNullOrEmpty(Handlers.ConnectionHandler.GetExpectedOrigin()))
 					{
-						if (Handlers2.ConnectionHandler.GetExpectedOrigin() == Licensing2.NativeHelper.DecryptString(28))
+						if (Handlers.ConnectionHandler.GetExpectedOrigin() == Licensing2.NativeHelper.DecryptString(28))
 						{
 							if (!request.Origin.StartsWith(Licensing2.NativeHelper.DecryptString(50)) && !(request.Origin == Licensing2.NativeHelper.DecryptString(88)))
 							{
@@ -28,14 +28,14 @@ namespace WebSocket
 								return false;
 							}
 						}
-						else if (request.Origin != Licensing2.NativeHelper.DecryptString(262) + Handlers2.ConnectionHandler.GetExpectedOrigin())
+						else if (request.Origin != Licensing2.NativeHelper.DecryptString(262) + Handlers.ConnectionHandler.GetExpectedOrigin())
 							return false;
 					}
 					// When an expected key is set, the Host header must match it followed by a
 					// separator and the server's port.
-					if (Handlers2.ConnectionHandler.GetExpectedKey() != string.Empty)
+					if (Handlers.ConnectionHandler.GetExpectedKey() != string.Empty)
 					{
-						if (request.Host != Handlers2.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(280) + connection.server.get_ListenPort().ToString())
+						if (request.Host != Handlers.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(280) + connection.server.get_ListenPort().ToString())
 							return false;
 					}
 					WebSocketResponse.HandshakeResponse response = CreateResponse(request);

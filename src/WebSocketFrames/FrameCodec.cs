@@ -13,7 +13,7 @@ namespace WebSocketFrames
 
         internal int MaskKey;
 
-        internal af.WebSocketProtocol.OpCode OpCode;
+        internal Framing.WebSocketProtocol.OpCode OpCode;
 
         internal ulong PayloadLength;
 
@@ -104,7 +104,7 @@ namespace WebSocketFrames
                 offset += 4;
             }
 
-            OpCode = (af.WebSocketProtocol.OpCode)opcode;
+            OpCode = (Framing.WebSocketProtocol.OpCode)opcode;
 
             return offset;
         }
@@ -187,7 +187,7 @@ namespace WebSocketFrames
         public FrameCodec()
         {
             this.IsFinal = true;
-            this.OpCode = af.WebSocketProtocol.OpCode.Close;
+            this.OpCode = Framing.WebSocketProtocol.OpCode.Close;
         }
     }
 }

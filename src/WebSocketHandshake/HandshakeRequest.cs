@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using Licensing2;
-using ay;
 
 namespace WebSocketHandshake
 {

@@ -33,7 +33,7 @@ namespace WebSockets
 
         // [IxriLin Version 2.2.0.5]
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal HandshakeRequest(ay.HttpRequest2 r)
+        internal HandshakeRequest(WebSocketHandshake.HttpRequest2 r)
         {
             // [IxriLin Version 2.2.0.5]
             // Initialize following fields.

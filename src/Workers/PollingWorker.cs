@@ -48,7 +48,7 @@ namespace Workers
 				lock (shardQueue)
 					shard = shardQueue.Dequeue();
 
-				Dictionary<string, List<aa.AsyncPokeRequest>> listeners;
+				Dictionary<string, List<Requests.AsyncPokeRequest>> listeners;
 				lock (Runtime.ServerState.ListenersByKey)
 					Runtime.ServerState.ListenersByKey.TryGetValue(shard, out listeners);
 
@@ -120,7 +120,7 @@ namespace Workers
 							// mode other than None. The count is decremented per delivery below.
 							for (int i = count - 1; i >= 0; i--)
 							{
-								aa.AsyncPokeRequest request = listeners[key][i];
+								Requests.AsyncPokeRequest request = listeners[key][i];
 								if (request.Context != null && request.Mode != Comet.Runtime.CometRuntime.ResponseMode.None)
 									active++;
 							}
@@ -128,7 +128,7 @@ namespace Workers
 							// be visited.
 							for (int i = count - 1; i >= 0; i--)
 							{
-								aa.AsyncPokeRequest request = listeners[key][i];
+								Requests.AsyncPokeRequest request = listeners[key][i];
 								if (Scripting.ClientScriptSender.IsSuspended)
 									return;
 								// Mode None marks a finished request: it is removed and released,
@@ -298,7 +298,7 @@ namespace Workers
 								listeners.Remove(key);
 						removedKeys.Clear();
 					}
-					Dictionary<string, List<aa.AsyncPokeRequest>> incoming = new Dictionary<string, List<aa.AsyncPokeRequest>>();
+					Dictionary<string, List<Requests.AsyncPokeRequest>> incoming = new Dictionary<string, List<Requests.AsyncPokeRequest>>();
 					// Newly arrived listeners are moved out under the origin lock and merged
 					// afterwards, so the origin table is locked only briefly.
 					lock (Runtime.ServerState.OriginListeners[shard])
@@ -306,7 +306,7 @@ namespace Workers
 						foreach (string key in Runtime.ServerState.OriginListeners[shard].Keys)
 						{
 							if (!incoming.ContainsKey(key))
-								incoming.Add(key, new List<aa.AsyncPokeRequest>());
+								incoming.Add(key, new List<Requests.AsyncPokeRequest>());
 							incoming[key].AddRange(Runtime.ServerState.OriginListeners[shard][key]);
 						}
 						Runtime.ServerState.OriginListeners[shard].Clear();
@@ -318,10 +318,10 @@ namespace Workers
 							foreach (string key in incoming.Keys)
 							{
 								if (!listeners.ContainsKey(key))
-									listeners.Add(key, new List<aa.AsyncPokeRequest>());
-								List<aa.AsyncPokeRequest> added = incoming[key];
-								List<aa.AsyncPokeRequest> existing = listeners[key];
-								foreach (aa.AsyncPokeRequest request in added)
+									listeners.Add(key, new List<Requests.AsyncPokeRequest>());
+								List<Requests.AsyncPokeRequest> added = incoming[key];
+								List<Requests.AsyncPokeRequest> existing = listeners[key];
+								foreach (Requests.AsyncPokeRequest request in added)
 								{
 									int existingCount = existing.Count;
 									for (int j = existingCount - 1; j >= 0; j--)

@@ -178,8 +178,8 @@ namespace IxriLin.Tests
         [Fact]
         public void ScriptThatCannotBeWrittenIsKeptAndReportedUnsent()
         {
-            var idle = new aa.AsyncPokeRequest();
-            var broken = new aa.AsyncPokeRequest(new System.Web.HttpContext(new System.Web.HttpRequest("", "http://127.0.0.1/", ""), new System.Web.HttpResponse(new Broken())), null, null);
+            var idle = new Requests.AsyncPokeRequest();
+            var broken = new Requests.AsyncPokeRequest(new System.Web.HttpContext(new System.Web.HttpRequest("", "http://127.0.0.1/", ""), new System.Web.HttpResponse(new Broken())), null, null);
             Assert.False(Scripting.ClientScriptSender.TrySendScript("a()", null, ref idle));
             Assert.False(Scripting.ClientScriptSender.TrySendScript("b()", null, ref broken));
             Assert.Equal("a()", idle.PendingScripts.ToString());

@@ -311,12 +311,12 @@ namespace IxriLin.Tests
         [Fact]
         public void DraftHandshakeRequestWritesCookieValues()
         {
-            var request = new ay.HttpRequest2("GET /p HTTP/1.1\r\nCookie: a=1; b=2\r\n\r\n");
+            var request = new WebSocketHandshake.HttpRequest2("GET /p HTTP/1.1\r\nCookie: a=1; b=2\r\n\r\n");
             string text = new WebSocketHandshake.HandshakeRequest(new ArraySegment<byte>(new byte[8]), request).ToString();
             Assert.Contains("\r\nCookie: a=1; b=2\r\n", text);
         }
 
-        private class Listener : Networking2.SocketListenerBase
+        private class Listener : Networking.SocketListenerBase
         {
             internal Listener() : base(HostFixture.Port + 20, System.Net.IPAddress.Loopback) { }
             internal override void AddContext(TcpClient client) => client.Close();

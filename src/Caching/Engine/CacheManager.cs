@@ -357,10 +357,10 @@ namespace Caching.Engine
 			}
 			catch (Exception)
 			{
-				lock (ag.FailureRegistry.disposeNeeded)
+				lock (Server.FailureRegistry.disposeNeeded)
 				{
 					// The qid of an object whose dispose failed is recorded for later handling.
-					ag.FailureRegistry.disposeNeeded.Add(qid);
+					Server.FailureRegistry.disposeNeeded.Add(qid);
 				}
 			}
 			return true;
@@ -420,9 +420,9 @@ namespace Caching.Engine
 				}
 				catch (Exception)
 				{
-					lock (ag.FailureRegistry.disposeNeeded)
+					lock (Server.FailureRegistry.disposeNeeded)
 					{
-						ag.FailureRegistry.disposeNeeded.Add(qid);
+						Server.FailureRegistry.disposeNeeded.Add(qid);
 					}
 				}
 			}

@@ -2,7 +2,7 @@ using Caching.Engine;
 using Comet.Runtime;
 using Licensing2;
 using Scripting;
-using Serialization2;
+using Serialization;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -92,7 +92,7 @@ namespace IxriLin.Comet
             return (XMLTransfer)new BinaryFormatter().Deserialize(new MemoryStream(Convert.FromBase64String(text)));
         }
 
-        private void OnMessage(ad.CallContext context)
+        private void OnMessage(Sockets.CallContext context)
         {
             try
             {

@@ -3,7 +3,7 @@ using System.Web;
 using System.Web.SessionState;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using aa;
+using Requests;
 using Comet.Runtime;
 
 namespace IxriLin.Comet

@@ -2,7 +2,7 @@ using System;
 using System.Web;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using aa;
+using Requests;
 using Comet.Runtime;
 
 namespace IxriLin.Comet

@@ -1,6 +1,6 @@
 using System.Net;
 
-namespace ad
+namespace Sockets
 {
     /// <summary>
     /// The state of one socket connection: its current frame (Frame), the events it raises and the
@@ -13,8 +13,8 @@ namespace ad
     internal class CallContext
     {
         internal EndPoint RemoteEndPoint;
-        internal ae.Heartbeat Frame;
-        internal ax.ProtocolVersion Protocol;
+        internal Framing.Heartbeat Frame;
+        internal WebSocketHandshake.ProtocolVersion Protocol;
         internal string ClientId;
         private readonly Models.WebSocketConnection connection;
         private Callbacks.ContextAction onConnect = c => { };
@@ -31,7 +31,7 @@ namespace ad
         /// <summary>
         /// The request that opened the connection; null until its first data has arrived.
         /// </summary>
-        internal ay.HttpRequest2 GetRequestInfo()
+        internal WebSocketHandshake.HttpRequest2 GetRequestInfo()
         {
             return this.connection.httpRequest;
         }
@@ -104,7 +104,7 @@ namespace ad
         /// Sends a frame: raw sends its payload as it is (a handshake), otherwise the frame is
         /// wrapped in the protocol's framing; close ends the connection after the send.
         /// </summary>
-        internal void SendFrame(ae.Heartbeat frame, bool raw, bool close)
+        internal void SendFrame(Framing.Heartbeat frame, bool raw, bool close)
         {
             this.connection.protocolOptions.SendFrame(frame, this.connection, raw, close);
         }
@@ -120,7 +120,7 @@ namespace ad
         /// </summary>
         internal void WriteBytes(byte[] data, bool raw, bool close)
         {
-            ae.Heartbeat frame = this.Frame != null ? this.Frame.Clone() : new Framing2.ZeroDelimitedFramer();
+            Framing.Heartbeat frame = this.Frame != null ? this.Frame.Clone() : new Framing.ZeroDelimitedFramer();
             frame.ReadFrame(data);
             this.SendFrame(frame, raw, close);
         }

@@ -1,4 +1,4 @@
-namespace z
+namespace Workers
 {
     /// <summary>
     /// A job the listener may own and stops with itself (CometListener.Dispatcher). Nothing in the

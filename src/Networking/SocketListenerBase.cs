@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using System.Threading;
 using IxriLin.Comet;
 
-namespace Networking2
+namespace Networking
 {
     /// <summary>
     /// Accepts TCP connections on one address and port and hands each accepted client to

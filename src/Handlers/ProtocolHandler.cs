@@ -2,7 +2,7 @@ using System;
 using System.Text;
 using System.Net.Sockets;
 
-namespace Handlers3
+namespace Handlers
 {
     internal class ProtocolHandler
     {
@@ -61,27 +61,27 @@ namespace Handlers3
             }
 
             //00Bb: default Investigate Client Protocol Type
-            context.httpRequest = new ay.HttpRequest2(var_full_request);
+            context.httpRequest = new WebSocketHandshake.HttpRequest2(var_full_request);
 
             //00Cc: Switch Protocol Method by Request Type
             switch (context.httpRequest.Protocol)
             {
-                case ax.ProtocolVersion.Http11: //protocol is HTTP 1.1 
-                    context.protocolOptions = WebSockets2.WebSocketHandler.GetInstance();
-                    context.SocketState.Frame = new Framing2.ZeroDelimitedFramer();
+                case WebSocketHandshake.ProtocolVersion.Http11: //protocol is HTTP 1.1 
+                    context.protocolOptions = WebSockets.WebSocketHandler.GetInstance();
+                    context.SocketState.Frame = new Framing.ZeroDelimitedFramer();
                     break;
-                case ax.ProtocolVersion.WebSocket: //protocol is a WebSocket
+                case WebSocketHandshake.ProtocolVersion.WebSocket: //protocol is a WebSocket
                     context.protocolOptions = Services.ServiceSingleton.GetInstance();
-                    context.SocketState.Frame = new af.WebSocketProtocol();
+                    context.SocketState.Frame = new Framing.WebSocketProtocol();
                     break;
                 // An unknown protocol is forced to Unsupported so the check below sends the
                 // refusal instead of using protocolOptions, which was never set for it.
                 default: // -Not supported protocol, close connection.
-                    context.httpRequest.Protocol = ax.ProtocolVersion.Unsupported;
+                    context.httpRequest.Protocol = WebSocketHandshake.ProtocolVersion.Unsupported;
                     break;
             }
 
-            if (context.httpRequest.Protocol != ax.ProtocolVersion.Unsupported)
+            if (context.httpRequest.Protocol != WebSocketHandshake.ProtocolVersion.Unsupported)
             {
                 context.protocolOptions.HandleRequest(context);
             }
@@ -91,7 +91,7 @@ namespace Handlers3
             }        
         }
 
-        internal void SendFrame(ae.Heartbeat response, Models.WebSocketConnection context, bool zero_copy_send = false, bool close_after_send = false)
+        internal void SendFrame(Framing.Heartbeat response, Models.WebSocketConnection context, bool zero_copy_send = false, bool close_after_send = false)
         {
             if (context.isActive == true)
             {

@@ -1,7 +1,7 @@
-using Handlers3;
+using Handlers;
 using Framing;
 
-namespace WebSockets2
+namespace WebSockets
 {
     sealed internal class WebSocketHandler : FramedProtocolHandler
     {

@@ -1,4 +1,4 @@
-namespace af
+namespace Framing
 {
     using System;
     using System.Collections.Generic;
@@ -7,7 +7,7 @@ namespace af
     /// RFC 6455 frame. Received payloads are unmasked and gathered across reads until the
     /// message's final frame is complete; frames are written unmasked, as FrameCodec builds them.
     /// </summary>
-    internal class WebSocketProtocol : ae.Heartbeat
+    internal class WebSocketProtocol : Framing.Heartbeat
     {
         internal enum OpCode { Continuation = 0, Text = 1, Binary = 2, Close = 8, Ping = 9, Pong = 10 }
 
@@ -20,7 +20,7 @@ namespace af
         {
         }
 
-        internal override ae.Heartbeat Clone()
+        internal override Framing.Heartbeat Clone()
         {
             return new WebSocketProtocol();
         }

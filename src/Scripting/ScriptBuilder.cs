@@ -1,13 +1,13 @@
 using System;
 using System.Runtime.CompilerServices;
-using aa;
+using Requests;
 using Comet.Runtime;
 using IxriLin.Comet;
 using IxriLin.Internal;
 using Licensing;
 using Licensing2;
 
-namespace ac
+namespace Scripting
 {
     /// <summary>
     /// Builds the script text sent to a client: the client page, the connect script, and the

@@ -1,4 +1,4 @@
-namespace ax
+namespace WebSocketHandshake
 {
     /// <summary>
     /// What a socket connection's first request asks for: Http11 takes the older key1/key2 draft

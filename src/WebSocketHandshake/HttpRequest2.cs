@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 
-namespace ay
+namespace WebSocketHandshake
 {
     /// <summary>
     /// The request line, headers and cookies of a raw HTTP request (or response) text. Anything
@@ -10,7 +10,7 @@ namespace ay
     /// </summary>
     internal class HttpRequest2
     {
-        internal ax.ProtocolVersion Protocol;
+        internal WebSocketHandshake.ProtocolVersion Protocol;
         internal string Path;
         internal HttpCookieCollection Cookies;
         private readonly Dictionary<string, string> headers;
@@ -48,11 +48,11 @@ namespace ay
             if (requestLine.Length == 3 && requestLine[2] == "HTTP/1.1")
             {
                 this.Path = requestLine[1];
-                this.Protocol = this.GetHeader("Sec-WebSocket-Version") != null ? ax.ProtocolVersion.WebSocket : ax.ProtocolVersion.Http11;
+                this.Protocol = this.GetHeader("Sec-WebSocket-Version") != null ? WebSocketHandshake.ProtocolVersion.WebSocket : WebSocketHandshake.ProtocolVersion.Http11;
             }
             else
             {
-                this.Protocol = ax.ProtocolVersion.Unsupported;
+                this.Protocol = WebSocketHandshake.ProtocolVersion.Unsupported;
             }
         }
 

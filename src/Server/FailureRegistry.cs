@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using Caching.Engine;
 using IxriLin.Caching;
 
-namespace ag
+namespace Server
 {
     /// <summary>
     /// The server objects of each client, kept in CacheManager under clientId + DecryptString(19352) + key.

@@ -1,4 +1,4 @@
-namespace Messaging2 {
+namespace Messaging {
 
 	/// <summary>
 	/// The message arrives as a plain string; any parsing is left to the callback.

@@ -1,4 +1,4 @@
-namespace Serialization2
+namespace Serialization
 {
     using System.Runtime.CompilerServices;
     using System.Runtime.Serialization;

@@ -1,4 +1,4 @@
-namespace ae
+namespace Framing
 {
     using System;
     using System.Collections.Generic;
@@ -11,7 +11,7 @@ namespace ae
     {
         /// <summary>
         /// Text, Binary, Close, Ping and Pong carry the RFC 6455 opcode values, so a frame's kind
-        /// casts to and from af.WebSocketProtocol.OpCode. Text also marks a complete message
+        /// casts to and from WebSocketProtocol.OpCode. Text also marks a complete message
         /// (ResetPending clears such a frame before the next read); Open marks one still arriving.
         /// </summary>
         internal enum ConnectionState { Open = 0, Text = 1, Binary = 2, Close = 8, Ping = 9, Pong = 10 }

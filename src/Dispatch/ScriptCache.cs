@@ -6,7 +6,7 @@ using Caching.Engine;
 using Hashing;
 using Licensing;
 
-namespace az
+namespace Dispatch
 {
     internal static class ScriptCache
     {

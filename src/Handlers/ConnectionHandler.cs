@@ -1,4 +1,4 @@
-namespace Handlers2
+namespace Handlers
 {
 	/// <summary>
 	/// Base handler for handshake checks. Expected origin and key are static, so they are shared by

@@ -6,7 +6,7 @@ using System.Web.SessionState;
 using Comet.Runtime;
 using Hashing;
 
-namespace aa
+namespace Requests
 {
     /// <summary>
     /// One client request (an HTTP request, a socket poll or a request relayed by another node)
@@ -45,7 +45,7 @@ namespace aa
         internal bool IsChunked;
         /// <summary>Its messages have been dispatched.</summary>
         internal bool Dispatched;
-        internal ad.CallContext SocketContext;
+        internal Sockets.CallContext SocketContext;
         /// <summary>Shard of the client id; -1 while there is no client id.</summary>
         internal int PoolIndex = -1;
         internal CometRuntime.ResponseMode Mode = CometRuntime.ResponseMode.Waiting;
@@ -73,7 +73,7 @@ namespace aa
             state = extraData;
         }
 
-        internal AsyncPokeRequest(ad.CallContext context, AsyncCallback cb, object extraData)
+        internal AsyncPokeRequest(Sockets.CallContext context, AsyncCallback cb, object extraData)
         {
             SocketContext = context;
             callback = cb;

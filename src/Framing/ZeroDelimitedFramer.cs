@@ -1,11 +1,11 @@
-namespace Framing2
+namespace Framing
 {
     using IxriLin.Comet;
     using System;
     using System.Collections.Generic;
     using System.Runtime.CompilerServices;
 
-    internal class ZeroDelimitedFramer : ae.Heartbeat
+    internal class ZeroDelimitedFramer : Framing.Heartbeat
     {
         #region Fields
         internal const byte StartMarker = 0x00;
@@ -13,7 +13,7 @@ namespace Framing2
         #endregion
 
         #region Methods
-        [MethodImpl(MethodImplOptions.NoInlining)] internal override ae.Heartbeat Clone()
+        [MethodImpl(MethodImplOptions.NoInlining)] internal override Framing.Heartbeat Clone()
         {
             return new ZeroDelimitedFramer();
         }
