@@ -70,20 +70,20 @@ namespace Messaging
                     CometWorker.Groups.Send(message.parameters[0].ToString(), message.parameters[1].ToString(), false);
                     break;
                 case Tasks.SendMessage:
-                    string id = message.parameters[0].ToString();
-                    string arg = message.parameters[1].ToString();
-                    string groupId = message.parameters[2].ToString();
-                    string cback = "";
+                    string clientId = message.parameters[0].ToString();
+                    string uniqueId = message.parameters[1].ToString();
+                    string messages = message.parameters[2].ToString();
+                    string sessionId = "";
                     // The callback parameter may be null; an empty string is used in that case.
                     if (message.parameters[3] != null)
                     {
-                        cback = message.parameters[3].ToString();
+                        sessionId = message.parameters[3].ToString();
                     }
                     AsyncPokeRequest listener = new AsyncPokeRequest();
-                    listener.SetClientId(id);
-                    listener.UniqueId = arg;
-                    listener.SessionId = cback;
-                    ClientScriptSender.FinishContext(ref listener, ref groupId);
+                    listener.SetClientId(clientId);
+                    listener.UniqueId = uniqueId;
+                    listener.SessionId = sessionId;
+                    ClientScriptSender.FinishContext(ref listener, ref messages);
                     break;
                 case Tasks.Tick:
                     // A Tick from the relay sets the heartbeat that the monitor thread compares to
@@ -91,41 +91,41 @@ namespace Messaging
                     ConnectionManager.HeartbeatCounter = (long)message.parameters[0];
                     break;
                 case Tasks.SendToClient:
-                    string uniqueId = message.parameters[0].ToString();
-                    string statement = message.parameters[1].ToString();
-                    ClientScriptSender.SendThrottledScript(ref uniqueId, ref statement);
+                    string targetClientId = message.parameters[0].ToString();
+                    string script = message.parameters[1].ToString();
+                    ClientScriptSender.SendThrottledScript(ref targetClientId, ref script);
                     break;
                 case Tasks.SendMessageOrigin:
                     // Parameter 0 is the shard index into PendingEntries; it must be below the
                     // scaled shard count.
-                    int thread = Convert.ToInt32(message.parameters[0]);
-                    string id3 = message.parameters[1].ToString();
-                    string arg3 = message.parameters[2].ToString();
-                    string msg3 = message.parameters[3].ToString();
-                    string owner3 = message.parameters[4].ToString();
+                    int shard = Convert.ToInt32(message.parameters[0]);
+                    string originClientId = message.parameters[1].ToString();
+                    string originUniqueId = message.parameters[2].ToString();
+                    string content = message.parameters[3].ToString();
+                    string origin = message.parameters[4].ToString();
                     CometRuntime.ResponseMode mode = (CometRuntime.ResponseMode)Convert.ToInt16(message.parameters[5]);
                     // The shard's pending dictionary is locked because polling threads read and
                     // clear it concurrently.
-                    Monitor.Enter(ServerState.PendingEntries[thread]); // enter the locked area
+                    Monitor.Enter(ServerState.PendingEntries[shard]); // enter the locked area
                     try
                     {
-                        // A pending entry keyed by id plus argument means a listener is still
+                        // A pending entry keyed by client id plus unique id means a listener is still
                         // waiting here, so the message is appended to it; otherwise it is sent on
                         // directly.
-                        if (ServerState.PendingEntries[thread].ContainsKey(id3 + arg3))
+                        if (ServerState.PendingEntries[shard].ContainsKey(originClientId + originUniqueId))
                         {
-                            ServerState.PendingEntries[thread][id3 + arg3].Content += msg3;
+                            ServerState.PendingEntries[shard][originClientId + originUniqueId].Content += content;
                             // The latest message's mode wins for the combined content.
-                            ServerState.PendingEntries[thread][id3 + arg3].Channel = mode;
+                            ServerState.PendingEntries[shard][originClientId + originUniqueId].Channel = mode;
                         }
                         else
                         {
-                            ClientOperations.SendCubeMessage(owner3, id3, msg3);
+                            ClientOperations.SendCubeMessage(origin, originClientId, content);
                         }
                     }
                     finally
                     {
-                        Monitor.Exit(ServerState.PendingEntries[thread]); // exit the locked area
+                        Monitor.Exit(ServerState.PendingEntries[shard]); // exit the locked area
                     }
                     break;
                 case Tasks.Listener:

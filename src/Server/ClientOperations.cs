@@ -60,7 +60,7 @@ namespace Server
             if (CometSettings.CubeHost != null)
             {
                 Message m = new Message();
-                m.task = 4;
+                m.task = (int)Tasks.Listener;
                 m.serverId = request.TargetNode;
                 m.parameters.Add(request.GetClientId());
                 m.parameters.Add(request.IsDesktop);
@@ -96,13 +96,13 @@ namespace Server
 
         // [IxriLin Version 2.2.0.5]
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void SendCubeMessage(string serverId, string fileName, string userTag)
+        internal static void SendCubeMessage(string serverId, string clientId, string script)
         {
-            Workers.PollingWorker.Log("InternalCubeStart() fileName: " + fileName + " | remoteClient: " + userTag);
+            Workers.PollingWorker.Log("InternalCubeStart() fileName: " + clientId + " | remoteClient: " + script);
             Message m = new Message();
-            m.task = 6;
-            m.parameters.Add(fileName);
-            m.parameters.Add(userTag);
+            m.task = (int)Tasks.SendToClient;
+            m.parameters.Add(clientId);
+            m.parameters.Add(script);
             m.serverId = serverId;
             ClientConnection.ConnectionManager.Enqueue(ref m);
         }
@@ -125,7 +125,7 @@ namespace Server
             request.IsChunked = Comet.Runtime.CometRuntime.ResolveChunkedMode(ref request);
             Workers.PollingWorker.Log("SendInternalRequest() Request: " + request.GetClientId() + " | code: " + code);
             Message m = new Message();
-            m.task = 1;
+            m.task = (int)Tasks.SendMessage;
             m.serverId = request.TargetNode;
             m.parameters.Add(request.GetClientId());
             m.parameters.Add(request.UniqueId);
@@ -150,7 +150,7 @@ namespace Server
             m.parameters.Add(Comet.Runtime.CometRuntime.GetEncodedIpAddress());
             m.parameters.Add((int)request.Mode);
             m.serverId = request.RelayNode;
-            m.task = 5;
+            m.task = (int)Tasks.SendMessageOrigin;
             ClientConnection.ConnectionManager.Enqueue(ref m);
         }
 
