@@ -14,7 +14,7 @@ namespace CacheLogging {
         /// Log lines are grouped under the key "clid.source" in the bucket chosen from clid. A
         /// negative bucket index drops the line.
         /// </summary>
-        internal static void AppendLog(string clid, string source, string s) {
+        internal static void AppendLog(string clid, string source, string line) {
             int index = KeyHashing.GetBucketIndex(clid);
             if (index >= 0) {
                 lock (ServerState.GroupMembers[index]) {
@@ -23,14 +23,14 @@ namespace CacheLogging {
                         // registration.
                         ServerState.GroupMembers[index].Add(clid + "." + source, new System.Collections.Generic.List<string>());
                     }
-                    ServerState.GroupMembers[index][clid + "." + source].Add(DateTime.Now.ToLongTimeString() + ": " + s);
+                    ServerState.GroupMembers[index][clid + "." + source].Add(DateTime.Now.ToLongTimeString() + ": " + line);
                 }
             }
         }
 
         internal static void ExportLog(string fname, bool clean) {
             System.IO.StreamWriter myFile = null;
-            bool iccs = CometSettings.LogClientScripts;
+            bool savedLogClientScripts = CometSettings.LogClientScripts;
             try {
                 // The file is overwritten, not appended to.
                 myFile = new System.IO.StreamWriter(fname, false, CometSettings.SerializationEncoding);
@@ -43,18 +43,18 @@ namespace CacheLogging {
                     //repeat for every path.
                     for (i = 0; i < CacheManager.GetScaledShardCount(); i++) {
                         lock (ServerState.GroupMembers[i])
-                        foreach (string r in ServerState.GroupMembers[i].Keys) {
+                        foreach (string key in ServerState.GroupMembers[i].Keys) {
                             // The part before the first dot is the client ID. The part after it is
                             // the source, which is passed to ScriptBuilder.WrapForClient.
-                            string[] x = r.Split(new char[] { '.' });
+                            string[] keyParts = key.Split(new char[] { '.' });
                             myFile.WriteLine("Script stream in unification line: ");
-                            myFile.WriteLine("Code generated for cuid (client unique id): " + x[0]);
+                            myFile.WriteLine("Code generated for cuid (client unique id): " + keyParts[0]);
                             myFile.WriteLine("Code:");
-                            foreach (string c in ServerState.GroupMembers[i][r]) {
-                                string c2 = c;
-                                if (c.Contains("script>") || c.Contains("\"script\""))
-                                    c2 = ScriptBuilder.WrapForClient(x[1], c2, true);
-                                myFile.WriteLine(c2);
+                            foreach (string line in ServerState.GroupMembers[i][key]) {
+                                string outputLine = line;
+                                if (line.Contains("script>") || line.Contains("\"script\""))
+                                    outputLine = ScriptBuilder.WrapForClient(keyParts[1], outputLine, true);
+                                myFile.WriteLine(outputLine);
                             }
                         }
                     }
@@ -67,11 +67,11 @@ namespace CacheLogging {
                         }
                     }
                 }
-                CometSettings.LogClientScripts = iccs;
+                CometSettings.LogClientScripts = savedLogClientScripts;
                 myFile.Close();
             } catch (Exception e) {
                 // The setting is restored and the file closed also when writing fails.
-                CometSettings.LogClientScripts = iccs;
+                CometSettings.LogClientScripts = savedLogClientScripts;
                 if (myFile != null)
                     myFile.Close();
                 // The original exception is replaced by one that carries only its message.
@@ -93,11 +93,11 @@ namespace CacheLogging {
                     if (!ServerState.GroupMembers[index].ContainsKey(id)) {
                         // Iterates over a copy of the keys, because removing entries while
                         // enumerating the live key collection would throw.
-                        foreach (string r in new System.Collections.Generic.List<string>(ServerState.GroupMembers[index].Keys)) {
-                            if (r.StartsWith(id + ".")) {
-                                ServerState.GroupMembers[index][r].Clear();
+                        foreach (string key in new System.Collections.Generic.List<string>(ServerState.GroupMembers[index].Keys)) {
+                            if (key.StartsWith(id + ".")) {
+                                ServerState.GroupMembers[index][key].Clear();
                                 if (clean)
-                                    ServerState.GroupMembers[index].Remove(r);
+                                    ServerState.GroupMembers[index].Remove(key);
                             }
                         }
                     }
@@ -120,23 +120,23 @@ namespace CacheLogging {
             if (index >= 0) {
                 lock (ServerState.GroupMembers[index]) {
                     if (!ServerState.GroupMembers[index].ContainsKey(id)) {                        
-                        System.Collections.Generic.List<string> allr = new System.Collections.Generic.List<string>();
-                        foreach (string r in ServerState.GroupMembers[index].Keys) {
-                            if (r.StartsWith(id + ".")) {
-                                string[] lls = ServerState.GroupMembers[index][r].ToArray();
-                                string[] sl = r.Split(new char[] { '.' });
-                                for (int i = 0; i < lls.Length; i++) {
-                                    string c = lls[i];
+                        System.Collections.Generic.List<string> allLines = new System.Collections.Generic.List<string>();
+                        foreach (string key in ServerState.GroupMembers[index].Keys) {
+                            if (key.StartsWith(id + ".")) {
+                                string[] keyLines = ServerState.GroupMembers[index][key].ToArray();
+                                string[] keyParts = key.Split(new char[] { '.' });
+                                for (int i = 0; i < keyLines.Length; i++) {
+                                    string line = keyLines[i];
                                     // Script-looking lines are passed through ScriptBuilder.WrapForClient with the
                                     // source part of the key, the same way as in ExportLog.
-                                    if (c.Contains("script>") || c.Contains("\"script\""))
-                                        c = ScriptBuilder.WrapForClient(sl[1], c, true);
-                                    lls[i] = c;
+                                    if (line.Contains("script>") || line.Contains("\"script\""))
+                                        line = ScriptBuilder.WrapForClient(keyParts[1], line, true);
+                                    keyLines[i] = line;
                                 }
-                                allr.AddRange(lls);
+                                allLines.AddRange(keyLines);
                             }
                         }
-                        lines = allr.ToArray();
+                        lines = allLines.ToArray();
                     }
                     else {
                         lines = ServerState.GroupMembers[index][id].ToArray();
@@ -151,19 +151,19 @@ namespace CacheLogging {
         /// Cache removal callback. Only expirations unregister the client; every other removal
         /// reason is ignored.
         /// </summary>
-        internal static void OnItemRemoved(string k, object v, CachedItemRemovedReason r) {
-            if (r == CachedItemRemovedReason.Expired) {
-                if (v == null)
-                    v = "empty";
+        internal static void OnItemRemoved(string key, object value, CachedItemRemovedReason reason) {
+            if (reason == CachedItemRemovedReason.Expired) {
+                if (value == null)
+                    value = "empty";
                 // The key is the client ID followed by the suffix TryRegisterClient stores it
                 // under; only the part before the suffix is used as the client ID.
-                string[] s = k.Split(new string[] { Licensing2.NativeHelper.DecryptString(17382) }, StringSplitOptions.None);
-                k = s[0];
+                string[] keyParts = key.Split(new string[] { Licensing2.NativeHelper.DecryptString(17382) }, StringSplitOptions.None);
+                key = keyParts[0];
                 // A null value has already become "empty". A value of "ok" or a blank value is
                 // reported as "upstream".
-                if (v.ToString() == "ok" || v.ToString().Trim() == string.Empty)
-                    v = "upstream";
-                CometRuntime.UnregisterClient(k, v.ToString());
+                if (value.ToString() == "ok" || value.ToString().Trim() == string.Empty)
+                    value = "upstream";
+                CometRuntime.UnregisterClient(key, value.ToString());
             }
         }
     }

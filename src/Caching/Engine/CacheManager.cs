@@ -197,7 +197,7 @@ namespace Caching.Engine
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private static void OnUnhandledException(object o, UnhandledExceptionEventArgs e)
+		private static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
 		{
 			// The exception object is cast to Exception without a check.
 			WriteLog("Alert: Application has been terminated by force!..."+Environment.NewLine+((Exception)e.ExceptionObject).StackTrace);
@@ -257,11 +257,11 @@ namespace Caching.Engine
 						fstrm.Close();
 					}
 				}
-				catch(Exception Ex)
+				catch(Exception ex)
 				{
 					// A failed write is reported only to an attached debugger; it is never thrown
 					// to the caller.
-					if(Debugger.IsAttached)Debugger.Log(1,string.Empty,"ERROR WHILE WRITING FATAL LOGS! "+Ex.Message+"!!! STOPPING!");					
+					if(Debugger.IsAttached)Debugger.Log(1,string.Empty,"ERROR WHILE WRITING FATAL LOGS! "+ex.Message+"!!! STOPPING!");					
 				}
 			}
 		}
@@ -269,11 +269,11 @@ namespace Caching.Engine
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void SetCachePath(String path)
 		{
-			String tPath=path.Trim();
+			String trimmedPath=path.Trim();
 			// Callers may pass a path with or without a trailing slash; one slash is always added
 			// when it is missing.
-			if(!tPath.EndsWith("/")){tPath+="/";}
-			cachePath=tPath;
+			if(!trimmedPath.EndsWith("/")){trimmedPath+="/";}
+			cachePath=trimmedPath;
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -331,12 +331,12 @@ namespace Caching.Engine
 			var cacheSub=Hashing.KeyHashing.GetBucketIndex(qid);
 			lock(keyIndexes[cacheSub])
 			{
-				List<string> make_list;
-				keyIndexes[cacheSub].TryGetValue(qid,out make_list);
-				if(make_list==null)return false;
+				List<string> ccids;
+				keyIndexes[cacheSub].TryGetValue(qid,out ccids);
+				if(ccids==null)return false;
 				// Only ccids recorded in the index are removed, so an unknown pair returns false
 				// and touches no cache entry.
-				if(!make_list.Remove(ccid))return false;
+				if(!ccids.Remove(ccid))return false;
 			}
 			Object obj;
 			// The entry is removed without the removed-item callback, so it is disposed here
@@ -372,14 +372,14 @@ namespace Caching.Engine
 			var cacheSub=Hashing.KeyHashing.GetBucketIndex(qid);
 			lock(keyIndexes[cacheSub])
 			{
-				keyIndexes[cacheSub].TryGetValue(qid,out List<string> query_result);
-				if(query_result!=null)
+				keyIndexes[cacheSub].TryGetValue(qid,out List<string> ccids);
+				if(ccids!=null)
 				{
-					foreach(var id in query_result)
+					foreach(var ccid in ccids)
 					{
 						// Despite the method name, this only refreshes the sliding expiry of each
 						// entry; nothing is removed.
-						caches[cacheSub].RefreshSliding(qid+Licensing2.NativeHelper.DecryptString(19352)+id);
+						caches[cacheSub].RefreshSliding(qid+Licensing2.NativeHelper.DecryptString(19352)+ccid);
 					}
 				}
 			}
@@ -388,23 +388,23 @@ namespace Caching.Engine
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void RemoveKey(string qid)
 		{
-			string[] query_result = null;
+			string[] ccids = null;
 			var cacheSub=Hashing.KeyHashing.GetBucketIndex(qid);
 			lock(keyIndexes[cacheSub])
 			{
-				keyIndexes[cacheSub].TryGetValue(qid,out List<string> query_result2);
-				if (query_result2 != null)
+				keyIndexes[cacheSub].TryGetValue(qid,out List<string> indexedCcids);
+				if (indexedCcids != null)
 				{
 					// The ccids are copied inside the lock so that disposal can run outside it.
-					query_result = query_result2.ToArray();
+					ccids = indexedCcids.ToArray();
 				}
 				keyIndexes[cacheSub].Remove(qid);
 			}
-			if (query_result == null)
+			if (ccids == null)
 			{
 				return;
 			}
-			foreach (string ccid in query_result)
+			foreach (string ccid in ccids)
 			{
 				try
 				{
@@ -434,23 +434,23 @@ namespace Caching.Engine
 			if (reason == CachedItemRemovedReason.Expired)
 			{
 				// The key has the form qid, DecryptString(19352), ccid, so the first part is the qid.
-				string[] array = key.Split(new string[] { Licensing2.NativeHelper.DecryptString(19352) }, StringSplitOptions.None);
-				string text = array[0];
-				var cacheSub=Hashing.KeyHashing.GetBucketIndex(text);
-				bool flag = false;
+				string[] keyParts = key.Split(new string[] { Licensing2.NativeHelper.DecryptString(19352) }, StringSplitOptions.None);
+				string qid = keyParts[0];
+				var cacheSub=Hashing.KeyHashing.GetBucketIndex(qid);
+				bool indexed = false;
 				lock(keyIndexes[cacheSub])
 				{
 					// Only expiry of a qid that is still indexed leads to a forced dispose;
 					// explicit removals use RemoveNoEvent and never reach this path.
-					if (keyIndexes[cacheSub].ContainsKey(text))
+					if (keyIndexes[cacheSub].ContainsKey(qid))
 					{
-						flag = true;
+						indexed = true;
 					}
 				}
-				if (flag)
+				if (indexed)
 				{
-					if(CometSettings.LogClientScripts)CacheLogging.CacheLogger.AppendLog(text, "FORCED DISPOSE ON DIFFERENT THREAD", "OBJECT WAS NOT DISPOSED BY ITS CREATOR THREAD. " + Environment.NewLine + "IT WAS DISPOSED BY SYSTEM CACHING MECHANISM BECAUSE EXPIREATION TIMEOUT OF OBJECT WAS EXPIRED. " + Environment.NewLine + "THIS POSSIBLY CAUSES CACHED DEVELOPER RESOURCES NOT BEING DISPOSED PROPERLY. " + Environment.NewLine + "PUT beginSpan(IxriLin.ScopeDebuggingState) AT THE BEGENNING, AND endSpan(IxriLin.ScopeDebuggingState) AT THE FINAL TO GET DISPOSE INFO.");
-					Comet.Runtime.CometRuntime.TryRegisterClient(text, "FORCE_DISPOSE");
+					if(CometSettings.LogClientScripts)CacheLogging.CacheLogger.AppendLog(qid, "FORCED DISPOSE ON DIFFERENT THREAD", "OBJECT WAS NOT DISPOSED BY ITS CREATOR THREAD. " + Environment.NewLine + "IT WAS DISPOSED BY SYSTEM CACHING MECHANISM BECAUSE EXPIREATION TIMEOUT OF OBJECT WAS EXPIRED. " + Environment.NewLine + "THIS POSSIBLY CAUSES CACHED DEVELOPER RESOURCES NOT BEING DISPOSED PROPERLY. " + Environment.NewLine + "PUT beginSpan(IxriLin.ScopeDebuggingState) AT THE BEGENNING, AND endSpan(IxriLin.ScopeDebuggingState) AT THE FINAL TO GET DISPOSE INFO.");
+					Comet.Runtime.CometRuntime.TryRegisterClient(qid, "FORCE_DISPOSE");
 				}
 			}
 		}

@@ -90,7 +90,7 @@ namespace IxriLin.Caching
         public PCache()
         {
             items = new Dictionary<string, PBox>();
-            partitionIndex = (int)(Interlocked.Add(ref partitionCounter, 1L) % (long)CacheManager.GetScaledShardCount());
+            partitionIndex = (int)(Interlocked.Add(ref partitionCounter, 1L) % CacheManager.GetScaledShardCount());
             List<Dictionary<string, PCache>> list;
             Monitor.Enter(list = partitions);
             try
@@ -143,19 +143,19 @@ namespace IxriLin.Caching
             Thread.Sleep(1);
             for (int i = 0; i < CacheManager.GetScaledShardCount(); i++)
             {
-                string[] array;
-                Dictionary<string, PCache> dictionary;
-                Monitor.Enter(dictionary = partitions[i]);
+                string[] cacheIds;
+                Dictionary<string, PCache> keysPartition;
+                Monitor.Enter(keysPartition = partitions[i]);
                 try
                 {
-                    array = new string[partitions[i].Keys.Count];
-                    partitions[i].Keys.CopyTo(array, 0);
+                    cacheIds = new string[partitions[i].Keys.Count];
+                    partitions[i].Keys.CopyTo(cacheIds, 0);
                 }
                 finally
                 {
-                    Monitor.Exit(dictionary);
+                    Monitor.Exit(keysPartition);
                 }
-                for (int j = 0; j < array.Length; j++)
+                for (int j = 0; j < cacheIds.Length; j++)
                 {
                     if (ClientScriptSender.IsSuspended)
                     {
@@ -169,15 +169,15 @@ namespace IxriLin.Caching
                         return;
                     }
                     PCache pCache;
-                    Dictionary<string, PCache> dictionary2;
-                    Monitor.Enter(dictionary2 = partitions[i]);
+                    Dictionary<string, PCache> lookupPartition;
+                    Monitor.Enter(lookupPartition = partitions[i]);
                     try
                     {
-                        partitions[i].TryGetValue(array[j], out pCache);
+                        partitions[i].TryGetValue(cacheIds[j], out pCache);
                     }
                     finally
                     {
-                        Monitor.Exit(dictionary2);
+                        Monitor.Exit(lookupPartition);
                     }
                     if (pCache != null)
                     {
@@ -197,15 +197,15 @@ namespace IxriLin.Caching
                                 return;
                             }
                             PBox pBox;
-                            Dictionary<string, PBox> dictionary3;
-                            Monitor.Enter(dictionary3 = pCache.items);
+                            Dictionary<string, PBox> cacheItems;
+                            Monitor.Enter(cacheItems = pCache.items);
                             try
                             {
                                 pCache.items.TryGetValue(key, out pBox);
                             }
                             finally
                             {
-                                Monitor.Exit(dictionary3);
+                                Monitor.Exit(cacheItems);
                             }
                             if (pBox != null && pCache.ExpireItem(key, ref pBox, false))
                             {
@@ -221,16 +221,16 @@ namespace IxriLin.Caching
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         internal bool ExpireItem(string key, ref PBox box, bool refresh)
         {
-            bool flag = false;
-            object obj = null;
-            PBox pBox;
-            Monitor.Enter(pBox = box);
+            bool expired = false;
+            object expiredValue = null;
+            PBox lockedBox;
+            Monitor.Enter(lockedBox = box);
             try
             {
                 if (box.AbsoluteExpiration != PCache.NoAbsoluteExpiration && box.AbsoluteExpiration <= DateTime.Now)
                 {
-                    obj = box.StoredObject;
-                    flag = true;
+                    expiredValue = box.StoredObject;
+                    expired = true;
                 }
                 if (refresh && box.SlidingExpiration != PCache.NoSlidingExpiration)
                 {
@@ -239,9 +239,9 @@ namespace IxriLin.Caching
             }
             finally
             {
-                Monitor.Exit(pBox);
+                Monitor.Exit(lockedBox);
             }
-            if (!flag)
+            if (!expired)
             {
                 return false;
             }
@@ -259,7 +259,7 @@ namespace IxriLin.Caching
             {
                 foreach (CachedItemRemovedCallback callback in OnItemRemoved.GetInvocationList())
                 {
-                    callback.BeginInvoke(key, obj, CachedItemRemovedReason.Expired, null, null);
+                    callback.BeginInvoke(key, expiredValue, CachedItemRemovedReason.Expired, null, null);
                 }
             }
             return true;
@@ -269,7 +269,7 @@ namespace IxriLin.Caching
         public object Remove(string key)
         {
             PBox pBox;
-            object obj = null;
+            object removedValue = null;
             Dictionary<string, PBox> dictionary;
             Monitor.Enter(dictionary = items);
             try
@@ -277,7 +277,7 @@ namespace IxriLin.Caching
                 items.TryGetValue(key, out pBox);
                 if (pBox != null)
                 {
-                    obj = pBox.StoredObject;
+                    removedValue = pBox.StoredObject;
                     items.Remove(key);
                 }
             }
@@ -296,7 +296,7 @@ namespace IxriLin.Caching
                     callback.BeginInvoke(key, pBox.StoredObject, CachedItemRemovedReason.Removed, null, null);
                 }
             }
-            return obj;
+            return removedValue;
         }
 
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
@@ -358,10 +358,10 @@ namespace IxriLin.Caching
                 {
                     throw new Exception(NativeHelper.DecryptString(29506));
                 }
-                PBox pBox2 = new PBox();
-                pBox2.SlidingExpiration = slidingExpiration;
-                pBox2.AbsoluteExpiration = absoluteExpiration;
-                pBox = pBox2;
+                PBox newBox = new PBox();
+                newBox.SlidingExpiration = slidingExpiration;
+                newBox.AbsoluteExpiration = absoluteExpiration;
+                pBox = newBox;
                 if (slidingExpiration != PCache.NoSlidingExpiration)
                 {
                     pBox.AbsoluteExpiration = DateTime.Now.Add(slidingExpiration);
@@ -379,7 +379,7 @@ namespace IxriLin.Caching
         public void BackupCache(out byte[] backupData, bool encrypted)
         {
             Backup backup = new Backup();
-            foreach (string text in GetKeys())
+            foreach (string key in GetKeys())
             {
                 // One look-up under the store's lock gives the value and its expiration from the
                 // same entry; an expired item is dropped without refreshing the sliding ones.
@@ -388,37 +388,37 @@ namespace IxriLin.Caching
                 Monitor.Enter(dictionary = items);
                 try
                 {
-                    items.TryGetValue(text, out pBox);
+                    items.TryGetValue(key, out pBox);
                 }
                 finally
                 {
                     Monitor.Exit(dictionary);
                 }
-                if (pBox == null || ExpireItem(text, ref pBox, false))
+                if (pBox == null || ExpireItem(key, ref pBox, false))
                 {
                     continue;
                 }
-                object obj = pBox.StoredObject;
-                if (obj == null)
+                object value = pBox.StoredObject;
+                if (value == null)
                 {
                     continue;
                 }
-                PBox.PType = obj.GetType();
-                PBox obj2 = new PBox(obj, pBox);
-                byte[] array;
-                BinarySerializer.Serialize(out array, obj2);
-                backup.Caches.Add(text + NativeHelper.DecryptString(29588) + PBox.PType.AssemblyQualifiedName, array);
+                PBox.PType = value.GetType();
+                PBox entryBox = new PBox(value, pBox);
+                byte[] entryData;
+                BinarySerializer.Serialize(out entryData, entryBox);
+                backup.Caches.Add(key + NativeHelper.DecryptString(29588) + PBox.PType.AssemblyQualifiedName, entryData);
             }
-            long num;
-            backup.Caches.Add((num = DateTime.Now.ToFileTimeUtc()).ToString(), new byte[num % 40L + 2L]);
-            PBox<Backup> obj3 = new PBox<Backup>(backup);
-            BinarySerializer.Serialize(out backupData, obj3);
+            long fileTime;
+            backup.Caches.Add((fileTime = DateTime.Now.ToFileTimeUtc()).ToString(), new byte[fileTime % 40L + 2L]);
+            PBox<Backup> backupBox = new PBox<Backup>(backup);
+            BinarySerializer.Serialize(out backupData, backupBox);
             if (encrypted)
             {
-                int num2 = backupData.Length % 5;
+                int xorOffset = backupData.Length % 5;
                 for (int i = 12; i < backupData.Length; i++)
                 {
-                    backupData[i] = (byte)((int)backupData[i] ^ i % 10 + num2);
+                    backupData[i] = (byte)(backupData[i] ^ i % 10 + xorOffset);
                 }
             }
         }
@@ -426,47 +426,47 @@ namespace IxriLin.Caching
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         public void RestoreCache(byte[] backupData, bool isEncrypted)
         {
-            byte[] array;
+            byte[] data;
             if (isEncrypted)
             {
-                array = new byte[backupData.Length];
-                int num = array.Length % 5;
+                data = new byte[backupData.Length];
+                int xorOffset = data.Length % 5;
                 for (int i = 0; i < backupData.Length; i++)
                 {
                     if (i >= 12)
                     {
-                        array[i] = (byte)((int)backupData[i] ^ i % 10 + num);
+                        data[i] = (byte)(backupData[i] ^ i % 10 + xorOffset);
                     }
                     else
                     {
-                        array[i] = backupData[i];
+                        data[i] = backupData[i];
                     }
                 }
             }
             else
             {
-                array = backupData;
+                data = backupData;
             }
-            object obj = BinarySerializer.Deserialize(ref array);
-            PBox<Backup> obj2 = (PBox<Backup>)obj;
-            Backup backup = (Backup)obj2.StoredObject;
-            foreach (string text in backup.Caches.Keys)
+            object deserialized = BinarySerializer.Deserialize(ref data);
+            PBox<Backup> backupBox = (PBox<Backup>)deserialized;
+            Backup backup = (Backup)backupBox.StoredObject;
+            foreach (string entryKey in backup.Caches.Keys)
             {
-                string[] array2 = text.Split(new string[]
+                string[] keyParts = entryKey.Split(new string[]
                 {
                     NativeHelper.DecryptString(29588)
                 }, 2, StringSplitOptions.None);
-                if (array2.Length > 1)
+                if (keyParts.Length > 1)
                 {
-                    PBox.PType = Type.GetType(array2[1]);
-                    array = backup.Caches[text];
-                    obj = BinarySerializer.Deserialize(ref array);
+                    PBox.PType = Type.GetType(keyParts[1]);
+                    data = backup.Caches[entryKey];
+                    deserialized = BinarySerializer.Deserialize(ref data);
                     PBox pBox;
                     Dictionary<string, PBox> dictionary;
                     Monitor.Enter(dictionary = items);
                     try
                     {
-                        items.TryGetValue(array2[0], out pBox);
+                        items.TryGetValue(keyParts[0], out pBox);
                     }
                     finally
                     {
@@ -474,19 +474,19 @@ namespace IxriLin.Caching
                     }
                     if (pBox == null)
                     {
-                        Insert(array2[0], ((PBox)obj).StoredObject, ((PBox)obj).AbsoluteExpiration, ((PBox)obj).SlidingExpiration);
+                        Insert(keyParts[0], ((PBox)deserialized).StoredObject, ((PBox)deserialized).AbsoluteExpiration, ((PBox)deserialized).SlidingExpiration);
                     }
                     else
                     {
-                        PBox pBox2;
-                        Monitor.Enter(pBox2 = pBox);
+                        PBox lockedBox;
+                        Monitor.Enter(lockedBox = pBox);
                         try
                         {
-                            pBox.StoredObject = ((PBox)obj).StoredObject;
+                            pBox.StoredObject = ((PBox)deserialized).StoredObject;
                         }
                         finally
                         {
-                            Monitor.Exit(pBox2);
+                            Monitor.Exit(lockedBox);
                         }
                     }
                 }
@@ -536,8 +536,8 @@ namespace IxriLin.Caching
             {
                 return;
             }
-            PBox pBox2;
-            Monitor.Enter(pBox2 = pBox);
+            PBox lockedBox;
+            Monitor.Enter(lockedBox = pBox);
             try
             {
                 if (pBox.SlidingExpiration != PCache.NoSlidingExpiration)
@@ -547,7 +547,7 @@ namespace IxriLin.Caching
             }
             finally
             {
-                Monitor.Exit(pBox2);
+                Monitor.Exit(lockedBox);
             }
         }
 
@@ -618,8 +618,8 @@ namespace IxriLin.Caching
                 {
                     Monitor.Exit(dictionary);
                 }
-                PBox pBox2;
-                Monitor.Enter(pBox2 = pBox);
+                PBox lockedBox;
+                Monitor.Enter(lockedBox = pBox);
                 try
                 {
                     pBox.StoredObject = value;
@@ -630,7 +630,7 @@ namespace IxriLin.Caching
                 }
                 finally
                 {
-                    Monitor.Exit(pBox2);
+                    Monitor.Exit(lockedBox);
                 }
             }
         }
