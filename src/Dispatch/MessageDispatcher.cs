@@ -63,8 +63,8 @@ namespace Dispatch
         {
             // Worker n owns queues 2n and 2n+1; worker 1, for example, alternates between queues 2
             // and 3.
-            int variableblock = (int)a_thread_id * 2;
-            int variablefb = variableblock;
+            int firstQueue = (int)a_thread_id * 2;
+            int queue = firstQueue;
             while (true)
             {
                 if (Scripting.ClientScriptSender.IsSuspended)
@@ -74,64 +74,64 @@ namespace Dispatch
 
                 // Moving to the other queue first means both owned queues are visited on alternate
                 // passes.
-                variablefb++;
-                if (variablefb >= (variableblock + 2))
+                queue++;
+                if (queue >= (firstQueue + 2))
                 {
-                    variablefb = variableblock;
+                    queue = firstQueue;
                 }
 
-                Requests.AsyncPokeRequest[] var_outputs = null;
+                Requests.AsyncPokeRequest[] requests = null;
                 try
                 {
                     // The queue is copied and cleared in one locked step, so requests added by
                     // EnqueueMessage during processing wait for the next pass rather than being
                     // lost.
-                    lock (Runtime.ServerState.ListenersByIndex[variablefb])
+                    lock (Runtime.ServerState.ListenersByIndex[queue])
                     {
-                        var_outputs = Runtime.ServerState.ListenersByIndex[variablefb].ToArray();
-                        Runtime.ServerState.ListenersByIndex[variablefb].Clear();
+                        requests = Runtime.ServerState.ListenersByIndex[queue].ToArray();
+                        Runtime.ServerState.ListenersByIndex[queue].Clear();
                     }
                 }
                 catch { }
 
-                if (var_outputs != null)
+                if (requests != null)
                 {
-                    for (int output_index = 0; output_index < var_outputs.Length; output_index++)
+                    for (int output_index = 0; output_index < requests.Length; output_index++)
                     {
                         if (Scripting.ClientScriptSender.IsSuspended)
                         {
                             break;
                         }
 
-                        Requests.AsyncPokeRequest openedfull_CS_object = var_outputs[output_index];
+                        Requests.AsyncPokeRequest request = requests[output_index];
                         // An empty Messages marks a connection request; anything else is treated as a
                         // batch of messages.
-                        if (openedfull_CS_object.Messages == string.Empty)
+                        if (request.Messages == string.Empty)
                         {
-                            if (openedfull_CS_object.Context != null || openedfull_CS_object.SocketContext != null)
+                            if (request.Context != null || request.SocketContext != null)
                             {
-                                Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16356)), openedfull_CS_object.Session);
-                                Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16374)), openedfull_CS_object.SessionId);
+                                Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16356)), request.Session);
+                                Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16374)), request.SessionId);
 
-                                Comet.Runtime.CometRuntime.ProcessConnectionRequest(openedfull_CS_object.SerializedArguments, ref openedfull_CS_object);
-                                string sockId = openedfull_CS_object.GetClientId();
-                                if (EventRouting.EventRouter.hasHandlers && openedfull_CS_object.EventHandlerName != "")
+                                Comet.Runtime.CometRuntime.ProcessConnectionRequest(request.SerializedArguments, ref request);
+                                string sockId = request.GetClientId();
+                                if (EventRouting.EventRouter.hasHandlers && request.EventHandlerName != "")
                                 {
-                                    EventRouting.EventRouter.RaiseClientCreated(ref sockId, ref openedfull_CS_object.EventHandlerName);
+                                    EventRouting.EventRouter.RaiseClientCreated(ref sockId, ref request.EventHandlerName);
                                 }
                                 else if (IxriLin.Comet.CometWorker.ClientCreatedHandler != null)
                                 {
-                                    IxriLin.Comet.CometWorker.ClientCreatedHandler.Invoke(openedfull_CS_object.GetClientId());
+                                    IxriLin.Comet.CometWorker.ClientCreatedHandler.Invoke(request.GetClientId());
                                 }
                             }
-                            openedfull_CS_object.SetAsCompleted();
+                            request.SetAsCompleted();
                         }
                         else
                         {
                             // Messages are separated by double quotes, and only the newest
                             // SenderQueueSize of them are kept; with 10 parts and a size of 4,
                             // processing starts at index 6.
-                            var messages = openedfull_CS_object.Messages.Split('\"');
+                            var messages = request.Messages.Split('\"');
                             int messageIdx = 0;
                             if (messages.Length > IxriLin.Comet.CometSettings.SenderQueueSize)
                             {
@@ -139,30 +139,30 @@ namespace Dispatch
                             }
                             while (messageIdx < messages.Length)
                             {
-                                string var_message = messages[messageIdx];
+                                string message = messages[messageIdx];
                                 // Suspension ends the worker at once, even partway through a
                                 // batch.
                                 if (Scripting.ClientScriptSender.IsSuspended)
                                 {
                                     return;
                                 }
-                                if (var_message.IndexOf(openedfull_CS_object.GetClientId() + Licensing2.NativeHelper.DecryptString(16396)) >= 0)
+                                if (message.IndexOf(request.GetClientId() + Licensing2.NativeHelper.DecryptString(16396)) >= 0)
                                 {
-                                    Comet.Runtime.CometRuntime.TryRegisterClient(openedfull_CS_object.GetClientId(), openedfull_CS_object.UniqueId);
+                                    Comet.Runtime.CometRuntime.TryRegisterClient(request.GetClientId(), request.UniqueId);
                                 }
                                 else
                                 {
-                                    string var_data = Scripting.ScriptBuilder.WrapForClient(openedfull_CS_object.UniqueId, var_message, true);
-                                    Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16414)), openedfull_CS_object.Session);
-                                    Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16432)), openedfull_CS_object.SessionId);
-                                    string sockId = openedfull_CS_object.GetClientId(); 
-                                    DispatchScript(ref sockId, ref var_data, openedfull_CS_object.UniqueId);
+                                    string data = Scripting.ScriptBuilder.WrapForClient(request.UniqueId, message, true);
+                                    Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16414)), request.Session);
+                                    Thread.SetData(Thread.GetNamedDataSlot(Licensing2.NativeHelper.DecryptString(16432)), request.SessionId);
+                                    string sockId = request.GetClientId(); 
+                                    DispatchScript(ref sockId, ref data, request.UniqueId);
                                 }
                                 messageIdx++;
                             }
                             // The request is flagged only after every kept message in the batch
                             // has been handled.
-                            openedfull_CS_object.Dispatched = true;
+                            request.Dispatched = true;
                         }
                     }
                 }
@@ -175,21 +175,21 @@ namespace Dispatch
         /// A request with PoolIndex of -1 is given a new client id when it has none, and PoolIndex is read again
         /// afterwards so the request lands in the queue picked for that id.
         /// </summary>
-        internal static void EnqueueMessage(ref Requests.AsyncPokeRequest openedfull_CS_object)
+        internal static void EnqueueMessage(ref Requests.AsyncPokeRequest request)
         {
-            int cid = openedfull_CS_object.PoolIndex;
-            if (cid == -1)
+            int poolIndex = request.PoolIndex;
+            if (poolIndex == -1)
             {
-                if (string.IsNullOrEmpty(openedfull_CS_object.GetClientId()))
+                if (string.IsNullOrEmpty(request.GetClientId()))
                 {
-                    openedfull_CS_object.SetClientId(Comet.Runtime.CometRuntime.GenerateClientId(openedfull_CS_object.UniqueId));
+                    request.SetClientId(Comet.Runtime.CometRuntime.GenerateClientId(request.UniqueId));
                 }
-                cid = openedfull_CS_object.PoolIndex;
+                poolIndex = request.PoolIndex;
             }
 
-            lock (Runtime.ServerState.ListenersByIndex[cid])
+            lock (Runtime.ServerState.ListenersByIndex[poolIndex])
             {
-                Runtime.ServerState.ListenersByIndex[cid].Add(openedfull_CS_object);
+                Runtime.ServerState.ListenersByIndex[poolIndex].Add(request);
             }
         }
     }

@@ -18,11 +18,11 @@ namespace Dispatch
         /// when the object or method is missing or the call fails.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static string Invoke(string c)
+        internal static string Invoke(string call)
         {
             try
             {
-                string[] parts = c.Split('|');
+                string[] parts = call.Split('|');
                 object target = CacheManager.caches[KeyHashing.GetBucketIndex(parts[0])].Get(parts[0] + Licensing2.NativeHelper.DecryptString(19352) + parts[1]);
                 if (target == null)
                 {

@@ -59,10 +59,10 @@ namespace IxriLin
 			jsonData.Append("[");
 			var is_first = true;
 			var is_valueType=false;
-			var tpe=parameter.GetType();
+			var arrayType=parameter.GetType();
 			// Elements of these primitive array types are written with plain ToString, which skips
 			// the per-element type dispatch.
-			if (tpe == typeof(byte[]) || tpe == typeof(int[]) || tpe == typeof(double[]) || tpe == typeof(decimal[]) || tpe == typeof(float[]) || tpe == typeof(long[]))
+			if (arrayType == typeof(byte[]) || arrayType == typeof(int[]) || arrayType == typeof(double[]) || arrayType == typeof(decimal[]) || arrayType == typeof(float[]) || arrayType == typeof(long[]))
 			{
 				is_valueType = true;
 			}
@@ -304,29 +304,29 @@ namespace IxriLin
 		/// <summary>
 		/// Formats system class to javascript class.
 		/// </summary>
-		/// <param name="t">Type of the object.</param>
-		/// <param name="o">System object to format.</param>
+		/// <param name="type">Type of the object.</param>
+		/// <param name="value">System object to format.</param>
 		/// <returns>JSON</returns>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static string GenericTo(Type t, object o)
+		internal static string GenericTo(Type type, object value)
 		{
-			if (t == null) return string.Empty;
-			if (t.FullName == null) return string.Empty;
+			if (type == null) return string.Empty;
+			if (type.FullName == null) return string.Empty;
 			// Nullable types give an empty string, and the callers then leave the member out.
-			if (t.FullName.Contains("Nullable")) return string.Empty;
-			Type[] targs = t.GetGenericArguments();
+			if (type.FullName.Contains("Nullable")) return string.Empty;
+			Type[] typeArgs = type.GetGenericArguments();
 			string jsonData = string.Empty;
-			if (o != null)
+			if (value != null)
 			{
-				Type ot = o.GetType();
-				if (targs.Length == 1)
+				Type valueType = value.GetType();
+				if (typeArgs.Length == 1)
 				{
 					// A collection with one type argument is serialized through its ToArray
 					// method; without one it becomes "[]".
-					var item = ot.GetMethod("ToArray");
-					if (item != null)
+					var toArrayMethod = valueType.GetMethod("ToArray");
+					if (toArrayMethod != null)
 					{
-						object arr = item.Invoke(o, null);
+						object arr = toArrayMethod.Invoke(value, null);
 						jsonData += ArrayTo((Array)arr);
 					}
 					else
@@ -338,24 +338,24 @@ namespace IxriLin
 				{
 					jsonData += "[";
 					
-					var keysProp=ot.GetProperty("Keys");
-					var valsProp=ot.GetProperty("Values");
+					var keysProp=valueType.GetProperty("Keys");
+					var valsProp=valueType.GetProperty("Values");
 					if (keysProp != null && valsProp != null)
 					{
-						object keysObj = keysProp.GetValue(o, null);
-						object valsObj = valsProp.GetValue(o, null);
+						object keysObj = keysProp.GetValue(value, null);
+						object valsObj = valsProp.GetValue(value, null);
 						
 						// Keys and values are copied into typed arrays of the same Count, so the
 						// same index pairs each key with its value.
-						var cnt = (int)(keysObj.GetType().GetProperty("Count").GetValue(keysObj, null));
-						Array keysArr = Array.CreateInstance(targs[0], cnt);
-						MethodInfo m = keysObj.GetType().GetMethod("CopyTo");
-						m.Invoke(keysObj, new object[] { keysArr, 0 });
+						var count = (int)(keysObj.GetType().GetProperty("Count").GetValue(keysObj, null));
+						Array keysArr = Array.CreateInstance(typeArgs[0], count);
+						MethodInfo copyToMethod = keysObj.GetType().GetMethod("CopyTo");
+						copyToMethod.Invoke(keysObj, new object[] { keysArr, 0 });
 						
-						cnt = (int) (valsObj.GetType().GetProperty("Count").GetValue(valsObj, null));
-						Array valsArr = Array.CreateInstance(targs[1],cnt);
-						m=valsObj.GetType().GetMethod("CopyTo");
-						m.Invoke(valsObj,new object[]{valsArr,0});
+						count = (int) (valsObj.GetType().GetProperty("Count").GetValue(valsObj, null));
+						Array valsArr = Array.CreateInstance(typeArgs[1],count);
+						copyToMethod=valsObj.GetType().GetMethod("CopyTo");
+						copyToMethod.Invoke(valsObj,new object[]{valsArr,0});
 						
 						for(var i=0;i<keysArr.Length;i++)
 						{
@@ -377,7 +377,7 @@ namespace IxriLin
 			}
 			else
 			{
-				if (targs.Length == 1)
+				if (typeArgs.Length == 1)
 				{
 					jsonData = "[]";
 				}

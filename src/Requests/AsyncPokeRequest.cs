@@ -85,8 +85,8 @@ namespace Requests
         {
             if (Context != null)
                 return Context.Request.QueryString[name] ?? Context.Request.Form[name];
-            int q = Url == null ? -1 : Url.IndexOf('?');
-            return q < 0 ? null : HttpUtility.ParseQueryString(Url.Substring(q + 1))[name];
+            int queryStart = Url == null ? -1 : Url.IndexOf('?');
+            return queryStart < 0 ? null : HttpUtility.ParseQueryString(Url.Substring(queryStart + 1))[name];
         }
 
         /// <summary>Sets the messages to dispatch.</summary>

@@ -109,10 +109,10 @@ namespace Runtime
             // the thread argument; background threads do not keep the process alive.
             for (int i = 0; i < CacheManager.GetShardCount(); i++)
             {
-                System.Threading.Thread t = new System.Threading.Thread(PollingWorker.RunLoop);
-                t.IsBackground = true;
-                PollingWorker.Threads.Add(t);
-                t.Start(i);
+                System.Threading.Thread thread = new System.Threading.Thread(PollingWorker.RunLoop);
+                thread.IsBackground = true;
+                PollingWorker.Threads.Add(thread);
+                thread.Start(i);
             }
         }
         /// <summary>

@@ -29,9 +29,9 @@ namespace Scripting
         /// Connect script with a module: the connect script followed by the module's own code.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static string BuildModuleConnectScript(string clientId, string handlerLoc, string id, ref ModuleDefiner md, string joint, ref AsyncPokeRequest o)
+        internal static string BuildModuleConnectScript(string clientId, string handlerLoc, string id, ref ModuleDefiner md, string joint, ref AsyncPokeRequest request)
         {
-            return BuildConnectScript(clientId, handlerLoc, id, true, joint, o.IsDesktop, o.UniqueId) + md.Code.ToString();
+            return BuildConnectScript(clientId, handlerLoc, id, true, joint, request.IsDesktop, request.UniqueId) + md.Code.ToString();
         }
 
         /// <summary>

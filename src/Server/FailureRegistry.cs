@@ -25,9 +25,9 @@ namespace Server
         /// connected, so the objects stored next start from an empty set.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void RemoveObjects(string c)
+        internal static void RemoveObjects(string clientId)
         {
-            CacheManager.RemoveKey(c);
+            CacheManager.RemoveKey(clientId);
         }
 
         /// <summary>
