@@ -87,7 +87,7 @@ namespace Caching.Engine
 				// be assigned before this call.
 				Initialize();
 			}
-			IxriLin.Comet.CometSettings.ShutdownQuietly();
+			IxriLin.Comet.CometSettings.LoadHandlersQuietly();
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]

@@ -445,7 +445,7 @@ namespace IxriLin.Comet
 		#region Internal Methods
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-		internal static void ShutdownQuietly()
+		internal static void LoadHandlersQuietly()
 		{
 			// Any failure is swallowed so the caller always continues.
 			try { EventRouting.EventRouter.LoadHandlers(); }
@@ -488,28 +488,28 @@ namespace IxriLin.Comet
 			if(!String.IsNullOrEmpty(clientSocketSetting))
 				CometSettings.ClientSocketAddress = clientSocketSetting;
 			
-			int intValue;
+			int cubeSocketPort;
 			// A value that fails to parse leaves the default of -1. No range is checked, so any
 			// int is accepted.
-			if(!String.IsNullOrEmpty(cubeSocketPortSetting) && Int32.TryParse(cubeSocketPortSetting, out intValue))
-				CometSettings.CubeSocketPortNumber = intValue;
+			if(!String.IsNullOrEmpty(cubeSocketPortSetting) && Int32.TryParse(cubeSocketPortSetting, out cubeSocketPort))
+				CometSettings.CubeSocketPortNumber = cubeSocketPort;
             
-			System.Net.IPAddress nullValue;
-			if(!String.IsNullOrEmpty(cubeSocketIpSetting) && System.Net.IPAddress.TryParse(cubeSocketIpSetting, out nullValue))
-				CometSettings.CubeSocketAddress = nullValue;
+			System.Net.IPAddress cubeSocketAddress;
+			if(!String.IsNullOrEmpty(cubeSocketIpSetting) && System.Net.IPAddress.TryParse(cubeSocketIpSetting, out cubeSocketAddress))
+				CometSettings.CubeSocketAddress = cubeSocketAddress;
             
-			int intValue2;
+			int socketPort;
 			// The port is stored in the field directly, bypassing the SocketPort setter and its
 			// connect. The address below goes through the SocketServerIP setter, so the port must
 			// be assigned first for that setter to see a valid port and connect.
-			if(!String.IsNullOrEmpty(socketPortSetting) && Int32.TryParse(socketPortSetting, out intValue2))
-				CometSettings.SocketPortNumber = intValue2;
+			if(!String.IsNullOrEmpty(socketPortSetting) && Int32.TryParse(socketPortSetting, out socketPort))
+				CometSettings.SocketPortNumber = socketPort;
             
-			System.Net.IPAddress nullValue2;
+			System.Net.IPAddress socketAddress;
 			// Assigning through the property can call Connect during the type initializer when the
 			// port is in range.
-			if(!String.IsNullOrEmpty(socketServerSetting) && System.Net.IPAddress.TryParse(socketServerSetting, out nullValue2))
-				CometSettings.SocketServerIP = nullValue2;
+			if(!String.IsNullOrEmpty(socketServerSetting) && System.Net.IPAddress.TryParse(socketServerSetting, out socketAddress))
+				CometSettings.SocketServerIP = socketAddress;
             
 			// Goes through the property, so an already connected client is updated as well.
 			if(!String.IsNullOrEmpty(socketOriginSetting))
