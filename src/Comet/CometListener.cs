@@ -58,7 +58,7 @@ namespace Comet
 
             internal void SendPolicy(TcpClient client)
             {
-                string policy = "<?xml version=\"1.0\"?><cross-domain-policy><allow-access-from domain=\"*\" to-ports=\"" + this.listener.get_ListenPort() + "\" /></cross-domain-policy>\0";
+                string policy = "<?xml version=\"1.0\"?><cross-domain-policy><allow-access-from domain=\"*\" to-ports=\"" + this.listener.GetListenPort() + "\" /></cross-domain-policy>\0";
                 client.Client.Send(System.Text.Encoding.UTF8.GetBytes(policy));
                 client.Close();
             }

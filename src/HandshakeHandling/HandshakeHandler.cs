@@ -45,7 +45,7 @@ namespace HandshakeHandling
                     {
                         // The Host header must match the expected key plus a separator plus the
                         // server's port exactly.
-                        if (status.Host != Handlers.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(16880) + context.server.get_ListenPort().ToString())
+                        if (status.Host != Handlers.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(16880) + context.server.GetListenPort().ToString())
                         {
                             return false;
                         }

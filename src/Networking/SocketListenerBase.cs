@@ -44,25 +44,25 @@ namespace Networking
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal int get_ListenPort()
+        internal int GetListenPort()
         {
             return listenPort;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal void set_ListenPort(int port)
+        internal void SetListenPort(int port)
         {
             listenPort = port;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal IPAddress get_BindAddress()
+        internal IPAddress GetBindAddress()
         {
             return bindAddress;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal void set_BindAddress(IPAddress address)
+        internal void SetBindAddress(IPAddress address)
         {
             bindAddress = address;
         }

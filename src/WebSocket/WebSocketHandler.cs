@@ -35,7 +35,7 @@ namespace WebSocket
 					// separator and the server's port.
 					if (Handlers.ConnectionHandler.GetExpectedKey() != string.Empty)
 					{
-						if (request.Host != Handlers.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(280) + connection.server.get_ListenPort().ToString())
+						if (request.Host != Handlers.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(280) + connection.server.GetListenPort().ToString())
 							return false;
 					}
 					WebSocketResponse.HandshakeResponse response = CreateResponse(request);
