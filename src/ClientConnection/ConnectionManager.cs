@@ -189,8 +189,8 @@ namespace ClientConnection
             }
             // The first three drops reconnect the same socket; after that a fresh client is built.
             // The counter resets on a successful connection.
-            long id = Interlocked.Increment(ref reConnectionCounter);
-            if (id > 3)
+            long reconnects = Interlocked.Increment(ref reConnectionCounter);
+            if (reconnects > 3)
             {
                 client = null;
                 ConnectToCube();
@@ -322,7 +322,7 @@ namespace ClientConnection
         /// </summary>
         private static void SendQueuedMessages()
         {
-            List<Message> q = new List<Message>();
+            List<Message> pack = new List<Message>();
             while (!ClientScriptSender.IsSuspended)
             {
                 Thread.Sleep(200);
@@ -338,16 +338,16 @@ namespace ClientConnection
                             msgArr = Queues[i].ToArray();
                             Queues[i].Clear();
                         }
-                        q.AddRange(msgArr);
+                        pack.AddRange(msgArr);
                     }
-                    if (q.Count > 0)
+                    if (pack.Count > 0)
                     {
                         bool sent = false;
                         try
                         {
                             if (client.IsConnected)
                             {
-                                client.SendAsync("CubePack", q);
+                                client.SendAsync("CubePack", pack);
                                 sent = true;
                                 PollingWorker.Log("IxriLin-host.AliveChecker Thread.AliveCheck - Pack sent, AliveCheck of backend with CubeServers");
                             }
@@ -360,12 +360,12 @@ namespace ClientConnection
                             // put the messages back to be sent again
                             lock (Queues[0])
                             {
-                                Queues[0].InsertRange(0, q);
+                                Queues[0].InsertRange(0, pack);
                             }
                         }
                         // The buffer is reused across rounds, so it must be cleared after each
                         // attempt.
-                        q.Clear();
+                        pack.Clear();
                     }
                 }
             }

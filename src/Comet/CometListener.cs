@@ -26,10 +26,9 @@ namespace Comet
         internal static long RequestCounter;
         internal static Dictionary<int, System.Threading.Semaphore> SlotLocks;
 
-        internal CometListener(int c = 0, IPAddress o = null) : base(c, o)
+        internal CometListener(int port = 0, IPAddress address = null) : base(port, address)
         {
             Bootstrap.InliningGuard.Prime();
-            #region Instance Constructor
             // No-op defaults let the handlers be invoked without null checks.
             this.ConnectedHandler = context => { };
             this.ReceivedHandler = context => { };
@@ -40,7 +39,6 @@ namespace Comet
             this.contextRoot = string.Empty;
             this.contextName = string.Empty;
             this.Policy = new PolicyResponder(this);
-            #endregion
         }
 
         /// <summary>
@@ -94,8 +92,7 @@ namespace Comet
         {
             base.Stop();
             // The dispatcher is stopped once and cleared, so a second Stop skips it.
-            bool hasDispatcher = this.Dispatcher != null;
-            if (hasDispatcher)
+            if (this.Dispatcher != null)
             {
                 this.Dispatcher.Stop();
                 this.Dispatcher = null;
@@ -104,7 +101,6 @@ namespace Comet
         static CometListener()
         {
             Bootstrap.InliningGuard.Prime();
-            #region Static Constructor
             CometListener.WorkerThreads = new List<Thread>();
             CometListener.ClientSlots = new List<List<Models.WebSocketConnection>>();
             CometListener.RequestCounter = 0L;
@@ -125,16 +121,14 @@ namespace Comet
 				CometListener.WorkerThreads[j].IsBackground = true;
 				CometListener.WorkerThreads[j].Start(j);
 			}
-            #endregion
         }
-        internal override void AddContext(System.Net.Sockets.TcpClient c)
+        internal override void AddContext(System.Net.Sockets.TcpClient client)
         {
             long count = Interlocked.Increment(ref CometListener.RequestCounter);
             // Resets the counter at 100000 so it stays small. Between the increment and the reset,
             // another thread may also have incremented, and that increment is lost; this only
             // shifts the round-robin position.
-            bool overflow = count >= 100000L;
-            if (overflow)
+            if (count >= 100000L)
             {
                 count = 0L;
                 Interlocked.Exchange(ref CometListener.RequestCounter, 0L);
@@ -142,7 +136,7 @@ namespace Comet
             // Maps the running counter onto a slot, so connections spread round-robin. With 4
             // shards, counts 1, 2, 3, 4 go to slots 1, 2, 3, 0.
             int slot = (int)count % CometListener.shardCount;
-            Models.WebSocketConnection connection = new Models.WebSocketConnection(this, c);
+            Models.WebSocketConnection connection = new Models.WebSocketConnection(this, client);
             connection.SocketState.RemoteEndPoint = connection.tcpClient.Client.RemoteEndPoint;
             connection.SocketState.SetConnectedHandler(this.ConnectedHandler);
             connection.SocketState.SetOpenedHandler(this.ReceivedHandler);
@@ -162,14 +156,13 @@ namespace Comet
                 System.Threading.Monitor.Exit(slotList);
             }
         }
-        internal static void PollLoop(object c)
+        internal static void PollLoop(object workerIndex)
         {
             // The idle limit sits 20 seconds under ListenerTimeout. If that leaves less than 20
             // seconds, it is 5 seconds under instead. Example: 60000 gives 40000, and 30000 gives
             // 25000.
             int timeout = IxriLin.Comet.CometSettings.ListenerTimeout - 20000;
-            bool tooShort = timeout < 20000;
-            if (tooShort)
+            if (timeout < 20000)
             {
                 timeout = IxriLin.Comet.CometSettings.ListenerTimeout - 5000;
             }
@@ -190,14 +183,14 @@ namespace Comet
                 {
                     System.Threading.Monitor.Exit(slotQueue);
                 }
-                Models.WebSocketConnection[] array;
+                Models.WebSocketConnection[] snapshot;
                 List<Models.WebSocketConnection> slotList = CometListener.ClientSlots[slot];
                 try
                 {
                     System.Threading.Monitor.Enter(slotList);
                     // Copies the slot under its lock, so AddContext can append while the scan runs
                     // without the lock being held.
-                    array = CometListener.ClientSlots[slot].ToArray();
+                    snapshot = CometListener.ClientSlots[slot].ToArray();
                 }
                 finally
                 {
@@ -205,20 +198,17 @@ namespace Comet
                 }
                 int removed = 0;
                 int i = 0;
-                while (i < array.Length)
+                while (i < snapshot.Length)
                 {
-                    bool suspended = Scripting.ClientScriptSender.IsSuspended;
-                    if (suspended)
+                    if (Scripting.ClientScriptSender.IsSuspended)
                     {
                         return;
                     }
-                    Models.WebSocketConnection connection = array[i];
+                    Models.WebSocketConnection connection = snapshot[i];
                     bool drop = false;
-                    bool active = connection.isActive;
-                    if (active)
+                    if (connection.isActive)
                     {
-                        bool hasData = connection.tcpClient.Available >= 1;
-                        if (hasData)
+                        if (connection.tcpClient.Available >= 1)
                         {
                             try
                             {
@@ -230,8 +220,7 @@ namespace Comet
                                 // flight. If the wait gives up after 5 seconds, a Release is
                                 // attempted and its exception ignored, and the read is started
                                 // anyway.
-                                bool timedOut = !CometListener.SlotLocks[slot].WaitOne(5000);
-                                if (timedOut)
+                                if (!CometListener.SlotLocks[slot].WaitOne(5000))
                                 {
                                     try
                                     {
@@ -261,22 +250,18 @@ namespace Comet
                     {
                         drop = true;
                     }
-                    bool stopping = Scripting.ClientScriptSender.IsSuspended;
-                    if (stopping)
+                    if (Scripting.ClientScriptSender.IsSuspended)
                     {
                         break;
                     }
                     try
                     {
-                        bool keep = !drop;
-                        if (keep)
+                        if (!drop)
                         {
-                            TimeSpan timeSpan = DateTime.Now - connection.lastActivity;
-                            bool idle = timeSpan.TotalMilliseconds > (double)timeout;
-                            if (idle)
+                            TimeSpan idleTime = DateTime.Now - connection.lastActivity;
+                            if (idleTime.TotalMilliseconds > timeout)
                             {
-                                bool hasRequest = connection.httpRequest != null;
-                                if (hasRequest)
+                                if (connection.httpRequest != null)
                                 {
                                     connection.SocketState.Write(Licensing2.NativeHelper.DecryptString(5386), false, false);
                                     // A connection with a request path is kept after the idle
@@ -285,11 +270,9 @@ namespace Comet
                                     // activity time is refreshed.
                                     drop = !CometListener.ShouldDisconnect(connection.httpRequest.Path);
                                 }
-                                bool close = drop;
-                                if (close)
+                                if (drop)
                                 {
-                                    bool connected = connection.tcpClient != null && connection.tcpClient.Connected;
-                                    if (connected)
+                                    if (connection.tcpClient != null && connection.tcpClient.Connected)
                                     {
                                         connection.tcpClient.Close();
                                     }
@@ -306,8 +289,7 @@ namespace Comet
                     catch
                     {
                     }
-                    bool remove = drop;
-                    if (remove)
+                    if (drop)
                     {
                         connection.Dispose();
                         List<Models.WebSocketConnection> removeList = CometListener.ClientSlots[slot];
@@ -329,8 +311,7 @@ namespace Comet
                     }
                     i++;
                 }
-                bool halted = Scripting.ClientScriptSender.IsSuspended;
-                if (halted)
+                if (Scripting.ClientScriptSender.IsSuspended)
                 {
                     break;
                 }
@@ -348,32 +329,28 @@ namespace Comet
                 System.Threading.Thread.Sleep(5);
             }
         }
-        internal static bool ShouldDisconnect(string c)
+        internal static bool ShouldDisconnect(string path)
         {
             // TouchClientStatus returns true for a client or instance it does not know, so this
             // returns true only for a known client instance, and PollLoop keeps just that socket. A
             // missing path, fewer than three '/'-separated parts or an empty name give false.
-            bool empty = string.IsNullOrEmpty(c);
-            if (empty)
+            if (string.IsNullOrEmpty(path))
             {
                 return false;
             }
-            string[] array = c.Split(new char[]
+            string[] parts = path.Split(new char[]
             {
                 '/'
             });
-            bool tooFewParts = array.Length < 3;
-            if (tooFewParts)
+            if (parts.Length < 3)
             {
                 return false;
             }
-            bool noName = array[1] == "";
-            if (noName)
+            if (parts[1] == "")
             {
                 return false;
             }
-            bool unknown = !Comet.Runtime.CometRuntime.TouchClientStatus(array[1], array[2]);
-            if (unknown)
+            if (!Comet.Runtime.CometRuntime.TouchClientStatus(parts[1], parts[2]))
             {
                 return true;
             }
@@ -384,19 +361,17 @@ namespace Comet
         /// socket is treated as zero bytes, and the connection is then marked inactive, so the next
         /// scan drops it.
         /// </summary>
-        internal void OnReceiveComplete(System.IAsyncResult c)
+        internal void OnReceiveComplete(System.IAsyncResult result)
         {
-            Models.WebSocketConnection connection = (Models.WebSocketConnection)c.AsyncState;
+            Models.WebSocketConnection connection = (Models.WebSocketConnection)result.AsyncState;
             connection.ResetPending();
             try
             {
-                bool hasClient = connection.tcpClient != null;
-                if (hasClient)
+                if (connection.tcpClient != null)
                 {
-                    bool hasSocket = connection.tcpClient.Client != null;
-                    if (hasSocket)
+                    if (connection.tcpClient.Client != null)
                     {
-                        connection.pendingCount = connection.tcpClient.Client.EndReceive(c);
+                        connection.pendingCount = connection.tcpClient.Client.EndReceive(result);
                     }
                     else
                     {
@@ -414,8 +389,7 @@ namespace Comet
             }
             try
             {
-                bool received = connection.pendingCount > 0;
-                if (received)
+                if (connection.pendingCount > 0)
                 {
                     connection.protocolOptions.HandleRequest(connection);
                 }

@@ -38,7 +38,7 @@ namespace CometSessions {
 			PendingRequests;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void StartListener(object c) {
+        private static void StartListener(object state) {
             // Waits a second before starting the listener, so the whole Start call runs on a pool
             // thread after Connect has returned.
             Thread.Sleep(1000);
@@ -96,38 +96,38 @@ namespace CometSessions {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void ProcessPollRequest(Sockets.CallContext c)
+        internal static void ProcessPollRequest(Sockets.CallContext context)
         {
             // Requests without a received message are ignored and left open. The same goes for an
             // empty client id or a message that does not start with "H".
-            if (c.Frame == null) { return; }
+            if (context.Frame == null) { return; }
 
-            if (c.GetRequestInfo().Path == "") { c.Close(); return; }
-            string acf = c.GetRequestInfo().Path;
+            if (context.GetRequestInfo().Path == "") { context.Close(); return; }
+            string path = context.GetRequestInfo().Path;
 
             // The path is expected as "/clientId/handler[/lastId]". Index 0 is the empty segment
             // before the leading slash, so fewer than 3 parts means the path is malformed.
-            string[] parts = acf.Split('/');
+            string[] parts = path.Split('/');
 
-            if (parts.Length < 3) { c.Close(); return; }
+            if (parts.Length < 3) { context.Close(); return; }
 
             string clientId = parts[1];
             string handlerName = parts[2];
 
             if (string.IsNullOrEmpty(clientId)) { return; }
 
-            string httpproviderid = c.Frame.ToString();
+            string messages = context.Frame.ToString();
 
-            if (!httpproviderid.StartsWith("H")) { return; }
+            if (!messages.StartsWith("H")) { return; }
 
-            httpproviderid = httpproviderid.Substring(1);
+            messages = messages.Substring(1);
 
-            Requests.AsyncPokeRequest cli = new Requests.AsyncPokeRequest(c, null, null);
-            cli.IsSocketRequest = true;
-            cli.SetClientId(clientId);
-            cli.Messages = httpproviderid;
-            cli.UniqueId = handlerName;
-            cli.SetListening(true);
+            Requests.AsyncPokeRequest request = new Requests.AsyncPokeRequest(context, null, null);
+            request.IsSocketRequest = true;
+            request.SetClientId(clientId);
+            request.Messages = messages;
+            request.UniqueId = handlerName;
+            request.SetListening(true);
 
               // The encoded IP address is used as lastId when the path carries no fourth segment.
               string lastId = CometRuntime.GetEncodedIpAddress();
@@ -137,7 +137,7 @@ namespace CometSessions {
                 lastId = parts[3];
             }
 
-            CometRuntime.SendScriptResponse(ref cli, true, ref httpproviderid, lastId);
+            CometRuntime.SendScriptResponse(ref request, true, ref messages, lastId);
         }
 
         /// <summary>
@@ -145,13 +145,13 @@ namespace CometSessions {
         /// since deleted is false.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void RegisterPath(Sockets.CallContext c)
+        internal static void RegisterPath(Sockets.CallContext context)
         {
-            if (c.GetRequestInfo().Path == "") { return; }
+            if (context.GetRequestInfo().Path == "") { return; }
 
-            string acf = c.GetRequestInfo().Path;
+            string path = context.GetRequestInfo().Path;
 
-            string[] parts = acf.Split('/');
+            string[] parts = path.Split('/');
 
             if (parts.Length < 3) { return; }
 
@@ -172,15 +172,15 @@ namespace CometSessions {
 
             lock (CometClientManager.PendingRequests[hash])
             {
-                Dictionary<string, Sockets.CallContext> clients = null;
+                Dictionary<string, Sockets.CallContext> connections = null;
 
-                CometClientManager.PendingRequests[hash].TryGetValue(uniqueType, out clients);
+                CometClientManager.PendingRequests[hash].TryGetValue(uniqueType, out connections);
 
-                if (clients != null)
+                if (connections != null)
                 {
-                    if (clients.ContainsKey(uniqueName))
+                    if (connections.ContainsKey(uniqueName))
                     {
-                        Sockets.CallContext provider = clients[uniqueName];
+                        Sockets.CallContext connection = connections[uniqueName];
 
                         string msg = message;
 
@@ -188,7 +188,7 @@ namespace CometSessions {
 
                         // The write happens while the shard lock is held, so a slow connection
                         // holds up every client in that shard.
-                        provider.Write(msg, false, false);
+                        connection.Write(msg, false, false);
                     }
                 }
                 else { return false; }
@@ -206,21 +206,21 @@ namespace CometSessions {
 
             lock (CometClientManager.PendingRequests[hash])
             {
-                Dictionary<string, Sockets.CallContext> clients = null;
+                Dictionary<string, Sockets.CallContext> connections = null;
 
-                CometClientManager.PendingRequests[hash].TryGetValue(uniqueType, out clients);
+                CometClientManager.PendingRequests[hash].TryGetValue(uniqueType, out connections);
 
-                if (clients != null)
+                if (connections != null)
                 {
-                    foreach (string cl in clients.Keys)
+                    foreach (string handlerName in connections.Keys)
                     {
-                        Sockets.CallContext provider = clients[cl];
+                        Sockets.CallContext connection = connections[handlerName];
 
                         string msg = message;
 
-                        msg = Scripting.ScriptBuilder.WrapForClient(cl, msg, false);
+                        msg = Scripting.ScriptBuilder.WrapForClient(handlerName, msg, false);
 
-                        provider.Write(msg, false, false);
+                        connection.Write(msg, false, false);
                     }
                 }
                 else { return false; }
@@ -230,16 +230,16 @@ namespace CometSessions {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static void HandleSubscribe(Sockets.CallContext c)
+        internal static void HandleSubscribe(Sockets.CallContext context)
         {
-            if (c.GetRequestInfo().Path == "") { c.Close(); return; }
-            string acf = c.GetRequestInfo().Path;
+            if (context.GetRequestInfo().Path == "") { context.Close(); return; }
+            string path = context.GetRequestInfo().Path;
 
-            string[] parts = acf.Split('/');
+            string[] parts = path.Split('/');
 
             // Unlike the poll path, subscribing needs a fourth segment, and it must equal the
             // server's encoded IP address.
-            if (parts.Length < 4) { c.Close(); return; }
+            if (parts.Length < 4) { context.Close(); return; }
 
             string clientId = parts[1];
             string handlerName = parts[2];
@@ -252,48 +252,48 @@ namespace CometSessions {
 
             if (!char.IsDigit(clientId,4)) { return; }
 
-            if (parts[3] != CometRuntime.GetEncodedIpAddress()) { c.Close(); return; }
+            if (parts[3] != CometRuntime.GetEncodedIpAddress()) { context.Close(); return; }
 
-            Requests.AsyncPokeRequest cli = new Requests.AsyncPokeRequest();
-            cli.SetClientId(clientId);
+            Requests.AsyncPokeRequest request = new Requests.AsyncPokeRequest();
+            request.SetClientId(clientId);
 
-            c.ClientId = clientId;
+            context.ClientId = clientId;
             // The closed handler is set before the connection is stored, so a close calls
             // RegisterPath for the shard that owns this client.
-            c.SetClosedHandler(CometClientManager.ResponseHandlers[cli.PoolIndex]);
+            context.SetClosedHandler(CometClientManager.ResponseHandlers[request.PoolIndex]);
 
-            lock (CometClientManager.PendingRequests[cli.PoolIndex])
+            lock (CometClientManager.PendingRequests[request.PoolIndex])
             {
-                Dictionary<string, Dictionary<string, Sockets.CallContext>> listener = CometClientManager.PendingRequests[cli.PoolIndex];
+                Dictionary<string, Dictionary<string, Sockets.CallContext>> shard = CometClientManager.PendingRequests[request.PoolIndex];
 
-                if (listener.ContainsKey(clientId))
+                if (shard.ContainsKey(clientId))
                 {
-                    if (listener[clientId].ContainsKey(handlerName))
+                    if (shard[clientId].ContainsKey(handlerName))
                     {
                         // A newer subscription for the same client and handler replaces the older
                         // one. The older connection is not closed here, and its close no longer
                         // removes the mapping, which is now the newer one's.
-                        listener[clientId][handlerName].SetClosedHandler(old => { });
-                        listener[clientId][handlerName] = c;
+                        shard[clientId][handlerName].SetClosedHandler(old => { });
+                        shard[clientId][handlerName] = context;
                     }
                     else
                     {
-                        listener[clientId].Add(handlerName, c);
+                        shard[clientId].Add(handlerName, context);
                     }
                 }
                 else
                 {
-                    listener.Add(clientId, new Dictionary<string, Sockets.CallContext>());
+                    shard.Add(clientId, new Dictionary<string, Sockets.CallContext>());
 
-                    listener[clientId].Add(handlerName, c);
+                    shard[clientId].Add(handlerName, context);
                 }
             }
 
             string out_msg = null;
-            bool dereference = false;
+            bool chunkedModeOverflow = false;
             // Anything buffered while the client had no connection is flushed to all of its
             // handlers once the subscription is stored.
-            if (CacheBufferStore.TryReadEntry(ref cli, out out_msg, true, ref dereference) && out_msg != null)
+            if (CacheBufferStore.TryReadEntry(ref request, out out_msg, true, ref chunkedModeOverflow) && out_msg != null)
             {
                 CometClientManager.NotifyAllSubscribers(clientId, ref out_msg);
             }
@@ -329,14 +329,14 @@ namespace CometSessions {
             {
                 if (CometClientManager.PendingRequests[pool_index].ContainsKey(clientId))
                 {
-                    Sockets.CallContext listener = null;
+                    Sockets.CallContext connection = null;
 
-                    CometClientManager.PendingRequests[pool_index][clientId].TryGetValue(handlerName, out listener);
+                    CometClientManager.PendingRequests[pool_index][clientId].TryGetValue(handlerName, out connection);
 
-                    if (listener != null)
+                    if (connection != null)
                     {
 
-                        listener.Close();
+                        connection.Close();
 
                         // The entry is removed after it is closed, and an empty client map is
                         // dropped so that ContainsKey(clientId) means at least one connection is
@@ -376,12 +376,12 @@ namespace CometSessions {
 
                             if (dereference_all != null)
                             {
-                                foreach (Sockets.CallContext listener in dereference_all.Values)
+                                foreach (Sockets.CallContext connection in dereference_all.Values)
                                 {
-                                    try { listener.Write("slm", false, false); }
+                                    try { connection.Write("slm", false, false); }
                                     catch { }
 
-                                    listener.Close();
+                                    connection.Close();
 
                                 }
                             }
@@ -391,20 +391,20 @@ namespace CometSessions {
                         }
                         else
                         {
-                            Sockets.CallContext listener = null;
+                            Sockets.CallContext connection = null;
 
-                            CometClientManager.PendingRequests[pool_index][clientId].TryGetValue(handlerName, out listener);
+                            CometClientManager.PendingRequests[pool_index][clientId].TryGetValue(handlerName, out connection);
 
-                            remove_reference = listener!=null;
+                            remove_reference = connection!=null;
 
                             // When deleted is false the connection is already closing
                             // (closed-handler path), so only the mapping is removed.
                             if (deleted)
                             {
                                 
-                                    if (listener != null)
+                                    if (connection != null)
                                     {
-                                        listener.Close();
+                                        connection.Close();
                                     }
                             }
 
@@ -449,9 +449,9 @@ namespace CometSessions {
                         {
                             try
                             {
-                                DateTime lastloki = ServerState.ClientStatuses[pool][clientId].uniqueIds[handlerName].lastOperation;
+                                DateTime lastOperation = ServerState.ClientStatuses[pool][clientId].uniqueIds[handlerName].lastOperation;
 
-                                if ((DateTime.Now - lastloki).TotalMilliseconds < IxriLin.Comet.CometSettings.ConnectionLostTimeout)
+                                if ((DateTime.Now - lastOperation).TotalMilliseconds < IxriLin.Comet.CometSettings.ConnectionLostTimeout)
                                 { needToClearClient = false; }
                                 else
                                 {

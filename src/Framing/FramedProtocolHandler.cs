@@ -44,8 +44,8 @@ namespace Framing
                         response.SetState(Framing.Heartbeat.ConnectionState.Pong);
 
                         // The pong carries the ping's payload back to the client.
-                        List<ArraySegment<byte>> random_data = context.SocketState.Frame.UnwrapFrame();
-                        foreach (var data in random_data)
+                        List<ArraySegment<byte>> pingPayload = context.SocketState.Frame.UnwrapFrame();
+                        foreach (var data in pingPayload)
                         {
                             response.ReadFrame(data.Array, false);
                         }

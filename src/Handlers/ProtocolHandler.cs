@@ -50,10 +50,10 @@ namespace Handlers
         internal void ProcessHandshake(Models.WebSocketConnection context)
         {
             //00Aa: Handle Client Request
-            string var_full_request = System.Text.Encoding.UTF8.GetString(context.receiveBuffer, 0, context.pendingCount);
+            string requestText = System.Text.Encoding.UTF8.GetString(context.receiveBuffer, 0, context.pendingCount);
             // A request matching this fixed string goes to the server's own handler and the
             // connection is then marked inactive.
-            if (var_full_request == Licensing2.NativeHelper.DecryptString(16454))
+            if (requestText == Licensing2.NativeHelper.DecryptString(16454))
             {
                 context.server.Policy.SendPolicy(context.tcpClient);
                 context.MarkInactive();
@@ -61,7 +61,7 @@ namespace Handlers
             }
 
             //00Bb: default Investigate Client Protocol Type
-            context.httpRequest = new WebSocketHandshake.HttpRequest2(var_full_request);
+            context.httpRequest = new WebSocketHandshake.HttpRequest2(requestText);
 
             //00Cc: Switch Protocol Method by Request Type
             switch (context.httpRequest.Protocol)
@@ -95,10 +95,10 @@ namespace Handlers
         {
             if (context.isActive == true)
             {
-                AsyncCallback _cb = OnSendComplete;
+                AsyncCallback callback = OnSendComplete;
                 if (close_after_send)
                 {
-                    _cb = OnSendCompleteAndClose;
+                    callback = OnSendCompleteAndClose;
                 }
 
                 // The send waits at most 25 seconds for the connection's lock, and a connection
@@ -109,7 +109,7 @@ namespace Handlers
                     try
                     {
                         var send_data = zero_copy_send ? response.UnwrapFrame() : response.WrapFrame();
-                        context.tcpClient.Client.BeginSend(send_data, SocketFlags.None, _cb, context);
+                        context.tcpClient.Client.BeginSend(send_data, SocketFlags.None, callback, context);
                     }
                     catch
                     {

@@ -10,10 +10,10 @@ namespace HandshakeHandling
             // Requests of 8 bytes or fewer are rejected without being parsed.
             if (context.pendingCount > 8) //request bigger than 8 bytes
             {
-                //convert context request to http status
-                WebSockets.HandshakeRequest status = new WebSockets.HandshakeRequest(context.httpRequest);
-                //check if this status was valid
-                if (status.IsValid())
+                //convert context request to http request
+                WebSockets.HandshakeRequest request = new WebSockets.HandshakeRequest(context.httpRequest);
+                //check if this request was valid
+                if (request.IsValid())
                 {
                     // When a license key is set, the expected origin is replaced by a fixed value
                     // before the checks below.
@@ -27,13 +27,13 @@ namespace HandshakeHandling
                     {
                         if (Handlers.ConnectionHandler.GetExpectedOrigin() == Licensing2.NativeHelper.DecryptString(16628))
                         {
-                            if (!status.Protocol.StartsWith(Licensing2.NativeHelper.DecryptString(16650)) && status.Protocol != Licensing2.NativeHelper.DecryptString(16688))
+                            if (!request.Protocol.StartsWith(Licensing2.NativeHelper.DecryptString(16650)) && request.Protocol != Licensing2.NativeHelper.DecryptString(16688))
                             {
                                 IxriLin.Comet.CometWorker.AddLog(Licensing2.NativeHelper.DecryptString(16724));
                                 return false;
                             }
                         }
-                        else if (status.Protocol != Licensing2.NativeHelper.DecryptString(16862) + Handlers.ConnectionHandler.GetExpectedOrigin())
+                        else if (request.Protocol != Licensing2.NativeHelper.DecryptString(16862) + Handlers.ConnectionHandler.GetExpectedOrigin())
                         {
                             return false;
                         }
@@ -45,17 +45,17 @@ namespace HandshakeHandling
                     {
                         // The Host header must match the expected key plus a separator plus the
                         // server's port exactly.
-                        if (status.Host != Handlers.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(16880) + context.server.GetListenPort().ToString())
+                        if (request.Host != Handlers.ConnectionHandler.GetExpectedKey() + Licensing2.NativeHelper.DecryptString(16880) + context.server.GetListenPort().ToString())
                         {
                             return false;
                         }
                     }
 
-                    HandshakeResponses.HandshakeResponse headshake = CreateResponse(status);
+                    HandshakeResponses.HandshakeResponse response = CreateResponse(request);
                     // The subprotocol is set from the request after the response is built,
                     // overwriting what CreateResponse left in it.
-                    headshake.SetSubprotocol(status.GetKey());
-                    SendResponse(headshake, context);
+                    response.SetSubprotocol(request.GetKey());
+                    SendResponse(response, context);
 
                     return true;
                 }
@@ -65,14 +65,14 @@ namespace HandshakeHandling
 
         #region Server accept shakehands request
 
-        private static HandshakeResponses.HandshakeResponse CreateResponse(WebSockets.HandshakeRequest status)
+        private static HandshakeResponses.HandshakeResponse CreateResponse(WebSockets.HandshakeRequest request)
         {
             HandshakeResponses.HandshakeResponse response = new HandshakeResponses.HandshakeResponse();
             // The accept key is computed from the request's Origin value, which here holds the
             // client key.
-            response.SetAcceptKey(ComputeAcceptKey(status.Origin));
-            response.Location = Licensing2.NativeHelper.DecryptString(16886) + status.Host + status.Path;
-            response.Origin = status.Protocol;
+            response.SetAcceptKey(ComputeAcceptKey(request.Origin));
+            response.Location = Licensing2.NativeHelper.DecryptString(16886) + request.Host + request.Path;
+            response.Origin = request.Protocol;
 
             return response;
         }
@@ -87,17 +87,17 @@ namespace HandshakeHandling
 
         #region Client
 
-        internal static string ComputeAcceptKey(string key12)
+        internal static string ComputeAcceptKey(string clientKey)
         {
             // A missing key gives an empty accept key rather than an exception.
-            if (!string.IsNullOrEmpty(key12))
+            if (!string.IsNullOrEmpty(clientKey))
             {
-                string key12_ = key12 + Licensing2.NativeHelper.DecryptString(16900);
+                string keyWithSuffix = clientKey + Licensing2.NativeHelper.DecryptString(16900);
                 using (System.Security.Cryptography.SHA1 crypto = System.Security.Cryptography.SHA1.Create())
                 {
                     // The accept key is the Base64 of the SHA-1 hash of the client key joined to a
                     // fixed suffix.
-                    return System.Convert.ToBase64String(crypto.ComputeHash(System.Text.Encoding.UTF8.GetBytes(key12_)));
+                    return System.Convert.ToBase64String(crypto.ComputeHash(System.Text.Encoding.UTF8.GetBytes(keyWithSuffix)));
                 }
             }
             else

@@ -33,7 +33,7 @@ namespace WebSockets
 
         // [IxriLin Version 2.2.0.5]
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal HandshakeRequest(WebSocketHandshake.HttpRequest2 r)
+        internal HandshakeRequest(WebSocketHandshake.HttpRequest2 request)
         {
             // [IxriLin Version 2.2.0.5]
             // Initialize following fields.
@@ -42,17 +42,17 @@ namespace WebSockets
             this.Protocol = string.Empty;
             this.Path = string.Empty;
 
-            this.Path = r.Path;
-            this.Origin = r.GetHeader("Sec-WebSocket-Key");
-            this.SetKey(r.GetHeader("Sec-WebSocket-Protocol"));
+            this.Path = request.Path;
+            this.Origin = request.GetHeader("Sec-WebSocket-Key");
+            this.SetKey(request.GetHeader("Sec-WebSocket-Protocol"));
             if (string.IsNullOrEmpty(this.GetKey()))
             {
-                this.SetKey(r.GetHeader("WebSocket-Protocol"));
+                this.SetKey(request.GetHeader("WebSocket-Protocol"));
             }
-            this.Protocol = r.GetHeader("Origin");
-            this.Host = r.GetHeader("Host");
-            this.SetVersion(r.GetHeader("Sec-WebSocket-Version"));
-            this.SetCookies(r.Cookies);
+            this.Protocol = request.GetHeader("Origin");
+            this.Host = request.GetHeader("Host");
+            this.SetVersion(request.GetHeader("Sec-WebSocket-Version"));
+            this.SetCookies(request.Cookies);
         }
 
         // [IxriLin Version 2.2.0.5]
@@ -64,9 +64,9 @@ namespace WebSockets
 
         // [IxriLin Version 2.2.0.5]
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal void SetCookies(System.Web.HttpCookieCollection c)
+        internal void SetCookies(System.Web.HttpCookieCollection value)
         {
-            this.cookies = c;
+            this.cookies = value;
         }
 
         // [IxriLin Version 2.2.0.5]
@@ -122,14 +122,14 @@ namespace WebSockets
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override string ToString()
         {
-            string c = string.Empty;
+            string extraHeaders = string.Empty;
             if (this.GetCookies() != null)
             {
                 // A request carries its cookies as name=value pairs in one Cookie header.
                 System.Web.HttpCookieCollection cookies = this.GetCookies();
-                c += "Cookie: " + string.Join("; ", Enumerable.Range(0, cookies.Count).Select(i => cookies[i].Name + "=" + cookies[i].Value)) + "\r\n";
+                extraHeaders += "Cookie: " + string.Join("; ", Enumerable.Range(0, cookies.Count).Select(i => cookies[i].Name + "=" + cookies[i].Value)) + "\r\n";
             }
-            c += "\r\n";
+            extraHeaders += "\r\n";
             return string.Format("GET {0} HTTP/1.1\r\nHost: {2}\r\nOrigin: {1}\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: {4}\r\nSec-WebSocket-Protocol: {3}\r\nSec-WebSocket-Version: 8\r\n{5}", new object[]
 				{
 					this.Path,
@@ -137,7 +137,7 @@ namespace WebSockets
 					this.Host,
 					this.GetKey(),
 					this.Origin,
-					c
+					extraHeaders
 				});
         }
     }
