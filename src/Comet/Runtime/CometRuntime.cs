@@ -78,45 +78,45 @@ namespace Comet.Runtime
         internal static OnFileUploadRequest FileUploadHandler = null;
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static void GetActiveClientIds(out string[] c)
+        internal static void GetActiveClientIds(out string[] clientIds)
         {
             lock (ServerState.FlagsByName)
             {
-                c = new string[ServerState.FlagsByName.Keys.Count];
-                ServerState.FlagsByName.Keys.CopyTo(c, 0);
+                clientIds = new string[ServerState.FlagsByName.Keys.Count];
+                ServerState.FlagsByName.Keys.CopyTo(clientIds, 0);
             }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static bool TryServeHandlerPage(AsyncPokeRequest c)
+        internal static bool TryServeHandlerPage(AsyncPokeRequest request)
         {
-            string o = "";
+            string pageParam = "";
             try
             {
-                o = c.GetParam(NativeHelper.DecryptString(16976));
+                pageParam = request.GetParam(NativeHelper.DecryptString(16976));
             }
             catch
             {
                 return false;
             }
-            if (!string.IsNullOrEmpty(o) && o == NativeHelper.DecryptString(16996))
+            if (!string.IsNullOrEmpty(pageParam) && pageParam == NativeHelper.DecryptString(16996))
             {
                 string client = ScriptBuilder.BuildClientPage();
 
-                client = client.Replace(NativeHelper.DecryptString(17002), c.Context.Request.Url.AbsolutePath);
+                client = client.Replace(NativeHelper.DecryptString(17002), request.Context.Request.Url.AbsolutePath);
                 client = client.Replace(NativeHelper.DecryptString(17030), CometSettings.HandlerTarget);
 
                 string aParams = string.Empty;
-                for (int i = 0; i < c.Context.Request.QueryString.Count; i++)
+                for (int i = 0; i < request.Context.Request.QueryString.Count; i++)
                 {
-                    if (c.Context.Request.QueryString.AllKeys.GetValue(i).ToString() != NativeHelper.DecryptString(17060))
+                    if (request.Context.Request.QueryString.AllKeys.GetValue(i).ToString() != NativeHelper.DecryptString(17060))
                     {
-                        aParams += NativeHelper.DecryptString(17080) + Uri.EscapeDataString(c.Context.Request.QueryString.AllKeys.GetValue(i).ToString()) + NativeHelper.DecryptString(17086) + Uri.EscapeDataString(c.Context.Request.QueryString[i] ?? string.Empty);
+                        aParams += NativeHelper.DecryptString(17080) + Uri.EscapeDataString(request.Context.Request.QueryString.AllKeys.GetValue(i).ToString()) + NativeHelper.DecryptString(17086) + Uri.EscapeDataString(request.Context.Request.QueryString[i] ?? string.Empty);
                     }
                 }
                 client = client.Replace(NativeHelper.DecryptString(17092), aParams);
 
-                c.Context.Response.Write(client);
+                request.Context.Response.Write(client);
                 return true;
             }
             return false;
@@ -269,47 +269,47 @@ namespace Comet.Runtime
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static int NextRandom(int c, int o)
+        internal static int NextRandom(int minValue, int maxValue)
         {
-            int num;
+            int value;
             lock (RandomSource)
             {
-                num = RandomSource.Next(c, o);
+                value = RandomSource.Next(minValue, maxValue);
             }
-            return num;
+            return value;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static void AppendBytes(ref Dictionary<string, byte[]> c, ref string o, ref byte[] @as)
+        internal static void AppendBytes(ref Dictionary<string, byte[]> map, ref string key, ref byte[] bytes)
         {
-            byte[] by;
-            c.TryGetValue(o, out by);
-            if (by == null)
+            byte[] existing;
+            map.TryGetValue(key, out existing);
+            if (existing == null)
             {
-                c[o] = @as;
+                map[key] = bytes;
                 return;
             }
-            List<byte> cb = new List<byte>();
-            cb.AddRange(by); cb.AddRange(@as);
-            c[o] = cb.ToArray();
-            cb.Clear();
+            List<byte> combined = new List<byte>();
+            combined.AddRange(existing); combined.AddRange(bytes);
+            map[key] = combined.ToArray();
+            combined.Clear();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static void ApplyResponseHeaders(ref HttpContext c)
+        internal static void ApplyResponseHeaders(ref HttpContext context)
         {
             if (HeadersEnabled)
             {
                 try
                 {
-                    c.Response.ClearHeaders();
-                    c.Response.ClearContent();
-                    c.Response.DisableKernelCache();
-                    c.Response.ContentEncoding = CometSettings.SerializationEncoding;
-                    c.Response.AppendHeader(NativeHelper.DecryptString(17194), NativeHelper.DecryptString(17210));
-                    c.Response.AppendHeader(NativeHelper.DecryptString(17226), ServerHeaderValue + NativeHelper.DecryptString(17242) + ServerHeaderSuffix);
-                    c.Response.Buffer = false;
-                    c.Response.BufferOutput = false;
+                    context.Response.ClearHeaders();
+                    context.Response.ClearContent();
+                    context.Response.DisableKernelCache();
+                    context.Response.ContentEncoding = CometSettings.SerializationEncoding;
+                    context.Response.AppendHeader(NativeHelper.DecryptString(17194), NativeHelper.DecryptString(17210));
+                    context.Response.AppendHeader(NativeHelper.DecryptString(17226), ServerHeaderValue + NativeHelper.DecryptString(17242) + ServerHeaderSuffix);
+                    context.Response.Buffer = false;
+                    context.Response.BufferOutput = false;
                 }
                 catch (Exception)
                 { HeadersEnabled = false; }
@@ -317,137 +317,137 @@ namespace Comet.Runtime
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static bool TryRegisterClient(string c, string o)
+        internal static bool TryRegisterClient(string clientId, string uniqueId)
         {
-            int num = KeyHashing.GetBucketIndex(c);
-            object obj3;
+            int bucket = KeyHashing.GetBucketIndex(clientId);
+            object cachedUniqueId;
             lock (ServerState.FlagsByName)
             {
-                if (!ServerState.FlagsByName.ContainsKey(c)) return false;
+                if (!ServerState.FlagsByName.ContainsKey(clientId)) return false;
             }
-            if (o == NativeHelper.DecryptString(17248) && CometClientManager.HasSubscription(c, o))
+            if (uniqueId == NativeHelper.DecryptString(17248) && CometClientManager.HasSubscription(clientId, uniqueId))
             {
-                CometClientManager.RemoveRequests(c, NativeHelper.DecryptString(17254), true);
+                CometClientManager.RemoveRequests(clientId, NativeHelper.DecryptString(17254), true);
                 return true;
             }
             if (CometSettings.LogClientScripts)
             {
-                CacheLogger.AppendLog(c, o, NativeHelper.DecryptString(17260));
+                CacheLogger.AppendLog(clientId, uniqueId, NativeHelper.DecryptString(17260));
             }
-            lock (ServerState.IndexLocks[num])
+            lock (ServerState.IndexLocks[bucket])
             {
                 if ((CometSettings.ReConnectToSameInstanceTimeout > 0) && (CometWorker.ReconnectDecisionHandler != null))
                 {
-                    if (!ServerState.Cache.ContainsKey(c + NativeHelper.DecryptString(19886)))
+                    if (!ServerState.Cache.ContainsKey(clientId + NativeHelper.DecryptString(19886)))
                     {
-                        if ((obj3 = ServerState.Cache[c + NativeHelper.DecryptString(17382)]) != null)
+                        if ((cachedUniqueId = ServerState.Cache[clientId + NativeHelper.DecryptString(17382)]) != null)
                         {
-                            if (obj3.ToString() == o)
+                            if (cachedUniqueId.ToString() == uniqueId)
                             {
                                 return true;
                             }
-                            UnregisterClient(c, obj3.ToString());
-                            if (!ServerState.Cache.ContainsKey(c + NativeHelper.DecryptString(17382)))
+                            UnregisterClient(clientId, cachedUniqueId.ToString());
+                            if (!ServerState.Cache.ContainsKey(clientId + NativeHelper.DecryptString(17382)))
                             {
                                 return true;
                             }
                         }
-                        ServerState.Cache.Remove(c + NativeHelper.DecryptString(17382));
-                        ServerState.Cache.Insert(c + NativeHelper.DecryptString(17382), o, new TimeSpan(0, 0, 0, 0, CometSettings.ReConnectToSameInstanceTimeout));
+                        ServerState.Cache.Remove(clientId + NativeHelper.DecryptString(17382));
+                        ServerState.Cache.Insert(clientId + NativeHelper.DecryptString(17382), uniqueId, new TimeSpan(0, 0, 0, 0, CometSettings.ReConnectToSameInstanceTimeout));
                     }
-                    else { UnregisterClient(c, o); }
+                    else { UnregisterClient(clientId, uniqueId); }
                 }
                 else
                 {
-                    UnregisterClient(c, o);
+                    UnregisterClient(clientId, uniqueId);
                 }
             }
             return true;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static void UnregisterClient(string c, string o)
+        internal static void UnregisterClient(string clientId, string uniqueId)
         {
             lock (ActiveClientKeys)
             {
-                if (ActiveClientKeys.ContainsKey(c))
+                if (ActiveClientKeys.ContainsKey(clientId))
                 {
                     return;
                 }
-                if (ActiveClientKeys.ContainsKey(c + o))
+                if (ActiveClientKeys.ContainsKey(clientId + uniqueId))
                 {
                     return;
                 }
-                if (o == NativeHelper.DecryptString(17404))
+                if (uniqueId == NativeHelper.DecryptString(17404))
                 {
-                    ActiveClientKeys.Add(c, true);
+                    ActiveClientKeys.Add(clientId, true);
                 }
                 else
                 {
-                    ActiveClientKeys.Add(c + o, true);
+                    ActiveClientKeys.Add(clientId + uniqueId, true);
                 }
             }
-            int num = KeyHashing.GetBucketIndex(c);
+            int bucket = KeyHashing.GetBucketIndex(clientId);
             ClientCodeStatus status = null;
-            bool flag = false;
-            CometClientManager.RemoveSubscription(c, o);
-            lock (ServerState.ClientStatuses[num])
+            bool keepClient = false;
+            CometClientManager.RemoveSubscription(clientId, uniqueId);
+            lock (ServerState.ClientStatuses[bucket])
             {
-                ServerState.ClientStatuses[num].TryGetValue(c, out status);
+                ServerState.ClientStatuses[bucket].TryGetValue(clientId, out status);
                 if (status != null)
                 {
-                    if (o != NativeHelper.DecryptString(17410))
+                    if (uniqueId != NativeHelper.DecryptString(17410))
                     {
-                        status.uniqueIds.Remove(o);
+                        status.uniqueIds.Remove(uniqueId);
                         if (status.uniqueIds.Count > 0)
                         {
-                            flag = true;
+                            keepClient = true;
                         }
                         else
                         {
-                            ServerState.ClientStatuses[num].Remove(c);
+                            ServerState.ClientStatuses[bucket].Remove(clientId);
                         }
                     }
                     else
                     {
-                        ServerState.ClientStatuses[num].Remove(c);
+                        ServerState.ClientStatuses[bucket].Remove(clientId);
                     }
                 }
             }
-            lock (ServerState.OriginListeners[num])
+            lock (ServerState.OriginListeners[bucket])
             {
-                if (ServerState.OriginListeners[num].ContainsKey(c))
+                if (ServerState.OriginListeners[bucket].ContainsKey(clientId))
                 {
-                    if (ServerState.OriginListeners[num][c].Count == 0)
+                    if (ServerState.OriginListeners[bucket][clientId].Count == 0)
                     {
-                        ServerState.OriginListeners[num].Remove(c);
-                        flag = false;
+                        ServerState.OriginListeners[bucket].Remove(clientId);
+                        keepClient = false;
                     }
-                    else if (o != NativeHelper.DecryptString(17416))
+                    else if (uniqueId != NativeHelper.DecryptString(17416))
                     {
-                        foreach (AsyncPokeRequest conn2 in ServerState.OriginListeners[num][c])
+                        foreach (AsyncPokeRequest conn in ServerState.OriginListeners[bucket][clientId])
                         {
-                            if (conn2.UniqueId == o)
+                            if (conn.UniqueId == uniqueId)
                             {
-                                conn2.Mode = ResponseMode.FailedClient;
+                                conn.Mode = ResponseMode.FailedClient;
                             }
                         }
                     }
                 }
             }
-            lock (ServerState.ListenersByKey[num])
+            lock (ServerState.ListenersByKey[bucket])
             {
-                if (ServerState.ListenersByKey[num].ContainsKey(c))
+                if (ServerState.ListenersByKey[bucket].ContainsKey(clientId))
                 {
-                    if (ServerState.ListenersByKey[num][c].Count == 0)
+                    if (ServerState.ListenersByKey[bucket][clientId].Count == 0)
                     {
-                        ServerState.ListenersByKey[num].Remove(c);
+                        ServerState.ListenersByKey[bucket].Remove(clientId);
                     }
-                    else if (o != NativeHelper.DecryptString(17422))
+                    else if (uniqueId != NativeHelper.DecryptString(17422))
                     {
-                        foreach (AsyncPokeRequest conn in ServerState.ListenersByKey[num][c])
+                        foreach (AsyncPokeRequest conn in ServerState.ListenersByKey[bucket][clientId])
                         {
-                            if (conn.UniqueId == o)
+                            if (conn.UniqueId == uniqueId)
                             {
                                 conn.Mode = ResponseMode.FailedClient;
                             }
@@ -457,25 +457,25 @@ namespace Comet.Runtime
             }
             lock (ActiveClientKeys)
             {
-                if (o == NativeHelper.DecryptString(17428))
+                if (uniqueId == NativeHelper.DecryptString(17428))
                 {
-                    ActiveClientKeys.Remove(c);
+                    ActiveClientKeys.Remove(clientId);
                 }
                 else
                 {
-                    ActiveClientKeys.Remove(c + o);
+                    ActiveClientKeys.Remove(clientId + uniqueId);
                 }
             }
 
-            if (flag)
+            if (keepClient)
             {
                 return;
             }
-            ServerState.Cache.Remove(c + NativeHelper.DecryptString(17382));
-            ServerState.Cache.Remove(c + NativeHelper.DecryptString(19886));
+            ServerState.Cache.Remove(clientId + NativeHelper.DecryptString(17382));
+            ServerState.Cache.Remove(clientId + NativeHelper.DecryptString(19886));
             lock (ServerState.FlagsByName)
             {
-                if (ServerState.FlagsByName.Remove(c))
+                if (ServerState.FlagsByName.Remove(clientId))
                 {
                     ClientScriptSender.DecrementPendingWrites();
                 }
@@ -484,56 +484,56 @@ namespace Comet.Runtime
                     if (status == null) return;
                 }
             }
-            CometWorker.Groups.UnpinClient(c);
-            CacheBufferStore.RemoveEntry(c);
+            CometWorker.Groups.UnpinClient(clientId);
+            CacheBufferStore.RemoveEntry(clientId);
             if (CometSettings.LogClientScripts)
             {
-                CacheLogger.AppendLog(c, o, NativeHelper.DecryptString(17470));
+                CacheLogger.AppendLog(clientId, uniqueId, NativeHelper.DecryptString(17470));
                 if (CacheManager.GetCachePath() != string.Empty)
                     CacheLogger.ExportLog(CacheManager.GetCachePath() + "ClientScripts.log", false);
             }
             if (status != null)
             {
-                string str2 = SharedCache.GetValue(c);
-                if (str2 != string.Empty)
+                string groupName = SharedCache.GetValue(clientId);
+                if (groupName != string.Empty)
                 {
-                    SharedCache.RemoveValue(c);
-                    ClientScriptSender.RemoveClientFromGroup(c, str2);
+                    SharedCache.RemoveValue(clientId);
+                    ClientScriptSender.RemoveClientFromGroup(clientId, groupName);
                 }
                 if (!string.IsNullOrEmpty(status.SessionId))
                 {
-                    int num3 = KeyHashing.HashKey(status.SessionId);
-                    lock (ServerState.BoolFlagsByIndex[num3])
+                    int sessionBucket = KeyHashing.HashKey(status.SessionId);
+                    lock (ServerState.BoolFlagsByIndex[sessionBucket])
                     {
-                        if (ServerState.BoolFlagsByIndex[num3].ContainsKey(status.SessionId))
+                        if (ServerState.BoolFlagsByIndex[sessionBucket].ContainsKey(status.SessionId))
                         {
-                            ServerState.BoolFlagsByIndex[num3][status.SessionId].Remove(c);
-                            if (ServerState.BoolFlagsByIndex[num3][status.SessionId].Count == 0)
+                            ServerState.BoolFlagsByIndex[sessionBucket][status.SessionId].Remove(clientId);
+                            if (ServerState.BoolFlagsByIndex[sessionBucket][status.SessionId].Count == 0)
                             {
-                                ServerState.BoolFlagsByIndex[num3].Remove(status.SessionId);
+                                ServerState.BoolFlagsByIndex[sessionBucket].Remove(status.SessionId);
                             }
                         }
                     }
                 }
             }
-            IxriLin.Comet.ResourceManager.FreeClientResources(c);
-            string[] strArray = null;
+            IxriLin.Comet.ResourceManager.FreeClientResources(clientId);
+            string[] pendingKeys = null;
             lock (FailureRegistry.PendingRemovals)
             {
                 if (FailureRegistry.PendingRemovals.Count > 0)
                 {
-                    strArray = FailureRegistry.PendingRemovals.ToArray();
+                    pendingKeys = FailureRegistry.PendingRemovals.ToArray();
                     FailureRegistry.PendingRemovals.Clear();
                 }
             }
-            if (strArray != null)
+            if (pendingKeys != null)
             {
-                foreach (string key in strArray)
+                foreach (string key in pendingKeys)
                 {
                     CacheManager.RemoveKey(key);
                 }
             }
-            CacheManager.RemoveKey(c);
+            CacheManager.RemoveKey(clientId);
             try
             {
                 if ((System.Threading.Interlocked.Increment(ref XmlTransferSerializer.CallCounter) % 12L) == 1L)
@@ -548,44 +548,44 @@ namespace Comet.Runtime
             {
                 if (CometWorker.ClientDisconnectedHandler != null)
                 {
-                    CometWorker.ClientDisconnectedHandler(c);
+                    CometWorker.ClientDisconnectedHandler(clientId);
                 }
             }
             catch (Exception) { }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static string ProcessConnectionRequest(string c, ref AsyncPokeRequest o)
+        internal static string ProcessConnectionRequest(string jointId, ref AsyncPokeRequest request)
         {
-            bool flag = c != string.Empty;
+            bool hasJoint = jointId != string.Empty;
             bool flag2 = AllowNewClients;
-            string str = string.Empty;
-            if (flag)
+            string jointScript = string.Empty;
+            if (hasJoint)
             {
-                str = NativeHelper.DecryptString(17498) + c + NativeHelper.DecryptString(17538);
+                jointScript = NativeHelper.DecryptString(17498) + jointId + NativeHelper.DecryptString(17538);
             }
             ConnectionDetails args = new IxriLin.Comet.ConnectionDetails();
             string handlerLocation = string.Empty;
             string sessionId = string.Empty;
-            if (o.Context.Session != null)
+            if (request.Context.Session != null)
             {
                 try
                 {
-                    sessionId += o.Context.Session.SessionID;
+                    sessionId += request.Context.Session.SessionID;
                 }
                 catch (Exception) { }
             }
-            string item = string.Empty;
-            args.url = o.Context.Request.Url;
-            foreach (string key2 in o.Context.Request.Params.AllKeys)
+            string clientId = string.Empty;
+            args.url = request.Context.Request.Url;
+            foreach (string paramName in request.Context.Request.Params.AllKeys)
             {
-                args.RequestParams.Add(key2, o.Context.Request.Params[key2]);
+                args.RequestParams.Add(paramName, request.Context.Request.Params[paramName]);
             }
-            args.requestPath = o.Context.Request.Path;
-            args.url = o.Context.Request.Url;
-            args.urlReferrer = o.Context.Request.UrlReferrer;
-            args.userAgent = o.Context.Request.UserAgent;
-            args.userHostAddress = o.Context.Request.UserHostAddress;
+            args.requestPath = request.Context.Request.Path;
+            args.url = request.Context.Request.Url;
+            args.urlReferrer = request.Context.Request.UrlReferrer;
+            args.userAgent = request.Context.Request.UserAgent;
+            args.userHostAddress = request.Context.Request.UserHostAddress;
             if (string.IsNullOrEmpty(args.userHostAddress))
             {
                 try { args.userHostAddress = HttpContext.Current.Request.ServerVariables[NativeHelper.DecryptString(17548)]; }
@@ -596,16 +596,16 @@ namespace Comet.Runtime
                     catch { }
                 }
             }
-            args.userHostName = o.Context.Request.UserHostName;
-            if (o.Context.Request.UserLanguages != null)
+            args.userHostName = request.Context.Request.UserHostName;
+            if (request.Context.Request.UserLanguages != null)
             {
-                args.UserLanguages = (string[])o.Context.Request.UserLanguages.Clone();
+                args.UserLanguages = (string[])request.Context.Request.UserLanguages.Clone();
             }
 
-            args.isSecureConnection = o.Context.Request.IsSecureConnection;
-            args.isAuthenticated = o.Context.Request.IsAuthenticated;
+            args.isSecureConnection = request.Context.Request.IsSecureConnection;
+            args.isAuthenticated = request.Context.Request.IsAuthenticated;
             args.sessionId = sessionId;
-            args.context = o.Context;
+            args.context = request.Context;
 
             handlerLocation = args.Url.AbsolutePath;
             if (!string.IsNullOrEmpty(CometSettings.HandlerTarget))
@@ -615,10 +615,10 @@ namespace Comet.Runtime
 
             if (args.RequestParams.ContainsKey(NativeHelper.DecryptString(17618)))
             {
-                o.EventHandlerName = args.RequestParams[NativeHelper.DecryptString(17618)];
+                request.EventHandlerName = args.RequestParams[NativeHelper.DecryptString(17618)];
             }
 
-            if (!o.Context.Request.IsLocal)
+            if (!request.Context.Request.IsLocal)
             {
                 if (SecureEncoder.IsLicenseOverride)
                 {
@@ -638,83 +638,83 @@ namespace Comet.Runtime
                 }
             }
 
-            if ((CometWorker.ReconnectDecisionHandler != null) && (!args.isVisualJSCall) && o.IsFromAsyncHandler && (CometSettings.ReConnectToSameInstanceTimeout > 0) && !string.IsNullOrEmpty(sessionId))
+            if ((CometWorker.ReconnectDecisionHandler != null) && (!args.isVisualJSCall) && request.IsFromAsyncHandler && (CometSettings.ReConnectToSameInstanceTimeout > 0) && !string.IsNullOrEmpty(sessionId))
             {
-                int num = KeyHashing.HashKey(sessionId);
-                Dictionary<string, bool> dictionary;
+                int sessionBucket = KeyHashing.HashKey(sessionId);
+                Dictionary<string, bool> sessionClients;
                 List<string> keys = null;
-                lock (ServerState.BoolFlagsByIndex[num])
+                lock (ServerState.BoolFlagsByIndex[sessionBucket])
                 {
-                    ServerState.BoolFlagsByIndex[num].TryGetValue(sessionId, out dictionary);
-                    if (dictionary != null)
-                        keys = new List<string>(dictionary.Keys);
+                    ServerState.BoolFlagsByIndex[sessionBucket].TryGetValue(sessionId, out sessionClients);
+                    if (sessionClients != null)
+                        keys = new List<string>(sessionClients.Keys);
                 }
-                if (dictionary != null)
+                if (sessionClients != null)
                 {
-                    lock (dictionary)
+                    lock (sessionClients)
                     {
-                        bool response = false;
+                        bool accepted = false;
                         foreach (string key in keys)
                         {
-                            item = key;
+                            clientId = key;
                             args.clientId = key;
-                            CometWorker.ReconnectDecisionHandler(args, ref response);
-                            if (response)
+                            CometWorker.ReconnectDecisionHandler(args, ref accepted);
+                            if (accepted)
                             {
                                 break;
                             }
                         }
-                        if (response)
+                        if (accepted)
                         {
-                            args.clientId = item;
-                            CacheManager.RemoveDependencies(item);
+                            args.clientId = clientId;
+                            CacheManager.RemoveDependencies(clientId);
                             args.reConnected = true;
-                            string url = ScriptBuilder.BuildConnectScript(item, handlerLocation, handlerLocation, true, str, o.IsDesktop, o.UniqueId);
-                            o.SetClientId(item);
-                            url = url + NativeHelper.DecryptString(17716);
-                            ClientScriptSender.TrySendScript(url, null, ref o);
+                            string script = ScriptBuilder.BuildConnectScript(clientId, handlerLocation, handlerLocation, true, jointScript, request.IsDesktop, request.UniqueId);
+                            request.SetClientId(clientId);
+                            script = script + NativeHelper.DecryptString(17716);
+                            ClientScriptSender.TrySendScript(script, null, ref request);
 
-                            int num3 = KeyHashing.GetBucketIndex(item);
-                            lock (ServerState.ClientStatuses[num3])
+                            int reconnectBucket = KeyHashing.GetBucketIndex(clientId);
+                            lock (ServerState.ClientStatuses[reconnectBucket])
                             {
-                                if (!ServerState.ClientStatuses[num3].ContainsKey(item))
+                                if (!ServerState.ClientStatuses[reconnectBucket].ContainsKey(clientId))
                                 {
-                                    ServerState.ClientStatuses[num3].Add(item, new ClientCodeStatus());
+                                    ServerState.ClientStatuses[reconnectBucket].Add(clientId, new ClientCodeStatus());
                                 }
-                                if (!ServerState.ClientStatuses[num3][item].uniqueIds.ContainsKey(o.UniqueId))
+                                if (!ServerState.ClientStatuses[reconnectBucket][clientId].uniqueIds.ContainsKey(request.UniqueId))
                                 {
-                                    ServerState.ClientStatuses[num3][item].uniqueIds[o.UniqueId] = new ClientStatus();
+                                    ServerState.ClientStatuses[reconnectBucket][clientId].uniqueIds[request.UniqueId] = new ClientStatus();
                                 }
                                 else
                                 {
-                                    ServerState.ClientStatuses[num3][item].uniqueIds[o.UniqueId].lastOperation = DateTime.Now;
+                                    ServerState.ClientStatuses[reconnectBucket][clientId].uniqueIds[request.UniqueId].lastOperation = DateTime.Now;
                                 }
                             }
 
                             return string.Empty;
                         }
                         args.clientId = "";
-                        item = string.Empty;
+                        clientId = string.Empty;
                     }
                 }
             }
-            if (string.IsNullOrEmpty(o.GetClientId()))
+            if (string.IsNullOrEmpty(request.GetClientId()))
             {
-                item = GenerateClientId(o.UniqueId);
-                args.clientId = item;
+                clientId = GenerateClientId(request.UniqueId);
+                args.clientId = clientId;
             }
             else
             {
-                item = o.GetClientId();
-                args.clientId = o.GetClientId();
+                clientId = request.GetClientId();
+                args.clientId = request.GetClientId();
             }
-            if (o.IsDesktop)
+            if (request.IsDesktop)
             {
                 args.isDesktopClient = true;
             }
-            flag2 = !o.Context.Request.IsLocal;
-            if (o != null)
-                o.SetClientId(item);
+            flag2 = !request.Context.Request.IsLocal;
+            if (request != null)
+                request.SetClientId(clientId);
             int num4 = 1;
             if (flag2)
             {
@@ -730,264 +730,264 @@ namespace Comet.Runtime
                 if (System.Threading.Interlocked.Read(ref RequestRateCounter) < 10001)
                     System.Threading.Interlocked.Add(ref RequestRateCounter, 1);
             }
-            if (!flag)
+            if (!hasJoint)
             {
                 if ((CometWorker.ClientConnectedHandler == null) && (CometWorker.VisualJSClientConnectedHandler == null))
                 {
-                    if (!EventRouter.hasHandlers || o.EventHandlerName == "")
+                    if (!EventRouter.hasHandlers || request.EventHandlerName == "")
                     {
-                        ClientScriptSender.TrySendScript(NativeHelper.DecryptString(17748), null, ref o);
+                        ClientScriptSender.TrySendScript(NativeHelper.DecryptString(17748), null, ref request);
                         return NativeHelper.DecryptString(17872);
                     }
                 }
             }
             else if (CometWorker.FirstJointHandler == null)
             {
-                if (!EventRouter.hasHandlers || o.EventHandlerName == "")
+                if (!EventRouter.hasHandlers || request.EventHandlerName == "")
                 {
-                    ClientScriptSender.TrySendScript(NativeHelper.DecryptString(17996), null, ref o);
+                    ClientScriptSender.TrySendScript(NativeHelper.DecryptString(17996), null, ref request);
                     return NativeHelper.DecryptString(18110);
                 }
             }
             string id = handlerLocation;
-            int key3 = KeyHashing.GetBucketIndex(item);
+            int bucket = KeyHashing.GetBucketIndex(clientId);
             if ((num4 % 2) == 0)
             {
-                ClientScriptSender.TrySendScript(NativeHelper.DecryptString(18224), null, ref o);
+                ClientScriptSender.TrySendScript(NativeHelper.DecryptString(18224), null, ref request);
                 return NativeHelper.DecryptString(18426);
             }
-            lock (ServerState.ClientStatuses[key3])
+            lock (ServerState.ClientStatuses[bucket])
             {
-                if (!ServerState.ClientStatuses[key3].ContainsKey(item))
+                if (!ServerState.ClientStatuses[bucket].ContainsKey(clientId))
                 {
-                    ServerState.ClientStatuses[key3][item] = new ClientCodeStatus(item);
+                    ServerState.ClientStatuses[bucket][clientId] = new ClientCodeStatus(clientId);
                 }
-                ServerState.ClientStatuses[key3][item].uniqueIds[o.UniqueId] = new ClientStatus();
+                ServerState.ClientStatuses[bucket][clientId].uniqueIds[request.UniqueId] = new ClientStatus();
             }
             lock (ServerState.FlagsByName)
             {
-                ServerState.FlagsByName[item] = true;
+                ServerState.FlagsByName[clientId] = true;
             }
-            CacheBufferStore.CreateEntry(item);
-            Dictionary<string, object> response2 = new Dictionary<string, object>();
-            bool flag3 = false;
+            CacheBufferStore.CreateEntry(clientId);
+            Dictionary<string, object> classList = new Dictionary<string, object>();
+            bool isFirstInJoint = false;
             string existClientId = string.Empty;
-            if (flag)
+            if (hasJoint)
             {
                 lock (ServerState.StringListsByName)
                 {
-                    if (!ServerState.StringListsByName.ContainsKey(c))
+                    if (!ServerState.StringListsByName.ContainsKey(jointId))
                     {
-                        ServerState.StringListsByName.Add(c, new List<string>());
-                        ServerState.StringListsByName[c].Add(item);
-                        flag = false;
-                        flag3 = true;
+                        ServerState.StringListsByName.Add(jointId, new List<string>());
+                        ServerState.StringListsByName[jointId].Add(clientId);
+                        hasJoint = false;
+                        isFirstInJoint = true;
                     }
                     else
                     {
-                        existClientId = ServerState.StringListsByName[c][0];
+                        existClientId = ServerState.StringListsByName[jointId][0];
                     }
                 }
             }
-            if (!flag)
+            if (!hasJoint)
             {
-                if (!flag3)
+                if (!isFirstInJoint)
                 {
                     if (!UseLegacyRouting)
                     {
-                        if (!EventRouter.hasHandlers && o.EventHandlerName == "")
+                        if (!EventRouter.hasHandlers && request.EventHandlerName == "")
                         {
-                            CometWorker.ClientConnectedHandler(args, ref response2);
+                            CometWorker.ClientConnectedHandler(args, ref classList);
                         }
-                        else if (!EventRouter.RaiseClientConnected(ref args, ref response2, ref o.EventHandlerName))
+                        else if (!EventRouter.RaiseClientConnected(ref args, ref classList, ref request.EventHandlerName))
                         {
-                            ClientScriptSender.TrySendScript(NativeHelper.DecryptString(18628), null, ref o);
+                            ClientScriptSender.TrySendScript(NativeHelper.DecryptString(18628), null, ref request);
                             return NativeHelper.DecryptString(18752);
                         }
                     }
                     else if (args.isVisualJSCall)
                     {
-                        CometWorker.VisualJSClientConnectedHandler(args, ref response2);
+                        CometWorker.VisualJSClientConnectedHandler(args, ref classList);
                     }
-                    else if (string.IsNullOrEmpty(o.EventHandlerName))
+                    else if (string.IsNullOrEmpty(request.EventHandlerName))
                     {
-                        CometWorker.ClientConnectedHandler(args, ref response2);
+                        CometWorker.ClientConnectedHandler(args, ref classList);
                     }
-                    else if (!EventRouter.RaiseClientConnected(ref args, ref response2, ref o.EventHandlerName))
+                    else if (!EventRouter.RaiseClientConnected(ref args, ref classList, ref request.EventHandlerName))
                     {
-                        ClientScriptSender.TrySendScript(NativeHelper.DecryptString(18876), null, ref o);
+                        ClientScriptSender.TrySendScript(NativeHelper.DecryptString(18876), null, ref request);
                         return NativeHelper.DecryptString(19000);
                     }
                 }
                 else
                 {
-                    if (!EventRouter.hasHandlers && o.EventHandlerName == "")
+                    if (!EventRouter.hasHandlers && request.EventHandlerName == "")
                     {
-                        CometWorker.FirstJointHandler(args, c, ref response2);
+                        CometWorker.FirstJointHandler(args, jointId, ref classList);
                     }
-                    else if (!EventRouter.RaiseFirstJoint(ref args, ref c, ref response2, ref o.EventHandlerName))
+                    else if (!EventRouter.RaiseFirstJoint(ref args, ref jointId, ref classList, ref request.EventHandlerName))
                     {
-                        ClientScriptSender.RemoveClientFromGroup(item, c);
-                        ClientScriptSender.TrySendScript(NativeHelper.DecryptString(19124), null, ref o);
+                        ClientScriptSender.RemoveClientFromGroup(clientId, jointId);
+                        ClientScriptSender.TrySendScript(NativeHelper.DecryptString(19124), null, ref request);
                         return NativeHelper.DecryptString(19238);
                     }
-                    SharedCache.SetValue(item, c);
+                    SharedCache.SetValue(clientId, jointId);
                 }
             }
             else
             {
-                int num2 = KeyHashing.GetBucketIndex(existClientId);
-                string[] strArray2 = null;
-                lock (CacheManager.keyIndexes[num2])
+                int existBucket = KeyHashing.GetBucketIndex(existClientId);
+                string[] existKeys = null;
+                lock (CacheManager.keyIndexes[existBucket])
                 {
                     List<string> list;
-                    CacheManager.keyIndexes[num2].TryGetValue(existClientId, out list);
+                    CacheManager.keyIndexes[existBucket].TryGetValue(existClientId, out list);
                     if (list != null)
                     {
-                        strArray2 = list.ToArray();
+                        existKeys = list.ToArray();
                     }
                 }
-                if (strArray2 != null)
+                if (existKeys != null)
                 {
-                    foreach (string str4 in strArray2)
+                    foreach (string name in existKeys)
                     {
-                        object obj2 = CacheManager.caches[num2].GetNoRefresh(existClientId + NativeHelper.DecryptString(19352) + str4);
-                        if (obj2 != null)
+                        object value = CacheManager.caches[existBucket].GetNoRefresh(existClientId + NativeHelper.DecryptString(19352) + name);
+                        if (value != null)
                         {
-                            response2.Add(str4, obj2);
+                            classList.Add(name, value);
                         }
                         else
                         {
-                            response2.Clear();
+                            classList.Clear();
                             break;
                         }
                     }
                 }
-                if (response2.Count == 0)
+                if (classList.Count == 0)
                 {
-                    lock (ServerState.ClientStatuses[key3])
+                    lock (ServerState.ClientStatuses[bucket])
                     {
-                        ServerState.ClientStatuses[key3].Remove(item);
+                        ServerState.ClientStatuses[bucket].Remove(clientId);
                     }
-                    CacheBufferStore.RemoveEntry(item);
+                    CacheBufferStore.RemoveEntry(clientId);
                     lock (ServerState.FlagsByName)
                     {
-                        ServerState.FlagsByName.Remove(item);
+                        ServerState.FlagsByName.Remove(clientId);
                     }
                     System.Threading.Thread.Sleep(1000);
-                    return ProcessConnectionRequest(c, ref o);
+                    return ProcessConnectionRequest(jointId, ref request);
                 }
-                SharedCache.SetValue(item, c);
+                SharedCache.SetValue(clientId, jointId);
             }
-            bool flag4 = false;
-            FailureRegistry.RemoveObjects(item);
-            if ((c != string.Empty) && (CometWorker.ClientJoinedHandler != null))
+            bool storedAny = false;
+            FailureRegistry.RemoveObjects(clientId);
+            if ((jointId != string.Empty) && (CometWorker.ClientJoinedHandler != null))
             {
-                Dictionary<string, object> dictionary5 = new Dictionary<string, object>();
-                if (!EventRouter.hasHandlers && o.EventHandlerName == "")
+                Dictionary<string, object> joinedClassList = new Dictionary<string, object>();
+                if (!EventRouter.hasHandlers && request.EventHandlerName == "")
                 {
-                    CometWorker.ClientJoinedHandler(args, c, ref dictionary5);
+                    CometWorker.ClientJoinedHandler(args, jointId, ref joinedClassList);
                 }
-                else if (!EventRouter.RaiseClientJoined(ref args, ref c, ref dictionary5, ref o.EventHandlerName))
+                else if (!EventRouter.RaiseClientJoined(ref args, ref jointId, ref joinedClassList, ref request.EventHandlerName))
                 {
-                    ClientScriptSender.RemoveClientFromGroup(item, c);
-                    ClientScriptSender.TrySendScript(NativeHelper.DecryptString(19358), null, ref o);
+                    ClientScriptSender.RemoveClientFromGroup(clientId, jointId);
+                    ClientScriptSender.TrySendScript(NativeHelper.DecryptString(19358), null, ref request);
                     return NativeHelper.DecryptString(19466);
                 }
                 lock (ServerState.Names)
                 {
-                    foreach (string key6 in dictionary5.Keys)
+                    foreach (string key in joinedClassList.Keys)
                     {
-                        if (!ServerState.Names.Contains(key6))
+                        if (!ServerState.Names.Contains(key))
                         {
-                            ServerState.Names.Add(key6);
+                            ServerState.Names.Add(key);
                         }
                     }
                     foreach (string key in ServerState.Names)
                     {
-                        if (response2.ContainsKey(key))
+                        if (classList.ContainsKey(key))
                         {
-                            response2.Remove(key);
+                            classList.Remove(key);
                         }
                     }
                 }
-                foreach (string key7 in dictionary5.Keys)
+                foreach (string key in joinedClassList.Keys)
                 {
-                    response2.Add(key7, dictionary5[key7]);
+                    classList.Add(key, joinedClassList[key]);
                 }
-                dictionary5.Clear();
+                joinedClassList.Clear();
             }
             IxriLin.Internal.ModuleDefiner md = null;
-            foreach (KeyValuePair<string, object> pair in response2)
+            foreach (KeyValuePair<string, object> pair in classList)
             {
                 if (pair.Key.StartsWith(NativeHelper.DecryptString(19574)))
                 {
                     if (pair.Key.EndsWith(NativeHelper.DecryptString(19608)))
                     {
-                        md = (IxriLin.Internal.ModuleDefiner)response2[NativeHelper.DecryptString(19630)];
-                        object obj4 = pair.Value;
-                        FailureRegistry.StoreObject(md.ModuleName, ref obj4, item, true);
-                        flag4 = true;
+                        md = (IxriLin.Internal.ModuleDefiner)classList[NativeHelper.DecryptString(19630)];
+                        object moduleValue = pair.Value;
+                        FailureRegistry.StoreObject(md.ModuleName, ref moduleValue, clientId, true);
+                        storedAny = true;
                     }
                 }
                 else
                 {
-                    object obj5 = pair.Value;
-                    FailureRegistry.StoreObject(pair.Key, ref obj5, item, true);
-                    flag4 = true;
+                    object value = pair.Value;
+                    FailureRegistry.StoreObject(pair.Key, ref value, clientId, true);
+                    storedAny = true;
                 }
             }
-            if (!flag4)
+            if (!storedAny)
             {
                 CacheManager.WriteLog(NativeHelper.DecryptString(19678));
                 return string.Empty;
             }
-            if ((c != string.Empty) && !flag3)
+            if ((jointId != string.Empty) && !isFirstInJoint)
             {
                 lock (ServerState.StringListsByName)
                 {
-                    if (!ServerState.StringListsByName.ContainsKey(c))
+                    if (!ServerState.StringListsByName.ContainsKey(jointId))
                     {
-                        ServerState.StringListsByName.Add(c, new List<string>());
+                        ServerState.StringListsByName.Add(jointId, new List<string>());
                     }
-                    ServerState.StringListsByName[c].Add(item);
+                    ServerState.StringListsByName[jointId].Add(clientId);
                 }
             }
             ClientScriptSender.IncrementPendingWrites();
             if (md != null)
             {
-                if ((CometSettings.ReConnectToSameInstanceTimeout > 0) && !ServerState.Cache.ContainsKey(item + NativeHelper.DecryptString(19886)))
+                if ((CometSettings.ReConnectToSameInstanceTimeout > 0) && !ServerState.Cache.ContainsKey(clientId + NativeHelper.DecryptString(19886)))
                 {
-                    ServerState.Cache.Insert(item + NativeHelper.DecryptString(19886), NativeHelper.DecryptString(19900));
+                    ServerState.Cache.Insert(clientId + NativeHelper.DecryptString(19886), NativeHelper.DecryptString(19900));
                 }
-                ClientScriptSender.TrySendScript(ScriptBuilder.BuildModuleConnectScript(item, handlerLocation, id, ref md, str, ref o), null, ref o);
+                ClientScriptSender.TrySendScript(ScriptBuilder.BuildModuleConnectScript(clientId, handlerLocation, id, ref md, jointScript, ref request), null, ref request);
                 return string.Empty;
             }
-            ClientScriptSender.TrySendScript(ScriptBuilder.BuildConnectScript(item, handlerLocation, id, true, str, args.IsDesktopClient, o.UniqueId), null, ref o);
+            ClientScriptSender.TrySendScript(ScriptBuilder.BuildConnectScript(clientId, handlerLocation, id, true, jointScript, args.IsDesktopClient, request.UniqueId), null, ref request);
             return string.Empty;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static bool TryHandleCodeRequest(ref string c, ref AsyncPokeRequest o)
+        internal static bool TryHandleCodeRequest(ref string clientId, ref AsyncPokeRequest request)
         {
-            if (o.IsDesktop && (c != null) && (o.GetParam(NativeHelper.DecryptString(19920)) == NativeHelper.DecryptString(19938)))
+            if (request.IsDesktop && (clientId != null) && (request.GetParam(NativeHelper.DecryptString(19920)) == NativeHelper.DecryptString(19938)))
             {
-                string h = o.GetParam(NativeHelper.DecryptString(19944));
-                if (h != GetEncodedIpAddress())
+                string nodeAddress = request.GetParam(NativeHelper.DecryptString(19944));
+                if (nodeAddress != GetEncodedIpAddress())
                 {
-                    o.Context.Response.Write(NativeHelper.DecryptString(19954));
-                    if (o.IsFromAsyncHandler)
+                    request.Context.Response.Write(NativeHelper.DecryptString(19954));
+                    if (request.IsFromAsyncHandler)
                     {
-                        o.SetAsCompleted();
+                        request.SetAsCompleted();
                     }
                     return true;
                 }
-                string str2 = NativeHelper.DecryptString(19968);
-                CometClientManager.NotifyAllSubscribers(c, ref str2);
-                o.Context.Response.Write(NativeHelper.DecryptString(19988));
-                if (o.IsFromAsyncHandler)
+                string message = NativeHelper.DecryptString(19968);
+                CometClientManager.NotifyAllSubscribers(clientId, ref message);
+                request.Context.Response.Write(NativeHelper.DecryptString(19988));
+                if (request.IsFromAsyncHandler)
                 {
-                    o.SetAsCompleted();
+                    request.SetAsCompleted();
                 }
                 return true;
             }
@@ -995,28 +995,28 @@ namespace Comet.Runtime
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static string EncodeToDigits(ref string c)
+        internal static string EncodeToDigits(ref string text)
         {
-            string str = "";
-            char[] chArray = c.ToCharArray();
+            string digits = "";
+            char[] chars = text.ToCharArray();
             try
             {
-                for (int i = 0; i < chArray.Length; i++)
+                for (int i = 0; i < chars.Length; i++)
                 {
-                    int num2 = AlphabetIndex[chArray[i]];
-                    if (num2 == 10)
+                    int index = AlphabetIndex[chars[i]];
+                    if (index == 10)
                     {
-                        str = str + NativeHelper.DecryptString(20000);
+                        digits = digits + NativeHelper.DecryptString(20000);
                     }
                     else
                     {
-                        str = str + num2.ToString();
+                        digits = digits + index.ToString();
                     }
                 }
             }
-            catch { str = c; }
+            catch { digits = text; }
 
-            return str;
+            return digits;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -1038,19 +1038,19 @@ namespace Comet.Runtime
                                 }
                             }
                         }
-                        char[] chArray = CometWorker.IPAddress.ToCharArray();
+                        char[] ipChars = CometWorker.IPAddress.ToCharArray();
                         string encoded = string.Empty;
                         try
                         {
-                            for (int i = 0; i < chArray.Length; i++)
+                            for (int i = 0; i < ipChars.Length; i++)
                             {
-                                if (chArray[i] == '.')
+                                if (ipChars[i] == '.')
                                 {
                                     encoded = encoded + EncodingAlphabet[10];
                                 }
                                 else
                                 {
-                                    encoded = encoded + EncodingAlphabet[Convert.ToInt16(chArray[i].ToString())];
+                                    encoded = encoded + EncodingAlphabet[Convert.ToInt16(ipChars[i].ToString())];
                                 }
                             }
                         }
@@ -1063,107 +1063,107 @@ namespace Comet.Runtime
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static void HandleIncomingRequest(ref AsyncPokeRequest c)
+        internal static void HandleIncomingRequest(ref AsyncPokeRequest request)
         {
-            HttpContext ctx = c.Context;
-            string str = "", str2 = "", str3 = "";
-            bool flag2 = false;
-            string str4 = "";
+            HttpContext ctx = request.Context;
+            string resourceName = "", code = "", clientId = "";
+            bool bareResponse = false;
+            string nodeAddress = "";
 
             try
             {
-                str = c.GetParam(NativeHelper.DecryptString(20006));
-                str2 = c.GetParam(NativeHelper.DecryptString(20018));
-                str3 = c.GetParam(NativeHelper.DecryptString(20026));
-                flag2 = c.GetParam(NativeHelper.DecryptString(20032)) != null;
-                c.IsDesktop = (c.GetParam(NativeHelper.DecryptString(20038)) == NativeHelper.DecryptString(20046));
-                str4 = c.GetParam(NativeHelper.DecryptString(20052));
+                resourceName = request.GetParam(NativeHelper.DecryptString(20006));
+                code = request.GetParam(NativeHelper.DecryptString(20018));
+                clientId = request.GetParam(NativeHelper.DecryptString(20026));
+                bareResponse = request.GetParam(NativeHelper.DecryptString(20032)) != null;
+                request.IsDesktop = (request.GetParam(NativeHelper.DecryptString(20038)) == NativeHelper.DecryptString(20046));
+                nodeAddress = request.GetParam(NativeHelper.DecryptString(20052));
             }
             catch { }
 
-            if ((str2 != NativeHelper.DecryptString(20062)) && (str3 != null))
+            if ((code != NativeHelper.DecryptString(20062)) && (clientId != null))
             {
-                c.SetClientId(str3);
-                if (str4 == null)
+                request.SetClientId(clientId);
+                if (nodeAddress == null)
                 {
                     return;
                 }
-                if (str4 != GetEncodedIpAddress())
+                if (nodeAddress != GetEncodedIpAddress())
                 {
-                    if (str2 == null)
+                    if (code == null)
                     {
-                        c.TargetNode = str4;
-                        ClientOperations.RegisterPendingClient(ref c);
+                        request.TargetNode = nodeAddress;
+                        ClientOperations.RegisterPendingClient(ref request);
                         return;
                     }
                     if (CometSettings.CubeHostName == null)
                     {
-                        c.TargetNode = str4;
-                        ClientOperations.RedirectToHandler(ref c, ref str2);
+                        request.TargetNode = nodeAddress;
+                        ClientOperations.RedirectToHandler(ref request, ref code);
                         return;
                     }
                 }
             }
-            if (c.IsDesktop && !CometSettings.AcceptDesktopClientsEnabled)
+            if (request.IsDesktop && !CometSettings.AcceptDesktopClientsEnabled)
             {
                 try
                 {
-                    c.Context.Response.Write(NativeHelper.DecryptString(20080));
+                    request.Context.Response.Write(NativeHelper.DecryptString(20080));
                 }
                 catch { }
-                if (c.IsFromAsyncHandler)
+                if (request.IsFromAsyncHandler)
                 {
-                    c.SetAsCompleted();
+                    request.SetAsCompleted();
                 }
                 return;
             }
-            if (TryHandleCodeRequest(ref str3, ref c))
+            if (TryHandleCodeRequest(ref clientId, ref request))
             {
                 return;
             }
-            if (!flag2)
+            if (!bareResponse)
             {
                 ApplyResponseHeaders(ref ctx);
             }
-            if ((str != null) && (str2 == null) && !flag2)
+            if ((resourceName != null) && (code == null) && !bareResponse)
             {
                 IxriLin.Comet.CometWorker.ServeResource(ref ctx);
-                c.SetAsCompleted();
+                request.SetAsCompleted();
             }
             else
             {
-                if (str3 == null)
+                if (clientId == null)
                 {
-                    if (str2 != null)
+                    if (code != null)
                     {
-                        if (str2.ToLower().Trim() == NativeHelper.DecryptString(20102))
+                        if (code.ToLower().Trim() == NativeHelper.DecryptString(20102))
                         {
-                            string serializedArguments = c.GetParam(NativeHelper.DecryptString(20120));
+                            string serializedArguments = request.GetParam(NativeHelper.DecryptString(20120));
                             if (serializedArguments == null)
                             {
                                 serializedArguments = string.Empty;
                             }
-                            if (c.IsFromAsyncHandler)
+                            if (request.IsFromAsyncHandler)
                             {
-                                c.SerializedArguments = serializedArguments;
+                                request.SerializedArguments = serializedArguments;
                                 if (HttpContext.Current != null)
                                 {
-                                    c.Session = HttpContext.Current.Session;
-                                    if (c.Session != null)
+                                    request.Session = HttpContext.Current.Session;
+                                    if (request.Session != null)
                                     {
-                                        c.SessionId = HttpContext.Current.Session.SessionID;
+                                        request.SessionId = HttpContext.Current.Session.SessionID;
                                     }
                                 }
-                                MessageDispatcher.EnqueueMessage(ref c);
+                                MessageDispatcher.EnqueueMessage(ref request);
                             }
                             else
                             {
-                                c.Url = ctx.Request.Url.OriginalString;
-                                ProcessConnectionRequest(serializedArguments, ref c);
-                                string id = c.GetClientId();
-                                if (EventRouter.hasHandlers && c.EventHandlerName != "")
+                                request.Url = ctx.Request.Url.OriginalString;
+                                ProcessConnectionRequest(serializedArguments, ref request);
+                                string id = request.GetClientId();
+                                if (EventRouter.hasHandlers && request.EventHandlerName != "")
                                 {
-                                    EventRouter.RaiseClientCreated(ref id, ref c.EventHandlerName);
+                                    EventRouter.RaiseClientCreated(ref id, ref request.EventHandlerName);
                                 }
                                 else
                                 {
@@ -1179,61 +1179,61 @@ namespace Comet.Runtime
                     {
                         try
                         {
-                            c.Context.Response.Write(NativeHelper.DecryptString(20126));
+                            request.Context.Response.Write(NativeHelper.DecryptString(20126));
                         }
                         catch { }
-                        c.SetAsCompleted();
+                        request.SetAsCompleted();
                     }
                 }
                 else
                 {
-                    c.SetClientId(str3);
-                    if (!flag2 && (str4 == GetEncodedIpAddress()) && TouchClientStatus(str3, c.UniqueId))
+                    request.SetClientId(clientId);
+                    if (!bareResponse && (nodeAddress == GetEncodedIpAddress()) && TouchClientStatus(clientId, request.UniqueId))
                     {
-                        ClientScriptSender.TrySendScript(NativeHelper.DecryptString(20132) + str3 + NativeHelper.DecryptString(20216) + c.UniqueId + NativeHelper.DecryptString(20222), null, ref c);
-                        if (c.IsFromAsyncHandler)
+                        ClientScriptSender.TrySendScript(NativeHelper.DecryptString(20132) + clientId + NativeHelper.DecryptString(20216) + request.UniqueId + NativeHelper.DecryptString(20222), null, ref request);
+                        if (request.IsFromAsyncHandler)
                         {
-                            c.SetAsCompleted();
+                            request.SetAsCompleted();
                         }
                         return;
                     }
-                    if ((str2 == null) && !flag2)
+                    if ((code == null) && !bareResponse)
                     {
-                        c.SetListening(true);
-                        if (TryQueueRequest(ref c, c.IsFromAsyncHandler, false))
+                        request.SetListening(true);
+                        if (TryQueueRequest(ref request, request.IsFromAsyncHandler, false))
                         {
-                            c.Queued = true;
+                            request.Queued = true;
                         }
                     }
                     else
                     {
-                        SendScriptResponse(ref c, true, ref str2, str4);
+                        SendScriptResponse(ref request, true, ref code, nodeAddress);
                         try
                         {
-                            if (!flag2)
+                            if (!bareResponse)
                             {
-                                c.Context.Response.Write(';');
+                                request.Context.Response.Write(';');
                             }
                         }
                         catch { }
-                        if (c.IsFromAsyncHandler)
-                            c.SetAsCompleted();
+                        if (request.IsFromAsyncHandler)
+                            request.SetAsCompleted();
                     }
                 }
             }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static bool TouchClientStatus(string c, string o)
+        internal static bool TouchClientStatus(string clientId, string uniqueId)
         {
-            int num = KeyHashing.GetBucketIndex(c);
-            lock (ServerState.ClientStatuses[num])
+            int bucket = KeyHashing.GetBucketIndex(clientId);
+            lock (ServerState.ClientStatuses[bucket])
             {
-                if (ServerState.ClientStatuses[num].ContainsKey(c))
+                if (ServerState.ClientStatuses[bucket].ContainsKey(clientId))
                 {
-                    if (ServerState.ClientStatuses[num][c].uniqueIds.ContainsKey(o))
+                    if (ServerState.ClientStatuses[bucket][clientId].uniqueIds.ContainsKey(uniqueId))
                     {
-                        ServerState.ClientStatuses[num][c].uniqueIds[o].lastOperation = DateTime.Now;
+                        ServerState.ClientStatuses[bucket][clientId].uniqueIds[uniqueId].lastOperation = DateTime.Now;
                     }
                     else
                     {
@@ -1249,103 +1249,103 @@ namespace Comet.Runtime
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static void SendScriptResponse(ref AsyncPokeRequest c, bool o, ref string @as, string by = "")
+        internal static void SendScriptResponse(ref AsyncPokeRequest request, bool handleCode, ref string code, string nodeAddress = "")
         {
-            if ((@as != null) && @as.StartsWith(NativeHelper.DecryptString(20230)))
+            if ((code != null) && code.StartsWith(NativeHelper.DecryptString(20230)))
             {
                 return;
             }
-            bool flag = true;
-            if (!c.IsSocketRequest && (c.GetParam(NativeHelper.DecryptString(20248)) != null))
+            bool forwardToNode = true;
+            if (!request.IsSocketRequest && (request.GetParam(NativeHelper.DecryptString(20248)) != null))
             {
-                flag = false;
+                forwardToNode = false;
             }
-            if (by != GetEncodedIpAddress())
+            if (nodeAddress != GetEncodedIpAddress())
             {
-                if (flag)
+                if (forwardToNode)
                 {
-                    c.TargetNode = by;
-                    ClientOperations.NotifyCubeOfUpdate(ref c, @as);
+                    request.TargetNode = nodeAddress;
+                    ClientOperations.NotifyCubeOfUpdate(ref request, code);
                     return;
                 }
             }
-            if (!c.IsSocketRequest)
+            if (!request.IsSocketRequest)
             {
-                System.Web.HttpContext ctx = c.Context;
-                if (c.GetParam(NativeHelper.DecryptString(20254)) != null)
+                System.Web.HttpContext ctx = request.Context;
+                if (request.GetParam(NativeHelper.DecryptString(20254)) != null)
                 {
-                    ProcessUploadedFiles(c.GetClientId(), ref ctx);
+                    ProcessUploadedFiles(request.GetClientId(), ref ctx);
                     return;
                 }
-                if (!o)
-                {
-                    return;
-                }
-                if (@as == null)
+                if (!handleCode)
                 {
                     return;
                 }
-                if (@as.Trim().Length == 0)
+                if (code == null)
                 {
                     return;
                 }
-                string str = c.GetParam(NativeHelper.DecryptString(20260));
-                if ((@as != NativeHelper.DecryptString(20268)) && !CometSettings.CrossDomain && (c.GetParam(NativeHelper.DecryptString(20286)) == null) && ((str == null) || (ctx.Request.ServerVariables[NativeHelper.DecryptString(20296)] == null) || (ctx.Request.ServerVariables[NativeHelper.DecryptString(20332)] != str)))
+                if (code.Trim().Length == 0)
+                {
+                    return;
+                }
+                string str = request.GetParam(NativeHelper.DecryptString(20260));
+                if ((code != NativeHelper.DecryptString(20268)) && !CometSettings.CrossDomain && (request.GetParam(NativeHelper.DecryptString(20286)) == null) && ((str == null) || (ctx.Request.ServerVariables[NativeHelper.DecryptString(20296)] == null) || (ctx.Request.ServerVariables[NativeHelper.DecryptString(20332)] != str)))
                 {
                     return;
                 }
             }
             else
             {
-                @as = c.Messages;
+                code = request.Messages;
             }
             if (CometSettings.LogClientScripts)
             {
-                CacheLogger.AppendLog(c.GetClientId(), c.UniqueId, NativeHelper.DecryptString(20368) + @as);
+                CacheLogger.AppendLog(request.GetClientId(), request.UniqueId, NativeHelper.DecryptString(20368) + code);
             }
-            bool flag2;
-            bool flag3;
-            if (!c.IsSocketRequest)
+            bool isNewConnection;
+            bool unusedFlag;
+            if (!request.IsSocketRequest)
             {
-                flag2 = false;
-                flag3 = false;
-                if (!RegisterSessionConnection(ref c, ref flag2, ref flag3))
+                isNewConnection = false;
+                unusedFlag = false;
+                if (!RegisterSessionConnection(ref request, ref isNewConnection, ref unusedFlag))
                 {
                     if (CometSettings.LogClientScripts)
                     {
-                        CacheLogger.AppendLog(c.GetClientId(), c.UniqueId, NativeHelper.DecryptString(20390));
+                        CacheLogger.AppendLog(request.GetClientId(), request.UniqueId, NativeHelper.DecryptString(20390));
                     }
-                    TryRegisterClient(c.GetClientId(), c.UniqueId);
-                    ClientScriptSender.WriteToClient(c.GetClientId(), c.UniqueId, NativeHelper.DecryptString(20504), ref c);
+                    TryRegisterClient(request.GetClientId(), request.UniqueId);
+                    ClientScriptSender.WriteToClient(request.GetClientId(), request.UniqueId, NativeHelper.DecryptString(20504), ref request);
                     return;
                 }
             }
-            c.IsChunked = ResolveChunkedMode(ref c);
-            ClientScriptSender.FinishContext(ref c, ref @as);
-            if (@as.IndexOf(c.GetClientId() + NativeHelper.DecryptString(16396)) >= 0)
+            request.IsChunked = ResolveChunkedMode(ref request);
+            ClientScriptSender.FinishContext(ref request, ref code);
+            if (code.IndexOf(request.GetClientId() + NativeHelper.DecryptString(16396)) >= 0)
             {
                 if (CometSettings.LogClientScripts)
                 {
-                    CacheLogger.AppendLog(c.GetClientId(), c.UniqueId, NativeHelper.DecryptString(20600));
+                    CacheLogger.AppendLog(request.GetClientId(), request.UniqueId, NativeHelper.DecryptString(20600));
                 }
-                ClientScriptSender.WriteToClient(c.GetClientId(), c.UniqueId, NativeHelper.DecryptString(20852), ref c);
+                ClientScriptSender.WriteToClient(request.GetClientId(), request.UniqueId, NativeHelper.DecryptString(20852), ref request);
                 return;
             }
-            if (CometSettings.ReservedFlag && !c.IsSocketRequest)
+            if (CometSettings.ReservedFlag && !request.IsSocketRequest)
             {
-                bool flag4 = false;
-                object obj2 = CacheManager.caches[c.PoolIndex][c.GetClientId() + NativeHelper.DecryptString(20938) + c.UniqueId + NativeHelper.DecryptString(20944)];
-                if ((obj2 != null) && Convert.ToBoolean(obj2))
+                bool alreadyWaiting = false;
+                object waitingFlag = CacheManager.caches[request.PoolIndex][request.GetClientId() + NativeHelper.DecryptString(20938) + request.UniqueId + NativeHelper.DecryptString(20944)];
+                if ((waitingFlag != null) && Convert.ToBoolean(waitingFlag))
                 {
-                    flag4 = true;
+                    alreadyWaiting = true;
                 }
-                if (!flag4)
+                if (!alreadyWaiting)
                 {
-                    CacheManager.caches[c.PoolIndex][c.GetClientId() + NativeHelper.DecryptString(20986) + c.UniqueId + NativeHelper.DecryptString(20992)] = true;
-                    DateTime now = DateTime.Now.AddMilliseconds((double)CometSettings.ConnectionLostTimeout);
-                    while (DateTime.Now < now)
+                    CacheManager.caches[request.PoolIndex][request.GetClientId() + NativeHelper.DecryptString(20986) + request.UniqueId + NativeHelper.DecryptString(20992)] = true;
+                    DateTime deadline = DateTime.Now.AddMilliseconds(CometSettings.ConnectionLostTimeout);
+                    while (DateTime.Now < deadline)
                     {
-                        if (c.Dispatched)
+                        if (request.Dispatched)
                         {
                             break;
                         }
@@ -1354,16 +1354,16 @@ namespace Comet.Runtime
                     System.Threading.Thread.Sleep(100);
                     ResponseMode mode;
                     string existConId = string.Empty;
-                    FinishConnection(ref c, out mode, true, 0, ref existConId);
-                    CacheManager.caches[c.PoolIndex][c.GetClientId() + NativeHelper.DecryptString(21034) + c.UniqueId + NativeHelper.DecryptString(21040)] = false;
+                    FinishConnection(ref request, out mode, true, 0, ref existConId);
+                    CacheManager.caches[request.PoolIndex][request.GetClientId() + NativeHelper.DecryptString(21034) + request.UniqueId + NativeHelper.DecryptString(21040)] = false;
                 }
             }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static string GenerateClientId(string c)
+        internal static string GenerateClientId(string uniqueId)
         {
-            int num = NextRandom(0, 30);
+            int prefixIndex = NextRandom(0, 30);
             long id;
             lock (IpLock)
             {
@@ -1375,72 +1375,72 @@ namespace Comet.Runtime
                         ServerState.NextId += 101L;
                     }
                 }
-                ServerState.NextId += 1 + (num % 3);
+                ServerState.NextId += 1 + (prefixIndex % 3);
                 id = ServerState.NextId;
                 ClientNameCounter++;
                 ClientNameCounter = ClientNameCounter % CacheManager.GetScaledShardCount();
             }
-            string str = ClientNamePrefixes[num];
-            if ((num % 2) == 0)
+            string prefix = ClientNamePrefixes[prefixIndex];
+            if ((prefixIndex % 2) == 0)
             {
-                str = str.ToUpper();
+                prefix = prefix.ToUpper();
             }
-            string str2 = str + (num + 1).ToString(NativeHelper.DecryptString(21082));
-            str2 += ClientNameCounter.ToString(NativeHelper.DecryptString(21090));
-            str2 += id.ToString();
+            string clientId = prefix + (prefixIndex + 1).ToString(NativeHelper.DecryptString(21082));
+            clientId += ClientNameCounter.ToString(NativeHelper.DecryptString(21090));
+            clientId += id.ToString();
             if (CometSettings.LogClientScripts)
             {
-                CacheLogger.AppendLog(str2, c, NativeHelper.DecryptString(21098));
+                CacheLogger.AppendLog(clientId, uniqueId, NativeHelper.DecryptString(21098));
             }
-            return str2;
+            return clientId;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static bool RegisterSessionConnection(ref AsyncPokeRequest c, ref bool o, ref bool @as)
+        internal static bool RegisterSessionConnection(ref AsyncPokeRequest request, ref bool isNewConnection, ref bool unusedFlag)
         {
-            @as = false;
-            bool flag = false;
+            unusedFlag = false;
+            bool trackSession = false;
             ClientCodeStatus status;
-            int num;
-            lock (ServerState.ClientStatuses[c.PoolIndex])
+            int sessionBucket;
+            lock (ServerState.ClientStatuses[request.PoolIndex])
             {
-                ServerState.ClientStatuses[c.PoolIndex].TryGetValue(c.GetClientId(), out status);
+                ServerState.ClientStatuses[request.PoolIndex].TryGetValue(request.GetClientId(), out status);
             }
             if (status != null)
             {
-                if (o)
+                if (isNewConnection)
                 {
-                    o = status.NewConnection;
-                    if (!o)
+                    isNewConnection = status.NewConnection;
+                    if (!isNewConnection)
                     {
-                        o = !status.uniqueIds.ContainsKey(c.UniqueId);
+                        isNewConnection = !status.uniqueIds.ContainsKey(request.UniqueId);
                     }
-                    if (o)
+                    if (isNewConnection)
                     {
-                        if (!string.IsNullOrEmpty(c.SessionId))
+                        if (!string.IsNullOrEmpty(request.SessionId))
                         {
-                            flag = true;
+                            trackSession = true;
                         }
                         status.NewConnection = false;
                     }
                 }
-                if (!string.IsNullOrEmpty(c.SessionId))
+                if (!string.IsNullOrEmpty(request.SessionId))
                 {
-                    status.SessionId = c.SessionId;
+                    status.SessionId = request.SessionId;
                 }
             }
-            if (flag && (c.SessionId != null))
+            if (trackSession && (request.SessionId != null))
             {
-                num = KeyHashing.HashKey(c.SessionId);
-                lock (ServerState.BoolFlagsByIndex[num])
+                sessionBucket = KeyHashing.HashKey(request.SessionId);
+                lock (ServerState.BoolFlagsByIndex[sessionBucket])
                 {
-                    if (!ServerState.BoolFlagsByIndex[num].ContainsKey(c.SessionId))
+                    if (!ServerState.BoolFlagsByIndex[sessionBucket].ContainsKey(request.SessionId))
                     {
-                        ServerState.BoolFlagsByIndex[num].Add(c.SessionId, new Dictionary<string, bool>());
+                        ServerState.BoolFlagsByIndex[sessionBucket].Add(request.SessionId, new Dictionary<string, bool>());
                     }
-                    if (!ServerState.BoolFlagsByIndex[num][c.SessionId].ContainsKey(c.GetClientId()))
+                    if (!ServerState.BoolFlagsByIndex[sessionBucket][request.SessionId].ContainsKey(request.GetClientId()))
                     {
-                        ServerState.BoolFlagsByIndex[num][c.SessionId].Add(c.GetClientId(), true);
+                        ServerState.BoolFlagsByIndex[sessionBucket][request.SessionId].Add(request.GetClientId(), true);
                     }
                 }
             }
@@ -1448,285 +1448,285 @@ namespace Comet.Runtime
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static bool ResolveChunkedMode(ref AsyncPokeRequest c)
+        internal static bool ResolveChunkedMode(ref AsyncPokeRequest request)
         {
-            if (c.SocketContext != null)
+            if (request.SocketContext != null)
             {
                 return true;
             }
-            bool flag = false;
-            bool flag2 = true;
+            bool isExcludedType = false;
+            bool isExcludedAgent = true;
             try
             {
-                flag = c.Context.Request.RequestType.ToLower() == NativeHelper.DecryptString(21138);
-                string str = c.Context.Request.UserAgent;
-                if (string.IsNullOrEmpty(str))
-                    str = "";
+                isExcludedType = request.Context.Request.RequestType.ToLower() == NativeHelper.DecryptString(21138);
+                string userAgent = request.Context.Request.UserAgent;
+                if (string.IsNullOrEmpty(userAgent))
+                    userAgent = "";
                 else
-                    str = str.ToUpper();
+                    userAgent = userAgent.ToUpper();
                 if (CometSettings.ChunkedModeEnabled)
-                    flag2 = str.Contains(NativeHelper.DecryptString(21148)) || str.Contains(NativeHelper.DecryptString(21160)) || str.Contains(NativeHelper.DecryptString(21174));
+                    isExcludedAgent = userAgent.Contains(NativeHelper.DecryptString(21148)) || userAgent.Contains(NativeHelper.DecryptString(21160)) || userAgent.Contains(NativeHelper.DecryptString(21174));
             }
             catch { }
 
-            bool flag3 = false;
-            if (!flag2 && !flag && !c.IsDesktop && !CometSettings.ReservedFlag)
-            { flag3 = CometSettings.ChunkedMode; }
-            if (c.SessionId == null)
+            bool chunked = false;
+            if (!isExcludedAgent && !isExcludedType && !request.IsDesktop && !CometSettings.ReservedFlag)
+            { chunked = CometSettings.ChunkedMode; }
+            if (request.SessionId == null)
             {
-                c.SessionId = "";
-                if ((c.Context != null) && (c.Context.Session != null))
+                request.SessionId = "";
+                if ((request.Context != null) && (request.Context.Session != null))
                 {
                     try
                     {
-                        c.SessionId = c.Context.Session.SessionID;
+                        request.SessionId = request.Context.Session.SessionID;
                     }
                     catch (Exception) { }
                 }
             }
-            return flag3;
+            return chunked;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static bool TryQueueRequest(ref AsyncPokeRequest c, bool o, bool @as = false)
+        internal static bool TryQueueRequest(ref AsyncPokeRequest request, bool isAsync, bool isRelayed = false)
         {
-            string str = c.GetClientId();
-            bool flag = false;
-            bool flag2 = true;
-            bool flag3 = false;
-            bool flag4 = false;
-            if (!@as)
+            string clientId = request.GetClientId();
+            bool completed = false;
+            bool isNewConnection = true;
+            bool unusedFlag = false;
+            bool answered = false;
+            if (!isRelayed)
             {
-                c.IsChunked = ResolveChunkedMode(ref c);
+                request.IsChunked = ResolveChunkedMode(ref request);
             }
-            if (!RegisterSessionConnection(ref c, ref flag2, ref flag3))
+            if (!RegisterSessionConnection(ref request, ref isNewConnection, ref unusedFlag))
             {
                 if (CometSettings.LogClientScripts)
                 {
-                    CacheLogger.AppendLog(c.GetClientId(), c.UniqueId, NativeHelper.DecryptString(21192));
+                    CacheLogger.AppendLog(request.GetClientId(), request.UniqueId, NativeHelper.DecryptString(21192));
                 }
-                if (!@as)
+                if (!isRelayed)
                 {
-                    ClientScriptSender.TrySendScript(NativeHelper.DecryptString(21388), null, ref c);
+                    ClientScriptSender.TrySendScript(NativeHelper.DecryptString(21388), null, ref request);
                 }
                 else
                 {
-                    c.Mode = ResponseMode.FailedClient;
-                    ClientOperations.SendClientStatus(ref c, NativeHelper.DecryptString(21524));
+                    request.Mode = ResponseMode.FailedClient;
+                    ClientOperations.SendClientStatus(ref request, NativeHelper.DecryptString(21524));
                 }
-                flag = true;
+                completed = true;
             }
             else
             {
-                string str5 = c.GetParam(NativeHelper.DecryptString(21660));
-                if (flag2 || (str5 != null))
+                string str5 = request.GetParam(NativeHelper.DecryptString(21660));
+                if (isNewConnection || (str5 != null))
                 {
-                    string str2 = NativeHelper.DecryptString(21670) + c.UniqueId + NativeHelper.DecryptString(21746);
-                    if (!@as)
+                    string script = NativeHelper.DecryptString(21670) + request.UniqueId + NativeHelper.DecryptString(21746);
+                    if (!isRelayed)
                     {
-                        string item = (string)str2.Clone();
+                        string plainScript = (string)script.Clone();
                         if (CometSettings.Base64Enabled)
                         {
-                            str2 = ScriptBuilder.WrapForClient("", item, false);
+                            script = ScriptBuilder.WrapForClient("", plainScript, false);
                         }
-                        ClientScriptSender.TrySendScript(str2, item, ref c);
+                        ClientScriptSender.TrySendScript(script, plainScript, ref request);
                     }
                     else
                     {
-                        c.Mode = ResponseMode.SuccessClient;
-                        ClientOperations.SendClientStatus(ref c, str2);
+                        request.Mode = ResponseMode.SuccessClient;
+                        ClientOperations.SendClientStatus(ref request, script);
                     }
-                    flag4 = true;
-                    flag = true;
+                    answered = true;
+                    completed = true;
                 }
             }
-            if (flag)
+            if (completed)
             {
-                c.SetAsCompleted();
-                return flag4;
+                request.SetAsCompleted();
+                return answered;
             }
-            string str3 = null;
-            if (!@as)
+            string leaveParam = null;
+            if (!isRelayed)
             {
-                str3 = c.GetParam(NativeHelper.DecryptString(21786));
+                leaveParam = request.GetParam(NativeHelper.DecryptString(21786));
             }
-            if (!string.IsNullOrEmpty(str3) && (str3 == NativeHelper.DecryptString(21794)))
+            if (!string.IsNullOrEmpty(leaveParam) && (leaveParam == NativeHelper.DecryptString(21794)))
             {
-                UnregisterClient(str, c.UniqueId);
-                ClientScriptSender.TrySendScript(NativeHelper.DecryptString(21800), null, ref c);
-                c.SetAsCompleted();
+                UnregisterClient(clientId, request.UniqueId);
+                ClientScriptSender.TrySendScript(NativeHelper.DecryptString(21800), null, ref request);
+                request.SetAsCompleted();
                 return false;
             }
-            lock (ServerState.OriginListeners[c.PoolIndex])
+            lock (ServerState.OriginListeners[request.PoolIndex])
             {
-                if (!ServerState.OriginListeners[c.PoolIndex].ContainsKey(str))
+                if (!ServerState.OriginListeners[request.PoolIndex].ContainsKey(clientId))
                 {
-                    ServerState.OriginListeners[c.PoolIndex].Add(str, new List<AsyncPokeRequest>());
+                    ServerState.OriginListeners[request.PoolIndex].Add(clientId, new List<AsyncPokeRequest>());
                 }
-                ServerState.OriginListeners[c.PoolIndex][str].Add(c);
+                ServerState.OriginListeners[request.PoolIndex][clientId].Add(request);
             }
-            if (!@as && !o)
+            if (!isRelayed && !isAsync)
             {
-                c.WaitForCompletion();
+                request.WaitForCompletion();
             }
             return true;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static void FinishConnection(ref AsyncPokeRequest c, out ResponseMode o, bool @as, int by, ref string cb)
+        internal static void FinishConnection(ref AsyncPokeRequest request, out ResponseMode mode, bool keepPending, int remaining, ref string content)
         {
-            if ((c.RelayNode == null) && !c.Context.Response.IsClientConnected)
+            if ((request.RelayNode == null) && !request.Context.Response.IsClientConnected)
             {
-                o = ResponseMode.FailedClient;
-                PollingWorker.Log(NativeHelper.DecryptString(21936) + c.GetClientId() + NativeHelper.DecryptString(21954));
+                mode = ResponseMode.FailedClient;
+                PollingWorker.Log(NativeHelper.DecryptString(21936) + request.GetClientId() + NativeHelper.DecryptString(21954));
                 return;
             }
-            string str;
-            bool flag = false;
-            bool flag2 = by == 0;
-            if (c.IsDesktop)
+            string scripts;
+            bool chunkedModeOverflow = false;
+            bool forceRead = remaining == 0;
+            if (request.IsDesktop)
             {
-                flag2 = true;
+                forceRead = true;
             }
-            if (CacheBufferStore.TryReadEntry(ref c, out str, flag2, ref flag))
+            if (CacheBufferStore.TryReadEntry(ref request, out scripts, forceRead, ref chunkedModeOverflow))
             {
-                if ((str.Length > 0) || (cb != string.Empty))
+                if ((scripts.Length > 0) || (content != string.Empty))
                 {
-                    str = str + NativeHelper.DecryptString(22034) + cb;
-                    bool flag3 = false;
-                    if (!CometSettings.ReservedFlag && (!c.IsChunked || flag))
+                    scripts = scripts + NativeHelper.DecryptString(22034) + content;
+                    bool endAppended = false;
+                    if (!CometSettings.ReservedFlag && (!request.IsChunked || chunkedModeOverflow))
                     {
-                        str = str + NativeHelper.DecryptString(22040);
-                        flag3 = true;
+                        scripts = scripts + NativeHelper.DecryptString(22040);
+                        endAppended = true;
                     }
-                    if (!c.IsChunked || flag)
+                    if (!request.IsChunked || chunkedModeOverflow)
                     {
-                        o = ResponseMode.SuccessClient;
-                        PollingWorker.Log(NativeHelper.DecryptString(22078) + c.GetClientId() + NativeHelper.DecryptString(22096));
+                        mode = ResponseMode.SuccessClient;
+                        PollingWorker.Log(NativeHelper.DecryptString(22078) + request.GetClientId() + NativeHelper.DecryptString(22096));
                     }
                     else
                     {
-                        o = ResponseMode.SuccessServer;
+                        mode = ResponseMode.SuccessServer;
                     }
-                    if (!flag3 && (c.HasListenerTimedOut() || (o == ResponseMode.SuccessClient)))
+                    if (!endAppended && (request.HasListenerTimedOut() || (mode == ResponseMode.SuccessClient)))
                     {
-                        o = ResponseMode.SuccessClient;
-                        str = str + NativeHelper.DecryptString(22166);
+                        mode = ResponseMode.SuccessClient;
+                        scripts = scripts + NativeHelper.DecryptString(22166);
                     }
-                    if (c.RelayNode == null)
+                    if (request.RelayNode == null)
                     {
-                        string url = ScriptBuilder.WrapForClient(c.UniqueId, str, false);
-                        ClientScriptSender.TrySendScript(url, str, ref c);
+                        string script = ScriptBuilder.WrapForClient(request.UniqueId, scripts, false);
+                        ClientScriptSender.TrySendScript(script, scripts, ref request);
                         return;
                     }
-                    c.Mode = o;
-                    PollingWorker.Log(NativeHelper.DecryptString(22204) + c.GetClientId() + NativeHelper.DecryptString(22222) + str + NativeHelper.DecryptString(22300));
-                    ClientOperations.SendClientStatus(ref c, str);
+                    request.Mode = mode;
+                    PollingWorker.Log(NativeHelper.DecryptString(22204) + request.GetClientId() + NativeHelper.DecryptString(22222) + scripts + NativeHelper.DecryptString(22300));
+                    ClientOperations.SendClientStatus(ref request, scripts);
                     return;
                 }
             }
-            bool flag4 = true;
-            if (c.Context != null)
+            bool isConnected = true;
+            if (request.Context != null)
             {
-                flag4 = c.Context.Response.IsClientConnected;
+                isConnected = request.Context.Response.IsClientConnected;
             }
-            if ((str == null) || !flag4)
+            if ((scripts == null) || !isConnected)
             {
-                o = ResponseMode.FailedClient;
-                if (flag4)
+                mode = ResponseMode.FailedClient;
+                if (isConnected)
                 {
-                    if (c.RelayNode == null)
+                    if (request.RelayNode == null)
                     {
-                        if (TryRegisterClient(c.GetClientId(), c.UniqueId))
+                        if (TryRegisterClient(request.GetClientId(), request.UniqueId))
                         {
-                            ClientScriptSender.TrySendScript(NativeHelper.DecryptString(22306), null, ref c);
+                            ClientScriptSender.TrySendScript(NativeHelper.DecryptString(22306), null, ref request);
                         }
                     }
                     else
                     {
-                        c.Mode = o;
-                        ClientOperations.SendClientStatus(ref c, NativeHelper.DecryptString(22386));
+                        request.Mode = mode;
+                        ClientOperations.SendClientStatus(ref request, NativeHelper.DecryptString(22386));
                     }
                 }
-                PollingWorker.Log(NativeHelper.DecryptString(22466) + c.GetClientId() + NativeHelper.DecryptString(22484));
+                PollingWorker.Log(NativeHelper.DecryptString(22466) + request.GetClientId() + NativeHelper.DecryptString(22484));
                 return;
             }
-            if (c.HasListenerTimedOut() || CometSettings.ReservedFlag || flag)
+            if (request.HasListenerTimedOut() || CometSettings.ReservedFlag || chunkedModeOverflow)
             {
-                if (!@as || flag)
+                if (!keepPending || chunkedModeOverflow)
                 {
-                    o = ResponseMode.SuccessClient;
-                    PollingWorker.Log(NativeHelper.DecryptString(22552) + c.GetClientId() + NativeHelper.DecryptString(22570));
+                    mode = ResponseMode.SuccessClient;
+                    PollingWorker.Log(NativeHelper.DecryptString(22552) + request.GetClientId() + NativeHelper.DecryptString(22570));
                 }
                 else
                 {
-                    o = ResponseMode.SuccessServer;
+                    mode = ResponseMode.SuccessServer;
                 }
-                if (!CometSettings.ReservedFlag || flag)
+                if (!CometSettings.ReservedFlag || chunkedModeOverflow)
                 {
-                    if (c.RelayNode == null)
+                    if (request.RelayNode == null)
                     {
-                        ClientScriptSender.TrySendScript(NativeHelper.DecryptString(22646), null, ref c);
-                        PollingWorker.Log(NativeHelper.DecryptString(22682) + c.GetClientId() + NativeHelper.DecryptString(22700));
+                        ClientScriptSender.TrySendScript(NativeHelper.DecryptString(22646), null, ref request);
+                        PollingWorker.Log(NativeHelper.DecryptString(22682) + request.GetClientId() + NativeHelper.DecryptString(22700));
                         return;
                     }
-                    c.Mode = o;
-                    ClientOperations.SendClientStatus(ref c, NativeHelper.DecryptString(22768));
-                    PollingWorker.Log(NativeHelper.DecryptString(22804) + c.GetClientId() + NativeHelper.DecryptString(22822));
+                    request.Mode = mode;
+                    ClientOperations.SendClientStatus(ref request, NativeHelper.DecryptString(22768));
+                    PollingWorker.Log(NativeHelper.DecryptString(22804) + request.GetClientId() + NativeHelper.DecryptString(22822));
                 }
             }
             else
             {
-                o = ResponseMode.SuccessServer;
+                mode = ResponseMode.SuccessServer;
             }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static void RenderUploadForm(ref HttpContext c)
+        internal static void RenderUploadForm(ref HttpContext context)
         {
-            HttpRequest request = c.Request;
+            HttpRequest request = context.Request;
             Page handler;
             try
             {
-                handler = (Page)c.Handler;
+                handler = (Page)context.Handler;
             }
             catch
             {
-                c.Response.Write(NativeHelper.DecryptString(22916));
+                context.Response.Write(NativeHelper.DecryptString(22916));
                 return;
             }
             int width = 0xe1;
             int height = 0x19;
-            string str2 = NativeHelper.DecryptString(23050);
+            string backgroundColor = NativeHelper.DecryptString(23050);
             string fileId = string.Empty;
             if (request.Params[NativeHelper.DecryptString(23068)] != null)
             {
                 fileId = request.Params[NativeHelper.DecryptString(23068)];
-                string str3 = request.Params[NativeHelper.DecryptString(23080)];
-                string[] strArray = str3.Split(new char[] { '|' });
-                if (strArray.Length > 1)
+                string sizeAndColor = request.Params[NativeHelper.DecryptString(23080)];
+                string[] parts = sizeAndColor.Split(new char[] { '|' });
+                if (parts.Length > 1)
                 {
-                    str2 = strArray[1];
+                    backgroundColor = parts[1];
                 }
-                string[] strArray2 = strArray[0].Split(new char[] { '.' });
-                if (!int.TryParse(strArray2[0], out width))
+                string[] size = parts[0].Split(new char[] { '.' });
+                if (!int.TryParse(size[0], out width))
                 {
                     width = 200;
                 }
-                if ((strArray2.Length > 1) && !int.TryParse(strArray2[1], out height))
+                if ((size.Length > 1) && !int.TryParse(size[1], out height))
                 {
                     height = 0x19;
                 }
             }
-            HtmlGenericControl control = new HtmlGenericControl(NativeHelper.DecryptString(23086));
-            control.Style[HtmlTextWriterStyle.BackgroundColor] = str2;
-            control.Style[HtmlTextWriterStyle.Margin] = NativeHelper.DecryptString(23098);
-            control.Style[HtmlTextWriterStyle.MarginLeft] = NativeHelper.DecryptString(23108);
-            control.Style[HtmlTextWriterStyle.Padding] = NativeHelper.DecryptString(23118);
-            HtmlGenericControl control2 = new HtmlGenericControl(NativeHelper.DecryptString(23128));
-            control2.InnerHtml = NativeHelper.DecryptString(23144);
-            control2.InnerHtml = control2.InnerHtml + NativeHelper.DecryptString(23212);
-            control2.InnerHtml = control2.InnerHtml + NativeHelper.DecryptString(23316);
+            HtmlGenericControl container = new HtmlGenericControl(NativeHelper.DecryptString(23086));
+            container.Style[HtmlTextWriterStyle.BackgroundColor] = backgroundColor;
+            container.Style[HtmlTextWriterStyle.Margin] = NativeHelper.DecryptString(23098);
+            container.Style[HtmlTextWriterStyle.MarginLeft] = NativeHelper.DecryptString(23108);
+            container.Style[HtmlTextWriterStyle.Padding] = NativeHelper.DecryptString(23118);
+            HtmlGenericControl textControl = new HtmlGenericControl(NativeHelper.DecryptString(23128));
+            textControl.InnerHtml = NativeHelper.DecryptString(23144);
+            textControl.InnerHtml = textControl.InnerHtml + NativeHelper.DecryptString(23212);
+            textControl.InnerHtml = textControl.InnerHtml + NativeHelper.DecryptString(23316);
             HtmlForm form = new HtmlForm();
             form.Name = NativeHelper.DecryptString(23432);
             form.ID = NativeHelper.DecryptString(23456);
@@ -1745,9 +1745,9 @@ namespace Comet.Runtime
             {
                 form.Controls.Add(file);
                 form.Controls.Add(hidden);
-                control.Controls.Add(form);
-                control.Controls.Add(control2);
-                handler.Controls.Add(control);
+                container.Controls.Add(form);
+                container.Controls.Add(textControl);
+                handler.Controls.Add(container);
             }
             catch (Exception)
             {
@@ -1756,49 +1756,49 @@ namespace Comet.Runtime
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static void ProcessUploadedFiles(string c, ref HttpContext o)
+        internal static void ProcessUploadedFiles(string clientId, ref HttpContext context)
         {
-            HttpRequest request = o.Request;
-            string fileType = NativeHelper.DecryptString(24014);
+            HttpRequest request = context.Request;
+            string controlId = NativeHelper.DecryptString(24014);
             if (request.Params[NativeHelper.DecryptString(23540)] != null)
             {
-                fileType = request.Params[NativeHelper.DecryptString(23540)];
+                controlId = request.Params[NativeHelper.DecryptString(23540)];
             }
-            bool flag;
-            int num = 0;
+            bool clientKnown;
+            int attempts = 0;
             do
             {
                 lock (ServerState.FlagsByName)
                 {
-                    flag = ServerState.FlagsByName.ContainsKey(c);
+                    clientKnown = ServerState.FlagsByName.ContainsKey(clientId);
                 }
-                if (flag)
+                if (clientKnown)
                 {
                     break;
                 }
                 System.Threading.Thread.Sleep(500);
             }
-            while (++num < 8);
-            if (!flag)
+            while (++attempts < 8);
+            if (!clientKnown)
             {
                 return;
             }
             if (request.Files.Count != 0)
             {
-                string mapPath = o.Server.MapPath(string.Empty);
+                string mapPath = context.Server.MapPath(string.Empty);
                 foreach (string key in request.Files)
                 {
                     try
                     {
-                        HttpPostedFile @as = request.Files[key];
-                        IxriLin.Comet.HttpFile file2 = new IxriLin.Comet.HttpFile(ref @as, mapPath, c, fileType);
+                        HttpPostedFile postedFile = request.Files[key];
+                        IxriLin.Comet.HttpFile file = new IxriLin.Comet.HttpFile(ref postedFile, mapPath, clientId, controlId);
                         try
                         {
-                            FileUploadHandler(ref file2);
+                            FileUploadHandler(ref file);
                         }
                         finally
                         {
-                            file2.Dispose();
+                            file.Dispose();
                         }
                     }
                     catch (Exception exception)
@@ -1807,7 +1807,7 @@ namespace Comet.Runtime
                     }
                 }
             }
-            RenderUploadForm(ref o);
+            RenderUploadForm(ref context);
         }
     }
 }
