@@ -31,7 +31,7 @@ namespace Comet.Runtime
         internal enum ResponseMode { None, Faulted, FailedClient, SuccessClient, NewMessage, Cached, Data, Waiting, SuccessServer = Faulted }
 
         internal static bool UseLegacyRouting = false;
-        internal static long PendingTicks = 0;
+        internal static long UniqueIdCounter = 0;
         internal static bool HeadersEnabled = true;
         internal static string ServerHeaderValue = NativeHelper.DecryptString(24088);
         internal static string ServerHeaderSuffix = string.Empty;

@@ -37,7 +37,7 @@ namespace IxriLin.Comet
             }
             else
             {
-                long usrIndex = Interlocked.Increment(ref CometRuntime.PendingTicks);
+                long usrIndex = Interlocked.Increment(ref CometRuntime.UniqueIdCounter);
                 result.UniqueId = usrIndex.ToString();
             }
             // process it
